@@ -3,14 +3,6 @@ using ImageGear.Formats;
 using ImageGear.Processing;
 using System;
 using ImageGear.Formats.TIF;
-using ႥႤ;
-using ႳႤ;
-using ႳႤႠ;
-using ႳႤႤ;
-using ႳႭ;
-using ႳႭႷ;
-using ႳႳ;
-using ႳႳႠ;
 
 namespace CameraRaw
 {
@@ -24,7 +16,7 @@ namespace CameraRaw
     private static readonly string LowLevelProcessingName = StringTables.LazyStringTableAlt.GetString (1689761807);
     private static readonly string ColorSpaceConversionName = StringTables.LazyStringTable.GetString (1689761804);
     private static readonly string ToneCorrectionName = StringTables.StringPoolOne.DecodeEntry (1689761815);
-    private static readonly string CameraWhiteBalanceName = StringTables.TextResolver.GetText (1689761798);
+    private static readonly string CameraWhiteBalanceName = StringTables.LazyStringTable.GetString (1689761798);
     // Methods
     public CameraRawFormat ()
     {
@@ -45,7 +37,7 @@ namespace CameraRaw
       m_Parameters.ႨႷ (new ImGearControlParameter (CameraWhiteBalanceName, true));
     }
 
-    public override DecodeContext BuildLoadOptions ()
+    public override DecodeContext CreateLoadOptions ()
     {
       RawLoadOptions options = new RawLoadOptions ();
       options.ApplyLowLevelProcessing = (bool)m_Parameters.GetByName (LowLevelProcessingName).Value;
@@ -58,25 +50,25 @@ namespace CameraRaw
     private void InitializeFormatInfo ()
     {
       m_ID = ImGearFormats.CameraRaw;
-      m_Name = StringTables.TextResolver.GetText (1689761850);
+      m_Name = StringTables.LazyStringTable.GetString (1689761850);
       m_FullName = StringTables.StringPoolOne.DecodeEntry (1689761802);
       m_DefaultExtension = StringTables.LazyStringTable.GetString (1689761793);
     }
 
-    public override FilterContext CreateHeaderReader (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options)
+    public override FilterContext CreateReader (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options)
     {
       ImGearException.ThrowError (ImGearErrorCodes.WrongParameter, StringTables.LazyStringTable.GetString (1689761792));
       RawDecodeState state = new RawDecodeState (stream);
       return state;
     }
 
-    public override bool CanReadThumbnail (ImageStream stream)
+    public override bool CanDecode (ImageStream stream)
     {
-      ImGearException.ThrowError (ImGearErrorCodes.WrongParameter, App.Decoding.StringDecoder.Decode (1689761829));
+      ImGearException.ThrowError (ImGearErrorCodes.WrongParameter, StringTables.StringPoolOne.DecodeEntry (1689761829));
       return false;
     }
 
-    public override FilterContext ReadRawHeader (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
+    public override FilterContext ReadPageInfo (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
     {
       ImGearMetadataTree tree;
 
@@ -86,10 +78,10 @@ namespace CameraRaw
       tree = (ImGearMetadataTree)detectData.Metadata.Child;
       if (tree == null)
       {
-        tree = state.TiffFormat.ႷႷ (stream, 0L);
+        tree = state.TiffFormat.ReadMetadataTree(stream, 0L);
         if (tree == null)
         {
-          ImGearException.ThrowError (ImGearErrorCodes.NotSupportedFormat, App.Decoding.StringDecoder.Decode (1689761830));
+          ImGearException.ThrowError (ImGearErrorCodes.NotSupportedFormat, StringTables.StringPoolOne.DecodeEntry (1689761830));
         }
       }
       if (loadMetadata)
@@ -98,7 +90,7 @@ namespace CameraRaw
       }
 
       MetadataValueReader.ႰႭႳ tiffOptions = new MetadataValueReader.ႰႭႳ ();
-      state.TiffHeader = (MetadataValueReader.TiffPageInfo)((FileFilter)state.TiffFormat).ReadRawHeader (stream, pageIndex, loadMetadata, tiffOptions, detectData, loadOptions);
+      state.TiffHeader = (MetadataValueReader.TiffPageInfo)((FileFilter)state.TiffFormat).ReadPageInfo (stream, pageIndex, loadMetadata, tiffOptions, detectData, loadOptions);
       state.ApplyMetadata (tree, options);
 
       RawLoadOptions rawOptions = (RawLoadOptions)options;
@@ -123,7 +115,7 @@ namespace CameraRaw
       return result;
     }
 
-    public override ImGearRasterPage CreateRasterPage (FilterContext context)
+    public override ImGearRasterPage CreateSensorPage (FilterContext context)
     {
       RawDecodeState state = context as RawDecodeState;
       ImGearRasterPage page = null;
@@ -150,9 +142,9 @@ namespace CameraRaw
       else
       {
         // let TIFF format handle that file if it can
-        page = ((FileFilter)state.TiffFormat).CreateRasterPage (state.TiffHeader);
+        page = ((FileFilter)state.TiffFormat).CreateSensorPage (state.TiffHeader);
       }
-      page.Metadata.Child = state.ႳႥ ();
+      page.Metadata.Child = state.GetMetadata();
       page.DIB.ImageResolution = state.TiffHeader.Resolution;
       return page;
     }
@@ -171,9 +163,9 @@ namespace CameraRaw
     public static ImGearMetadataTree FindRawMetadata (ImageStream stream, ref IGDetectData detectData)
     {
       MetadataValueReader tiffFormat = (MetadataValueReader) ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
-      if (!((IFormatDetector)tiffFormat).IsRawFormat (stream, ref detectData))
+      if (!((IFormatDetector)tiffFormat).DetectFormat (stream, ref detectData))
         return null;
-      ImGearMetadataTree tree = tiffFormat.ႷႷ (stream, 0L);
+      ImGearMetadataTree tree = tiffFormat.ReadMetadataTree(stream, 0L);
       if (tree == null)
         return null;
       if (tree.Children.Count > 0)
@@ -187,7 +179,7 @@ namespace CameraRaw
       return null;
     }
 
-    public override bool IsRawFormat (ImageStream stream, ref IGDetectData detectData)
+    public override bool DetectFormat (ImageStream stream, ref IGDetectData detectData)
     {
       if (detectData.Metadata != null && detectData.Metadata.Format == ImGearMetadataFormats.TaggedImageFileFormat)
       {
@@ -200,18 +192,18 @@ namespace CameraRaw
       return HasRawTags (tree);
     }
 
-    public override IFormatReader CreatePageSource (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options)
+    public override IFormatReader CreateTileReader (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options)
     {
       return new RawPageSource (stream);
     }
 
-    public override ImGearRasterPage LoadRasterPage (IFormatReader reader)
+    public override ImGearRasterPage ReadThumbnail (IFormatReader reader)
     {
       RawPageSource source = (RawPageSource)reader;
-      return source.m_TIFFormat.CreateRasterPage (source.m_TIFHeader);
+      return source.m_TIFFormat.CreateSensorPage (source.m_TIFHeader);
     }
 
-    public override void SaveRasterPage (ImGearRasterPage page, ImageStream stream, IFormatReader reader)
+    public override void WritePage (ImGearRasterPage page, ImageStream stream, IFormatReader reader)
     {
       RawPageSource source = (RawPageSource)reader;
       source.m_TIFFormat.DecodePage (page, stream, source.m_TIFHeader);
@@ -253,13 +245,13 @@ namespace CameraRaw
       }
       if (state.TiffHeader.StripOffsets.Length > 1)
       {
-        ImGearException.ThrowError (ImGearErrorCodes.NotSupportedDecoding, StringTables.AltStringDecoder.AltDecode (1689761799));
+        ImGearException.ThrowError (ImGearErrorCodes.NotSupportedDecoding, StringTables.LazyStringTableAlt.GetString (1689761799));
       }
 
-      int stride = dib.ႥႣ ();
+      int stride = dib.GetRasterLength();
       int dataSize = state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel * 2;
       byte [] array = new byte [dataSize];
-      stream.ႤႠ ((long)state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
+      stream.Seek((long)state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
       ImGearArrayRef raster = dib.GetRaster (0);
       short [] target = (short [])raster.Content;
 
@@ -270,8 +262,8 @@ namespace CameraRaw
           ImGearException.ThrowError (ImGearErrorCodes.NotSupportedDecoding, StringTables.LazyStringTable.GetString (1689761795));
           continue;
         }
-        stream.ႤႠ (array, 0, dataSize);
-        short [] samples = ArrayHelper.ႳႼ (state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel, array, 0, stream.ႳႣ ());
+        stream.Read(array, 0, dataSize);
+        short [] samples = ArrayHelper.ToInt16Array (state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel, array, 0, stream.GetByteOrder());
         int index = 0;
         for (int col = 0; col < state.SensorWidth; ++col)
         {
@@ -293,12 +285,12 @@ namespace CameraRaw
 
       int dataSize = state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel * 2;
       byte [] array = new byte [dataSize];
-      stream.ႤႠ ((long)state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
+      stream.Seek((long)state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
 
       for (int row = 0; row < state.TiffHeader.Height; ++row)
       {
-        stream.ႤႠ (array, 0, dataSize);
-        short [] samples = ArrayHelper.ႳႼ (state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel, array, 0, stream.ႳႣ ());
+        stream.Read(array, 0, dataSize);
+        short [] samples = ArrayHelper.ToInt16Array (state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel, array, 0, stream.GetByteOrder());
         ImGearArrayRef raster = dib.GetRaster (row);
         short [] target = (short [])raster.Content;
         for (int col = 0; col < state.TiffHeader.Width; ++col)
@@ -309,12 +301,12 @@ namespace CameraRaw
     }
 
 
-    public override ႳႭႨ.Ⴈ BeginSave (ImGearRasterPage page, DecodeContext options, ImGearCompressions compression, ImGearSaveOptions saveOptions, bool append)
+    public override PageWriter CreateWriter (ImGearRasterPage page, DecodeContext options, ImGearCompressions compression, ImGearSaveOptions saveOptions, bool append)
     {
       return null;
     }
 
-    public override void WriteRasterPage (ImGearRasterPage page, ImageStream stream, int pageIndex, ImGearCompressions compression, ImGearSavingModes savingMode, ImGearSaveOptions saveOptions, DecodeContext options)
+    public override void WritePage (ImGearRasterPage page, ImageStream stream, int pageIndex, ImGearCompressions compression, ImGearSavingModes savingMode, ImGearSaveOptions saveOptions, DecodeContext options)
     {
     }
 
@@ -327,9 +319,9 @@ namespace CameraRaw
       // Methods
       public RawPageSource (ImageStream stream)
       {
-        stream.ႤႠ (0L, StreamSeekOrigin.Begin);
+        stream.Seek(0L, StreamSeekOrigin.Begin);
         this.m_TIFFormat = (FileFilter) ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
-        this.m_TIFHeader = this.m_TIFFormat.ReadRawHeader (stream, 0, true, ((IFormatDetector)this.m_TIFFormat).BuildLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
+        this.m_TIFHeader = this.m_TIFFormat.ReadPageInfo (stream, 0, true, ((IFormatDetector)this.m_TIFFormat).CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
       }
 
       public override ImGearCompressions GetCompression ()
@@ -417,8 +409,8 @@ namespace CameraRaw
       private BlackLevelData ReadBlackLevel (ImGearMetadataTree tree)
       {
         BlackLevelData blackLevel = new BlackLevelData ();
-        ImGearMetadataLeaf repeatDim = tree.Children.ႷႼ (ImGearTIFTagIDs.BlackLevelRepeatDim);
-        ImGearMetadataLeaf level = tree.Children.ႷႼ (ImGearTIFTagIDs.BlackLevelPattern);
+        ImGearMetadataLeaf repeatDim = tree.Children.GetLeafByTag(ImGearTIFTagIDs.BlackLevelRepeatDim);
+        ImGearMetadataLeaf level = tree.Children.GetLeafByTag(ImGearTIFTagIDs.BlackLevelPattern);
         if (level != null)
         {
           short [] dims = repeatDim != null ? (short [])repeatDim.Data : new short [] { 1, 1 };
@@ -473,7 +465,7 @@ namespace CameraRaw
           }
         }
 
-        ImGearMetadataLeaf deltaH = tree.Children.ႷႼ (ImGearTIFTagIDs.BlackLevelDeltaH);
+        ImGearMetadataLeaf deltaH = tree.Children.GetLeafByTag(ImGearTIFTagIDs.BlackLevelDeltaH);
         if (deltaH != null)
         {
           ImGearRationalInt [] deltas = (ImGearRationalInt [])deltaH.Data;
@@ -483,7 +475,7 @@ namespace CameraRaw
             blackLevel.DeltaH [i] = (int)deltas [i].ToDouble ();
           }
         }
-        ImGearMetadataLeaf deltaV = tree.Children.ႷႼ (ImGearTIFTagIDs.BlackLevelDeltaV);
+        ImGearMetadataLeaf deltaV = tree.Children.GetLeafByTag(ImGearTIFTagIDs.BlackLevelDeltaV);
         if (deltaV != null)
         {
           ImGearRationalInt [] deltas = (ImGearRationalInt [])deltaV.Data;
@@ -498,22 +490,22 @@ namespace CameraRaw
 
       private UInt32 ReadWhiteLevel (ImGearMetadataTree tree)
       {
-        ImGearMetadataNode node = tree.Children.ႷႼ (ImGearTIFTagIDs.WhiteLevel);
+        ImGearMetadataNode node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.WhiteLevel);
         if (node == null)
           return 65535;
         object data = (node as ImGearMetadataLeaf).Data;
         if (data is short [])
         {
-          return (ushort)MetadataValueReader.ႤႠႥ (data) [0];
+          return (ushort)MetadataValueReader.ToShortArray (data) [0];
         }
-        int value = MetadataValueReader.ႤႠႷ (data);
+        int value = MetadataValueReader.ToInt32 (data);
         return (ushort)value;
       }
       private ImGearCFAColor [,] ReadCfaPattern (ImGearMetadataTree tree)
       {
         int rows = 0, cols = 0;
         ImGearCFAColor [,] colors = null;
-        ImGearMetadataNode node = tree.Children.ႷႼ (ImGearTIFTagIDs.CFARepeatPatternDim);
+        ImGearMetadataNode node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.CFARepeatPatternDim);
         if (node == null)
           return null;
         object data = (node as ImGearMetadataLeaf).Data;
@@ -524,7 +516,7 @@ namespace CameraRaw
         }
         rows = dims [0];
         cols = dims [1];
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.CFAPattern);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.CFAPattern);
         byte [] pattern = node != null ? (node as ImGearMetadataLeaf).Data as byte [] : null;
         if (pattern == null || pattern.Length < rows * cols)
         {
@@ -548,7 +540,7 @@ namespace CameraRaw
         ColorCalibration calibration = new ColorCalibration ();
         int rows = 3;
         int colorPlanes = 0;
-        ImGearMetadataLeaf node = tree.Children.ႷႼ (ImGearTIFTagIDs.CameraCalibration1);
+        ImGearMetadataLeaf node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.CameraCalibration1);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -561,7 +553,7 @@ namespace CameraRaw
             }
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.CameraCalibration2);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.CameraCalibration2);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -574,7 +566,7 @@ namespace CameraRaw
             }
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.ColorMatrix1);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.ColorMatrix1);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -587,7 +579,7 @@ namespace CameraRaw
             }
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.CalibrationIlluminant1);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.CalibrationIlluminant1);
         if (node != null)
         {
           calibration.Illuminant1 = (ImGearIlluminant)(short)node.Data;
@@ -597,7 +589,7 @@ namespace CameraRaw
           calibration.Illuminant1 = ImGearIlluminant.Unknown;
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.ColorMatrix2);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.ColorMatrix2);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -618,7 +610,7 @@ namespace CameraRaw
             }
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.CalibrationIlluminant2);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.CalibrationIlluminant2);
         if (node != null)
         {
           calibration.Illuminant2 = (ImGearIlluminant)(short)node.Data;
@@ -628,7 +620,7 @@ namespace CameraRaw
           calibration.Illuminant2 = ImGearIlluminant.Unknown;
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.AnalogBalance);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.AnalogBalance);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -657,7 +649,7 @@ namespace CameraRaw
           }
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.AsShotNeutral);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.AsShotNeutral);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -686,7 +678,7 @@ namespace CameraRaw
           }
         }
 
-        node = tree.Children.ႷႼ (ImGearTIFTagIDs.AsShotWhiteXY);
+        node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.AsShotWhiteXY);
         if (node != null)
         {
           ImGearRationalInt [] values = node.Data as ImGearRationalInt [];
@@ -700,7 +692,7 @@ namespace CameraRaw
 
       private int ReadBayerGreenSplit (ImGearMetadataTree tree)
       {
-        ImGearMetadataNode node = tree.Children.ႷႼ (ImGearTIFTagIDs.BayerGreenSplit);
+        ImGearMetadataNode node = tree.Children.GetLeafByTag(ImGearTIFTagIDs.BayerGreenSplit);
         if (node == null)
           return 0;
         object data = (node as ImGearMetadataLeaf).Data;
@@ -725,10 +717,10 @@ namespace CameraRaw
         }
         if (rawTree != null)
         {
-          ((FilterContext)TiffHeader).ႷႷ (new ImGearMetadataTree (ImGearMetadataFormats.TaggedImageFileFormat, 20));
+          ((FilterContext)TiffHeader).SetMetadata (new ImGearMetadataTree (ImGearMetadataFormats.TaggedImageFileFormat, 20));
           foreach (ImGearMetadataNode node in rawTree.Children)
           {
-            ((FilterContext)TiffHeader).ႳႥ ().Children.Add (node.Clone () as ImGearMetadataNode);
+            ((FilterContext)TiffHeader).GetMetadata().Children.Add (node.Clone () as ImGearMetadataNode);
           }
           TiffHeader.ႷႥ (new MetadataValueReader.ႰႭႳ (), Stream);
           m_TifTree = rawTree;
@@ -736,7 +728,7 @@ namespace CameraRaw
           SensorWidth = TiffHeader.Width;
           ImGearMetadataLeaf leaf;
           {
-            leaf = rawTree.Children.ႷႼ (ImGearTIFTagIDs.DefaultScale);
+            leaf = rawTree.Children.GetLeafByTag(ImGearTIFTagIDs.DefaultScale);
             if (leaf != null)
             {
               ImGearRationalInt [] scale = leaf.Data as ImGearRationalInt [];
@@ -745,43 +737,43 @@ namespace CameraRaw
                               scale[1].ToDouble()
                           };
             }
-            leaf = rawTree.Children.ႷႼ (ImGearTIFTagIDs.DefaultCropOrigin);
+            leaf = rawTree.Children.GetLeafByTag(ImGearTIFTagIDs.DefaultCropOrigin);
             if (leaf != null)
             {
-              DefaultCropOrigin = MetadataValueReader.ႤႠႨ (leaf.Data);
+              DefaultCropOrigin = MetadataValueReader.ToInt32Array (leaf.Data);
             }
-            leaf = rawTree.Children.ႷႼ (ImGearTIFTagIDs.DefaultCropSize);
+            leaf = rawTree.Children.GetLeafByTag(ImGearTIFTagIDs.DefaultCropSize);
             if (leaf != null)
             {
-              DefaultCropSize = MetadataValueReader.ႤႠႨ (leaf.Data);
+              DefaultCropSize = MetadataValueReader.ToInt32Array (leaf.Data);
             }
-            leaf = tree.Children.ႷႼ (ImGearTIFTagIDs.Orientation);
+            leaf = tree.Children.GetLeafByTag(ImGearTIFTagIDs.Orientation);
             if (leaf != null)
             {
-              TiffHeader.Orientation = (ImGearOrientationModes) MetadataValueReader.ႤႠႷ (leaf.Data);
+              TiffHeader.Orientation = (ImGearOrientationModes) MetadataValueReader.ToInt32 (leaf.Data);
             }
-            leaf = rawTree.Children.ႷႼ (ImGearTIFTagIDs.CameraRawLinearizationTable);
+            leaf = rawTree.Children.GetLeafByTag(ImGearTIFTagIDs.CameraRawLinearizationTable);
             if (leaf != null)
             {
-              LinTable = MetadataValueReader.ႤႠႥ (leaf.Data);
+              LinTable = MetadataValueReader.ToShortArray (leaf.Data);
             }
             else
             {
               LinTable = null;
             }
-            leaf = rawTree.Children.ႷႼ (ImGearTIFTagIDs.ActiveArea);
+            leaf = rawTree.Children.GetLeafByTag(ImGearTIFTagIDs.ActiveArea);
             if (leaf != null)
             {
-              Active_area = MetadataValueReader.ႤႠႨ (leaf.Data);
+              Active_area = MetadataValueReader.ToInt32Array (leaf.Data);
             }
             else
             {
               Active_area = null;
             }
-            leaf = rawTree.Children.ႷႼ (ImGearTIFTagIDs.CFALayout);
+            leaf = rawTree.Children.GetLeafByTag(ImGearTIFTagIDs.CFALayout);
             if (leaf != null)
             {
-              CFA_layout = MetadataValueReader.ႤႠႷ (leaf.Data);
+              CFA_layout = MetadataValueReader.ToInt32 (leaf.Data);
             }
             if (CFA_layout == 2 &&
                 TiffHeader.Compression == ImGearTIFFCompression.NoCompression &&
@@ -841,6 +833,20 @@ namespace CameraRaw
       public ExposureAdjustment ()
       {
         SetDefaults ();
+      }
+      /// <summary>
+      /// Takes BaselineExposure (50730) and ShadowScale (50739) from the tree; a missing tag
+      /// keeps its default.
+      /// </summary>
+      public ExposureAdjustment (ImGearMetadataTree tree)
+      {
+        SetDefaults ();
+        ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf (tree, 50730);
+        if (leaf != null)
+          Exposure = ((ImGearRationalInt[])leaf.Data) [0].ToDouble ();
+        leaf = CfaCatalog.FindLeaf (tree, 50739);
+        if (leaf != null)
+          ShadowScale = ((ImGearRationalInt[])leaf.Data) [0].ToDouble ();
       }
       private void SetDefaults ()
       {

@@ -38,38 +38,38 @@ namespace CameraRaw
     {
       return new CameraInfo[]
       {
-        new CameraInfo(StringPoolOne.DecodeEntry(1689761845), StringDecoder.Decode(1689761828), CameraModel.AVT_F_080C, 8, CfaLayout.GBRG_2x2, 768, 1024, 0, 0, 0, 0, 0, 0, 255, 0d),
-        new CameraInfo(LazyStringTableAlt.GetString(1689761839), AltStringDecoder.AltDecode(1689761825), CameraModel.AVT_F_145C, 8, CfaLayout.GBRG_2x2, 1040, 1392, 0, 0, 0, 0, 0, 0, 255, 0d),
+        new CameraInfo(StringPoolOne.DecodeEntry(1689761845), StringTables.StringPoolOne.DecodeEntry(1689761828), CameraModel.AVT_F_080C, 8, CfaLayout.GBRG_2x2, 768, 1024, 0, 0, 0, 0, 0, 0, 255, 0d),
+        new CameraInfo(LazyStringTableAlt.GetString(1689761839), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.AVT_F_145C, 8, CfaLayout.GBRG_2x2, 1040, 1392, 0, 0, 0, 0, 0, 0, 255, 0d),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761833), StringPoolOne.DecodeEntry(1689761827), CameraModel.AVT_F_510C, 8, CfaLayout.GBRG_2x2, 1958, 2588, 0, 0, 0, 0, 0, 0, 255, 0d),
-        new CameraInfo(TextResolver.GetText(1689761836), LazyStringTableAlt.GetString(1689761828), CameraModel.AVT_F_510C_unpacked, 16, CfaLayout.GBRG_2x2, 1958, 2588, 0, 0, 0, 0, 0, 0, 0, 0d),
-        new CameraInfo(LazyStringTableAlt.GetString(1689761838), AltStringDecoder.AltDecode(1689761825), CameraModel.AVT_F_810C, 16, CfaLayout.GBRG_2x2, 2469, 3272, 0, 0, 0, 0, 0, 0, 0, 0d),
-        new CameraInfo(AltStringDecoder.AltDecode(1689761836), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_A460, 10, CfaLayout.RGGB_2x2, 1960, 2616, 1968, 2664, 4, 4, 0, 0, 0, 0d),
-        new CameraInfo(StringDecoder.Decode(1689761833), TextResolver.GetText(1689761831), CameraModel.CANON_POWERSHOT_A610, 10, CfaLayout.RGGB_2x2, 1960, 2616, 1968, 2672, 8, 12, 0, 0, 0, 0d),
-        new CameraInfo(StringDecoder.Decode(1689761832), TextResolver.GetText(1689761831), CameraModel.CANON_POWERSHOT_S2_IS, 10, CfaLayout.RGGB_2x2, 1960, 2616, 1968, 2672, 8, 12, 0, 0, 0, 0d),
-        new CameraInfo(StringDecoder.Decode(1689761835), TextResolver.GetText(1689761831), CameraModel.CANON_POWERSHOT_A620, 10, CfaLayout.RGGB_2x2, 2328, 3112, 2340, 3152, 12, 36, 0, 0, 0, 0d),
-        new CameraInfo(StringPoolOne.DecodeEntry(1689761844), StringDecoder.Decode(1689761828), CameraModel.CANON_POWERSHOT_A630, 10, CfaLayout.RGGB_2x2, 2472, 3288, 2484, 3344, 6, 12, 0, 0, 0, 0d),
-        new CameraInfo(LazyStringTableAlt.GetString(1689761833), AltStringDecoder.AltDecode(1689761825), CameraModel.CANON_POWERSHOT_A640, 10, CfaLayout.RGGB_2x2, 2760, 3672, 2772, 3736, 6, 12, 0, 0, 0, 0d),
+        new CameraInfo(StringTables.LazyStringTable.GetString(1689761836), LazyStringTableAlt.GetString(1689761828), CameraModel.AVT_F_510C_unpacked, 16, CfaLayout.GBRG_2x2, 1958, 2588, 0, 0, 0, 0, 0, 0, 0, 0d),
+        new CameraInfo(LazyStringTableAlt.GetString(1689761838), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.AVT_F_810C, 16, CfaLayout.GBRG_2x2, 2469, 3272, 0, 0, 0, 0, 0, 0, 0, 0d),
+        new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761836), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_A460, 10, CfaLayout.RGGB_2x2, 1960, 2616, 1968, 2664, 4, 4, 0, 0, 0, 0d),
+        new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761833), StringTables.LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_A610, 10, CfaLayout.RGGB_2x2, 1960, 2616, 1968, 2672, 8, 12, 0, 0, 0, 0d),
+        new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761832), StringTables.LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_S2_IS, 10, CfaLayout.RGGB_2x2, 1960, 2616, 1968, 2672, 8, 12, 0, 0, 0, 0d),
+        new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761835), StringTables.LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_A620, 10, CfaLayout.RGGB_2x2, 2328, 3112, 2340, 3152, 12, 36, 0, 0, 0, 0d),
+        new CameraInfo(StringPoolOne.DecodeEntry(1689761844), StringTables.StringPoolOne.DecodeEntry(1689761828), CameraModel.CANON_POWERSHOT_A630, 10, CfaLayout.RGGB_2x2, 2472, 3288, 2484, 3344, 6, 12, 0, 0, 0, 0d),
+        new CameraInfo(LazyStringTableAlt.GetString(1689761833), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.CANON_POWERSHOT_A640, 10, CfaLayout.RGGB_2x2, 2760, 3672, 2772, 3736, 6, 12, 0, 0, 0, 0d),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761832), StringPoolOne.DecodeEntry(1689761827), CameraModel.CANON_POWERSHOT_A720, 10, CfaLayout.RGGB_2x2, 2472, 3298, 2480, 3336, 5, 6, 0, 0, 0, 0d),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761835), StringPoolOne.DecodeEntry(1689761827), CameraModel.CANON_POWERSHOT_S3_IS, 10, CfaLayout.RGGB_2x2, 2128, 2840, 2136, 2888, 8, 44, 0, 0, 0, 0d),
-        new CameraInfo(TextResolver.GetText(1689761839), LazyStringTableAlt.GetString(1689761828), CameraModel.CANON_POWERSHOT_A470, 10, CfaLayout.RGGB_2x2, 2330, 3096, 2346, 3152, 6, 12, 31, 0, 1023, -0.5),
-        new CameraInfo(AltStringDecoder.AltDecode(1689761839), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_A530, 10, CfaLayout.RGGB_2x2, 1984, 2620, 1992, 2672, 6, 10, 31, 0, 1023, 0.45),
+        new CameraInfo(StringTables.LazyStringTable.GetString(1689761839), LazyStringTableAlt.GetString(1689761828), CameraModel.CANON_POWERSHOT_A470, 10, CfaLayout.RGGB_2x2, 2330, 3096, 2346, 3152, 6, 12, 31, 0, 1023, -0.5),
+        new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761839), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_A530, 10, CfaLayout.RGGB_2x2, 1984, 2620, 1992, 2672, 6, 10, 31, 0, 1023, 0.45),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761834), StringPoolOne.DecodeEntry(1689761827), CameraModel.CANON_POWERSHOT_A650, 10, CfaLayout.RGGB_2x2, 3016, 4024, 3048, 4104, 14, 52, 31, 0, 1023, -0.5),
-        new CameraInfo(AltStringDecoder.AltDecode(1689761838), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_SD300, 10, CfaLayout.RGGB_2x2, 1752, 2344, 1766, 2400, 12, 12, 31, 0, 1023, -0.5),
-        new CameraInfo(TextResolver.GetText(1689761838), LazyStringTableAlt.GetString(1689761828), CameraModel.CANON_POWERSHOT_SX110IS, 12, CfaLayout.RGGB_2x2, 2758, 3680, 2772, 3720, 14, 8, 127, 0, 4095, -0.5),
-        new CameraInfo(AltStringDecoder.AltDecode(1689761833), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_SX110IS, 12, CfaLayout.RGGB_2x2, 2758, 3680, 2772, 3720, 14, 8, 127, 0, 4095, -0.5),
+        new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761838), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_SD300, 10, CfaLayout.RGGB_2x2, 1752, 2344, 1766, 2400, 12, 12, 31, 0, 1023, -0.5),
+        new CameraInfo(StringTables.LazyStringTable.GetString(1689761838), LazyStringTableAlt.GetString(1689761828), CameraModel.CANON_POWERSHOT_SX110IS, 12, CfaLayout.RGGB_2x2, 2758, 3680, 2772, 3720, 14, 8, 127, 0, 4095, -0.5),
+        new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761833), LazyStringTable.GetString(1689761831), CameraModel.CANON_POWERSHOT_SX110IS, 12, CfaLayout.RGGB_2x2, 2758, 3680, 2772, 3720, 14, 8, 127, 0, 4095, -0.5),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761845), StringPoolOne.DecodeEntry(1689761827), CameraModel.CASIO_EX_P505, 12, CfaLayout.RGGB_2x2, 1928, 2568, 1928, 3852, 0, 0, 0, 0, 0, 0d),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761844), StringPoolOne.DecodeEntry(1689761827), CameraModel.CASIO_EX_P600, 12, CfaLayout.RGGB_2x2, 2142, 2844, 2142, 4288, 0, 0, 0, 0, 3967, 0d),
-        new CameraInfo(AltStringDecoder.AltDecode(1689761832), LazyStringTable.GetString(1689761831), CameraModel.CASIO_EX_P700, 12, CfaLayout.RGGB_2x2, 2318, 3082, 2318, 4672, 0, 0, 0, 0, 3967, 0d),
-        new CameraInfo(TextResolver.GetText(1689761833), LazyStringTableAlt.GetString(1689761828), CameraModel.CASIO_EX_S100, 12, CfaLayout.RGGB_2x2, 1544, 2058, 1544, 3136, 0, 0, 0, 0, 3967, 0d),
-        new CameraInfo(StringPoolOne.DecodeEntry(1689761847), StringDecoder.Decode(1689761828), CameraModel.CASIO_EX_Z50, 12, CfaLayout.RGGB_2x2, 1931, 2570, 1931, 3904, 0, 0, 0, 0, 3967, 0d),
+        new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761832), LazyStringTable.GetString(1689761831), CameraModel.CASIO_EX_P700, 12, CfaLayout.RGGB_2x2, 2318, 3082, 2318, 4672, 0, 0, 0, 0, 3967, 0d),
+        new CameraInfo(StringTables.LazyStringTable.GetString(1689761833), LazyStringTableAlt.GetString(1689761828), CameraModel.CASIO_EX_S100, 12, CfaLayout.RGGB_2x2, 1544, 2058, 1544, 3136, 0, 0, 0, 0, 3967, 0d),
+        new CameraInfo(StringPoolOne.DecodeEntry(1689761847), StringTables.StringPoolOne.DecodeEntry(1689761828), CameraModel.CASIO_EX_Z50, 12, CfaLayout.RGGB_2x2, 1931, 2570, 1931, 3904, 0, 0, 0, 0, 3967, 0d),
         new CameraInfo(LazyStringTable.GetString(1689761833), StringPoolTwo.DecodeEntryAlt(1689761831), CameraModel.CASIO_EX_Z55, 12, CfaLayout.RGGB_2x2, 1960, 2570, 1960, 3904, 0, 0, 0, 0, 3967, 0d),
-        new CameraInfo(LazyStringTableAlt.GetString(1689761832), AltStringDecoder.AltDecode(1689761825), CameraModel.CASIO_QV_R51, 12, CfaLayout.RGGB_2x2, 1926, 2580, 1926, 3904, 0, 0, 0, 0, 3967, 0d),
-        new CameraInfo(StringDecoder.Decode(1689761834), TextResolver.GetText(1689761831), CameraModel.OLYMPUS_C770UZ, 12, CfaLayout.BGGR_2x2, 1718, 2304, 1718, 2304, 0, 0, 0, 0, 0, 0.45),
+        new CameraInfo(LazyStringTableAlt.GetString(1689761832), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.CASIO_QV_R51, 12, CfaLayout.RGGB_2x2, 1926, 2580, 1926, 3904, 0, 0, 0, 0, 3967, 0d),
+        new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761834), StringTables.LazyStringTable.GetString(1689761831), CameraModel.OLYMPUS_C770UZ, 12, CfaLayout.BGGR_2x2, 1718, 2304, 1718, 2304, 0, 0, 0, 0, 0, 0.45),
         new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761847), StringPoolOne.DecodeEntry(1689761827), CameraModel.OLYMPUS_C740UZ, 12, CfaLayout.RGGB_2x2, 1542, 2064, 1542, 2064, 0, 0, 0, 0, 0, 0d)
       };
     }
 
-    public override FilterContext BuildLoadOptions(ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
+    public override FilterContext ReadPageInfo(ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
     {
       // Metadata already attached to the detect data is rejected with an error rather than
       // overwritten.
@@ -147,7 +147,7 @@ namespace CameraRaw
       // The file has no header, so its length is the only identifying key and must match a table
       // entry exactly. A file that is one byte longer or shorter is reported as unknown.
       stream.Seek(0L, StreamSeekOrigin.End);
-      CameraRecord record = CameraRecordTable.FindByFileSize(stream.Tell());
+      CameraRecord record = CameraRecordTable.FindByFileSize(stream.GetPosition());
       // Rewinds after measuring so the S2 IS probe and later reads start from a known position.
       stream.Seek(0L, StreamSeekOrigin.Begin);
 
@@ -243,40 +243,40 @@ namespace CameraRaw
     {
       private static CameraRecord[] s_Records = new CameraRecord[]
       {
-        new CameraRecord(786432L, CameraModel.AVT_F_080C, AltStringDecoder.AltDecode(1689761835), LazyStringTable.GetString(1689761835), StringPoolTwo.DecodeEntryAlt(1689761846), false),
-        new CameraRecord(1447680L, CameraModel.AVT_F_145C, LazyStringTableAlt.GetString(1689761835), AltStringDecoder.AltDecode(1689761834), LazyStringTable.GetString(1689761834), false),
-        new CameraRecord(1920000L, CameraModel.AVT_F_201C, TextResolver.GetText(1689761832), LazyStringTableAlt.GetString(1689761834), AltStringDecoder.AltDecode(1689761845), false),
-        new CameraRecord(5067304L, CameraModel.AVT_F_510C, StringDecoder.Decode(1689761845), TextResolver.GetText(1689761836), LazyStringTableAlt.GetString(1689761845), false),
-        new CameraRecord(10134608L, CameraModel.AVT_F_510C_unpacked, StringPoolOne.DecodeEntry(1689761846), StringDecoder.Decode(1689761844), TextResolver.GetText(1689761835), false),
-        new CameraRecord(16157136L, CameraModel.AVT_F_810C, StringPoolTwo.DecodeEntryAlt(1689761841), StringPoolOne.DecodeEntry(1689761841), StringDecoder.Decode(1689761847), false),
+        new CameraRecord(786432L, CameraModel.AVT_F_080C, StringTables.LazyStringTableAlt.GetString(1689761835), LazyStringTable.GetString(1689761835), StringPoolTwo.DecodeEntryAlt(1689761846), false),
+        new CameraRecord(1447680L, CameraModel.AVT_F_145C, LazyStringTableAlt.GetString(1689761835), StringTables.LazyStringTableAlt.GetString(1689761834), LazyStringTable.GetString(1689761834), false),
+        new CameraRecord(1920000L, CameraModel.AVT_F_201C, StringTables.LazyStringTable.GetString(1689761832), LazyStringTableAlt.GetString(1689761834), StringTables.LazyStringTableAlt.GetString(1689761845), false),
+        new CameraRecord(5067304L, CameraModel.AVT_F_510C, StringTables.StringPoolOne.DecodeEntry(1689761845), StringTables.LazyStringTable.GetString(1689761836), LazyStringTableAlt.GetString(1689761845), false),
+        new CameraRecord(10134608L, CameraModel.AVT_F_510C_unpacked, StringPoolOne.DecodeEntry(1689761846), StringTables.StringPoolOne.DecodeEntry(1689761844), StringTables.LazyStringTable.GetString(1689761835), false),
+        new CameraRecord(16157136L, CameraModel.AVT_F_810C, StringPoolTwo.DecodeEntryAlt(1689761841), StringPoolOne.DecodeEntry(1689761841), StringTables.StringPoolOne.DecodeEntry(1689761847), false),
         new CameraRecord(6553440L, CameraModel.CANON_POWERSHOT_A460, LazyStringTable.GetString(1689761845), StringPoolTwo.DecodeEntryAlt(1689761840), StringPoolOne.DecodeEntry(1689761840), false),
-        new CameraRecord(6573120L, CameraModel.CANON_POWERSHOT_A610, AltStringDecoder.AltDecode(1689761844), LazyStringTable.GetString(1689761844), StringPoolTwo.DecodeEntryAlt(1689761843), false),
-        new CameraRecord(6573120L, CameraModel.CANON_POWERSHOT_S2_IS, LazyStringTableAlt.GetString(1689761844), AltStringDecoder.AltDecode(1689761847), LazyStringTable.GetString(1689761847), false),
+        new CameraRecord(6573120L, CameraModel.CANON_POWERSHOT_A610, StringTables.LazyStringTableAlt.GetString(1689761844), LazyStringTable.GetString(1689761844), StringPoolTwo.DecodeEntryAlt(1689761843), false),
+        new CameraRecord(6573120L, CameraModel.CANON_POWERSHOT_S2_IS, LazyStringTableAlt.GetString(1689761844), StringTables.LazyStringTableAlt.GetString(1689761847), LazyStringTable.GetString(1689761847), false),
         new CameraRecord(9219600L, CameraModel.CANON_POWERSHOT_A620, LazyStringTable.GetString(1689761845), StringPoolTwo.DecodeEntryAlt(1689761842), StringPoolOne.DecodeEntry(1689761843), false),
-        new CameraRecord(10341600L, CameraModel.CANON_POWERSHOT_A720, StringPoolOne.DecodeEntry(1689761842), StringDecoder.Decode(1689761846), TextResolver.GetText(1689761834), false),
-        new CameraRecord(10383120L, CameraModel.CANON_POWERSHOT_A630, TextResolver.GetText(1689761845), LazyStringTableAlt.GetString(1689761847), AltStringDecoder.AltDecode(1689761846), false),
-        new CameraRecord(12945240L, CameraModel.CANON_POWERSHOT_A640, AltStringDecoder.AltDecode(1689761844), LazyStringTable.GetString(1689761846), StringPoolTwo.DecodeEntryAlt(1689761853), false),
-        new CameraRecord(7710960L, CameraModel.CANON_POWERSHOT_S3_IS, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761853), StringDecoder.Decode(1689761841), false),
-        new CameraRecord(9243240L, CameraModel.CANON_POWERSHOT_A470, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761855), StringDecoder.Decode(1689761840), false),
-        new CameraRecord(6653280L, CameraModel.CANON_POWERSHOT_A530, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761854), StringDecoder.Decode(1689761843), false),
-        new CameraRecord(15636240L, CameraModel.CANON_POWERSHOT_A650, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761848), StringDecoder.Decode(1689761842), false),
-        new CameraRecord(5298000L, CameraModel.CANON_POWERSHOT_SD300, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761851), StringDecoder.Decode(1689761852), false),
-        new CameraRecord(15467760L, CameraModel.CANON_POWERSHOT_SX110IS, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761850), StringDecoder.Decode(1689761855), false),
-        new CameraRecord(1976352L, CameraModel.CASIO_QV_2000UX, StringDecoder.Decode(1689761854), TextResolver.GetText(1689761847), LazyStringTableAlt.GetString(1689761843), true),
-        new CameraRecord(3217760L, CameraModel.CASIO_QV_3000EX, LazyStringTableAlt.GetString(1689761842), AltStringDecoder.AltDecode(1689761840), LazyStringTable.GetString(1689761842), true),
+        new CameraRecord(10341600L, CameraModel.CANON_POWERSHOT_A720, StringPoolOne.DecodeEntry(1689761842), StringTables.StringPoolOne.DecodeEntry(1689761846), StringTables.LazyStringTable.GetString(1689761834), false),
+        new CameraRecord(10383120L, CameraModel.CANON_POWERSHOT_A630, StringTables.LazyStringTable.GetString(1689761845), LazyStringTableAlt.GetString(1689761847), StringTables.LazyStringTableAlt.GetString(1689761846), false),
+        new CameraRecord(12945240L, CameraModel.CANON_POWERSHOT_A640, StringTables.LazyStringTableAlt.GetString(1689761844), LazyStringTable.GetString(1689761846), StringPoolTwo.DecodeEntryAlt(1689761853), false),
+        new CameraRecord(7710960L, CameraModel.CANON_POWERSHOT_S3_IS, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761853), StringTables.StringPoolOne.DecodeEntry(1689761841), false),
+        new CameraRecord(9243240L, CameraModel.CANON_POWERSHOT_A470, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761855), StringTables.StringPoolOne.DecodeEntry(1689761840), false),
+        new CameraRecord(6653280L, CameraModel.CANON_POWERSHOT_A530, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761854), StringTables.StringPoolOne.DecodeEntry(1689761843), false),
+        new CameraRecord(15636240L, CameraModel.CANON_POWERSHOT_A650, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761848), StringTables.StringPoolOne.DecodeEntry(1689761842), false),
+        new CameraRecord(5298000L, CameraModel.CANON_POWERSHOT_SD300, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761851), StringTables.StringPoolOne.DecodeEntry(1689761852), false),
+        new CameraRecord(15467760L, CameraModel.CANON_POWERSHOT_SX110IS, StringPoolTwo.DecodeEntryAlt(1689761852), StringPoolOne.DecodeEntry(1689761850), StringTables.StringPoolOne.DecodeEntry(1689761855), false),
+        new CameraRecord(1976352L, CameraModel.CASIO_QV_2000UX, StringTables.StringPoolOne.DecodeEntry(1689761854), StringTables.LazyStringTable.GetString(1689761847), LazyStringTableAlt.GetString(1689761843), true),
+        new CameraRecord(3217760L, CameraModel.CASIO_QV_3000EX, LazyStringTableAlt.GetString(1689761842), StringTables.LazyStringTableAlt.GetString(1689761840), LazyStringTable.GetString(1689761842), true),
         new CameraRecord(6218368L, CameraModel.CASIO_QV_5700, LazyStringTable.GetString(1689761853), StringPoolTwo.DecodeEntryAlt(1689761849), StringPoolOne.DecodeEntry(1689761796), true),
-        new CameraRecord(6054400L, CameraModel.CASIO_QV_R41, StringPoolOne.DecodeEntry(1689761799), StringDecoder.Decode(1689761848), TextResolver.GetText(1689761840), true),
-        new CameraRecord(7530816L, CameraModel.CASIO_QV_R51, TextResolver.GetText(1689761843), LazyStringTableAlt.GetString(1689761853), AltStringDecoder.AltDecode(1689761843), true),
-        new CameraRecord(7684000L, CameraModel.CASIO_QV_4000, AltStringDecoder.AltDecode(1689761842), LazyStringTable.GetString(1689761855), StringPoolTwo.DecodeEntryAlt(1689761851), true),
-        new CameraRecord(4948608L, CameraModel.CASIO_EX_S100, StringPoolTwo.DecodeEntryAlt(1689761850), StringPoolOne.DecodeEntry(1689761793), StringDecoder.Decode(1689761851), true),
-        new CameraRecord(7542528L, CameraModel.CASIO_EX_Z50, StringDecoder.Decode(1689761854), TextResolver.GetText(1689761853), LazyStringTableAlt.GetString(1689761855), true),
-        new CameraRecord(7753344L, CameraModel.CASIO_EX_Z55, LazyStringTableAlt.GetString(1689761842), AltStringDecoder.AltDecode(1689761852), LazyStringTable.GetString(1689761854), true),
+        new CameraRecord(6054400L, CameraModel.CASIO_QV_R41, StringPoolOne.DecodeEntry(1689761799), StringTables.StringPoolOne.DecodeEntry(1689761848), StringTables.LazyStringTable.GetString(1689761840), true),
+        new CameraRecord(7530816L, CameraModel.CASIO_QV_R51, StringTables.LazyStringTable.GetString(1689761843), LazyStringTableAlt.GetString(1689761853), StringTables.LazyStringTableAlt.GetString(1689761843), true),
+        new CameraRecord(7684000L, CameraModel.CASIO_QV_4000, StringTables.LazyStringTableAlt.GetString(1689761842), LazyStringTable.GetString(1689761855), StringPoolTwo.DecodeEntryAlt(1689761851), true),
+        new CameraRecord(4948608L, CameraModel.CASIO_EX_S100, StringPoolTwo.DecodeEntryAlt(1689761850), StringPoolOne.DecodeEntry(1689761793), StringTables.StringPoolOne.DecodeEntry(1689761851), true),
+        new CameraRecord(7542528L, CameraModel.CASIO_EX_Z50, StringTables.StringPoolOne.DecodeEntry(1689761854), StringTables.LazyStringTable.GetString(1689761853), LazyStringTableAlt.GetString(1689761855), true),
+        new CameraRecord(7753344L, CameraModel.CASIO_EX_Z55, LazyStringTableAlt.GetString(1689761842), StringTables.LazyStringTableAlt.GetString(1689761852), LazyStringTable.GetString(1689761854), true),
         new CameraRecord(7426656L, CameraModel.CASIO_EX_P505, LazyStringTable.GetString(1689761853), StringPoolTwo.DecodeEntryAlt(1689761797), StringPoolOne.DecodeEntry(1689761792), true),
-        new CameraRecord(9313536L, CameraModel.CASIO_EX_P600, StringPoolOne.DecodeEntry(1689761799), StringDecoder.Decode(1689761796), TextResolver.GetText(1689761852), true),
-        new CameraRecord(10979200L, CameraModel.CASIO_EX_P700, TextResolver.GetText(1689761843), LazyStringTableAlt.GetString(1689761849), AltStringDecoder.AltDecode(1689761855), true),
-        new CameraRecord(5939200L, CameraModel.OLYMPUS_C770UZ, TextResolver.GetText(1689761855), LazyStringTableAlt.GetString(1689761848), AltStringDecoder.AltDecode(1689761854), true),
-        new CameraRecord(4775936L, CameraModel.OLYMPUS_C740UZ, TextResolver.GetText(1689761855), LazyStringTableAlt.GetString(1689761851), AltStringDecoder.AltDecode(1689761849), true),
-        new CameraRecord(0L, CameraModel.UNKNOWN, StringDecoder.Decode(1689761828), TextResolver.GetText(1689761831), LazyStringTableAlt.GetString(1689761828), false)
+        new CameraRecord(9313536L, CameraModel.CASIO_EX_P600, StringPoolOne.DecodeEntry(1689761799), StringTables.StringPoolOne.DecodeEntry(1689761796), StringTables.LazyStringTable.GetString(1689761852), true),
+        new CameraRecord(10979200L, CameraModel.CASIO_EX_P700, StringTables.LazyStringTable.GetString(1689761843), LazyStringTableAlt.GetString(1689761849), StringTables.LazyStringTableAlt.GetString(1689761855), true),
+        new CameraRecord(5939200L, CameraModel.OLYMPUS_C770UZ, StringTables.LazyStringTable.GetString(1689761855), LazyStringTableAlt.GetString(1689761848), StringTables.LazyStringTableAlt.GetString(1689761854), true),
+        new CameraRecord(4775936L, CameraModel.OLYMPUS_C740UZ, StringTables.LazyStringTable.GetString(1689761855), LazyStringTableAlt.GetString(1689761851), StringTables.LazyStringTableAlt.GetString(1689761849), true),
+        new CameraRecord(0L, CameraModel.UNKNOWN, StringTables.StringPoolOne.DecodeEntry(1689761828), StringTables.LazyStringTable.GetString(1689761831), LazyStringTableAlt.GetString(1689761828), false)
       };
 
       /// <summary>
@@ -373,12 +373,9 @@ namespace CameraRaw
       /// <summary>
       /// Reports a fixed compression value for every page.
       /// </summary>
-      public override ImGearCompressions Compression
+      public override ImGearCompressions GetCompression()
       {
-        get
-        {
           return (ImGearCompressions)1;
-        }
       }
     }
   }

@@ -129,7 +129,7 @@ namespace CameraRaw
 				for (int i = 0; i < 4; i++, offset++)
 					WhiteBalance[i ^ (i >> 1)] = metaW[offset];
 
-				WhiteBalance = (double[])ArrayHelper.Reverse(WhiteBalance, 3);
+				WhiteBalance = (double[])ArrayHelper.Resize(WhiteBalance, 3);
 
 				if (CameraProperty.ModelID == CameraModel.CANON_EOS_1DMarkIII &&
 					WhiteBalance[2] >= WhiteBalance[1] && WhiteBalance[1] >= WhiteBalance[0])
@@ -151,9 +151,9 @@ namespace CameraRaw
 			private void ReadBaseTags(ImGearMetadataTree Metadata)
 			{
 				CfaCatalog.ReadTiffTags(this, Metadata);
-				UniqCameraModel = StringPoolOne.DecodeEntry(1689761842) + StringDecoder.Decode(1689761825) + CameraProperty.Model;
+				UniqCameraModel = StringPoolOne.DecodeEntry(1689761842) + StringTables.StringPoolOne.DecodeEntry(1689761825) + CameraProperty.Model;
 
-				ImGearMetadataLeaf MetaLeaf = Metadata.Children.FindByTag(ImGearTIFTagIDs.Orientation);
+				ImGearMetadataLeaf MetaLeaf = Metadata.Children.GetLeafByTag(ImGearTIFTagIDs.Orientation);
 				if (MetaLeaf == null)
 					return;
 
@@ -239,7 +239,7 @@ namespace CameraRaw
 				if (CameraProperty.ModelID == CameraModel.CANON_EOS_1D || CameraProperty.ModelID == CameraModel.CANON_EOS_1DS)
 				{
 					WhiteBalance = CfaCatalog.CameraMetadata.ComputeWhiteBalance(CameraProperty);
-					WhiteBalance = (double[])ArrayHelper.Reverse( WhiteBalance, 3 );	// inverse to RGBE
+					WhiteBalance = (double[])ArrayHelper.Resize( WhiteBalance, 3 );	// inverse to RGBE
 				}
 				else
 				{
@@ -264,7 +264,7 @@ namespace CameraRaw
 			{
 				long offset = iStream.GetPosition();
 
-				iStream.SEEK_TO(this.PixelDataOffset, StreamSeekOrigin.START_POSITION);
+				iStream.Seek(this.PixelDataOffset, StreamSeekOrigin.Begin);
 
 				// Read up to the start of the image.
 				JpegDecoder Reader = new JpegDecoder();

@@ -15,6 +15,15 @@ namespace CameraRaw
 			public FilterContext m_JPGHeader;
 			public long m_JPGoffset;
 
+			public CanonRawPageSource(ImageStream iStream)
+			{
+				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
+				iStream.Seek(0, StreamSeekOrigin.Begin);
+				m_TIFHeader = m_TIFFormat.ReadPageInfo(iStream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				m_CameraModelID = new CanonRawFormat().FromMetadata(m_TIFHeader.GetMetadata()).ModelID;
+				JPEGLoader(iStream);
+			}
+
 			/**************************************************
 			*						Processing				  *
 			**************************************************/
@@ -23,7 +32,7 @@ namespace CameraRaw
 			*/
 			private void JPEGLoader(ImageStream iStream)
 			{
-				ImGearMetadataTree Metadata = new ImGearMetadataTree(ImGearMetadataFormats.TIF, 1100);
+				ImGearMetadataTree Metadata = new ImGearMetadataTree(ImGearMetadataFormats.TaggedImageFileFormat, 1100);
 				CanonRawFormat.AppendMetadataNodes(iStream, ref Metadata);
 
 				ImGearMetadataNode MetaNode = CanonRawPage.FindChildByTag(Metadata, 20, 0);
@@ -36,8 +45,8 @@ namespace CameraRaw
 
 				m_JPGoffset = MetadataValueReader.ToInt32(MetaLeaf.Data);
 				m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.JPG); // JPEG
-				iStream.SEEK_TO(m_JPGoffset, StreamSeekOrigin.START_POSITION);		
-				m_JPGHeader = m_JPGFormat.CreateReaderUnsupported(iStream, 0, false, m_JPGFormat.CreateLoadOptions());
+				iStream.Seek(m_JPGoffset, StreamSeekOrigin.Begin);		
+				m_JPGHeader = m_JPGFormat.CreateReader(iStream, 0, false, m_JPGFormat.CreateLoadOptions());
 			}
 
 			public override ImGearCompressions GetCompression()

@@ -40,22 +40,22 @@ namespace CameraRaw
             CameraInfo[] m_CameraInfo = new CameraInfo[]
             {
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761800), 
-                                       StringDecoder.Decode(1689761828),
+                                       StringTables.StringPoolOne.DecodeEntry(1689761828),
                                        CameraModel.CANON_EOS_DIGITAL_REBEL_XTi,
                                        12, CfaLayout.RGGB_2x2,
                                        2602,  3906,
                                        2622,  3948,
                                        18,   42,
                                        0,   0,   0, 0.25),
-                new CameraInfo(StringDecoder.Decode(1689761795),
-                                       TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761795),
+                                       StringTables.LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_DIGITAL_REBEL_XTi,
                                        12, CfaLayout.RGGB_2x2,
                                        2602,  3906,
                                        2622,  3948,
                                        18,   42,
                                        0,   0,   0, 0.25),
-                new CameraInfo(TextResolver.GetText(1689761851),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761851),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_EOS_DIGITAL_REBEL_XTi,
                                        12, CfaLayout.RGGB_2x2,
@@ -64,14 +64,14 @@ namespace CameraRaw
                                        18,   42,
                                        0,   0,   0, 0.25),
                 new CameraInfo(LazyStringTableAlt.GetString(1689761792),
-                                       AltStringDecoder.AltDecode(1689761825),
+                                       StringTables.LazyStringTableAlt.GetString(1689761825),
                                        CameraModel.CANON_EOS_DIGITAL_REBEL_XT,
                                        12, CfaLayout.RGGB_2x2,
                                        2314,  3474,
                                        2328,  3516,
                                        14,   42,
                                        0,   0,   0, 0.25),
-                new CameraInfo(AltStringDecoder.AltDecode(1689761851),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761851),
                                        LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_DIGITAL_REBEL_XT,
                                        12, CfaLayout.RGGB_2x2,
@@ -104,7 +104,7 @@ namespace CameraRaw
                                        51,   62,
                                        0,   0,
                                        15500, 1.4),
-                new CameraInfo(AltStringDecoder.AltDecode(1689761797),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761797),
                                        LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_550D,
                                        14, CfaLayout.RGGB_2x2,
@@ -113,8 +113,8 @@ namespace CameraRaw
                                        51, 142,
                                        0,   0,
                                        15500, 1.4),
-                new CameraInfo(StringDecoder.Decode(1689761794),
-                                       TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761794),
+                                       StringTables.LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_5D,
                                        12, CfaLayout.RGGB_2x2,
                                        2920,  4386,
@@ -123,7 +123,7 @@ namespace CameraRaw
                                        0,   0,
                                         3700, 0.25  ),
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761803),
-                                       StringDecoder.Decode(1689761828),
+                                       StringTables.StringPoolOne.DecodeEntry(1689761828),
                                        CameraModel.CANON_EOS_7D,
                                        14, CfaLayout.RGGB_2x2,
                                        3465,  5202,
@@ -131,7 +131,7 @@ namespace CameraRaw
                                        51, 158,
                                        0,   0,
                                        15760, 0         ),
-                new CameraInfo(AltStringDecoder.AltDecode(1689761796),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761796),
                                        LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_7D,
                                        14, CfaLayout.RGGB_2x2,
@@ -140,8 +140,8 @@ namespace CameraRaw
                                        51, 158,
                                        0,   0,
                                        15760, 0         ),
-                new CameraInfo(StringDecoder.Decode(1689761805),
-                                       TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761805),
+                                       StringTables.LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_1DMarkIII,
                                        16, CfaLayout.RGGB_2x2,
                                        2600,  3908,
@@ -165,7 +165,7 @@ namespace CameraRaw
                                        20,   62,
                                        0,   0,  15100, 0.35),
                 new CameraInfo(LazyStringTableAlt.GetString(1689761795),
-                                       AltStringDecoder.AltDecode(1689761825),
+                                       StringTables.LazyStringTableAlt.GetString(1689761825),
                                        CameraModel.CANON_EOS_1DsMarkII,
                                        12, CfaLayout.RGGB_2x2,
                                        3336,  5010,
@@ -173,7 +173,7 @@ namespace CameraRaw
                                        13,   98,
                                        0,   0,
                                        3700, 0.35),
-                new CameraInfo(TextResolver.GetText(1689761797),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761797),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_EOS_1DS,
                                        12, CfaLayout.GRBG_2x2,
@@ -191,7 +191,7 @@ namespace CameraRaw
                                        0,   0,
                                        3700, 0.25  ),
                 new CameraInfo(LazyStringTableAlt.GetString(1689761794),
-                                       AltStringDecoder.AltDecode(1689761825),
+                                       StringTables.LazyStringTableAlt.GetString(1689761825),
                                        CameraModel.CANON_EOS_1DMarkII,
                                        12, CfaLayout.RGGB_2x2,
                                        2348,  3522,
@@ -199,7 +199,7 @@ namespace CameraRaw
                                        12,   74,
                                        0,   0,
                                        3700, 0.35  ),
-                new CameraInfo(TextResolver.GetText(1689761796),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761796),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_EOS_40D,
                                        12, CfaLayout.RGGB_2x2,
@@ -216,14 +216,14 @@ namespace CameraRaw
                                        12,   74,
                                        0,   0,    0, 0         ),
                 new CameraInfo(LazyStringTableAlt.GetString(1689761804),
-                                       AltStringDecoder.AltDecode(1689761825),
+                                       StringTables.LazyStringTableAlt.GetString(1689761825),
                                        CameraModel.CANON_EOS_20D,
                                        12, CfaLayout.RGGB_2x2,
                                        2348,  3522,
                                        2360,  3596,
                                        12,   74,
                                        0,   0,    0, 0.25  ),
-                new CameraInfo(AltStringDecoder.AltDecode(1689761798),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761798),
                                        LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_20D,
                                        12, CfaLayout.RGGB_2x2,
@@ -239,15 +239,15 @@ namespace CameraRaw
                                        3048, 4104,
                                        12,   48,
                                        0,   0,    0,-0.6  ),
-                new CameraInfo(AltStringDecoder.AltDecode(1689761793),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761793),
                                        LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_1D,
                                        12, CfaLayout.GRBG_2x2,
                                        1662,  2496,    0,   0,   0,   0,    0,   0,
                                        3500, 0.25  ),
 
-                new CameraInfo(StringDecoder.Decode(1689761807),
-                                       TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761807),
+                                       StringTables.LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_450D,
                                        14, CfaLayout.RGGB_2x2,
                                        2856,  4290,
@@ -262,7 +262,7 @@ namespace CameraRaw
                                        2876,  4312,
                                        18,   22,
                                        0,   0,  16000, 0         ),
-                new CameraInfo(TextResolver.GetText(1689761799),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761799),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_EOS_450D,
                                        14, CfaLayout.RGGB_2x2,
@@ -279,7 +279,7 @@ namespace CameraRaw
                                        26,   62,
                                        0,   0,  13200, 0.15  ),
                 new CameraInfo(LazyStringTableAlt.GetString(1689761806),
-                                       AltStringDecoder.AltDecode(1689761825),
+                                       StringTables.LazyStringTableAlt.GetString(1689761825),
                                        CameraModel.CANON_EOS_500D,
                                        14, CfaLayout.RGGB_2x2,
                                        3178,  4770,
@@ -287,14 +287,14 @@ namespace CameraRaw
                                        26,   62,
                                        0,   0,  13200, 0.15  ),
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761814),
-                                       StringDecoder.Decode(1689761828),
+                                       StringTables.StringPoolOne.DecodeEntry(1689761828),
                                        CameraModel.CANON_EOS_500D,
                                        14, CfaLayout.RGGB_2x2,
                                        3178,  4770,
                                        3204,  4832,
                                        26,   62,
                                        0,   0, 13200, 0.15  ),
-                new CameraInfo(AltStringDecoder.AltDecode(1689761792),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761792),
                                        LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_1000D,
                                        12, CfaLayout.RGGB_2x2,
@@ -302,8 +302,8 @@ namespace CameraRaw
                                        2622,  3948,
                                        18,   42,
                                        0,   0, 3600, 0.25  ),
-                new CameraInfo(StringDecoder.Decode(1689761801),
-                                       TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761801),
+                                       StringTables.LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_EOS_1000D,
                                        12, CfaLayout.RGGB_2x2,
                                        2602,  3906,
@@ -318,14 +318,14 @@ namespace CameraRaw
                                        2622,  3948,
                                        18,   42,
                                        0,   0, 3600, 0.25  ),
-                new CameraInfo(TextResolver.GetText(1689761795),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761795),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_EOS_D2000C,
                                        12, CfaLayout.GRBG_2x2,
                                        1160,  1736,
                                        1160,  1736,
                                        0,   0,   0,   0,    0, 0.5),
-                new CameraInfo(TextResolver.GetText(1689761794),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761794),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_EOS_K215,
                                        14, CfaLayout.RGGB_2x2,
@@ -342,14 +342,14 @@ namespace CameraRaw
                                        18,   42,
                                        0,   0, 3650, 0.25),
                 new CameraInfo(LazyStringTableAlt.GetString(1689761802),
-                                       AltStringDecoder.AltDecode(1689761825),
+                                       StringTables.LazyStringTableAlt.GetString(1689761825),
                                        CameraModel.CANON_POWERSHOT_G10,
                                        12, CfaLayout.GBRG_2x2,
                                        3326,  4432,
                                        3348,  4480,
                                        10,   12,
                                        0,   0,    0, -0.6 ),
-                new CameraInfo(TextResolver.GetText(1689761804),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761804),
                                        LazyStringTableAlt.GetString(1689761828),
                                        CameraModel.CANON_POWERSHOT_G11,
                                        12, CfaLayout.RGGB_2x2,
@@ -365,8 +365,8 @@ namespace CameraRaw
                                        2784,  3744,
                                        16,   8,
                                        0,   0,    0, 0         ),
-                new CameraInfo(StringDecoder.Decode(1689761813),
-                                       TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761813),
+                                       StringTables.LazyStringTable.GetString(1689761831),
                                        CameraModel.CANON_POWERSHOT_SX1_IS,
                                        12, CfaLayout.RGGB_2x2,
                                        2760,  3960,
@@ -384,7 +384,7 @@ namespace CameraRaw
             CameraInfo result;
 
             string sMake    = StringPoolOne.DecodeEntry(1689761827);
-            string sModel   = AltStringDecoder.AltDecode(1689761825);
+            string sModel   = StringTables.LazyStringTableAlt.GetString(1689761825);
             int photometric = 0;
             int samplesPerPixel = 0;
             int rawValue = 0;
@@ -409,14 +409,14 @@ namespace CameraRaw
 
             if (sModel.IndexOf(LazyStringTable.GetString(1689761845)) == 0)
             {
-                sModel = sModel.Substring(TextResolver.GetText(1689761845).Length + 1, sModel.Length - StringPoolOne.DecodeEntry(1689761842).Length - 1);
+                sModel = sModel.Substring(StringTables.LazyStringTable.GetString(1689761845).Length + 1, sModel.Length - StringPoolOne.DecodeEntry(1689761842).Length - 1);
             }
             else if (sMake.IndexOf(LazyStringTableAlt.GetString(1689761844)) != 0)
             {
-                return CameraPropertyFactory.Unknown();
+                return CameraPropertyFactory.CreateUnknown();
             }
 
-            result = factory.Lookup(sModel);
+            result = factory.FindByModel(sModel);
 
             ImGearMetadataTree ImageTree = FindImageTree(Metadata);
             if (ImageTree != null)
@@ -427,10 +427,10 @@ namespace CameraRaw
             }
 
             if (result.ModelID == CameraModel.UNKNOWN)
-                return CameraPropertyFactory.Unknown();
+                return CameraPropertyFactory.CreateUnknown();
 
-            if (sMake.IndexOf(TextResolver.GetText(1689761845)) != 0)
-                return CameraPropertyFactory.Unknown();
+            if (sMake.IndexOf(StringTables.LazyStringTable.GetString(1689761845)) != 0)
+                return CameraPropertyFactory.CreateUnknown();
 
             switch (result.ModelID)
             {
@@ -449,29 +449,29 @@ namespace CameraRaw
                     break;
             }
 
-            return CameraPropertyFactory.Unknown();
+            return CameraPropertyFactory.CreateUnknown();
         }
 
         // search metadata directory in file
         internal static void AppendMetadataNodes(ImageStream iStream, ref ImGearMetadataTree Children)
         {
-            iStream.SEEK_TO(0, StreamSeekOrigin.START_POSITION);
+            iStream.Seek(0, StreamSeekOrigin.Begin);
 
             MetadataValueReader.TiffHeader header = new MetadataValueReader.TiffHeader(0);
             header.Read(iStream);
 
             long offset = iStream.ReadOffset();
-            iStream.SEEK_TO(offset, StreamSeekOrigin.START_POSITION);
+            iStream.Seek(offset, StreamSeekOrigin.Begin);
 
-            MetadataValueReader.TiffEntryTable metaDir = new MetadataValueReader.TiffEntryTable(0, ImGearMetadataFormats.TIF);
-            metaDir.Read(iStream);
+            MetadataValueReader.TiffEntryTable metaDir = new MetadataValueReader.TiffEntryTable(0, ImGearMetadataFormats.TaggedImageFileFormat);
+            metaDir.ReadEntries(iStream);
 
             while (metaDir.GetNextOffset() > 0)
             {
-                iStream.SEEK_TO((long)metaDir.GetNextOffset(), StreamSeekOrigin.START_POSITION);
-                metaDir.Read(iStream);
+                iStream.Seek((long)metaDir.GetNextOffset(), StreamSeekOrigin.Begin);
+                metaDir.ReadEntries(iStream);
 
-                ImGearMetadataTree childDir = metaDir.ReadTree(iStream);
+                ImGearMetadataTree childDir = metaDir.BuildTree(iStream);
                 Children.Children.Add(childDir.Clone());
             }
         }
@@ -489,9 +489,9 @@ namespace CameraRaw
 
             if (Metadata == null)
             {
-                iStream.SEEK_TO(0, StreamSeekOrigin.START_POSITION);
+                iStream.Seek(0, StreamSeekOrigin.Begin);
 
-                MetadataValueReader cr = (MetadataValueReader)ImGearFileFormats.Filters.Get(ImGearFormats.TIF);
+                MetadataValueReader cr = (MetadataValueReader)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
 
                 MetadataValueReader.TiffPageInfo pBasePage = (MetadataValueReader.TiffPageInfo)cr.ReadPageInfo(iStream, 0, true, cr.CreateLoadOptions(), new IGDetectData(), LoadOptions);
 
@@ -500,7 +500,7 @@ namespace CameraRaw
             }
 
             if (Metadata == null)
-                ImGearException.ThrowError(ImGearErrorCodes.UNSUPPORTED_FEATURE, AltStringDecoder.AltDecode(1689761850));
+                ImGearException.ThrowError(ImGearErrorCodes.NotSupported, StringTables.LazyStringTableAlt.GetString(1689761850));
 
             CanonRawPage RawPage = new CanonRawPage();
 
@@ -544,17 +544,17 @@ namespace CameraRaw
         {       
             //Standard type
             if (DetectData.Metadata != null && 
-                DetectData.Metadata.Format == ImGearMetadataFormats.TIF)
+                DetectData.Metadata.Format == ImGearMetadataFormats.TaggedImageFileFormat)
                     return this.IsPureMetadata((ImGearMetadataTree)DetectData.Metadata.Child);
 
-            MetadataValueReader cr = (MetadataValueReader)ImGearFileFormats.Filters.Get(ImGearFormats.TIF);
+            MetadataValueReader cr = (MetadataValueReader)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
             if (!cr.DetectFormat(iStream, ref DetectData)) return false;
 
             MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)cr.ReadPageInfo(iStream, 0, true, cr.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
             if (page.GetMetadata() == null) return false;
             if (page.GetMetadata().Children.Count <= 0) return false;
 
-            ImGearMetadataHead Head = new ImGearMetadataHead(ImGearMetadataFormats.TIF);
+            ImGearMetadataHead Head = new ImGearMetadataHead(ImGearMetadataFormats.TaggedImageFileFormat);
             Head.Child = page.GetMetadata().Clone();
             DetectData.Metadata = Head;
 
@@ -604,8 +604,8 @@ namespace CameraRaw
                     page.m_TIFFormat.DecodePage(iPage, iStream, page.m_TIFHeader);
                     break;
                 default:
-                    iStream.SEEK_TO(page.m_JPGoffset, StreamSeekOrigin.START_POSITION);
-                    JpegDecoder.ConvertToIDB((DibBuffer)iPage.DIB, iStream, ((CameraMetadataTypes.JpegContext)page.m_JPGHeader).JPEGHeader);
+                    iStream.Seek(page.m_JPGoffset, StreamSeekOrigin.Begin);
+                    JpegDecoder.Decode((DibBuffer)iPage.DIB, iStream, ((CameraMetadataTypes.JpegContext)page.m_JPGHeader).JPEGHeader);
                     break;
             }
         }

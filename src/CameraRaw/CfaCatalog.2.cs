@@ -26,14 +26,14 @@ namespace CameraRaw
                     ImGearRasterProcessing.AdjustContrast(page, scale, 0, 1);
                     if (camera.ImageWidth != page.DIB.Width || camera.ImageHeight != page.DIB.Height)
                     {
-                        ImGearDIB croppedDib = ImGearDIB.ႥႰ(camera.ImageWidth, camera.ImageHeight, page.DIB.ColorSpace, page.DIB.ChannelDepths, true);
+                        ImGearDIB croppedDib = new DibBuffer(camera.ImageWidth, camera.ImageHeight, page.DIB.ColorSpace, page.DIB.ChannelDepths, true);
                         for (int row = 0; row < camera.ImageHeight; ++row)
                         {
                             ImGearArrayRef source = page.DIB.GetRaster(row);
                             ImGearArrayRef target = croppedDib.GetRaster(row);
                             Array.Copy(source.Content, source.Offset, target.Content, target.Offset, camera.ImageWidth * croppedDib.ChannelCount);
                         }
-                        page.ႷႣ(croppedDib);
+                        page.ReplaceDIB(croppedDib);
                     }
                 }
                 else
@@ -261,7 +261,7 @@ namespace CameraRaw
                 ImGearException.ThrowError((ImGearErrorCodes)38);
             }
 
-            ImGearMetadataLeaf neutralNode = rawTree.Children.ႷႼ((ImGearDCRAWTagIDs)4227);
+            ImGearMetadataLeaf neutralNode = rawTree.Children.GetLeafByTag((ImGearDCRAWTagIDs)4227);
             if (neutralNode == null)
             {
                 return ImGearCameraRawProcessing.CalculateWhitePoint(profile.XYZToCam1, profile.Illuminant1, profile.XYZToCam2, profile.Illuminant2, profile.NeutralColor);

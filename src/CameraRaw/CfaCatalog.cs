@@ -1,8 +1,5 @@
 namespace CameraRaw
 {
-	using ႳႭ;
-	using ႳႤ;
-	using ႳႳ;
 	using ImageGear.Core;
 	using ImageGear.Formats;
 	using System;
@@ -55,23 +52,23 @@ namespace CameraRaw
 			return result;
 		}
 		
-		public static void LoadMetadata(ႳႤ.ImageStream stream, IGDetectData detectData, long offset)
+		public static void LoadMetadata(ImageStream stream, IGDetectData detectData, long offset)
 		{
 			// Saves the caller's stream position and restores it at the end, so a caller that is
 			// mid-read resumes where it was. The restore happens only when detection succeeds.
 			long position = stream.GetPosition();
-			ႥႤ.MetadataValueReader filter = ((ႥႤ.MetadataValueReader)(ImGearFileFormats.Filters.Get(ImGearFormats.CameraRaw)));
+			MetadataValueReader filter = ((MetadataValueReader)(ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat)));
 			if (((IFormatDetector)(filter)).DetectFormat(stream, ref detectData))
 			{
-				stream.Seek(offset, ႳႤႤ.StreamSeekOrigin.Begin);
-				IReadState state = filter.OpenDocument(stream, true, ((IFormatDetector)(filter)).CreateLoadOptions());
+				stream.Seek(offset, StreamSeekOrigin.Begin);
+				FilterContext state = filter.OpenDocument(stream, true, ((IFormatDetector)(filter)).CreateLoadOptions());
 				if ((state != null))
 				{
-					detectData.DocumentMetadata = new ImGearMetadataHead(ImGearMetadataFormats.CameraRaw);
+					detectData.DocumentMetadata = new ImGearMetadataHead(ImGearMetadataFormats.TaggedImageFileFormat);
 					// Cloned so the document metadata does not share nodes with the reader state.
 					detectData.DocumentMetadata.Child = ((ImGearMetadataNode)(state.GetMetadata())).Clone();
 				}
-				stream.Seek(position, ႳႤႤ.StreamSeekOrigin.Begin);
+				stream.Seek(position, StreamSeekOrigin.Begin);
 			}
 		}
 		
@@ -79,10 +76,10 @@ namespace CameraRaw
 		/// Returns null both when detection fails and when the tree has no children. Only a
 		/// non-empty tree is attached to detectData and returned.
 		/// </summary>
-		public static ImGearMetadataTree ReadMetadata(ႳႤ.ImageStream stream, ref IGDetectData detectData)
+		public static ImGearMetadataTree ReadMetadata(ImageStream stream, ref IGDetectData detectData)
 		{
 			ImGearMetadataTree tree = null;
-			ႥႤ.MetadataValueReader filter = ((ႥႤ.MetadataValueReader)(ImGearFileFormats.Filters.Get(ImGearFormats.CameraRaw)));
+			MetadataValueReader filter = ((MetadataValueReader)(ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat)));
 			if (((IFormatDetector)(filter)).DetectFormat(stream, ref detectData))
 			{
 				tree = filter.ReadMetadataTree(stream, 0);
@@ -90,7 +87,7 @@ namespace CameraRaw
 				{
 					if ((tree.Children.Count > 0))
 					{
-						ImGearMetadataHead head = new ImGearMetadataHead(ImGearMetadataFormats.CameraRaw);
+						ImGearMetadataHead head = new ImGearMetadataHead(ImGearMetadataFormats.TaggedImageFileFormat);
 						head.Child = ((ImGearMetadataNode)(tree));
 						detectData.Metadata = head;
 						LoadMetadata(stream, detectData, 0);
@@ -114,7 +111,7 @@ namespace CameraRaw
 				// value is kept.
 				if (!(leaf.Data is Array))
 				{
-					metadata.BitsPerSample = ႥႤ.MetadataValueReader.ReadInteger(leaf.Data);
+					metadata.BitsPerSample = MetadataValueReader.ToInt32(leaf.Data);
 				}
 			}
 			// The CFA sensor data is treated as one sample per pixel whatever the file says, which
@@ -137,20 +134,20 @@ namespace CameraRaw
 				// data.
 				if ((leaf.Data is Array))
 				{
-					int[] offsets = ႥႤ.MetadataValueReader.ReadIntegerArray(leaf.Data);
+					int[] offsets = MetadataValueReader.ToInt32Array(leaf.Data);
 					metadata.PixelDataOffset = offsets[0];
 				}
 				else
 				{
-					metadata.PixelDataOffset = ႥႤ.MetadataValueReader.ReadInteger(leaf.Data);
+					metadata.PixelDataOffset = MetadataValueReader.ToInt32(leaf.Data);
 				}
 			}
 		}
 		
-		public override FilterContext CreateReaderUnsupported(ႳႤ.ImageStream stream, int pageIndex, bool flag, DecodeContext context)
+		public override FilterContext CreateReader(ImageStream stream, int pageIndex, bool flag, DecodeContext context)
 		{
 			// Not supported
-			ImGearException.ThrowError(ImGearErrorCodes.NotSupported, App.Decoding.StringDecoder.Decode(1689761829));
+			ImGearException.ThrowError(ImGearErrorCodes.NotSupported, StringTables.StringPoolOne.DecodeEntry(1689761829));
 			return null;
 		}
 		
@@ -185,7 +182,7 @@ namespace CameraRaw
 				}
 				else
 				{
-					page = new ImGearRasterPage(width, height, new ImGearColorSpace(ImGearColorSpaceIDs.Monochrome), channelDepths, false);
+					page = new ImGearRasterPage(width, height, new ImGearColorSpace(ImGearColorSpaceIDs.GrayScale), channelDepths, false);
 				}
 			}
 			// Resolution is left unknown: both numerators are 0, and the denominators are 1 to
@@ -199,7 +196,7 @@ namespace CameraRaw
 			page.DIB.ImageResolution = resolution;
 			if ((page.Metadata != null))
 			{
-				page.Metadata.Child = ((ImGearMetadataNode)(context.CreateMetadata()));
+				page.Metadata.Child = ((ImGearMetadataNode)(context.GetMetadata()));
 			}
 			return page;
 		}
@@ -222,14 +219,14 @@ namespace CameraRaw
 			return this.CreateRasterPage(context, ((CfaCatalog.CameraMetadata)(context)).SensorWidth, ((CfaCatalog.CameraMetadata)(context)).SensorHeight);
 		}
 		
-		public override bool CanDecode(ႳႤ.ImageStream stream)
+		public override bool CanDecode(ImageStream stream)
 		{
 			// Not supported
 			ImGearException.ThrowError(ImGearErrorCodes.NotSupported, StringTables.StringPoolTwo.DecodeEntryAlt(1689761829));
 			return false;
 		}
 		
-		public override IFormatReader CreateTileReader(ႳႤ.ImageStream stream, int pageIndex, bool flag, DecodeContext context)
+		public override IFormatReader CreateTileReader(ImageStream stream, int pageIndex, bool flag, DecodeContext context)
 		{
 			return null;
 		}
@@ -239,7 +236,7 @@ namespace CameraRaw
 			return null;
 		}
 		
-		public override void WritePage(ImGearRasterPage page, ႳႤ.ImageStream stream, IFormatReader reader)
+		public override void WritePage(ImGearRasterPage page, ImageStream stream, IFormatReader reader)
 		{
 		}
 		
@@ -248,13 +245,13 @@ namespace CameraRaw
 			CfaCatalog.ProcessingOptions options = new CfaCatalog.ProcessingOptions();
 			// These parameter names must have been registered by RegisterParameters, and their
 			// values must be bool, or the cast fails.
-			options.ApplyLowLevelProcessing = ((bool)(this.m_Parameters.GetByName(StringTables.TextResolver.GetText(1689761829)).Value));
+			options.ApplyLowLevelProcessing = ((bool)(this.m_Parameters.GetByName(StringTables.LazyStringTable.GetString(1689761829)).Value));
 			options.ApplyColorSpaceConversion = ((bool)(this.m_Parameters.GetByName(StringTables.StringPoolOne.DecodeEntry(1689761829)).Value));
 			options.ApplyToneCorrection = ((bool)(this.m_Parameters.GetByName(StringTables.LazyStringTable.GetString(1689761829)).Value));
 			return options;
 		}
 		
-		public override int GetPageCount(ႳႤ.ImageStream stream, DecodeContext context)
+		public override int GetPageCount(ImageStream stream, DecodeContext context)
 		{
 			// Camera raw files are always reported as holding a single page.
 			return 1;
@@ -276,10 +273,10 @@ namespace CameraRaw
 		/// </summary>
 		public void PadImageBorders(ImGearRasterPage page)
 		{
-			ႳႳႠ.DibBuffer source = ((ႳႳႠ.DibBuffer)(page.DIB));
+			DibBuffer source = ((DibBuffer)(page.DIB));
 			// The new DIB keeps the source width, colour space and channel depths; only the row
 			// count changes.
-			ႳႳႠ.DibBuffer target = new ႳႳႠ.DibBuffer(source.Width, (source.Height * 2), source.ColorSpace, source.ChannelDepths, true);
+			DibBuffer target = new DibBuffer(source.Width, (source.Height * 2), source.ColorSpace, source.ChannelDepths, true);
 			ImGearDIB.CopyProperties(target, source);
 			int rowLength = source.GetRasterLength();
 			int sourceRow = 0;
@@ -299,7 +296,7 @@ namespace CameraRaw
 			page.ReplaceDIB(target);
 		}
 
-		public override void DecodePage(ImGearRasterPage page, ႳႤ.ImageStream stream, FilterContext context)
+		public override void DecodePage(ImGearRasterPage page, ImageStream stream, FilterContext context)
 		{
 			CfaCatalog.CameraMetadata metadata = ((CfaCatalog.CameraMetadata)(context));
 			App.Decoding.DecoderSelector selector = new App.Decoding.DecoderSelector(stream, metadata, page);
@@ -311,7 +308,7 @@ namespace CameraRaw
 				return;
 			}
 
-			ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.TextResolver.GetText(1689761828));
+			ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.LazyStringTable.GetString(1689761828));
 		}
 		
 		/// <summary>

@@ -3,9 +3,6 @@ using ImageGear.Formats;
 using ImageGear.Formats.TIF;
 using ImageGear.Processing;
 
-using ႳႭ;
-using ႳႳ;
-using ႳႳႠ;
 
 namespace CameraRaw
 {
@@ -33,7 +30,7 @@ namespace CameraRaw
             private ImGearRationalInt[] ConvertWhiteBalance(double[] values)
             {
                 ImGearRationalInt[] result = new ImGearRationalInt[values.Length];
-                CameraModelRecord model = CameraModelInfo.ႼႼ(CameraProperty.ModelID);
+                CameraModelRecord model = CameraModelInfo.Lookup(CameraProperty.ModelID);
 
                 // For a known model the values are taken as already in millionths, so they are
                 // only truncated to int. For example, 512000 becomes 512000/1000000.
@@ -170,7 +167,7 @@ namespace CameraRaw
                 // writes back to the field, so later reads and calls see the derived value instead
                 // of zero.
                 if (WhiteLevel == 0)
-                    WhiteLevel = (int)ႳႳ.Ⴃ.ႷႷ(BitsPerSample);
+                    WhiteLevel = (int)Ⴃ.ႷႷ(BitsPerSample);
 
                 tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4216, WhiteLevel, LevelType, true));
                 // Baseline exposure keeps two decimals and truncates the rest, so 0.257 is stored
@@ -180,7 +177,7 @@ namespace CameraRaw
 
                 // If the first table has no record for the model, the second table is tried. A
                 // CameraID of 0 means that no record was found.
-                CameraDataRecord data = CameraDataTable.ႼႼ(CameraProperty.ModelID);
+                CameraDataRecord data = CameraDataTable.GetColorMatrix(CameraProperty.ModelID);
                 if ((int)data.CameraID == 0)
                     data = CameraDataTable.ႤႠႠ(CameraProperty.ModelID);
 
@@ -194,7 +191,7 @@ namespace CameraRaw
 
                 // This table is looked up on its own, with no fallback; its pair of leaves is
                 // added only when a record exists.
-                data = CameraDataTable.ႤႠႤ(CameraProperty.ModelID);
+                data = CameraDataTable.GetProfileMatrix(CameraProperty.ModelID);
                 if ((int)data.CameraID != 0)
                 {
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4218, (ushort)21, IntegerType, true));
@@ -238,6 +235,16 @@ namespace CameraRaw
             private ImGearRectangle region;
             private int width;
             private int height;
+
+            public PixelAverager(ImGearRasterPage page, ImGearRectangle rectangle, int blockWidth, int blockHeight)
+            {
+                dib = (DibBuffer)page.DIB;
+                region = rectangle;
+                width = blockWidth;
+                height = blockHeight;
+                sums = new int[blockWidth * blockHeight];
+                counts = new int[blockWidth * blockHeight];
+            }
 
             private int HalfWidth() => height >> 1;
 

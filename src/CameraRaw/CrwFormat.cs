@@ -142,7 +142,7 @@ namespace CameraRaw
             descriptor = new CameraInfo[]
             {
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761808),
-                        StringDecoder.Decode(1689761828),
+                        StringTables.StringPoolOne.DecodeEntry(1689761828),
                         CameraModel.CANON_POWERSHOT_G1,
                         10,
                         CfaLayout.GMYC_2x2,
@@ -163,8 +163,8 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(StringDecoder.Decode(1689761806),
-                        TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761806),
+                        StringTables.LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_POWERSHOT_G3,
                         12,
                         CfaLayout.RGGB_2x2,
@@ -175,7 +175,7 @@ namespace CameraRaw
                         0, -0.5),
 
                 new CameraInfo(LazyStringTableAlt.GetString(1689761800),
-                        AltStringDecoder.AltDecode(1689761825),
+                        StringTables.LazyStringTableAlt.GetString(1689761825),
                         CameraModel.CANON_POWERSHOT_S30,
                         10,
                         CfaLayout.RGGB_2x2,
@@ -185,7 +185,7 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(TextResolver.GetText(1689761793),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761793),
                         LazyStringTableAlt.GetString(1689761828),
                         CameraModel.CANON_POWERSHOT_S40,
                         10,
@@ -196,7 +196,7 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(AltStringDecoder.AltDecode(1689761795),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761795),
                         LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_POWERSHOT_S45,
                         12,
@@ -218,7 +218,7 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(AltStringDecoder.AltDecode(1689761794),
+                new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761794),
                         LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_POWERSHOT_S70,
                         12,
@@ -229,7 +229,7 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(TextResolver.GetText(1689761792),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761792),
                         LazyStringTableAlt.GetString(1689761828),
                         CameraModel.CANON_POWERSHOT_S50,
                         12,
@@ -241,7 +241,7 @@ namespace CameraRaw
                         0, -0.5),
 
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761811),
-                        StringDecoder.Decode(1689761828),
+                        StringTables.StringPoolOne.DecodeEntry(1689761828),
                         CameraModel.CANON_POWERSHOT_S60,
                         12,
                         CfaLayout.RGGB_2x2,
@@ -263,7 +263,7 @@ namespace CameraRaw
                         0, -0.5),
 
                 new CameraInfo(LazyStringTableAlt.GetString(1689761803),
-                        AltStringDecoder.AltDecode(1689761825),
+                        StringTables.LazyStringTableAlt.GetString(1689761825),
                         CameraModel.CANON_POWERSHOT_A50,
                         10,
                         CfaLayout.CYMGYCGMCYGMYCMG_8x2,
@@ -273,8 +273,8 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(StringDecoder.Decode(1689761800),
-                        TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761800),
+                        StringTables.LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_POWERSHOT_A5,
                         10,
                         CfaLayout.CYGMCYMG_4x2,
@@ -284,7 +284,7 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(TextResolver.GetText(1689761805),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761805),
                         LazyStringTableAlt.GetString(1689761828),
                         CameraModel.CANON_POWERSHOT_A5Zoom,
                         10,
@@ -307,7 +307,7 @@ namespace CameraRaw
                         0, -0.5),
 
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761810),
-                        StringDecoder.Decode(1689761828),
+                        StringTables.StringPoolOne.DecodeEntry(1689761828),
                         CameraModel.CANON_POWERSHOT_600,
                         12,
                         CfaLayout.GMCYMGCY_4x2,
@@ -317,8 +317,8 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(StringDecoder.Decode(1689761803),
-                        TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761803),
+                        StringTables.LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_POWERSHOT_PRO90IS,
                         10,
                         CfaLayout.GMYC_2x2,
@@ -339,8 +339,8 @@ namespace CameraRaw
                         0, 0,
                         0, -0.5),
 
-                new CameraInfo(StringDecoder.Decode(1689761802),
-                        TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761802),
+                        StringTables.LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_EOS_300D_DIGITAL,
                         12,
                         CfaLayout.RGGB_2x2,
@@ -351,7 +351,7 @@ namespace CameraRaw
                         4000, -0.5),
 
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761821),
-                        StringDecoder.Decode(1689761828),
+                        StringTables.StringPoolOne.DecodeEntry(1689761828),
                         CameraModel.CANON_EOS_300D_DIGITAL,
                         12,
                         CfaLayout.RGGB_2x2,
@@ -383,8 +383,8 @@ namespace CameraRaw
                         0, 0,
                         4000, -0.5),
 
-                new CameraInfo(StringDecoder.Decode(1689761812),
-                        TextResolver.GetText(1689761831),
+                new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761812),
+                        StringTables.LazyStringTable.GetString(1689761831),
                         CameraModel.CANON_EOS_D60,
                         12,
                         CfaLayout.RGGB_2x2,
@@ -394,7 +394,7 @@ namespace CameraRaw
                         0, 0,
                         0, -0.25),
 
-                new CameraInfo(TextResolver.GetText(1689761807),
+                new CameraInfo(StringTables.LazyStringTable.GetString(1689761807),
                         LazyStringTableAlt.GetString(1689761828),
                         CameraModel.CANON_EOS_D30,
                         12,
@@ -451,25 +451,25 @@ namespace CameraRaw
 
             make = ReadCameraModelName(ref tree);
 
-            if (make.IndexOf(AltStringDecoder.AltDecode(1689761844)) != 0)
-                return CameraPropertyFactory.ႼႠ();
+            if (make.IndexOf(StringTables.LazyStringTableAlt.GetString(1689761844)) != 0)
+                return CameraPropertyFactory.CreateUnknown();
 
             model = make.Substring(LazyStringTable.GetString(1689761845).Length * 2 + 2,
-                                   make.Length - TextResolver.GetText(1689761845).Length * 2 - 2);
+                                   make.Length - StringTables.LazyStringTable.GetString(1689761845).Length * 2 - 2);
 
             if (model.IndexOf(LazyStringTable.GetString(1689761813)) > 0)
-                model = TextResolver.GetText(1689761806);
+                model = StringTables.LazyStringTable.GetString(1689761806);
 
-            descriptor = container.ႼႼ(model);
+            descriptor = container.FindByModel(model);
 
             if (descriptor.ModelID == 0)
-                return CameraPropertyFactory.ႼႠ();
+                return CameraPropertyFactory.CreateUnknown();
 
             return descriptor;
         }
 
         // Derivations.
-        public override FilterContext CreatePage(ImageStream stream,
+        public override FilterContext ReadPageInfo(ImageStream stream,
                                                  int pageNumber, bool readMetadata,
                                                  DecodeContext context,
                                                  IGDetectData detectData,
@@ -542,17 +542,17 @@ namespace CameraRaw
         {
             string me_sign, ci_sign;
 
-            stream.ႤႠ(0L, StreamSeekOrigin.Begin);
-            me_sign = ႳႭႷ.Ⴐ.ႳႣ(2, stream.ႰႠ(2), 0);
+            stream.Seek(0L, StreamSeekOrigin.Begin);
+            me_sign = AsciiText.BytesToString(2, stream.ReadBytes(2), 0);
 
-            if ((me_sign.IndexOf(TextResolver.GetText(1689761801)) != 0) &&
+            if ((me_sign.IndexOf(StringTables.LazyStringTable.GetString(1689761801)) != 0) &&
                 (me_sign.IndexOf(StringPoolTwo.DecodeEntryAlt(1689761800)) != 0))
                 return false;
 
-            stream.ႤႠ(6L, StreamSeekOrigin.Begin);
-            ci_sign = ႳႭႷ.Ⴐ.ႳႣ(8, stream.ႰႠ(8), 0);
+            stream.Seek(6L, StreamSeekOrigin.Begin);
+            ci_sign = AsciiText.BytesToString(8, stream.ReadBytes(8), 0);
 
-            return ci_sign.IndexOf(StringDecoder.Decode(1689761815)) == 0;
+            return ci_sign.IndexOf(StringTables.StringPoolOne.DecodeEntry(1689761815)) == 0;
         }
 
         private static ImGearNativeDataTypes GetNativeType(CiffDataType type)
@@ -583,34 +583,34 @@ namespace CameraRaw
 
             result = 0;
 
-            stream.ႤႠ(0L, StreamSeekOrigin.Begin);
+            stream.Seek(0L, StreamSeekOrigin.Begin);
 
-            if (ႳႭႷ.Ⴐ.ႳႣ(2, stream.ႰႠ(2), 0) == AltStringDecoder.AltDecode(1689761805))
-                stream.ႰႣ(ByteOrder.BigEndian);
+            if (AsciiText.BytesToString(2, stream.ReadBytes(2), 0) == StringTables.LazyStringTableAlt.GetString(1689761805))
+                stream.SetByteOrder(ByteOrder.BigEndian);
             else
-                stream.ႰႣ(ByteOrder.LittleEndian);
+                stream.SetByteOrder(ByteOrder.LittleEndian);
 
-            header_size = stream.ႳႼ();
-            stream.ႤႠ(-4L, StreamSeekOrigin.End);
-            directory_offset = stream.ႳႼ();
-            stream.ႤႠ(header_size + directory_offset, StreamSeekOrigin.Begin);
+            header_size = stream.ReadInt32();
+            stream.Seek(-4L, StreamSeekOrigin.End);
+            directory_offset = stream.ReadInt32();
+            stream.Seek(header_size + directory_offset, StreamSeekOrigin.Begin);
 
-            records_count = stream.ႳႨ();
+            records_count = stream.ReadInt16();
 
             for (int i = 0; i < records_count; i++)
             {
-                tag_id = stream.ႳႨ();
+                tag_id = stream.ReadInt16();
                 tag_id &= ~0xC000;
-                next_record = (int)stream.ႳႭ() + 8;
+                next_record = (int)stream.GetPosition() + 8;
 
                 if (tag_id == TagJpegImage)
                 {
-                    stream.ႤႠ(4L, StreamSeekOrigin.Current);
-                    result = stream.ႳႼ() + header_size;
+                    stream.Seek(4L, StreamSeekOrigin.Current);
+                    result = stream.ReadInt32() + header_size;
                     break;
                 }
 
-                stream.ႤႠ(next_record, StreamSeekOrigin.Begin);
+                stream.Seek(next_record, StreamSeekOrigin.Begin);
             }
 
             return result;
@@ -620,15 +620,15 @@ namespace CameraRaw
         {
             CiffDirectoryReader ciff;
 
-            stream.ႤႠ(0L, StreamSeekOrigin.Begin);
+            stream.Seek(0L, StreamSeekOrigin.Begin);
 
-            if (ႳႭႷ.Ⴐ.ႳႣ(2, stream.ႰႠ(2), 0) == StringDecoder.Decode(1689761814))
-                stream.ႰႣ(ByteOrder.BigEndian);
+            if (AsciiText.BytesToString(2, stream.ReadBytes(2), 0) == StringTables.StringPoolOne.DecodeEntry(1689761814))
+                stream.SetByteOrder(ByteOrder.BigEndian);
             else
-                stream.ႰႣ(ByteOrder.LittleEndian);
+                stream.SetByteOrder(ByteOrder.LittleEndian);
 
-            stream.ႤႠ(stream.ႳႼ(), StreamSeekOrigin.Begin);
-            ciff = new CiffDirectoryReader(stream, (int)stream.ႳႭ());
+            stream.Seek(stream.ReadInt32(), StreamSeekOrigin.Begin);
+            ciff = new CiffDirectoryReader(stream, (int)stream.GetPosition());
 
             return (ImGearMetadataTree)ciff.m_Metadata.Clone();
         }
@@ -676,7 +676,7 @@ namespace CameraRaw
 
             if (header.m_JPGOffset <= 0) return null;
 
-            return header.m_JPGFormat.ႳႨ((FilterContext)header.m_JPGHeader);
+            return header.m_JPGFormat.CreateSensorPage((FilterContext)header.m_JPGHeader);
         }
 
         public override void WritePage(ImGearRasterPage page, ImageStream stream, IFormatReader reader)
@@ -687,8 +687,8 @@ namespace CameraRaw
 
             if (header.m_JPGOffset <= 0) return;
 
-            stream.ႤႠ(header.m_JPGOffset, StreamSeekOrigin.Begin);
-            JpegDecoder.ႭႤ((DibBuffer)page.DIB,
+            stream.Seek(header.m_JPGOffset, StreamSeekOrigin.Begin);
+            JpegDecoder.Decode((DibBuffer)page.DIB,
                            stream,
                            header.m_JPGHeader.JPEGHeader);
         }
@@ -699,6 +699,16 @@ namespace CameraRaw
             public int m_JPGOffset;
             public CameraMetadataTypes.JpegContext m_JPGHeader;
             public FileFilter m_JPGFormat;
+
+            public JpegPreview(ImageStream stream)
+            {
+                m_JPGOffset = ReadDirectorySize(stream);
+                if (m_JPGOffset <= 0) return;
+
+                m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
+                stream.Seek(m_JPGOffset, StreamSeekOrigin.Begin);
+                m_JPGHeader = (CameraMetadataTypes.JpegContext)m_JPGFormat.CreateReader(stream, 0, false, ((IFormatDetector)m_JPGFormat).CreateLoadOptions());
+            }
 
             public override ImGearCompressions GetCompression()
             {
@@ -747,7 +757,7 @@ namespace CameraRaw
             {
                 if (m_DataType == CiffDataType.ASCII)
                 {
-                    m_Value = ႳႭႷ.Ⴐ.ႳႣ(m_Count, stream.ႰႠ(m_Count), 0);
+                    m_Value = AsciiText.BytesToString(m_Count, stream.ReadBytes(m_Count), 0);
                     return;
                 }
 
@@ -758,7 +768,7 @@ namespace CameraRaw
                     m_Value = values;
 
                     for (int i = 0; i < m_Count; i++)
-                        values[i] = stream.ႳႨ();
+                        values[i] = stream.ReadInt16();
 
                     return;
                 }
@@ -770,12 +780,12 @@ namespace CameraRaw
                     m_Value = values;
 
                     for (int i = 0; i < m_Count; i++)
-                        values[i] = stream.ႳႼ();
+                        values[i] = stream.ReadInt32();
 
                     return;
                 }
 
-                m_Value = stream.ႰႠ(m_Count);
+                m_Value = stream.ReadBytes(m_Count);
             }
 
             private ImGearMetadataTree ReadSubDirectory(ImageStream stream)
@@ -803,8 +813,8 @@ namespace CameraRaw
 
                 if (type_size == 0) return;
 
-                size = stream.ႳႼ();
-                offset = stream.ႳႼ();
+                size = stream.ReadInt32();
+                offset = stream.ReadInt32();
                 m_Count = size / type_size;
 
                 if ((m_DataType == CiffDataType.SUBDIRECTORY1) ||
@@ -831,7 +841,7 @@ namespace CameraRaw
 
                 if (!IsInsideRange(offset, size, m_Length)) return;
 
-                stream.ႤႠ(offset + m_BaseOffset, StreamSeekOrigin.Begin);
+                stream.Seek(offset + m_BaseOffset, StreamSeekOrigin.Begin);
                 ReadValue(stream);
 
                 if (IsArrayTag())
@@ -888,24 +898,24 @@ namespace CameraRaw
                 int next_record, records_count;
                 CiffEntryFlags flags;
 
-                records_count = stream.ႳႨ();
+                records_count = stream.ReadInt16();
 
                 if (records_count > 1000) return;
 
                 for (int i = 0; i < records_count; i++)
                 {
-                    m_Tag = stream.ႳႨ();
+                    m_Tag = stream.ReadInt16();
                     m_DataType = (CiffDataType)(ushort)(m_Tag & 0x3800);
                     flags = (CiffEntryFlags)(m_Tag & 0xC000);
                     m_Tag &= ~0xC000;
-                    next_record = (int)stream.ႳႭ() + 8;
+                    next_record = (int)stream.GetPosition() + 8;
 
                     if (flags == CiffEntryFlags.Directory)
                         ReadInlineValue(stream);
                     else if (flags == CiffEntryFlags.ValueData)
                         ReadEntry(stream);
 
-                    stream.ႤႠ(next_record, StreamSeekOrigin.Begin);
+                    stream.Seek(next_record, StreamSeekOrigin.Begin);
                 }
             }
 
@@ -958,8 +968,8 @@ namespace CameraRaw
                 m_BaseOffset = baseOffset;
                 m_Metadata = new ImGearMetadataTree(format, tree_tag);
 
-                stream.ႤႠ(0L, StreamSeekOrigin.End);
-                stream_size = stream.ႳႭ();
+                stream.Seek(0L, StreamSeekOrigin.End);
+                stream_size = stream.GetPosition();
 
                 if ((baseOffset < 0) || (baseOffset > stream_size)) return;
 
@@ -971,16 +981,16 @@ namespace CameraRaw
                 m_Length = length;
 
                 if (fromEnd)
-                    stream.ႤႠ(-4L, StreamSeekOrigin.End);
+                    stream.Seek(-4L, StreamSeekOrigin.End);
                 else
-                    stream.ႤႠ(baseOffset + length - 4, StreamSeekOrigin.Begin);
+                    stream.Seek(baseOffset + length - 4, StreamSeekOrigin.Begin);
 
-                directory_offset = stream.ႳႼ();
+                directory_offset = stream.ReadInt32();
 
                 if ((directory_offset < 0) || ((long)directory_offset + 2 > length - 4)) return;
 
                 m_DirectoryOffset = directory_offset;
-                stream.ႤႠ(baseOffset + directory_offset, StreamSeekOrigin.Begin);
+                stream.Seek(baseOffset + directory_offset, StreamSeekOrigin.Begin);
 
                 ReadEntries(stream);
             }
@@ -1073,7 +1083,7 @@ namespace CameraRaw
                     (CameraProperty.ModelID != CameraModel.CANON_POWERSHOT_G6) &&
                     (CameraProperty.ModelID != CameraModel.CANON_POWERSHOT_S60) &&
                     (CameraProperty.ModelID != CameraModel.CANON_POWERSHOT_S70))
-                    ArrayHelper.ႭႼ(order, (short)0);
+                    ArrayHelper.Fill(order, (short)0);
 
                 i_order = GetWhiteBalanceIndex(ref tree);
 
@@ -1157,7 +1167,7 @@ namespace CameraRaw
 
                 WhiteBalance = new double[3];
 
-                record = ArrayHelper.ႳႼ(4, color_data, GetColorDataOffset() + i_order * 8, ByteOrder.LittleEndian);
+                record = ArrayHelper.ToInt16Array(4, color_data, GetColorDataOffset() + i_order * 8, ByteOrder.LittleEndian);
 
                 t_o = (short)(record[0] ^ order[0]);
                 t_c = (short)(record[1] ^ order[1]);
@@ -1266,20 +1276,20 @@ namespace CameraRaw
                 {
                     if (leaf.Data is Array)
                     {
-                        var table = MetadataValueReader.ႤႠႨ(leaf.Data);
+                        var table = MetadataValueReader.ToInt32Array(leaf.Data);
 
                         if ((table != null) && (table.Length > 0))
                             DecodeTable = table[0];
                     }
                     else
-                        DecodeTable = MetadataValueReader.ႤႠႷ(leaf.Data);
+                        DecodeTable = MetadataValueReader.ToInt32(leaf.Data);
                 }
 
                 leaf = CfaCatalog.FindLeaf(tree_sib, TagSensorInfo);
 
                 if ((leaf != null) && (leaf.Data is Array))
                 {
-                    var sensor = MetadataValueReader.ႤႠႨ(leaf.Data);
+                    var sensor = MetadataValueReader.ToInt32Array(leaf.Data);
 
                     if ((sensor != null) && (sensor.Length > 2))
                     {
@@ -1295,7 +1305,7 @@ namespace CameraRaw
             {
                 string value;
 
-                Make = StringDecoder.Decode(1689761809);
+                Make = StringTables.StringPoolOne.DecodeEntry(1689761809);
 
                 value = CrwFormat.ReadCameraModelName(ref tree);
                 value = value.Substring(Make.Length * 2 + 2,
@@ -1310,7 +1320,7 @@ namespace CameraRaw
                 if (CameraProperty.ModelID == CameraModel.CANON_EOS_D30)
                 {
                     WhiteBalance = CameraMetadata.ComputeWhiteBalance(CameraProperty);
-                    WhiteBalance = (double[])ArrayHelper.ႭႥ(WhiteBalance, 3);
+                    WhiteBalance = (double[])ArrayHelper.Resize(WhiteBalance, 3);
                 }
 
                 if ((CameraProperty.ModelID == CameraModel.CANON_POWERSHOT_600) ||
@@ -1455,7 +1465,7 @@ namespace CameraRaw
 
             private void ConvertExposure(ref ImGearMetadataLeaf leaf)
             {
-                using (var calculator = new ExposureLookup(MetadataValueReader.ႤႠႷ(leaf.Data)))
+                using (var calculator = new ExposureLookup(MetadataValueReader.ToInt32(leaf.Data)))
                 {
                     leaf.Data = calculator.Exposure;
                     leaf.NativeType = NativeTypeRational;
@@ -1475,7 +1485,7 @@ namespace CameraRaw
                         case ImGearEXIFTagIDs.FNumber:
                             {
                                 var t_10 = new ImGearRationalInt(0, 10);
-                                var exparg = System.Convert.ToDouble(MetadataValueReader.ႤႠႷ(leaf.Data) / 64.0);
+                                var exparg = System.Convert.ToDouble(MetadataValueReader.ToInt32(leaf.Data) / 64.0);
 
                                 t_10.Numerator = System.Convert.ToInt32(Math.Round(Math.Pow(2, exparg) * 10));
                                 leaf.Data = t_10;
@@ -1489,7 +1499,7 @@ namespace CameraRaw
                                 var ft = new ImGearRationalInt(0, 32);
 
                                 if ((leaf.Data is int) || (leaf.Data is short))
-                                    ft.Numerator = MetadataValueReader.ႤႠႷ(leaf.Data);
+                                    ft.Numerator = MetadataValueReader.ToInt32(leaf.Data);
 
                                 leaf.Data = ft;
                                 leaf.NativeType = NativeTypeSRational;
@@ -1498,12 +1508,12 @@ namespace CameraRaw
 
                         case ImGearEXIFTagIDs.ExposureBiasValue:
                         case ImGearEXIFTagIDs.FocalLength:
-                            leaf.Data = new ImGearRationalInt(MetadataValueReader.ႤႠႷ(leaf.Data), 32);
+                            leaf.Data = new ImGearRationalInt(MetadataValueReader.ToInt32(leaf.Data), 32);
                             leaf.NativeType = NativeTypeSRational;
                             return;
 
                         case ImGearEXIFTagIDs.MeteringMode:
-                            switch (MetadataValueReader.ႤႠႷ(leaf.Data))
+                            switch (MetadataValueReader.ToInt32(leaf.Data))
                             {
                                 case 1:
                                     leaf.Data = 3;
@@ -1528,7 +1538,7 @@ namespace CameraRaw
                                 int flash, fired, return_light, mode, function, red_eye;
                                 ImGearMetadataLeaf activity;
 
-                                flash = MetadataValueReader.ႤႠႷ(leaf.Data);
+                                flash = MetadataValueReader.ToInt32(leaf.Data);
                                 fired = 0;
                                 return_light = 0;
                                 mode = 0;
@@ -1548,18 +1558,18 @@ namespace CameraRaw
                                 activity = FindLeafInFormat((int)MetadataFormatCiffCameraSettings, 28);
 
                                 if (activity != null)
-                                    fired = MetadataValueReader.ႤႠႷ(activity.Data) > 0 ? 1 : 0;
+                                    fired = MetadataValueReader.ToInt32(activity.Data) > 0 ? 1 : 0;
 
                                 leaf.Data = fired + (return_light << 1) + (mode << 3) + (function << 5) + (red_eye << 6);
                                 return;
                             }
 
                         case ImGearEXIFTagIDs.ColorSpace:
-                            leaf.Data = MetadataValueReader.ႤႠႷ(leaf.Data) == 1 ? 1 : 0xFFFF;
+                            leaf.Data = MetadataValueReader.ToInt32(leaf.Data) == 1 ? 1 : 0xFFFF;
                             return;
 
                         case ImGearEXIFTagIDs.ExposureMode:
-                            switch (MetadataValueReader.ႤႠႷ(leaf.Data))
+                            switch (MetadataValueReader.ToInt32(leaf.Data))
                             {
                                 case 0:
                                 case 1:
@@ -1576,7 +1586,7 @@ namespace CameraRaw
                             return;
 
                         case ImGearEXIFTagIDs.WhiteBalance:
-                            leaf.Data = MetadataValueReader.ႤႠႷ(leaf.Data) == 0 ? 0 : 1;
+                            leaf.Data = MetadataValueReader.ToInt32(leaf.Data) == 0 ? 0 : 1;
                             return;
                     }
 
@@ -1587,7 +1597,7 @@ namespace CameraRaw
 
                 if ((ImGearTIFTagIDs)dstTag != ImGearTIFTagIDs.Orientation) return;
 
-                switch (MetadataValueReader.ႤႠႷ(leaf.Data))
+                switch (MetadataValueReader.ToInt32(leaf.Data))
                 {
                     case 0:
                         Orientation = OrientationTopLeft;
@@ -1666,7 +1676,7 @@ namespace CameraRaw
 
                 if ((kitty == null) || !(kitty.Data is Array)) return;
 
-                short[] t_vals = MetadataValueReader.ႤႠႥ(kitty.Data);
+                short[] t_vals = MetadataValueReader.ToShortArray(kitty.Data);
 
                 if ((t_vals == null) || (t_vals.Length < 4)) return;
 

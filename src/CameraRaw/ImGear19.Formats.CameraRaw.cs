@@ -5,11 +5,6 @@ namespace CameraRaw
     using ImageGear.Formats;
     using ImageGear.Processing;
     using CameraRaw;
-    using ႳႤ;
-    using ႳႭ;
-    using ႳႭႨ;
-    using ႳႭႷ;
-    using ႳႳ;
 
     internal partial class CfaCatalog : FileFilter
     {
@@ -56,7 +51,7 @@ namespace CameraRaw
             int channels = 3;
             // Without a count tag, three channels are assumed. A count of zero passes the check
             // and produces empty matrices.
-            var leaf = colorData.Children.ႷႼ((Enum) ColorMatrixCountTag);
+            var leaf = colorData.Children.GetLeafByTag((Enum) ColorMatrixCountTag);
             if (leaf != null)
             {
                 channels = (int) leaf.Data;
@@ -66,7 +61,7 @@ namespace CameraRaw
                 }
             }
 
-            leaf = colorData.Children.ႷႼ((Enum) ColorMatrix1Tag);
+            leaf = colorData.Children.GetLeafByTag((Enum) ColorMatrix1Tag);
             if (leaf != null)
             {
                 var values = leaf.Data as ImGearRationalInt[];
@@ -90,7 +85,7 @@ namespace CameraRaw
                 }
             }
 
-            leaf = colorData.Children.ႷႼ((Enum) Illuminant1Tag);
+            leaf = colorData.Children.GetLeafByTag((Enum) Illuminant1Tag);
             if (leaf != null)
             {
                 // The tag holds an unsigned short. It is cast to the illuminant enum without
@@ -103,7 +98,7 @@ namespace CameraRaw
                 profile.Illuminant1 = StandardLightA;
             }
 
-            leaf = colorData.Children.ႷႼ((Enum) ColorMatrix2Tag);
+            leaf = colorData.Children.GetLeafByTag((Enum) ColorMatrix2Tag);
             if (leaf != null)
             {
                 var values = leaf.Data as ImGearRationalInt[];
@@ -124,7 +119,7 @@ namespace CameraRaw
                 }
             }
 
-            leaf = colorData.Children.ႷႼ((Enum) Illuminant2Tag);
+            leaf = colorData.Children.GetLeafByTag((Enum) Illuminant2Tag);
             if (leaf != null)
             {
                 ushort illuminant = (ushort) leaf.Data;
@@ -135,7 +130,7 @@ namespace CameraRaw
                 profile.Illuminant2 = DaylightD65;
             }
 
-            leaf = colorData.Children.ႷႼ((Enum) AsShotNeutralTag);
+            leaf = colorData.Children.GetLeafByTag((Enum) AsShotNeutralTag);
             if (leaf != null)
             {
                 var values = leaf.Data as ImGearRationalInt[];
@@ -154,7 +149,7 @@ namespace CameraRaw
             else
             {
                 profile.NeutralColor = new double[channels];
-                ႳႭႷ.ArrayHelper.ႷႨ(profile.NeutralColor, 0.0);
+                ArrayHelper.Fill(profile.NeutralColor, 0.0);
             }
 
             profile.KeepLinear = false;
@@ -197,7 +192,7 @@ namespace CameraRaw
 
         void RegisterParameters()
         {
-            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.TextResolver.GetText(1689761829), (Object) (true)));
+            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.LazyStringTable.GetString(1689761829), (Object) (true)));
             m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.StringPoolTwo.DecodeEntryAlt(1689761828), (Object) (true)));
             m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.LazyStringTableAlt.GetString(1689761829), (Object) (true)));
         }
@@ -215,7 +210,7 @@ namespace CameraRaw
         {
         }
 
-        public override ႳႭႨ.Ⴈ CreateWriter(ImGearRasterPage page, DecodeContext context, ImGearCompressions compression, ImGearSaveOptions saveOptions, Boolean append)
+        public override PageWriter CreateWriter(ImGearRasterPage page, DecodeContext context, ImGearCompressions compression, ImGearSaveOptions saveOptions, Boolean append)
         {
             return null;
         }
@@ -230,7 +225,7 @@ namespace CameraRaw
             public Double[] WhiteBalance;
             public Int32[] BlackLevel;
             public Int32 WhiteLevel = 0;
-            public String Make = StringTables.LazyStringTableAlt.GetString(1689761828), DateTime = App.Decoding.StringDecoder.Decode(1689761828), UniqCameraModel = StringTables.StringPoolTwo.DecodeEntryAlt(1689761831);
+            public String Make = StringTables.LazyStringTableAlt.GetString(1689761828), DateTime = StringTables.StringPoolOne.DecodeEntry(1689761828), UniqCameraModel = StringTables.StringPoolTwo.DecodeEntryAlt(1689761831);
             public ImGearRectangle BlackLevelRect = new ImGearRectangle(0, 0, 0, 0);
             public CfaCatalog.CameraInfo CameraProperty;
             public Boolean ApplyLowLevelProcessing, ApplyColorSpaceConversion, ApplyToneCorrection;
@@ -239,7 +234,7 @@ namespace CameraRaw
                 // The rectangle starts empty, so no black-level area is assumed until the decoder
                 // sets one.
                 BlackLevelRect.Empty();
-                CameraProperty = CfaCatalog.CameraPropertyFactory.ႼႠ();
+                CameraProperty = CfaCatalog.CameraPropertyFactory.CreateUnknown();
             }
 
             /// <summary>
@@ -363,8 +358,8 @@ namespace CameraRaw
                 Double[,] xyzRgb = new Double[,] { { 0.412453, 0.35758, 0.180423 }, { 0.212671, 0.71516, 0.072169 }, { 0.019334, 0.119193, 0.950227 } };
                 // Four rows are allowed, so CountCfaColors must not exceed 4 here.
                 Double[,] camRgb = new Double[4, 3];
-                CfaCatalog.CameraModelRecord model = CfaCatalog.CameraModelInfo.ႼႼ(info.ModelID);
-                CfaCatalog.CameraDataRecord data = CfaCatalog.CameraDataTable.ႤႠႤ(info.ModelID);
+                CfaCatalog.CameraModelRecord model = CfaCatalog.CameraModelInfo.Lookup(info.ModelID);
+                CfaCatalog.CameraDataRecord data = CfaCatalog.CameraDataTable.GetProfileMatrix(info.ModelID);
                 if (model.ModelID != 0)
                 {
                     for (Int32 color = 0; color < CountCfaColors(info); color++)

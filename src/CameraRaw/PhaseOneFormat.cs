@@ -3,6 +3,8 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using StringTables;
 using App.Decoding;
+using ImageGear.Core;
+using ImageGear.Formats;
 
 namespace CameraRaw
 {
@@ -48,7 +50,7 @@ namespace CameraRaw
         /// directly, and anything else is parsed as TIFF. The TIFF route throws if no tree can be
         /// read, and any route that yields no metadata throws INVALID_FORMAT.
         /// </summary>
-        public override FilterContext CreateMetadata(ImageStream stream, int pageIndex, bool readMetadata, DecodeContext context, ImageGear.Formats.IGDetectData detectData, ImageGear.Formats.ImGearLoadOptions loadOptions)
+        public override FilterContext ReadPageInfo(ImageStream stream, int pageIndex, bool readMetadata, DecodeContext context, ImageGear.Formats.IGDetectData detectData, ImageGear.Formats.ImGearLoadOptions loadOptions)
         {
             ImageGear.Core.ImGearMetadataTree Tree = null;
             if (detectData != null && detectData.Metadata != null)
@@ -71,10 +73,10 @@ namespace CameraRaw
                 else
                 {
                     // IIQ data inside a TIFF file
-                    MetadataValueReader Tiff = (MetadataValueReader)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TIF);
-                    Tree = Tiff.ReadMetadata(stream, 0L);
+                    MetadataValueReader Tiff = (MetadataValueReader)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TaggedImageFileFormat);
+                    Tree = Tiff.ReadMetadataTree(stream, 0L);
                     if (Tree == null)
-                        ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.INVALID_FORMAT, StringDecoder.Decode(1689761830));
+                        ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.InvalidFormat, StringTables.StringPoolOne.DecodeEntry(1689761830));
                 }
             }
 
@@ -87,7 +89,7 @@ namespace CameraRaw
             }
 
             if (Metadata == null)
-                ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.INVALID_FORMAT, AltStringDecoder.AltDecode(1689761831));
+                ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.InvalidFormat, StringTables.LazyStringTableAlt.GetString(1689761831));
 
             // The camera properties are copied first, so that Make set next is not overwritten by
             // the catalogue values.
@@ -116,9 +118,9 @@ namespace CameraRaw
         /// TIFF metadata already found during detection is tested directly. Otherwise the same
         /// signature peek decides between plain IIQ and TIFF.
         /// </summary>
-        public override bool IsMatch(ImageStream stream, ref ImageGear.Formats.IGDetectData detectData)
+        public override bool DetectFormat(ImageStream stream, ref ImageGear.Formats.IGDetectData detectData)
         {
-            if (detectData.Metadata != null && detectData.Metadata.Format == ImageGear.Formats.ImGearMetadataFormats.TIF)
+            if (detectData.Metadata != null && detectData.Metadata.Format == ImageGear.Formats.ImGearMetadataFormats.TaggedImageFileFormat)
                 return IsPhaseOneTree((ImageGear.Core.ImGearMetadataTree)detectData.Metadata.Child);
 
             Int64 Position = stream.GetPosition();
@@ -128,15 +130,15 @@ namespace CameraRaw
             if (Signature == 0x49494949 || Signature == 0x4D4D4D4D)
                 return IsPhaseOneStream(stream);
 
-            MetadataValueReader Tiff = (MetadataValueReader)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TIF);
-            if (!((IFormatDetector)Tiff).IsMatch(stream, ref detectData))
+            MetadataValueReader Tiff = (MetadataValueReader)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TaggedImageFileFormat);
+            if (!((IFormatDetector)Tiff).DetectFormat(stream, ref detectData))
                 return false;
 
-            MetadataValueReader.TiffPageInfo Page = (MetadataValueReader.TiffPageInfo)Tiff.CreateMetadata(stream, 0, true, ((IFormatDetector)Tiff).CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
+            MetadataValueReader.TiffPageInfo Page = (MetadataValueReader.TiffPageInfo)Tiff.ReadPageInfo(stream, 0, true, ((IFormatDetector)Tiff).CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
             if (Page.GetMetadata() == null || Page.GetMetadata().Children.Count <= 0)
                 return false;
 
-            ImageGear.Core.ImGearMetadataHead Head = new ImageGear.Core.ImGearMetadataHead(ImageGear.Formats.ImGearMetadataFormats.TIF);
+            ImageGear.Core.ImGearMetadataHead Head = new ImageGear.Core.ImGearMetadataHead(ImageGear.Formats.ImGearMetadataFormats.TaggedImageFileFormat);
             // The parsed TIFF tree is stored in detectData for later use by CreateMetadata, which
             // then avoids parsing it again.
             Head.Child = Page.GetMetadata().Clone();
@@ -185,7 +187,7 @@ namespace CameraRaw
             if (Data == null)
             {
                 metadata = null;
-                return CfaCatalog.CameraPropertyFactory.GetUnknown();
+                return CfaCatalog.CameraPropertyFactory.CreateUnknown();
             }
 
             metadata = new PhaseOneMetadata();
@@ -195,7 +197,7 @@ namespace CameraRaw
             if (metadata.WhiteLevel != 0)
                 metadata.CameraProperty.WhiteLevel = metadata.WhiteLevel;
 
-            metadata.UniqCameraModel = string.Concat(StringPoolOne.DecodeEntry(1689761825), StringDecoder.Decode(1689761825), Info.Model);
+            metadata.UniqCameraModel = string.Concat(StringPoolOne.DecodeEntry(1689761825), StringTables.StringPoolOne.DecodeEntry(1689761825), Info.Model);
             return Info;
         }
 
@@ -295,8 +297,8 @@ namespace CameraRaw
                 // The TIFF header is always parsed from the start of the stream, whatever the
                 // stream's current position.
                 stream.Seek(0L, StreamSeekOrigin.Begin);
-                m_TIFFormat = (FileFilter)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TIF);
-                m_TIFHeader = m_TIFFormat.CreateMetadata(stream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
+                m_TIFFormat = (FileFilter)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TaggedImageFileFormat);
+                m_TIFHeader = m_TIFFormat.ReadPageInfo(stream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
             }
 
             public override ImageGear.Formats.ImGearCompressions GetCompression()
@@ -493,7 +495,7 @@ namespace CameraRaw
                                     stream.Seek(Value, StreamSeekOrigin.Begin);
                                     byte[] Text = stream.ReadBytes((int)(stream.GetLength() - Value));
                                     Make = Encoding.UTF8.GetString(Text, 0, Text.Length);
-                                    Int32 End = Make.IndexOf(StringDecoder.Decode(1689761827));
+                                    Int32 End = Make.IndexOf(StringTables.StringPoolOne.DecodeEntry(1689761827));
                                     if (End != -1)
                                         Make = Make.Substring(0, End);
                                     break;
@@ -544,7 +546,7 @@ namespace CameraRaw
                         case 4128:  Make = StringPoolTwo.DecodeEntryAlt(1689761827);
                                     break;
 
-                        case 5488:  Make = TextResolver.GetText(1689761825);
+                        case 5488:  Make = StringTables.LazyStringTable.GetString(1689761825);
                                     break;
                     }
                 }
@@ -557,7 +559,7 @@ namespace CameraRaw
                 // The sum is taken in Int64, so an offset near Int32.MaxValue plus a length cannot
                 // wrap around and pass the check.
                 if (offset < 0 || length < 0 || offset + length > stream.GetLength())
-                    ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.INVALID_FORMAT, AltStringDecoder.AltDecode(1689761831));
+                    ImageGear.Core.ImGearException.ThrowError(ImageGear.Core.ImGearErrorCodes.InvalidFormat, StringTables.LazyStringTableAlt.GetString(1689761831));
             }
             
             ///////////////////
@@ -576,7 +578,7 @@ namespace CameraRaw
                 // The result always holds the camera-raw tree, and the source tree is added only
                 // when one is given. The black-level subtree is added only when
                 // BuildBlackLevelMetadata returns one.
-                m_Metadata = new ImageGear.Core.ImGearMetadataTree(ImageGear.Formats.ImGearMetadataFormats.CAMERA_RAW, 1300);
+                m_Metadata = new ImageGear.Core.ImGearMetadataTree(ImageGear.Formats.ImGearMetadataFormats.CameraRaw, 1300);
                 m_Metadata.Children.Add(BuildMetadataTree(false));
 
                 if (tree != null)

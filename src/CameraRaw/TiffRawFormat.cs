@@ -33,7 +33,7 @@ namespace CameraRaw
             return table;
         }
 
-        public override FilterContext LoadDocument( ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext context,
+        public override FilterContext ReadPageInfo( ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext context,
             IGDetectData detectData, ImGearLoadOptions options )
         {
             ImGearMetadataTree tree = null;
@@ -46,13 +46,13 @@ namespace CameraRaw
             {
                 // Read image properties using a generic TIF reader
                 MetadataValueReader reader = (MetadataValueReader)ImGearFileFormats.Filters.Get(
-                    ImGearFormats.TIFF );
+                    ImGearFormats.TaggedImageFileFormat );
                 tree = reader.ReadMetadataTree( stream, 0L );
                 // A stream with no readable TIFF structure fails here, before any camera checks
                 // run.
                 if ( tree == null )
                     ImGearException.ThrowError(
-                        ImGearErrorCodes.IG_ERROR_UNSUPPORTED,
+                        ImGearErrorCodes.NotSupported,
                         "Not a valid 3FR file." );
             }
 
@@ -111,7 +111,7 @@ namespace CameraRaw
             String model = (String)leaf.Data;
             leaf = FindLeaf( tree, 262 /* TIFFTAG_PHOTOMETRIC */ );
             if ( leaf == null ) return CameraPropertyFactory.CreateUnknown();
-            int photometric = MetadataValueReader.GetIntValue( leaf.Data );
+            int photometric = MetadataValueReader.ToInt32( leaf.Data );
             // The main IFD must report RGB photometric even though the sensor data is CFA; the CFA
             // check applies to the sub-image.
             if ( photometric != 2 /* TIFF_PHOTOMETRIC_RGB */ )
@@ -123,7 +123,7 @@ namespace CameraRaw
             // GetByTag yields a single sub-image, and every sub-image value below is read from it
             // alone.
             ImGearMetadataTree subImage = tree.Children.GetByTag(
-                ImGearTIFTagIDs.SUBIFDS );
+                ImGearTIFTagIDs.SubIFDs );
             if ( subImage == null ) return CameraPropertyFactory.CreateUnknown();
 
             // Zero stays in place for any tag that is missing, and the final check turns a zero
@@ -132,13 +132,13 @@ namespace CameraRaw
 
             leaf = FindLeaf( subImage, 256 /* TIFFTAG_IMAGEWIDTH */ );
             if ( leaf != null )
-                width = MetadataValueReader.GetIntValue( leaf.Data );
+                width = MetadataValueReader.ToInt32( leaf.Data );
             leaf = FindLeaf( subImage, 257 /* TIFFTAG_IMAGELENGTH */ );
             if ( leaf != null )
-                height = MetadataValueReader.GetIntValue( leaf.Data );
+                height = MetadataValueReader.ToInt32( leaf.Data );
             leaf = FindLeaf( subImage, 262 /* TIFFTAG_PHOTOMETRIC */ );
             if ( leaf != null )
-                subPhotometric = MetadataValueReader.GetIntValue( leaf.Data );
+                subPhotometric = MetadataValueReader.ToInt32( leaf.Data );
             leaf = FindLeaf( subImage, 258 /* TIFFTAG_BITSPERSAMPLE */ );
             // The bits-per-sample value must be an array here, the reverse of samples-per-pixel
             // below, which must be a single value.
@@ -149,11 +149,11 @@ namespace CameraRaw
             {
                 if ( leaf.Data is Array )
                     return CameraPropertyFactory.CreateUnknown();
-                samples = MetadataValueReader.GetIntValue( leaf.Data );
+                samples = MetadataValueReader.ToInt32( leaf.Data );
             }
             leaf = FindLeaf( subImage, 259 /* TIFFTAG_COMPRESSION */ );
             if ( leaf != null )
-                compression = MetadataValueReader.GetIntValue( leaf.Data );
+                compression = MetadataValueReader.ToInt32( leaf.Data );
             leaf = FindLeaf( subImage, 33422 /* TIFFTAG_CFAPATTERN */ );
             // A CFA pattern tag must be present, though its value is not examined.
             if ( leaf == null ) return CameraPropertyFactory.CreateUnknown();
@@ -161,7 +161,7 @@ namespace CameraRaw
             // Scan model database for suitable picture parameters:
 
             CameraPropertyFactory factory = new CameraPropertyFactory( GetCameraTable() );
-            CameraInfo info = factory.Find( model );
+            CameraInfo info = factory.FindByModel( model );
 
             // Only a table model counts, and only if its first sub-image is uncompressed (1), CFA
             // photometric, one sample per pixel and positive in both dimensions; any other value
@@ -193,7 +193,7 @@ namespace CameraRaw
             // Metadata another filter has already read as TIFF is reused, so the stream is not
             // parsed a second time.
             if ( detectData.Metadata != null
-                && detectData.Metadata.Format == ImGearMetadataFormats.TIFF )
+                && detectData.Metadata.Format == ImGearMetadataFormats.TaggedImageFileFormat )
                 return IsSupported( (ImGearMetadataTree)detectData.Metadata.Child, stream );
 
             ImGearMetadataTree tree = ReadMetadata( stream, ref detectData );
@@ -233,17 +233,17 @@ namespace CameraRaw
                 // first whatever earlier reads left behind.
                 stream.Seek( 0L, StreamSeekOrigin.Begin );
                 m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(
-                            ImGearFormats.TIFF );
+                            ImGearFormats.TaggedImageFileFormat );
                 // Pixel decoding and thumbnails are passed to this nested TIFF document, not to
                 // the 3FR header.
-                TifHeader = m_TIFFormat.LoadDocument( stream, 0,
+                TifHeader = m_TIFFormat.ReadPageInfo( stream, 0,
                     true, ( (IFormatDetector)m_TIFFormat ).CreateLoadOptions(),
                     new IGDetectData(), new ImGearLoadOptions() );
             }
 
             public override ImGearCompressions GetCompression()
             {
-                return ImGearCompressions.IG_COMP_UNCOMPRESSED;
+                return ImGearCompressions.NONE;
             }
         }
 
@@ -256,7 +256,7 @@ namespace CameraRaw
             // TIF properties
 
 			public ImGearOrientationModes Orientation =
-				ImGearOrientationModes.OG_ORIENT_NORMAL;
+				ImGearOrientationModes.TOP_LEFT;
 
 			public RawImageInfo() {}
 
@@ -265,10 +265,10 @@ namespace CameraRaw
                 CfaCatalog.ReadTiffTags( this, tree );
 
                 ImGearMetadataLeaf leaf = tree.Children.GetLeafByTag(
-                    ImGearTIFTagIDs.ORIENTATION );
+                    ImGearTIFTagIDs.Orientation );
                 if ( leaf != null )
                     Orientation = (ImGearOrientationModes)
-                        MetadataValueReader.GetIntValue(
+                        MetadataValueReader.ToInt32(
                         leaf.Data );
 
                 leaf = CfaCatalog.FindLeaf( tree, 306 );
@@ -276,27 +276,27 @@ namespace CameraRaw
                     DateTime = (String)leaf.Data;
 
                 ImGearMetadataTree subImage = tree.Children.GetByTag(
-                    ImGearTIFTagIDs.SUBIFDS );
+                    ImGearTIFTagIDs.SubIFDs );
                 // GetCameraInfo has already checked that the sub-image exists, so the lookups
                 // below run on a sub-image that is present.
                 leaf = CfaCatalog.FindLeaf( subImage, 256 );
                 if ( leaf != null )
-                    ImageWidth = SensorWidth = MetadataValueReader.GetIntValue(
+                    ImageWidth = SensorWidth = MetadataValueReader.ToInt32(
                         leaf.Data );
                 leaf = CfaCatalog.FindLeaf( subImage, 257 );
                 if ( leaf != null )
-                    ImageHeight = SensorHeight = MetadataValueReader.GetIntValue(
+                    ImageHeight = SensorHeight = MetadataValueReader.ToInt32(
                         leaf.Data );
                 leaf = CfaCatalog.FindLeaf( subImage, 277 );
                 if ( leaf != null )
-                    SamplePerPixel = MetadataValueReader.GetIntValue(
+                    SamplePerPixel = MetadataValueReader.ToInt32(
                         leaf.Data );
 
                 // Tag 273 may list one offset per strip; GetIntValue gives a single number for the
                 // pixel data offset.
                 leaf = CfaCatalog.FindLeaf( subImage, 273 );
                 if ( leaf != null )
-                    PixelDataOffset = MetadataValueReader.GetIntValue(
+                    PixelDataOffset = MetadataValueReader.ToInt32(
                         leaf.Data );
 
                 // A fixed white balance of 0, 1, 0 is used regardless of what the file contains.
@@ -324,7 +324,7 @@ namespace CameraRaw
 
             public override ImGearCompressions GetCompression()
             {
-                return ImGearCompressions.IG_COMP_UNCOMPRESSED;
+                return ImGearCompressions.NONE;
             }
 		}
     }

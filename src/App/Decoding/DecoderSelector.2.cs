@@ -1,7 +1,4 @@
 using ImageGear.Core;
-using ႳႤႠ;
-using ႳႤႤ;
-using ႳႭႷ;
 
 namespace App.Decoding
 {

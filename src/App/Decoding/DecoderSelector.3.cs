@@ -1,19 +1,12 @@
 namespace App.Decoding
 {
     using CameraRaw;
-    using j;
-    using Ⴓ;
-    using ႳႤ;
-    using ႳႤႠ;
+    using ImageGear.Core;
     using CameraModel = CameraRaw.CfaCatalog.CameraModel;
     using CompressionMode = CameraRaw.CfaCatalog.CompressionMode;
 
     internal sealed partial class DecoderSelector
     {
-        private ImageStream reader;
-        private CfaCatalog.CameraMetadata ifd;
-        public DecodeRoutine Decode;
-
         /// <summary>
         /// Picks the unpack routine for the current file and stores it in Decode. Every branch only
         /// assigns Decode, except the CASIO_QV_4000 branch, which also changes the reader's state.
@@ -174,7 +167,7 @@ namespace App.Decoding
                     // is chosen, and it is the only branch that touches the reader. Its effect
                     // stays after SelectDecoder returns. A later change that moves or drops it
                     // alters what the chosen routine reads.
-                    reader.ႰႣ(ByteOrder.BigEndian);
+                    reader.SetByteOrder(ByteOrder.BigEndian);
                     Decode = new DecodeRoutine(ႤႤႰ);
                     return;
                 case CameraModel.SONY_DSC_F828:
@@ -326,7 +319,7 @@ namespace App.Decoding
                     KodakDcsFormat.RawPageInfo rawPage = (KodakDcsFormat.RawPageInfo)GetSensorSettings();
                     if (rawPage.Compression == CompressionMode.UNCOMPRESSED)
                     {
-                        if (rawPage.IsLittleEndian())
+                        if (rawPage.IsLittleEndian)
                         {
                             Decode = new DecodeRoutine(ႤႤႳ);
                             return;

@@ -24,7 +24,7 @@ namespace App.Decoding {
 					{
 						ImGearArrayRef raster = ((ImGearDIB)dib).GetRaster(line);
 						short[] content = (short[])raster.Content;
-						source.ႤႠ((long)header.StripOffsets[line], StreamSeekOrigin.Begin);
+						source.Seek((long)header.StripOffsets[line], StreamSeekOrigin.Begin);
 						ReadBits(-1);
 						predictors[0] = predictors[1] = 0;
 
@@ -99,7 +99,7 @@ namespace App.Decoding {
 					}
 					if (bitCount < count)
 					{
-						bitBuffer = bitBuffer << 32 | (uint)source.ႳႼ();
+						bitBuffer = bitBuffer << 32 | (uint)source.ReadInt32();
 						bitCount += 32;
 					}
 					uint result = (uint)(bitBuffer << 64 - bitCount >> 64 - count);
@@ -131,15 +131,15 @@ namespace App.Decoding {
 				public void DecodeImage()
 				{
 					FileFilter filter = (FileFilter)ImGearFileFormats.Filters.Get(JpegFilterFormat);
-					source.ႤႠ((long)header.PixelDataOffset, StreamSeekOrigin.Begin);
-					CameraMetadataTypes.JpegContext context = (CameraMetadataTypes.JpegContext)filter.Ⴍ(source, 0, false, ((IFormatDetector)filter).ႤႤ());
+					source.Seek((long)header.PixelDataOffset, StreamSeekOrigin.Begin);
+					CameraMetadataTypes.JpegContext context = (CameraMetadataTypes.JpegContext)filter.CreateReader(source, 0, false, ((IFormatDetector)filter).CreateLoadOptions());
 					int maxLength;
 					ushort[] table = this.BuildHuffmanTable(context, out maxLength);
 
 					int[] predictors = new int[2];
 					int[] lengths = new int[2];
 
-					source.ႰႣ(ByteOrder.LittleEndian);
+					source.SetByteOrder(ByteOrder.LittleEndian);
 					int line = -header.MarginTop;
 
 					while (line < header.ImageHeight)
@@ -189,7 +189,7 @@ namespace App.Decoding {
 					}
 					if (this.bitCount < count)
 					{
-						bitBuffer = bitBuffer << 32 | (uint)source.ႳႼ();
+						bitBuffer = bitBuffer << 32 | (uint)source.ReadInt32();
 						bitCount += 32;
 					}
 					uint value = (uint)(bitBuffer << 64 - bitCount >> 64 - count);
@@ -265,9 +265,9 @@ namespace App.Decoding {
 					top=left=0;
 					height=header.SensorHeight;
 					width=header.SensorWidth;
-					target=ImGearDIB.ႥႰ(width,height, new ImGearColorSpace((ImGearColorSpaceIDs)2), new int[]{16}, true);
+					target=new DibBuffer(width,height, new ImGearColorSpace((ImGearColorSpaceIDs)2), new int[]{16}, true);
 					}
-					else target=ImGearDIB.ႥႰ(width,height, ((ImGearDIB)dib).ColorSpace, ((ImGearDIB)dib).ChannelDepths, true);
+					else target=new DibBuffer(width,height, ((ImGearDIB)dib).ColorSpace, ((ImGearDIB)dib).ChannelDepths, true);
 
 					int strip = 0;
 					short[] row = new short[header.SensorWidth];
@@ -276,8 +276,8 @@ namespace App.Decoding {
 						for (int line=0; line<header.SensorHeight; line++)
 						{
 							if (line % header.TileLength==0)
-							source.ႤႠ((long)header.StripOffsets[strip++], StreamSeekOrigin.Begin);
-							source.ႨႨ(row, 0, row.Length);
+							source.Seek((long)header.StripOffsets[strip++], StreamSeekOrigin.Begin);
+							source.ReadInt16Array(row, 0, row.Length);
 							if (line >= top && line < height + top)
 							{
 								ImGearArrayRef raster=target.GetRaster(line - top);
@@ -289,7 +289,7 @@ namespace App.Decoding {
 							}
 						}
 					}
-					((ImGearPage)page).ႷႣ(target);
+					((ImGearPage)page).ReplaceDIB(target);
 				}
 			}
 			private partial class OffsetHandlers

@@ -28,13 +28,33 @@ namespace App.Decoding
             /// </summary>
             private RowWriter rowWriter;
 
+            public CompressedRowDecoder(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            {
+                stream = self;
+                reader = ret;
+                decoderInfo = (SonyRawFormat.SonyRawPage)rwinfo;
+                if (decoderInfo.BitsPerSample == 12)
+                {
+                    bufferLength = decoderInfo.SensorWidth * 3 / 2;
+                    rowWriter = new RowWriter(UnpackTwelveBitRow);
+                }
+                else
+                {
+                    bufferLength = decoderInfo.SensorWidth;
+                    rowWriter = new RowWriter(DecodeCompressedRow);
+                    BuildDecodeTable();
+                }
+                // The last block's 16-bit read reaches one byte past the row.
+                buffer = new byte[bufferLength + 1];
+            }
+
             public void DecodeAllRows(ImGearRasterPage imgRaster)
             {
                 int row = 0;
       	        ImGearArrayRef c;
                 short[] newScan = null;
 
-                stream.Seek(decoderInfo.PixelDataOffset, StreamSeekOrigin.From);
+                stream.Seek(decoderInfo.PixelDataOffset, StreamSeekOrigin.Begin);
 
                 while (row < decoderInfo.SensorHeight)
                 {

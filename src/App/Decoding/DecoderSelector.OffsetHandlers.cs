@@ -166,7 +166,7 @@ namespace App.Decoding
                 {
                     source.Seek(header.PixelDataOffset 
                         - orgSize * ((-header.ImageWidth * header.ImageHeight * 3/4) & ~0x7ff),
-                        StreamSeekOrigin.From);
+                        StreamSeekOrigin.Begin);
 
                     break;
                 }
@@ -178,7 +178,7 @@ namespace App.Decoding
       	        
                 sensorMarginFromBottomEdge = header.SensorWidth - (header.ImageWidth + header.MarginLeft) * 3/2;
       	        if (sensorMarginFromBottomEdge > 0)
-                    source.Seek(sensorMarginFromBottomEdge, StreamSeekOrigin.FromCurrent);
+                    source.Seek(sensorMarginFromBottomEdge, StreamSeekOrigin.Current);
             }
 
             private int ComputePackedRowBytes
@@ -201,7 +201,7 @@ namespace App.Decoding
             public void ReadRasterRows()
             {
                 int i = 0;
-                source.Seek(header.PixelDataOffset, StreamSeekOrigin.From);
+                source.Seek(header.PixelDataOffset, StreamSeekOrigin.Begin);
       	        
                 int bufferSize = ComputeBufferSize();
       	        
@@ -293,7 +293,7 @@ namespace App.Decoding
 
             public void ConvertRows()
             {
-                stream.Seek(metadata.SensorWidth * metadata.MarginTop, StreamSeekOrigin.From);
+                stream.Seek(metadata.SensorWidth * metadata.MarginTop, StreamSeekOrigin.Begin);
       	        
                 Byte[] data = new Byte[metadata.SensorWidth];
       	        short[] curve = new short[256];

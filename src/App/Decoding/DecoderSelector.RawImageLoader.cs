@@ -33,11 +33,11 @@ namespace App.Decoding
             /// </summary>
             public void LoadRawPixels()
             {
-                this.stream.Seek(this.metadata.PixelDataOffset, StreamSeekOrigin.From);
+                this.stream.Seek(this.metadata.PixelDataOffset, StreamSeekOrigin.Begin);
                 if (this.metadata.CameraProperty.ModelID == CameraModel.FUJI_FINEPIX_S200EXR) 
                     this.stream.SetByteOrder(ByteOrder.LittleEndian);
 
-                this.stream.ReadShorts(((short[])((ImGearDIB)this.destination).GetRaster(0).Content), 0,
+                this.stream.ReadInt16Array(((short[])((ImGearDIB)this.destination).GetRaster(0).Content), 0,
                     this.metadata.SensorWidth * this.metadata.SensorHeight);
             }
         }
@@ -58,8 +58,8 @@ namespace App.Decoding
             public void ReadCroppedRows()
             {                
                 /*  Before read run this method, reset these index to head.                     --------------*/
-                stream.Seek(metadata.PixelDataOffset, StreamSeekOrigin.From);
-                stream.Seek(2 * (metadata.MarginTop * metadata.SensorWidth + metadata.MarginLeft), StreamSeekOrigin.FromCurrent);
+                stream.Seek(metadata.PixelDataOffset, StreamSeekOrigin.Begin);
+                stream.Seek(2 * (metadata.MarginTop * metadata.SensorWidth + metadata.MarginLeft), StreamSeekOrigin.Current);
 
                 try
                 {
@@ -68,8 +68,8 @@ namespace App.Decoding
                         ImGearArrayRef c = ((ImGearDIB)source).GetRaster(i);
                         Int16[] sc = (Int16[])c.Content;
 
-                        stream.ReadShorts(sc, c.Offset, metadata.ImageWidth);
-                        stream.Seek((metadata.SensorWidth - metadata.ImageWidth) * 2, StreamSeekOrigin.FromCurrent);
+                        stream.ReadInt16Array(sc, c.Offset, metadata.ImageWidth);
+                        stream.Seek((metadata.SensorWidth - metadata.ImageWidth) * 2, StreamSeekOrigin.Current);
                     }
                 }
                 catch (IOException)
@@ -110,7 +110,7 @@ namespace App.Decoding
                 int outIndex = 0;
                 ushort[] rawValues = new ushort[6];
 
-                stream.Seek(rawInfo.PixelDataOffset, StreamSeekOrigin.From);
+                stream.Seek(rawInfo.PixelDataOffset, StreamSeekOrigin.Begin);
 
                 try
                 {
@@ -147,7 +147,7 @@ namespace App.Decoding
                                 }
 
                                 if (rawBlock != 0)
-                                    stream.Seek(position, StreamSeekOrigin.From);
+                                    stream.Seek(position, StreamSeekOrigin.Begin);
                             }
 
                             if (rawBlock != 0)

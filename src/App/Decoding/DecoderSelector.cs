@@ -3,12 +3,6 @@ using CameraRaw;
 using ImageGear.Core;
 using ImageGear.Formats;
 using StringTables;
-using ႳႤ;
-using ႳႤႠ;
-using ႳႤႤ;
-using ႳႭ;
-using ႳႳ;
-using ႳႳႠ;
 
 namespace App.Decoding
 {
@@ -138,7 +132,7 @@ namespace App.Decoding
 			CanonRawFormat.SliceDescriptor slices = ((CanonRawFormat.CanonRawPage)this.GetSensorSettings()).SliceDesc;
 			if (slices == null)
 			{
-				ImGearException.ThrowError((ImGearErrorCodes)10, StringDecoder.Decode(1689761895));
+				ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.StringPoolOne.DecodeEntry(1689761895));
 			}
 			int sourceStart = 0;
 			int column = 0;
@@ -149,7 +143,7 @@ namespace App.Decoding
 				int width = (slice < slices.FirstSlicesCount) ? slices.FirstSlicesWidth : slices.LastSliceWidth;
 				if (width <= 0 || (long)column + width > this.GetSensorSettings().SensorWidth || (long)sourceStart + (long)width * this.GetSensorSettings().SensorHeight > source.Length)
 				{
-					ImGearException.ThrowError((ImGearErrorCodes)10, StringDecoder.Decode(1689761895));
+					ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.StringPoolOne.DecodeEntry(1689761895));
 				}
 				int sourceIndex = sourceStart;
 				int row = 0;
@@ -175,12 +169,12 @@ namespace App.Decoding
 			CanonRawFormat.SliceDescriptor slices = canonPage.SliceDesc;
 			if (slices == null)
 			{
-				ImGearException.ThrowError((ImGearErrorCodes)10, TextResolver.GetText(1689761892));
+				ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.LazyStringTable.GetString(1689761892));
 			}
 			int column = 0;
 			int sliceCount = slices.FirstSlicesCount + 1;
 			int sourceColumn = 0;
-			int sourceRowSize = (sourcePage.DIB as DibBuffer).GetRowSize();
+			int sourceRowSize = (sourcePage.DIB as DibBuffer).GetRasterLength();
 			int sourceRow = 0;
 			int slice = 0;
 			while (slice < sliceCount)
@@ -189,13 +183,13 @@ namespace App.Decoding
 				int samplesPerBlock = canonPage.SRawHSampling * canonPage.SRawVSampling + 2;
 				if (canonPage.SRawVSampling <= 0 || samplesPerBlock <= 0)
 				{
-					ImGearException.ThrowError((ImGearErrorCodes)10, TextResolver.GetText(1689761892));
+					ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.LazyStringTable.GetString(1689761892));
 				}
 				width = width * 2 / samplesPerBlock;
 				int count = width * ((ImGearDIB)this.GetDib()).ChannelCount;
 				if (count <= 0 || (long)column + count > (long)((ImGearDIB)this.GetDib()).Width * ((ImGearDIB)this.GetDib()).ChannelCount || (long)sourceColumn + count > sourceRowSize)
 				{
-					ImGearException.ThrowError((ImGearErrorCodes)10, TextResolver.GetText(1689761892));
+					ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.LazyStringTable.GetString(1689761892));
 				}
 				int row = 0;
 				while (row < this.GetSensorSettings().SensorHeight)
@@ -388,7 +382,7 @@ namespace App.Decoding
 			{
 				ImGearArrayRef raster = ((ImGearDIB)this.GetDib()).GetRaster(i);
 				short[] row = (short[])raster.Content;
-				this.GetStream().ReadShorts(row, raster.Offset, this.GetSensorSettings().SensorWidth);
+				this.GetStream().ReadInt16Array(row, raster.Offset, this.GetSensorSettings().SensorWidth);
 			}
 		}
 	}

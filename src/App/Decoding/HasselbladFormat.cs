@@ -4,11 +4,6 @@ using System.Text;
 using ImageGear.Formats;
 using ImageGear.Core;
 using CameraRaw;
-using ႳႤ;
-using ႳႤႤ;
-using ႳႭ;
-using ႳႳ;
-using ႥႤ;
 using StringTables;
 
 namespace App.Decoding
@@ -38,7 +33,7 @@ namespace App.Decoding
 		{
 			new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761823),StringPoolOne.DecodeEntry(1689761827),CameraModel.HASSELBLAD_CFV,0,CfaLayout.RGGB_2x2,0,0,0,0,0,0,0,0,32767,-0.25),
       new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761822),StringPoolOne.DecodeEntry(1689761827),CameraModel.HASSELBLAD_H3D,0,CfaLayout.GRBG_2x2,5444,7248,0,0,4,7,0,0,32000,-0.25),
-      new CameraInfo(TextResolver.GetText(1689761894),LazyStringTableAlt.GetString(1689761828),CameraModel.HASSELBLAD_H4D,0,CfaLayout.GRBG_2x2,5502,7328,0,0,4,41,0,0,32000,-0.25),
+      new CameraInfo(StringTables.LazyStringTable.GetString(1689761894),LazyStringTableAlt.GetString(1689761828),CameraModel.HASSELBLAD_H4D,0,CfaLayout.GRBG_2x2,5502,7328,0,0,4,41,0,0,32000,-0.25),
 		};
 		public HasselbladFormat()
 		{
@@ -53,7 +48,7 @@ namespace App.Decoding
 			m_DefaultExtension = LazyStringTableAlt.GetString(1689761891);
 		}
 
-		public override FilterContext ReadImage(ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext context, IGDetectData detectData, ImGearLoadOptions loadOptions)
+		public override FilterContext ReadPageInfo(ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext context, IGDetectData detectData, ImGearLoadOptions loadOptions)
 		{
 			ImGearMetadataTree tree = null;
 			if (detectData != null && detectData.Metadata != null)
@@ -63,11 +58,11 @@ namespace App.Decoding
 			if (tree == null)
 			{
 				MetadataValueReader tiffFormat = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
-				tree = tiffFormat.ႷႷ(stream, 0L);
+				tree = tiffFormat.ReadMetadataTree(stream, 0L);
 			}
 			if (tree == null)
 			{
-				ImGearException.ThrowError(ReadErrorCode, StringDecoder.Decode(1689761830));
+				ImGearException.ThrowError(ReadErrorCode, StringTables.StringPoolOne.DecodeEntry(1689761830));
 			}
 			RawImageInfo result = new RawImageInfo(stream);
 			// Must run before ParseMetadata: it may swap the tree for the embedded one, and
@@ -96,7 +91,7 @@ namespace App.Decoding
 			result.ApplyToneCorrection = ((CfaCatalog.ProcessingOptions)context).ApplyToneCorrection;
 			return result;
 		}
-		public override bool Detect(ImageStream stream, ref IGDetectData detectData)
+		public override bool DetectFormat(ImageStream stream, ref IGDetectData detectData)
 		{
 			// A tree cached by an earlier Detect call in this format is reused instead of parsing
 			// the TIFF again.
@@ -108,10 +103,10 @@ namespace App.Decoding
 				 }
 			}
 			MetadataValueReader format = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
-			if (((IFormatDetector)format).Detect(stream, ref detectData))
+			if (((IFormatDetector)format).DetectFormat(stream, ref detectData))
 			{
-				MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)((FileFilter)format).ReadImage(stream, 0, true, ((IFormatDetector)format).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-				ImGearMetadataTree pageTree = ((FilterContext)page).ႳႥ();
+				MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)((FileFilter)format).ReadPageInfo(stream, 0, true, ((IFormatDetector)format).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				ImGearMetadataTree pageTree = ((FilterContext)page).GetMetadata();
 				if (pageTree != null && pageTree.Children.Count > 0)
 				{
 					ImGearMetadataHead meta = new ImGearMetadataHead(HasselbladMetadataFormat);
@@ -156,10 +151,10 @@ namespace App.Decoding
 			if (leaf != null && leaf.Data is byte[])
 			{
 				MetadataValueReader format = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
-				using(ImageStream buf = ImageStream.ႰႥ(leaf.Data as byte[]))
+				using(ImageStream buf = ImageStream.FromBytes(leaf.Data as byte[]))
 				{
-					MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)((FileFilter)format).ReadImage(buf, 0, true, ((IFormatDetector)format).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-					ImGearMetadataTree pageTree = ((FilterContext)page).ႳႥ();
+					MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)((FileFilter)format).ReadPageInfo(buf, 0, true, ((IFormatDetector)format).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+					ImGearMetadataTree pageTree = ((FilterContext)page).GetMetadata();
 					// An embedded block that parses to an empty tree leaves the outer tree in use.
 					if (pageTree != null && pageTree.Children.Count > 0)
 					{
@@ -180,15 +175,15 @@ namespace App.Decoding
 			// yields the unknown entry, which Detect treats as unsupported.
 			if (!model.StartsWith(StringPoolOne.DecodeEntry(1689761905)))
 			{
-				return CameraPropertyFactory.ႼႠ();
+				return CameraPropertyFactory.CreateUnknown();
 			}
 			// The prefix plus one separator character is cut off only when the model is longer
 			// than that, so a bare prefix is looked up unchanged.
-			if (model.Length > TextResolver.GetText(1689761895).Length + 1)
+			if (model.Length > StringTables.LazyStringTable.GetString(1689761895).Length + 1)
 			{
-				model = model.Remove(0, StringDecoder.Decode(1689761894).Length + 1);
+				model = model.Remove(0, StringTables.StringPoolOne.DecodeEntry(1689761894).Length + 1);
 			}
-			return factory.ႼႼ(model);
+			return factory.FindByModel(model);
 		}
 		public override ImGearRasterPage CreateSensorPage(FilterContext context)
 		{
@@ -207,9 +202,9 @@ namespace App.Decoding
 			{
 				// The in-memory buffer is decoded in place of the file stream; the stream value is
 				// copied onto it first so the base decoder sees the same setting on both.
-				using (ImageStream buf = ImageStream.ႰႥ(m_HssHeader.PixelData))
+				using (ImageStream buf = ImageStream.FromBytes(m_HssHeader.PixelData))
 				{
-					buf.ႰႣ(stream.ႳႣ());
+					buf.SetByteOrder(stream.GetByteOrder());
 					base.DecodePage(page, buf, context);
 				}
 			}
@@ -241,16 +236,13 @@ namespace App.Decoding
 			/// </summary>
 			public TiffPage(ImageStream stream)
 			{
-				stream.ႤႠ(0L, StreamSeekOrigin.Begin);
+				stream.Seek(0L, StreamSeekOrigin.Begin);
 				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(TiffFormatId);
-				m_TIFHeader = m_TIFFormat.ReadImage(stream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				m_TIFHeader = m_TIFFormat.ReadPageInfo(stream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 			}
-      public override ImGearCompressions Compression
+      public override ImGearCompressions GetCompression()
 			{
-				get
-				{
-					return m_TIFHeader.Compression;
-				}
+					return m_TIFHeader.GetCompression();
 			}
 		}
 		internal class RawImageInfo : CfaCatalog.CameraMetadata
@@ -262,12 +254,9 @@ namespace App.Decoding
 			{
 			}
 
-      public override ImGearCompressions Compression
+      public override ImGearCompressions GetCompression()
 			{
-				get
-				{
 					return RawDataCompression;
-				}
 			}
 
 			public void ParseMetadata(ImGearMetadataTree tree)
@@ -275,36 +264,36 @@ namespace App.Decoding
 				// Top-level tags are read first; the SubIFD values below override width, height,
 				// depth, samples and offset when present, since the raw data is described there.
 				CfaCatalog.ReadTiffTags(this, tree);
-				ImGearMetadataTree subTree = tree.Children.ႰႳ(SubIfdsTag);
+				ImGearMetadataTree subTree = tree.Children.GetByTag(SubIfdsTag);
 				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(subTree, 256);
 				if (leaf != null)
 				{
-					SensorWidth = MetadataValueReader.ႤႠႷ(leaf.Data);
+					SensorWidth = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(subTree, 257);
 				if (leaf != null)
 				{
-					SensorHeight = MetadataValueReader.ႤႠႷ(leaf.Data);
+					SensorHeight = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(subTree, 258);
 				if (leaf != null)
 				{
-					BitsPerSample = MetadataValueReader.ႤႠႷ(leaf.Data);
+					BitsPerSample = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(subTree, 277);
 				if (leaf != null)
 				{
-					SamplePerPixel = MetadataValueReader.ႤႠႷ(leaf.Data);
+					SamplePerPixel = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(subTree, 273);
 				if (leaf != null)
 				{
-					PixelDataOffset = MetadataValueReader.ႤႠႷ(leaf.Data);
+					PixelDataOffset = MetadataValueReader.ToInt32(leaf.Data);
 				}
-				leaf = tree.Children.ႷႼ(OrientationTag) as ImGearMetadataLeaf;
+				leaf = tree.Children.GetLeafByTag(OrientationTag) as ImGearMetadataLeaf;
 				if (leaf != null)
 				{
-					Orientation = (ImGearOrientationModes)MetadataValueReader.ႤႠႷ(leaf.Data);
+					Orientation = (ImGearOrientationModes)MetadataValueReader.ToInt32(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(tree, 50728);
 				ImGearRationalInt[] rationals;
@@ -324,7 +313,7 @@ namespace App.Decoding
 				{
 					WhiteBalance = new double[3] { 1.0, 1.0, 1.0 };
 				}
-				UniqCameraModel = StringPoolOne.DecodeEntry(1689761905) + StringDecoder.Decode(1689761825) + CameraProperty.Model;
+				UniqCameraModel = StringPoolOne.DecodeEntry(1689761905) + StringTables.StringPoolOne.DecodeEntry(1689761825) + CameraProperty.Model;
 			}
 
 			public void BuildMetadata(ImGearMetadataTree tree)

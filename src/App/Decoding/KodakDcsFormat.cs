@@ -28,15 +28,15 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 	private CfaCatalog.CameraInfo[] BuildCameraTable ()
 	{
 		CfaCatalog.CameraInfo[]  cameras = new CfaCatalog.CameraInfo[]  {
-            new CfaCatalog.CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761909), StringDecoder.Decode(1689761828), CfaCatalog.CameraModel.KODAK_P850,          12, CfaCatalog.CfaLayout.BGGR_2x2, 1950, 2608, 1950, 2608, 0, 0, 0, 76456, 0,    -0.5),
-            new CfaCatalog.CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761908), StringDecoder.Decode(1689761828), CfaCatalog.CameraModel.KODAK_P850,          12, CfaCatalog.CfaLayout.BGGR_2x2, 2454, 3280, 2454, 3280, 0, 0, 0, 0,     0,    -1.0),
-            new CfaCatalog.CameraInfo(StringTables.TextResolver.GetText(1689761816), StringTables.LazyStringTableAlt.GetString(1689761828), CfaCatalog.CameraModel.KODAK_DCS760C,      12, CfaCatalog.CfaLayout.GRBG_2x2, 2016, 3040, 2016, 3040, 0, 0, 0, 0,     4095, 0.82),
-            new CfaCatalog.CameraInfo(StringTables.TextResolver.GetText(1689761819), StringTables.LazyStringTableAlt.GetString(1689761828), CfaCatalog.CameraModel.KODAK_DCS760M,      12, CfaCatalog.CfaLayout.GRBG_2x2, 2016, 3040, 2016, 3040, 0, 0, 0, 0,     3500, 0.82),
-            new CfaCatalog.CameraInfo(StringTables.TextResolver.GetText(1689761818), StringTables.LazyStringTableAlt.GetString(1689761828), CfaCatalog.CameraModel.KODAK_DCS720X,      12, CfaCatalog.CfaLayout.GRBG_2x2, 1168, 1728, 1168, 1728, 0, 0, 0, 0,     0,    0.75),
-            new CfaCatalog.CameraInfo(StringTables.AltStringDecoder.AltDecode(1689761811), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_14n,  12, CfaCatalog.CfaLayout.GRBG_2x2, 3012, 4516, 3012, 4516, 0, 0, 0, 0,     3700, 0.25),
-            new CfaCatalog.CameraInfo(StringTables.AltStringDecoder.AltDecode(1689761810), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_14nx, 12, CfaCatalog.CfaLayout.GRBG_2x2, 2012, 3016, 2012, 3016, 0, 0, 0, 0,     3700, 0.25),
-            new CfaCatalog.CameraInfo(StringTables.AltStringDecoder.AltDecode(1689761821), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_SLRn, 12, CfaCatalog.CfaLayout.GRBG_2x2, 3012, 4516, 3012, 4516, 0, 0, 0, 0,     3700, 0.25),
-            new CfaCatalog.CameraInfo(StringTables.AltStringDecoder.AltDecode(1689761820), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_SLRc, 12, CfaCatalog.CfaLayout.GRBG_2x2, 3012, 4516, 3012, 4516, 0, 0, 0, 0,     3700, 0.25),
+            new CfaCatalog.CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761909), StringTables.StringPoolOne.DecodeEntry(1689761828), CfaCatalog.CameraModel.KODAK_P850,          12, CfaCatalog.CfaLayout.BGGR_2x2, 1950, 2608, 1950, 2608, 0, 0, 0, 76456, 0,    -0.5),
+            new CfaCatalog.CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761908), StringTables.StringPoolOne.DecodeEntry(1689761828), CfaCatalog.CameraModel.KODAK_P850,          12, CfaCatalog.CfaLayout.BGGR_2x2, 2454, 3280, 2454, 3280, 0, 0, 0, 0,     0,    -1.0),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTable.GetString(1689761816), StringTables.LazyStringTableAlt.GetString(1689761828), CfaCatalog.CameraModel.KODAK_DCS760C,      12, CfaCatalog.CfaLayout.GRBG_2x2, 2016, 3040, 2016, 3040, 0, 0, 0, 0,     4095, 0.82),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTable.GetString(1689761819), StringTables.LazyStringTableAlt.GetString(1689761828), CfaCatalog.CameraModel.KODAK_DCS760M,      12, CfaCatalog.CfaLayout.GRBG_2x2, 2016, 3040, 2016, 3040, 0, 0, 0, 0,     3500, 0.82),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTable.GetString(1689761818), StringTables.LazyStringTableAlt.GetString(1689761828), CfaCatalog.CameraModel.KODAK_DCS720X,      12, CfaCatalog.CfaLayout.GRBG_2x2, 1168, 1728, 1168, 1728, 0, 0, 0, 0,     0,    0.75),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761811), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_14n,  12, CfaCatalog.CfaLayout.GRBG_2x2, 3012, 4516, 3012, 4516, 0, 0, 0, 0,     3700, 0.25),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761810), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_14nx, 12, CfaCatalog.CfaLayout.GRBG_2x2, 2012, 3016, 2012, 3016, 0, 0, 0, 0,     3700, 0.25),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761821), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_SLRn, 12, CfaCatalog.CfaLayout.GRBG_2x2, 3012, 4516, 3012, 4516, 0, 0, 0, 0,     3700, 0.25),
+            new CfaCatalog.CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761820), StringTables.LazyStringTable.GetString(1689761831), CfaCatalog.CameraModel.KODAK_DCS_Pro_SLRc, 12, CfaCatalog.CfaLayout.GRBG_2x2, 3012, 4516, 3012, 4516, 0, 0, 0, 0,     3700, 0.25),
         };
 
 		return cameras;
@@ -111,7 +111,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 				make = (string)leaf.Data;
 			if (make.IndexOf (StringTables.LazyStringTable.GetString(1689761892)) < 0 &&
 				make.IndexOf (StringTables.LazyStringTable.GetString(1689761895)) < 0)
-				return CfaCatalog.CameraPropertyFactory.Unknown ();            // no entry found (UNKNOWN camera)
+				return CfaCatalog.CameraPropertyFactory.CreateUnknown();            // no entry found (UNKNOWN camera)
 
 			// Model
 			leaf = FindLeaf (ifdHeader, 272);
@@ -120,26 +120,26 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 
 			rawIfd = FindLastSubIfd (ifdHeader);
 			if (rawIfd == null)
-				return CfaCatalog.CameraPropertyFactory.Unknown ();
+				return CfaCatalog.CameraPropertyFactory.CreateUnknown();
 
 			leaf = FindLeaf (rawIfd, 262);
 			if (leaf != null)
-				MetadataValueReader.ToInt (leaf.Data);
+				MetadataValueReader.ToInt32 (leaf.Data);
 			leaf = FindLeaf (rawIfd, 258);
 			if (leaf != null)
-				MetadataValueReader.ToInt (leaf.Data);
+				MetadataValueReader.ToInt32 (leaf.Data);
 			leaf = FindLeaf (rawIfd, 277);
 			if (leaf != null)
-				MetadataValueReader.ToInt (leaf.Data);
+				MetadataValueReader.ToInt32 (leaf.Data);
 
-			model = model.Replace (StringDecoder.Decode(1689761892), StringTables.TextResolver.GetText(1689761831));
-			camera = factory.FindCamera (model);
+			model = model.Replace (StringTables.StringPoolOne.DecodeEntry(1689761892), StringTables.LazyStringTable.GetString(1689761831));
+			camera = factory.FindByModel(model);
 			camera.UniqName = make + model;
 			camera.UniqName = camera.UniqName.Replace (StringTables.LazyStringTable.GetString(1689761894), StringTables.StringPoolTwo.DecodeEntryAlt(1689761803));
 			return camera;
 		}
 
-		public override FilterContext CreatePageInfo (
+		public override FilterContext ReadPageInfo (
 			ImageStream          stream,
 			int                  pageNumber,
 			bool                 loadMetadata,
@@ -255,6 +255,16 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 			public ImageStream Stream;
             private int m_ByteOrder;
 
+			public RawPageInfo (ImageStream stream)
+			{
+				Stream = stream;
+				m_ByteOrder = stream.GetByteOrder () == ByteOrder.LittleEndian ? 1 : 0;
+				// The identity curve: a file without a tone curve decodes to its own values.
+				Curve = new short[4096];
+				for (int i = 0; i < Curve.Length; i++)
+					Curve[i] = (short)i;
+			}
+
 			public void ReadDirectory (ImGearMetadataTree ifdRoot)
 			{
 				int kodakIfdOffset;
@@ -280,8 +290,8 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 					kodakIfdOffset = (int)leaf.Data;
 					kodakTable = new MetadataValueReader.TiffEntryTable ();
 					Stream.Seek ((long)kodakIfdOffset, StreamSeekOrigin.Begin);
-					kodakTable.Read (Stream);
-					kodakIfd = kodakTable.ReadTree (Stream);
+					kodakTable.ReadEntries (Stream);
+					kodakIfd = kodakTable.BuildTree (Stream);
 					curveLeaf = CfaCatalog.FindLeaf (kodakIfd, 2317);
 					if (curveLeaf != null && curveLeaf.Data is short[] && ((short[])curveLeaf.Data).Length > 0)
 					{
@@ -302,7 +312,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 					// Compression
 					leaf = CfaCatalog.FindLeaf (rawIfd, 259);
 					if (leaf != null)
-						Compression = (CfaCatalog.CompressionMode)MetadataValueReader.ToInt (leaf.Data);
+						Compression = (CfaCatalog.CompressionMode)MetadataValueReader.ToInt32 (leaf.Data);
 
 					// Make
 					leaf = CfaCatalog.FindLeaf (ifdRoot, 271);
@@ -320,11 +330,11 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 						// ImageHeight
 						leaf = CfaCatalog.FindLeaf (imageIfd, 257);
 						if (leaf != null)
-							SensorHeight = MetadataValueReader.ToInt (leaf.Data);
+							SensorHeight = MetadataValueReader.ToInt32 (leaf.Data);
 						// ImageWidth
 						leaf = CfaCatalog.FindLeaf (imageIfd, 256);
 						if (leaf != null)
-							SensorWidth = MetadataValueReader.ToInt (leaf.Data);
+							SensorWidth = MetadataValueReader.ToInt32 (leaf.Data);
 						ImageWidth = SensorWidth;
 						ImageHeight = SensorHeight;
 
@@ -357,7 +367,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 				// white balance of the DCS760C
 				Stream.Seek (12L, StreamSeekOrigin.Begin);
 				entryTable = new MetadataValueReader.TiffEntryTable (0);
-				entryTable.Read (Stream);
+				entryTable.ReadEntries (Stream);
 				entryIndex = 0;
 				while (entryIndex < entryTable.Entries.GetLength (0))
 				{
@@ -402,10 +412,8 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 					m_Metadata.Children.Add (blackLevelNode);
 			}
 
-			public override ImGearCompressions CompressionType
+			public override ImGearCompressions GetCompression()
 			{
-				get
-				{
 					ImGearCompressions compression;
 
 					compression = ((ImGearCompressions)0);
@@ -421,7 +429,6 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 						compression = (ImGearCompressions)22;
 					}
 					return compression;
-				}
 			}
 		}
 
@@ -431,12 +438,17 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 			public FileFilter m_TIFFormat;
 			public bool readable;
 
-			public override ImGearCompressions CompressionType
+			public TiffPageReader (ImageStream stream)
 			{
-				get
-				{
-					return m_TIFHeader.CompressionType;
-				}
+				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
+				stream.Seek (0L, StreamSeekOrigin.Begin);
+				m_TIFHeader = m_TIFFormat.ReadPageInfo (stream, 0, false, ((IFormatDetector)m_TIFFormat).CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
+				readable = m_TIFHeader != null;
+			}
+
+			public override ImGearCompressions GetCompression()
+			{
+					return m_TIFHeader.GetCompression();
 			}
 		}
 	}

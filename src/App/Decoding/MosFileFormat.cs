@@ -129,7 +129,7 @@ namespace App.Decoding
 
             stream.Seek(offset, StreamSeekOrigin.Begin);
 
-            while (stream.HasData(stream.GetPosition() + 8L + 40L + 4L) && result == CfaCatalog.CameraModel.UNKNOWN)
+            while (stream.CanReadTo(stream.GetPosition() + 8L + 40L + 4L) && result == CfaCatalog.CameraModel.UNKNOWN)
             {
                 int tag = stream.ReadInt32();
                 stream.ReadInt32();
@@ -187,27 +187,27 @@ namespace App.Decoding
 
             imgear_md = FindLeaf(p_Metadata, 256);
             if (imgear_md != null)
-                width = MetadataValueReader.ToInt(imgear_md.Data);
+                width = MetadataValueReader.ToInt32(imgear_md.Data);
 
             imgear_md = FindLeaf(p_Metadata, 257);
             if (imgear_md != null)
-                height = MetadataValueReader.ToInt(imgear_md.Data);
+                height = MetadataValueReader.ToInt32(imgear_md.Data);
 
             imgear_md = FindLeaf(p_Metadata, 262);
             if (imgear_md != null)
-                photometric = MetadataValueReader.ToInt(imgear_md.Data);
+                photometric = MetadataValueReader.ToInt32(imgear_md.Data);
 
             imgear_md = FindLeaf(p_Metadata, 258);
             if (imgear_md != null)
             {
                 if (imgear_md.Data is Array)
                 {
-                    int[] bits = MetadataValueReader.ToIntArray(imgear_md.Data);
+                    int[] bits = MetadataValueReader.ToInt32Array(imgear_md.Data);
                     bitsPerSample = bits.Length > 0 ? bits[0] : 0;
                 }
                 else
                 {
-                    bitsPerSample = MetadataValueReader.ToInt(imgear_md.Data);
+                    bitsPerSample = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
             }
 
@@ -217,12 +217,12 @@ namespace App.Decoding
                 if (imgear_md.Data is Array)
                     return CfaCatalog.CameraPropertyFactory.CreateUnknown();
 
-                samplesPerPixel = MetadataValueReader.ToInt(imgear_md.Data);
+                samplesPerPixel = MetadataValueReader.ToInt32(imgear_md.Data);
             }
 
             imgear_md = FindLeaf(p_Metadata, 259);
             if (imgear_md != null)
-                compression = MetadataValueReader.ToInt(imgear_md.Data);
+                compression = MetadataValueReader.ToInt32(imgear_md.Data);
 
             imgear_md = FindLeaf(p_Metadata, 34310);
             if (imgear_md != null
@@ -264,7 +264,7 @@ namespace App.Decoding
                 return CfaCatalog.CameraPropertyFactory.CreateUnknown();
 
             CfaCatalog.CameraPropertyFactory factory = new CfaCatalog.CameraPropertyFactory(InitCameraDescriptionArray());
-            CfaCatalog.CameraInfo description = factory.GetCamera(model);
+            CfaCatalog.CameraInfo description = factory.FindByModelId(model);
 
             if (description.ModelID == CfaCatalog.CameraModel.UNKNOWN)
                 return CfaCatalog.CameraPropertyFactory.CreateUnknown();
@@ -285,7 +285,7 @@ namespace App.Decoding
 
             if (metadata == null)
             {
-                MetadataValueReader tiffFilter = (MetadataValueReader) ImGearFileFormats.Filters.Get(ImGearFormats.TIF);
+                MetadataValueReader tiffFilter = (MetadataValueReader) ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
                 metadata = tiffFilter.ReadMetadataTree(Ⴀ, 0L);
 
                 if (metadata == null)
@@ -413,7 +413,7 @@ namespace App.Decoding
 
             if (crawimageinfo.m_MOSHeadr.ThumbOffset != 0)
             {
-                ImGearMetadataTree md = crawimageinfo.m_MOSHeadr.GetMetadataTree().Children[ImGearTIFTagIDs.EXTENSIONS];
+                ImGearMetadataTree md = crawimageinfo.m_MOSHeadr.GetMetadata().Children.GetByTag(ImGearTIFTagIDs.EXTENSIONS);
                 ImGearMetadataLeaf imgear_md = FindLeaf(md, 34310);
 
                 if (imgear_md != null)
@@ -454,12 +454,9 @@ namespace App.Decoding
             /// An override to return the appropriate jpeg
             /// compression associated with the Leaf Camera RAW.
             /// </summary>
-            public override ImGearCompressions CompressionType
+            public override ImGearCompressions GetCompression()
             {
-                get
-                {
                     return ImGearCompressions.JPEG;
-                }
             }
 
             /// <summary>
@@ -480,7 +477,7 @@ namespace App.Decoding
                     return;
                 }
 
-                ImGearMetadataTree md = m_MOSHeadr.GetMetadataTree().Children[ImGearTIFTagIDs.EXTENSIONS];
+                ImGearMetadataTree md = m_MOSHeadr.GetMetadata().Children.GetByTag(ImGearTIFTagIDs.EXTENSIONS);
                 ImGearMetadataLeaf imgear_md = CfaCatalog.FindLeaf(md, 34310);
 
                 if (imgear_md != null)
@@ -496,7 +493,7 @@ namespace App.Decoding
 
                     m_JPGFormat = (FileFilter) ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
 
-                    m_JPGHeader = m_JPGFormat.CreateReaderUnsupported(xmpStream, 0, false, ((IFormatDetector) m_JPGFormat).CreateLoadOptions());
+                    m_JPGHeader = m_JPGFormat.CreateReader(xmpStream, 0, false, ((IFormatDetector) m_JPGFormat).CreateLoadOptions());
                 }
             }
         }
@@ -556,7 +553,7 @@ namespace App.Decoding
 
                 Ⴀ.Seek(NextStripOffset, StreamSeekOrigin.Begin);
 
-                while (Ⴀ.HasData(Ⴀ.GetPosition() + 8L + 40L + 40L))
+                while (Ⴀ.CanReadTo(Ⴀ.GetPosition() + 8L + 40L + 40L))
                 {
                     int tag = Ⴀ.ReadInt32();
                     Ⴀ.ReadInt32();
@@ -570,7 +567,7 @@ namespace App.Decoding
                     dataOffset = (int) Ⴀ.GetPosition();
 
                     // White balance
-                    if (LazyStringTableAlt.GetString(1689761899).IndexOf(AsciiText.BytesToString(AltStringDecoder.AltDecode(1689761894).Length, name, 0)) == 0)
+                    if (LazyStringTableAlt.GetString(1689761899).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTableAlt.GetString(1689761894).Length, name, 0)) == 0)
                     {
                         fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
 
@@ -589,12 +586,12 @@ namespace App.Decoding
                     }
 
                     // Position of the embedded JPEG preview
-                    if (StringDecoder.Decode(1689761890).IndexOf(AsciiText.BytesToString(TextResolver.GetText(1689761900).Length, name, 0)) == 0)
+                    if (StringTables.StringPoolOne.DecodeEntry(1689761890).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTable.GetString(1689761900).Length, name, 0)) == 0)
                     {
                         ThumbOffset = (int) Ⴀ.GetPosition();
                     }
 
-                    if (StringDecoder.Decode(1689761901).IndexOf(AsciiText.BytesToString(TextResolver.GetText(1689761903).Length, name, 0)) == 0)
+                    if (StringTables.StringPoolOne.DecodeEntry(1689761901).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTable.GetString(1689761903).Length, name, 0)) == 0)
                     {
                         fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\0');
                         planes = Convert.ToInt32(fields[0]);
@@ -615,13 +612,13 @@ namespace App.Decoding
                     }
 
                     // Rotation of the raw data
-                    if (LazyStringTableAlt.GetString(1689761908).IndexOf(AsciiText.BytesToString(AltStringDecoder.AltDecode(1689761889).Length, name, 0)) == 0)
+                    if (LazyStringTableAlt.GetString(1689761908).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTableAlt.GetString(1689761889).Length, name, 0)) == 0)
                     {
                         fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
                         Offset_Rotation = Convert.ToInt32(fields[0]);
                     }
 
-                    if (TextResolver.GetText(1689761902).IndexOf(AsciiText.BytesToString(LazyStringTableAlt.GetString(1689761911).Length, name, 0)) == 0)
+                    if (StringTables.LazyStringTable.GetString(1689761902).IndexOf(AsciiText.BytesToString(LazyStringTableAlt.GetString(1689761911).Length, name, 0)) == 0)
                     {
                         fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
                         Offset_Rotation = Convert.ToInt32(fields[0]) - Offset_Rotation;
@@ -691,32 +688,32 @@ namespace App.Decoding
                 imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 256);
                 if (imgear_md != null)
                 {
-                    SensorWidth = ImageWidth = MetadataValueReader.ToInt(imgear_md.Data);
+                    SensorWidth = ImageWidth = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
                 imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 257);
                 if (imgear_md != null)
                 {
-                    SensorHeight = ImageHeight = MetadataValueReader.ToInt(imgear_md.Data);
+                    SensorHeight = ImageHeight = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
                 imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 323);
                 if (imgear_md != null)
                 {
-                    TileLength = MetadataValueReader.ToInt(imgear_md.Data);
+                    TileLength = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
                 imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 324);
                 if (imgear_md != null)
                 {
-                    PixelDataOffset = MetadataValueReader.ToInt(imgear_md.Data);
-                    StripOffsets = MetadataValueReader.ToIntArray(imgear_md.Data);
+                    PixelDataOffset = MetadataValueReader.ToInt32(imgear_md.Data);
+                    StripOffsets = MetadataValueReader.ToInt32Array(imgear_md.Data);
                 }
 
                 imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 259);
                 if (imgear_md != null)
                 {
-                    Compression = MetadataValueReader.ToInt(imgear_md.Data);
+                    Compression = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
                 imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 34307);
@@ -724,7 +721,7 @@ namespace App.Decoding
                 {
                     string rawstr = imgear_md.Data as string;
 
-                    if (rawstr.StartsWith(AltStringDecoder.AltDecode(1689761888)))
+                    if (rawstr.StartsWith(StringTables.LazyStringTableAlt.GetString(1689761888)))
                     {
                         double[,] matrix = new double[3, 4];
 
@@ -808,7 +805,7 @@ namespace App.Decoding
                     imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 277);
                     if (imgear_md != null)
                     {
-                        SamplePerPixel = MetadataValueReader.ToInt(imgear_md.Data);
+                        SamplePerPixel = MetadataValueReader.ToInt32(imgear_md.Data);
                     }
                 }
 
@@ -828,7 +825,7 @@ namespace App.Decoding
             /// </summary>
             public void BuildMetadata(ImGearMetadataTree p_Level)
             {
-                m_Metadata = new ImGearMetadataTree(ImGearMetadataFormats.CAMERA_RAW, 1300);
+                m_Metadata = new ImGearMetadataTree(ImGearMetadataFormats.CameraRaw, 1300);
                 // Add a header file
                 m_Metadata.Children.Add(BuildMetadataTree(false));
 
@@ -843,12 +840,9 @@ namespace App.Decoding
             /// <summary>
             /// The compression of the image.
             /// </summary>
-            public override ImGearCompressions CompressionType
+            public override ImGearCompressions GetCompression()
             {
-                get
-                {
                     return ImGearCompressions.NONE;
-                }
             }
         }
     }

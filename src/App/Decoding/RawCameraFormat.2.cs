@@ -27,14 +27,14 @@ namespace App.Decoding
 				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(imageTree, 512);
 				if (leaf != null)
 				{
-					BlackLevel = MetadataValueReader.GetIntArray(leaf.Data);
+					BlackLevel = MetadataValueReader.ToInt32Array(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(imageTree, 513);
 				if (leaf == null)
 				{
 					return;
 				}
-				int[] array = MetadataValueReader.GetIntArray(leaf.Data);
+				int[] array = MetadataValueReader.ToInt32Array(leaf.Data);
 				if (array.Length == 4)
 				{
 					// The four values are in sensor order, and the third one is skipped. For
@@ -54,12 +54,12 @@ namespace App.Decoding
 				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(tree, 256);
 				if (leaf != null)
 				{
-					base.SensorWidth = MetadataValueReader.GetInt(leaf.Data);
+					base.SensorWidth = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				leaf = CfaCatalog.FindLeaf(tree, 257);
 				if (leaf != null)
 				{
-					base.SensorHeight = MetadataValueReader.GetInt(leaf.Data);
+					base.SensorHeight = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				// When the entry has no unique name, one is built from the model string.
 				if (base.CameraProperty.UniqName.Length == 0)
@@ -102,16 +102,13 @@ namespace App.Decoding
 			/// The K10D reports its own compression value, and every other model reports the
 			/// default.
 			/// </summary>
-			public override ImGearCompressions Compression
+			public override ImGearCompressions GetCompression()
 			{
-				get
-				{
 					if (base.CameraProperty.ModelID == CfaCatalog.CameraModel.PENTAX_K10D)
 					{
 						return K10DCompression;
 					}
 					return DefaultCompression;
-				}
 			}
 		}
 
@@ -132,26 +129,23 @@ namespace App.Decoding
 			{
 				stream.Seek(0L, StreamSeekOrigin.Begin);
 				MetadataValueReader tiffFilter = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
-				MetadataValueReader.TiffPageInfo pageInfo = (MetadataValueReader.TiffPageInfo)((FileFilter)tiffFilter).CreateImageInfo(stream, 1, true, ((IFormatDetector)tiffFilter).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-				ImGearMetadataTree imGearMetadataTree = (ImGearMetadataTree)((ImGearMetadataNode)((FilterContext)pageInfo).LoadMetadata()).Clone();
+				MetadataValueReader.TiffPageInfo pageInfo = (MetadataValueReader.TiffPageInfo)((FileFilter)tiffFilter).ReadPageInfo(stream, 1, true, ((IFormatDetector)tiffFilter).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				ImGearMetadataTree imGearMetadataTree = (ImGearMetadataTree)((ImGearMetadataNode)((FilterContext)pageInfo).GetMetadata()).Clone();
 				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(imGearMetadataTree, 513);
 				if (leaf != null)
 				{
-					this.m_JPEGStartPosition = MetadataValueReader.GetInt(leaf.Data);
+					this.m_JPEGStartPosition = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				// The stream must be placed at the JPEG start before the JPEG reader parses the
 				// header.
 				stream.Seek((long)this.m_JPEGStartPosition, StreamSeekOrigin.Begin);
 				this.m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(JpegFormatId);
-				this.m_JPGHeader = (CameraMetadataTypes.JpegContext)this.m_JPGFormat.CreateReaderUnsupported(stream, 0, false, ((IFormatDetector)this.m_JPGFormat).CreateLoadOptions());
+				this.m_JPGHeader = (CameraMetadataTypes.JpegContext)this.m_JPGFormat.CreateReader(stream, 0, false, ((IFormatDetector)this.m_JPGFormat).CreateLoadOptions());
 			}
 
-			public override ImGearCompressions Compression
+			public override ImGearCompressions GetCompression()
 			{
-				get
-				{
 					return EmbeddedCompression;
-				}
 			}
 		}
 	}

@@ -94,17 +94,17 @@ namespace App.Decoding
 			leaf = CfaCatalog.FindLeaf(tree, 262);
 			if (leaf != null)
 			{
-				photometric = MetadataValueReader.GetInt(leaf.Data);
+				photometric = MetadataValueReader.ToInt32(leaf.Data);
 			}
 			leaf = CfaCatalog.FindLeaf(tree, 258);
 			if (leaf != null)
 			{
-				bitsPerSample = MetadataValueReader.GetInt(leaf.Data);
+				bitsPerSample = MetadataValueReader.ToInt32(leaf.Data);
 			}
 			leaf = CfaCatalog.FindLeaf(tree, 277);
 			if (leaf != null)
 			{
-				samplesPerPixel = MetadataValueReader.GetInt(leaf.Data);
+				samplesPerPixel = MetadataValueReader.ToInt32(leaf.Data);
 			}
 			if (make.IndexOf("PENTAX") == 0)
 			{
@@ -123,7 +123,7 @@ namespace App.Decoding
 			}
 			// Look up the model before checking the layout, but return unknown only after both the
 			// model and the layout checks pass.
-			CfaCatalog.CameraInfo camera = factory.FindCamera(model);
+			CfaCatalog.CameraInfo camera = factory.FindByModel(model);
 			imageTree = CfaCatalog.FindImageTree(tree);
 			if (camera.ModelID == CfaCatalog.CameraModel.UNKNOWN)
 			{
@@ -143,7 +143,7 @@ namespace App.Decoding
 		/// Reuses the metadata tree found during detection when there is one. Otherwise it reads
 		/// the file through the TIFF filter, and it throws if neither gives a tree.
 		/// </summary>
-		public override FilterContext CreateImageInfo(ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
+		public override FilterContext ReadPageInfo(ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
 		{
 			ImGearMetadataTree tree = null;
 			if (detectData != null && detectData.Metadata != null)
@@ -190,7 +190,7 @@ namespace App.Decoding
 			return this.IdentifyCamera(tree).ModelID != CfaCatalog.CameraModel.UNKNOWN;
 		}
 
-		public override bool CanLoad(ImageStream stream, ref IGDetectData detectData)
+		public override bool DetectFormat(ImageStream stream, ref IGDetectData detectData)
 		{
 			// When detection has already parsed TIFF metadata, its child tree is checked directly,
 			// so the stream is not read a second time.
@@ -245,7 +245,7 @@ namespace App.Decoding
 		/// <summary>
 		/// No writer is returned, so this format cannot be saved.
 		/// </summary>
-		public override FormatWriter CreateWriter(ImGearRasterPage page, DecodeContext options, ImGearCompressions compression, ImGearSaveOptions saveOptions, bool flag)
+		public override PageWriter CreateWriter(ImGearRasterPage page, DecodeContext options, ImGearCompressions compression, ImGearSaveOptions saveOptions, bool flag)
 		{
 			return null;
 		}

@@ -27,30 +27,30 @@ namespace App.Decoding
 		{
 			return new CameraInfo[]
 			{
-				new CameraInfo(StringPoolOne.DecodeEntry(1689761823), StringDecoder.Decode(1689761828), CameraModel.SONY_DSLR_A100, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, -0.5),
-				new CameraInfo(StringDecoder.Decode(1689761808), TextResolver.GetText(1689761831), CameraModel.SONY_DSLR_A200, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0),
-				new CameraInfo(TextResolver.GetText(1689761800), LazyStringTableAlt.GetString(1689761828), CameraModel.SONY_DSLR_A230, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0),
-				new CameraInfo(LazyStringTableAlt.GetString(1689761814), AltStringDecoder.AltDecode(1689761825), CameraModel.SONY_DSLR_A300, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0.5),
-				new CameraInfo(AltStringDecoder.AltDecode(1689761804), LazyStringTable.GetString(1689761831), CameraModel.SONY_DSLR_A330, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0),
+				new CameraInfo(StringPoolOne.DecodeEntry(1689761823), StringTables.StringPoolOne.DecodeEntry(1689761828), CameraModel.SONY_DSLR_A100, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, -0.5),
+				new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761808), StringTables.LazyStringTable.GetString(1689761831), CameraModel.SONY_DSLR_A200, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0),
+				new CameraInfo(StringTables.LazyStringTable.GetString(1689761800), LazyStringTableAlt.GetString(1689761828), CameraModel.SONY_DSLR_A230, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0),
+				new CameraInfo(LazyStringTableAlt.GetString(1689761814), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.SONY_DSLR_A300, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0.5),
+				new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761804), LazyStringTable.GetString(1689761831), CameraModel.SONY_DSLR_A330, 12, CfaLayout.GRBG_2x2, 0, 0, 2608, 3881, 0, 0, 0, 0, 0, 0),
 				new CameraInfo(LazyStringTable.GetString(1689761815), StringPoolTwo.DecodeEntryAlt(1689761831), CameraModel.SONY_DSLR_A350, 12, CfaLayout.RGGB_2x2, 0, 0, 3072, 4600, 0, 0, 0, 0, 0, 0),
 				new CameraInfo(StringPoolTwo.DecodeEntryAlt(1689761802), StringPoolOne.DecodeEntry(1689761827), CameraModel.SONY_DSLR_A550, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 16300, 0.35),
-				new CameraInfo(AltStringDecoder.AltDecode(1689761807), LazyStringTable.GetString(1689761831), CameraModel.SONY_DSLR_A700, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8192, 0.75),
-				new CameraInfo(TextResolver.GetText(1689761802), LazyStringTableAlt.GetString(1689761828), CameraModel.SONY_DSLR_A900, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8192, -0.35),
-				new CameraInfo(LazyStringTableAlt.GetString(1689761809), AltStringDecoder.AltDecode(1689761825), CameraModel.SONY_NEX_3, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8150, 0.35),
-				new CameraInfo(AltStringDecoder.AltDecode(1689761806), LazyStringTable.GetString(1689761831), CameraModel.SONY_NEX_5, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8150, 0.35),
+				new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761807), LazyStringTable.GetString(1689761831), CameraModel.SONY_DSLR_A700, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8192, 0.75),
+				new CameraInfo(StringTables.LazyStringTable.GetString(1689761802), LazyStringTableAlt.GetString(1689761828), CameraModel.SONY_DSLR_A900, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8192, -0.35),
+				new CameraInfo(LazyStringTableAlt.GetString(1689761809), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.SONY_NEX_3, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8150, 0.35),
+				new CameraInfo(StringTables.LazyStringTableAlt.GetString(1689761806), LazyStringTable.GetString(1689761831), CameraModel.SONY_NEX_5, 0, CfaLayout.RGGB_2x2, 0, 0, 0, 0, 0, 0, 256, 0, 8150, 0.35),
 				// Non DSLR models
 				new CameraInfo(LazyStringTable.GetString(1689761814), StringPoolTwo.DecodeEntryAlt(1689761831), CameraModel.SONY_DSC_R1, 16, CfaLayout.GRBG_2x2, 0, 3925, 2608, 3984, 0, 0, 512, 0, 16383, 0),
-				new CameraInfo(LazyStringTableAlt.GetString(1689761808), AltStringDecoder.AltDecode(1689761825), CameraModel.SONY_DSC_F828, 14, CfaLayout.RCGB_2x2, 2460, 3288, 2460, 3360, 0, 5, 0, 862144, 0, -0.25),
-				new CameraInfo(StringDecoder.Decode(1689761811), TextResolver.GetText(1689761831), CameraModel.SONY_DSC_V3, 14, CfaLayout.RGGB_2x2, 0, 3109, 0, 0, 0, 59, 0, 787392, 0, -0.5)
+				new CameraInfo(LazyStringTableAlt.GetString(1689761808), StringTables.LazyStringTableAlt.GetString(1689761825), CameraModel.SONY_DSC_F828, 14, CfaLayout.RCGB_2x2, 2460, 3288, 2460, 3360, 0, 5, 0, 862144, 0, -0.25),
+				new CameraInfo(StringTables.StringPoolOne.DecodeEntry(1689761811), StringTables.LazyStringTable.GetString(1689761831), CameraModel.SONY_DSC_V3, 14, CfaLayout.RGGB_2x2, 0, 3109, 0, 0, 0, 59, 0, 787392, 0, -0.5)
 			};
 		}
 
 		// Find appropriate camera info object, using the TIFF header tags
 		private CameraInfo FindCameraInfo(ImGearMetadataTree metadata)
 		{
-			CameraInfo unknown = CameraPropertyFactory.Unknown();
-			string make = AltStringDecoder.AltDecode(1689761825);
-			string model = StringDecoder.Decode(1689761828);
+			CameraInfo unknown = CameraPropertyFactory.CreateUnknown();
+			string make = StringTables.LazyStringTableAlt.GetString(1689761825);
+			string model = StringTables.StringPoolOne.DecodeEntry(1689761828);
 			int height = 0;
 			int width = 0;
 			int byteCount = 0;
@@ -144,7 +144,7 @@ namespace App.Decoding
 				camera.ModelID == CameraModel.SONY_DSLR_A900 ||
 				camera.ModelID == CameraModel.SONY_NEX_3 ||
 				camera.ModelID == CameraModel.SONY_NEX_5) &&
-				make.IndexOf(TextResolver.GetText(1689761803)) == 0 &&
+				make.IndexOf(StringTables.LazyStringTable.GetString(1689761803)) == 0 &&
 				photometric == -32733 &&
 				samplesPerPixel == 1 &&
 				height != 0 &&
@@ -153,11 +153,11 @@ namespace App.Decoding
 				return camera;
 			}
 
-			return CameraPropertyFactory.Unknown();
+			return CameraPropertyFactory.CreateUnknown();
 		}
 
 		// Load camera info based on TIFF header and load options
-		public override FilterContext ReadHeader(ImageStream stream, int pageIndex, bool withMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
+		public override FilterContext ReadPageInfo(ImageStream stream, int pageIndex, bool withMetadata, DecodeContext options, IGDetectData detectData, ImGearLoadOptions loadOptions)
 		{
 			ImGearMetadataTree ifd = null;
 
@@ -167,12 +167,12 @@ namespace App.Decoding
 			if (ifd == null)
 			{
 				// File is still unresolved, open TIFF format and load header
-				MetadataValueReader tifformat = (MetadataValueReader)ImGearFileFormats.Filters.Get(ImGearFormats.TIF);
-				ifd = tifformat.ReadTiffMetadata(stream, 0L);
+				MetadataValueReader tifformat = (MetadataValueReader)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
+				ifd = tifformat.ReadMetadataTree(stream, 0L);
 			}
 
 			if (ifd == null)
-				ImGearException.ThrowError(ImGearErrorCodes.INVALID_FORMAT, StringPoolOne.DecodeEntry(1689761835));
+				ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringPoolOne.DecodeEntry(1689761835));
 
 			SonyRawPage info = new SonyRawPage();
 			info.CameraProperty = FindCameraInfo(ifd);
@@ -257,7 +257,7 @@ namespace App.Decoding
 		// Detect function should be capable of recognizing the file, that is going to be loaded
 		public override bool DetectFormat(ImageStream file, ref IGDetectData detectData)
 		{
-			if (detectData.Metadata != null && detectData.Metadata.Format == ImGearMetadataFormats.TIF)
+			if (detectData.Metadata != null && detectData.Metadata.Format == ImGearMetadataFormats.TaggedImageFileFormat)
 				return IsSonyRaw((ImGearMetadataTree)detectData.Metadata.Child);
 
 			ImGearMetadataTree metadata = ReadMetadata(file, ref detectData);
@@ -303,7 +303,7 @@ namespace App.Decoding
 			base.DecodePage(page, file, context);
 		}
 
-		public override ImageWriter CreateWriter(ImGearRasterPage page, DecodeContext options, ImGearCompressions compression, ImGearSaveOptions saveOptions, bool append)
+		public override PageWriter CreateWriter(ImGearRasterPage page, DecodeContext options, ImGearCompressions compression, ImGearSaveOptions saveOptions, bool append)
 		{
 			return null;
 		}
@@ -387,7 +387,7 @@ namespace App.Decoding
 			private ImGearMetadataTree MakeMetadata(ImageStream file)
 			{
 				int position = (int)file.GetPosition();
-				MetadataValueReader.TiffEntryTable table = new MetadataValueReader.TiffEntryTable(position, ImGearMetadataFormats.TIF);
+				MetadataValueReader.TiffEntryTable table = new MetadataValueReader.TiffEntryTable(position, ImGearMetadataFormats.TaggedImageFileFormat);
 				table.ReadEntries(file);
 				ImGearMetadataTree metadatatree = table.BuildTree(file);
 				ImGearMetadataLeaf value;
@@ -418,7 +418,7 @@ namespace App.Decoding
 					reflile.SetByteOrder(file.GetByteOrder());
 
 					// Decrypted segment is marked with negative position
-					MetadataValueReader.TiffEntryTable segmentTable = new MetadataValueReader.TiffEntryTable(-seekpos, ImGearMetadataFormats.TIF);
+					MetadataValueReader.TiffEntryTable segmentTable = new MetadataValueReader.TiffEntryTable(-seekpos, ImGearMetadataFormats.TaggedImageFileFormat);
 					segmentTable.ReadEntries(reflile);
 					ImGearMetadataTree metasegment = segmentTable.BuildTree(reflile);
 
@@ -514,7 +514,7 @@ namespace App.Decoding
 				CfaCatalog.ReadTiffTags(this, ifd);
 
 				// Process orientation
-				if ((leaf = ifd.Children.LookUpLeaf(ImGearTIFTagIDs.Orientation)) != null)
+				if ((leaf = ifd.Children.GetLeafByTag(ImGearTIFTagIDs.Orientation)) != null)
 					Orientation = (ImGearOrientationModes)MetadataValueReader.ToInt32(leaf.Data);
 
 				// Sensor dimensions
@@ -536,7 +536,7 @@ namespace App.Decoding
 					ReadSonyPrivateData(ifd, file);
 				}
 
-				UniqCameraModel = StringDecoder.Decode(1689761810) + TextResolver.GetText(1689761837) + CameraProperty.Model;
+				UniqCameraModel = StringTables.StringPoolOne.DecodeEntry(1689761810) + StringTables.LazyStringTable.GetString(1689761837) + CameraProperty.Model;
 			}
 
 			private void ReadRawSubIfd(ImGearMetadataTree ifd)
@@ -574,7 +574,7 @@ namespace App.Decoding
 			// Make general RAW metadata, containing TIFF and camera private info
 			public void BuildMetadata(ImGearMetadataTree srcInfo)
 			{
-				m_Metadata = new ImGearMetadataTree(ImGearMetadataFormats.CAMERA_RAW, 1300);
+				m_Metadata = new ImGearMetadataTree(ImGearMetadataFormats.CameraRaw, 1300);
 				m_Metadata.Children.Add(BuildMetadataTree(false));
 				m_Metadata.Children.Add(srcInfo);
 
@@ -583,9 +583,9 @@ namespace App.Decoding
 					m_Metadata.Children.Add(metablack);
 			}
 
-			public override ImGearCompressions Compression
+			public override ImGearCompressions GetCompression()
 			{
-				get { return ImGearCompressions.NONE; }
+				return ImGearCompressions.NONE;
 			}
 		}
 
@@ -596,13 +596,13 @@ namespace App.Decoding
 
 			public TiffBackedReader(ImageStream file)
 			{
-				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.TIF);
-				m_TIFHeader = m_TIFFormat.ReadHeader(file, 0, false, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
+				m_TIFHeader = m_TIFFormat.ReadPageInfo(file, 0, false, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 			}
 
-			public override ImGearCompressions Compression
+			public override ImGearCompressions GetCompression()
 			{
-				get { return m_TIFHeader.Compression; }
+				return m_TIFHeader.GetCompression();
 			}
 		}
 	}

@@ -1,0 +1,228 @@
+namespace App.Decoding
+{
+    using System;
+    using System.IO;
+    using CameraRaw;
+    using ImageGear.Core;
+
+    using CameraMetadata = CameraRaw.CfaCatalog.CameraMetadata;
+
+    /// <summary>
+    /// One unpack routine of DecoderSelector; SelectDecoder stores the one that fits the camera.
+    /// </summary>
+    internal delegate void DecodeRoutine();
+
+    internal sealed partial class DecoderSelector
+    {
+        /// <summary>
+        /// Multi-sample Leaf backs: rows written per channel from the strips.
+        /// </summary>
+        private void ႤႤႭ()
+        {
+            new RasterPageWriter(this.GetStream(), this.GetRasterPage(), this.GetSensorSettings()).WriteRows();
+        }
+
+        /// <summary>
+        /// Packed 12-bit rows.
+        /// </summary>
+        private void ႤႤႥ()
+        {
+            new OffsetHandlers(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ReadRasterRows();
+        }
+
+        /// <summary>
+        /// The whole sensor as 16-bit samples.
+        /// </summary>
+        private void ႤႤႷ()
+        {
+            new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
+        }
+
+        private void ႤႤႳ()
+        {
+            new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
+        }
+
+        /// <summary>
+        /// The image area inside the sensor margins as 16-bit samples.
+        /// </summary>
+        private void ႤႤႰ()
+        {
+            new CroppedRowReader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ReadCroppedRows();
+        }
+
+        /// <summary>
+        /// One byte a sample.
+        /// </summary>
+        private void ႤႤႨ()
+        {
+            new ChannelDepthConverter(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ConvertRows();
+        }
+
+        /// <summary>
+        /// Blocks of variable-length differences through the camera curve.
+        /// </summary>
+        private void ႤႤႼ()
+        {
+            new CurvedDataDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeCurvedRows();
+        }
+
+        private void ႤႳႠ()
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Rows of compressed 16-pixel blocks, or packed 12-bit rows.
+        /// </summary>
+        private void ႤႤႠ()
+        {
+            new CompressedRowDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeAllRows(this.GetRasterPage());
+        }
+
+        private void ႤႤႤ()
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// SensorHeight rows of SensorWidth unpacked samples: 16-bit samples as words in the
+        /// stream's byte order, narrower ones packed most significant bit first.
+        /// </summary>
+        private void ႤႠႼ()
+        {
+            CameraMetadata metadata = this.GetSensorSettings();
+            ImageStream stream = this.GetStream();
+            int bits = metadata.BitsPerSample;
+            stream.Seek(metadata.PixelDataOffset, StreamSeekOrigin.Begin);
+            try
+            {
+                for (int row = 0; row < metadata.SensorHeight; row++)
+                {
+                    ImGearArrayRef raster = ((ImGearDIB)this.GetDib()).GetRaster(row);
+                    short[] target = (short[])raster.Content;
+                    if (bits == 16)
+                    {
+                        stream.ReadInt16Array(target, raster.Offset, metadata.SensorWidth);
+                        continue;
+                    }
+                    uint buffer = 0;
+                    int count = 0;
+                    for (int column = 0; column < metadata.SensorWidth; column++)
+                    {
+                        while (count < bits)
+                        {
+                            buffer = buffer << 8 | stream.ReadByte();
+                            count += 8;
+                        }
+                        count -= bits;
+                        target[raster.Offset + column] = (short)(buffer >> count & (1u << bits) - 1);
+                    }
+                }
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private void ႤႳႳ()
+        {
+            throw new NotSupportedException();
+        }
+
+        // The routines below serve only cameras that no filter of this plug-in recognises.
+        private void ႤႠႣ()
+        {
+            throw new NotSupportedException();
+        }
+
+        private void ႤႠႥ()
+        {
+            throw new NotSupportedException();
+        }
+
+        private void ႤႤႣ()
+        {
+            throw new NotSupportedException();
+        }
+
+        private void ႤႠႨ()
+        {
+            throw new NotSupportedException();
+        }
+
+        private void ႤႳႤ()
+        {
+            throw new NotSupportedException();
+        }
+
+        private partial class RawStripDecoder
+        {
+            private ImageStream source;
+            private DibBuffer dib;
+            private PhaseOneFormat.PhaseOneMetadata header;
+            private ulong bitBuffer;
+            private int bitCount;
+
+            public RawStripDecoder(ImageStream source, DibBuffer dib, CameraMetadata header)
+            {
+                this.source = source;
+                this.dib = dib;
+                this.header = (PhaseOneFormat.PhaseOneMetadata)header;
+            }
+
+            public void DecodeImage()
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        private class HuffmanTableBuilder
+        {
+            private ImageStream source;
+            private DibBuffer dib;
+            private CameraMetadata header;
+            private byte[] table;
+
+            public HuffmanTableBuilder(ImageStream source, DibBuffer dib, CameraMetadata header, byte[] table)
+            {
+                this.source = source;
+                this.dib = dib;
+                this.header = header;
+                this.table = table;
+            }
+
+            public void Build()
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        private class RasterReader
+        {
+            private ImageStream source;
+            private CameraMetadata header;
+
+            public RasterReader(ImageStream source, CameraMetadata header)
+            {
+                this.source = source;
+                this.header = header;
+            }
+
+            public void ReadPage(ImGearRasterPage page)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        private class BitReader
+        {
+            private ImageStream source;
+
+            public BitReader(ImageStream source)
+            {
+                this.source = source;
+            }
+        }
+    }
+}
