@@ -149,6 +149,23 @@ namespace CameraRaw
       return page;
     }
 
+    public override void DecodePage (ImGearRasterPage page, ImageStream stream, FilterContext context)
+    {
+      RawDecodeState state = context as RawDecodeState;
+      if (state.HasPackedData ())
+      {
+        ReadFujiRows ((DibBuffer)page.DIB, stream, state);
+      }
+      else if (state.TiffHeader.BitsPerSample [0] == 16)
+      {
+        ReadStripRows ((DibBuffer)page.DIB, stream, state);
+      }
+      else
+      {
+        ((FileFilter)state.TiffFormat).DecodePage (page, stream, state.TiffHeader);
+      }
+    }
+
     private bool HasRawTags (ImGearMetadataTree tree)
     {
       if (LookUpNode (tree, DngVersionTag) == null)
