@@ -67,9 +67,12 @@ namespace App.Decoding
             new CurvedDataDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeCurvedRows();
         }
 
+        /// <summary>
+        /// YCbCr row pairs in blocks of variable-length differences, to RGB through the camera curve.
+        /// </summary>
         private void ႤႳႠ()
         {
-            throw new NotSupportedException();
+            new CurvedYCbCrDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeYCbCrRows();
         }
 
         /// <summary>
@@ -80,9 +83,13 @@ namespace App.Decoding
             new CompressedRowDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeAllRows(this.GetRasterPage());
         }
 
+        /// <summary>
+        /// Huffman-coded differences, column by column from the last (Sony ARW version 1).
+        /// </summary>
         private void ႤႤႤ()
         {
-            throw new NotSupportedException();
+            this.GetStream().Seek(this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
+            new CompressedDecoderSetup(this.GetStream(), this.GetSensorSettings()).DecodeColumns(this.GetDib());
         }
 
         /// <summary>
@@ -125,9 +132,12 @@ namespace App.Decoding
             }
         }
 
+        /// <summary>
+        /// Canon CIFF compressed data, with the table set of tag 0x1835.
+        /// </summary>
         private void ႤႳႳ()
         {
-            throw new NotSupportedException();
+            new CrwCompressedDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeBlocks();
         }
 
         // The routines below serve only cameras that no filter of this plug-in recognises.
@@ -154,75 +164,6 @@ namespace App.Decoding
         private void ႤႳႤ()
         {
             throw new NotSupportedException();
-        }
-
-        private partial class RawStripDecoder
-        {
-            private ImageStream source;
-            private DibBuffer dib;
-            private PhaseOneFormat.PhaseOneMetadata header;
-            private ulong bitBuffer;
-            private int bitCount;
-
-            public RawStripDecoder(ImageStream source, DibBuffer dib, CameraMetadata header)
-            {
-                this.source = source;
-                this.dib = dib;
-                this.header = (PhaseOneFormat.PhaseOneMetadata)header;
-            }
-
-            public void DecodeImage()
-            {
-                throw new NotSupportedException();
-            }
-        }
-
-        private class HuffmanTableBuilder
-        {
-            private ImageStream source;
-            private DibBuffer dib;
-            private CameraMetadata header;
-            private byte[] table;
-
-            public HuffmanTableBuilder(ImageStream source, DibBuffer dib, CameraMetadata header, byte[] table)
-            {
-                this.source = source;
-                this.dib = dib;
-                this.header = header;
-                this.table = table;
-            }
-
-            public void Build()
-            {
-                throw new NotSupportedException();
-            }
-        }
-
-        private class RasterReader
-        {
-            private ImageStream source;
-            private CameraMetadata header;
-
-            public RasterReader(ImageStream source, CameraMetadata header)
-            {
-                this.source = source;
-                this.header = header;
-            }
-
-            public void ReadPage(ImGearRasterPage page)
-            {
-                throw new NotSupportedException();
-            }
-        }
-
-        private class BitReader
-        {
-            private ImageStream source;
-
-            public BitReader(ImageStream source)
-            {
-                this.source = source;
-            }
         }
     }
 }
