@@ -7,7 +7,44 @@ namespace App.Decoding {
 	internal sealed partial class DecoderSelector {
 			private partial class RawStripDecoder
 			{
+				private ImageStream source;
+				private DibBuffer dib;
+				private PhaseOneFormat.PhaseOneMetadata header;
+				private ulong bitBuffer;
+				private int bitCount;
+
+				public RawStripDecoder(ImageStream source, DibBuffer dib, CfaCatalog.CameraMetadata header)
+				{
+					this.source = source;
+					this.dib = dib;
+					this.header = (PhaseOneFormat.PhaseOneMetadata)header;
+				}
+
 				#region Processing
+				/// <summary>
+				/// Formats 1 and 2: SensorHeight rows of SensorWidth 16-bit samples, each pair
+				/// scrambled with the two keys and mixed by the format's bit mask.
+				/// </summary>
+				public void DecodeImage()
+				{
+					int mask = header.Format == 1 ? 0x5555 : 0x1354;
+					source.Seek(0L, StreamSeekOrigin.Begin);
+					for (int line = 0; line < header.SensorHeight; line++)
+					{
+						ImGearArrayRef raster = ((ImGearDIB)dib).GetRaster(line);
+						short[] content = (short[])raster.Content;
+						source.ReadInt16Array(content, raster.Offset, header.SensorWidth);
+						for (int column = 0; column + 1 < header.SensorWidth; column += 2)
+						{
+							int index = raster.Offset + column;
+							int a = content[index] ^ header.KeyA;
+							int b = content[index + 1] ^ header.KeyB;
+							content[index] = (short)((a & mask) | (b & ~mask));
+							content[index + 1] = (short)((b & mask) | (a & ~mask));
+						}
+					}
+				}
+
 				public void DecodeStrip()
 				{
 					int[] lengthCodes = new int[] {8,7,6,9,11,10,5,12,14,13};
@@ -74,7 +111,7 @@ namespace App.Decoding {
 								int value = (pixels[column + header.MarginLeft] << 2) - header.BlackVal;
 								if (header.Black != null)
 								{
-									value += header.Black[line + (column < header.SplitCol ? 0 : 1)];
+									value += header.Black[line * 2 + (column < header.SplitCol ? 0 : 1)];
 								}
 								if (value > 0)
 								{
