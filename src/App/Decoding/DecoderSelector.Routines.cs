@@ -38,7 +38,7 @@ namespace App.Decoding
             new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
         }
 
-        private void ႤႤႳ()
+        private void ႤႤႰ()
         {
             new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
         }
@@ -46,7 +46,7 @@ namespace App.Decoding
         /// <summary>
         /// The image area inside the sensor margins as 16-bit samples.
         /// </summary>
-        private void ႤႤႰ()
+        private void ႤႤႳ()
         {
             new CroppedRowReader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ReadCroppedRows();
         }

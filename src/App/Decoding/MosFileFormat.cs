@@ -553,7 +553,7 @@ namespace App.Decoding
 
                 Ⴀ.Seek(NextStripOffset, StreamSeekOrigin.Begin);
 
-                while (Ⴀ.CanReadTo(Ⴀ.GetPosition() + 8L + 40L + 40L))
+                while (Ⴀ.CanReadTo(Ⴀ.GetPosition() + 8L + 40L + 4L))
                 {
                     int tag = Ⴀ.ReadInt32();
                     Ⴀ.ReadInt32();
