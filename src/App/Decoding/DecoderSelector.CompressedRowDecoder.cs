@@ -162,6 +162,55 @@ namespace App.Decoding
                 metadata = rwinfo;
                 decoder = new BitReader(self);
             }
+
+            /// <summary>
+            /// Huffman codes as (length &lt;&lt; 8 | bit count of the difference), shortest last
+            /// </summary>
+            private static readonly int[] huffmanCodes =
+            {
+                0xf11, 0xf10, 0xe0f, 0xd0e, 0xc0d, 0xb0c, 0xa0b, 0x90a, 0x809,
+                0x708, 0x607, 0x506, 0x405, 0x304, 0x303, 0x300, 0x202, 0x201
+            };
+
+            /// <summary>
+            /// Decodes columns from the last to the first, each its even rows then its odd rows,
+            /// with one running sum over the whole image
+            /// </summary>
+            public void DecodeColumns(DibBuffer dib)
+            {
+                int[] table = new int[32768];
+                int n = 0;
+                foreach (int code in huffmanCodes)
+                {
+                    for (int i = 0; i < 32768 >> (code >> 8); i++)
+                        table[n++] = code;
+                }
+
+                int sum = 0;
+                for (int col = metadata.SensorWidth - 1; col >= 0; col--)
+                {
+                    for (int row = 0; row < metadata.SensorHeight + 1; row += 2)
+                    {
+                        if (row == metadata.SensorHeight)
+                            row = 1;
+
+                        int code = table[decoder.Peek(15)];
+                        decoder.Skip(code >> 8);
+                        int length = code & 255;
+                        int diff = decoder.Peek(length);
+                        decoder.Skip(length);
+                        if ((diff & (1 << (length - 1))) == 0)
+                            diff -= (1 << length) - 1;
+
+                        sum += diff;
+                        if (sum >> 12 != 0)
+                            ImGearException.ThrowError(ImGearErrorCodes.InvalidFormattedData);
+
+                        ImGearArrayRef c = ((ImGearDIB)dib).GetRaster(row);
+                        ((short[])c.Content)[c.Offset + col] = (short)sum;
+                    }
+                }
+            }
         }
     } 
 }
