@@ -64,7 +64,7 @@ namespace CameraRaw
 						short[] shotInfo = MetaLeaf.Data as short[];
 						if (shotInfo.Length > 26 && shotInfo.Length < 35)
 						{
-							index = shotInfo[6] << 16 + shotInfo[7];
+							index = (shotInfo[6] << 16) + shotInfo[7];
 						}
 					}
 
