@@ -199,9 +199,9 @@ namespace CameraRaw
             node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4223 });
             area.Top = (int)((ImGearMetadataLeaf)node).Data;
             node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4202 });
-            area.Right = (int)((ImGearMetadataLeaf)node).Data + area.Left - 1;
+            area.Right = (int)((ImGearMetadataLeaf)node).Data + area.Left;
             node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4203 });
-            area.Bottom = (int)((ImGearMetadataLeaf)node).Data + area.Top - 1;
+            area.Bottom = (int)((ImGearMetadataLeaf)node).Data + area.Top;
             return area;
         }
 
