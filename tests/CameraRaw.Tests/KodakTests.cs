@@ -9,14 +9,6 @@ namespace CameraRaw.Tests
 {
 	public class KodakTests
 	{
-		private static ImGearMetadataTree Child(int tag, params (int tag, object value)[] leaves)
-		{
-			ImGearMetadataTree tree = new ImGearMetadataTree(ImGearMetadataFormats.TaggedImageFileFormat, tag);
-			foreach ((int leafTag, object value) in leaves)
-				tree.Children.Add(new ImGearMetadataLeaf(ImGearMetadataFormats.TaggedImageFileFormat, leafTag, value, ImGearNativeDataTypes.Ascii, true));
-			return tree;
-		}
-
 		/// <summary>
 		/// A P850 tree: make and model from the accessors the filter compares, an empty first
 		/// SubIFD and the raw SubIFD with the pixel data at offset 16 (0 would take the table's).
@@ -25,8 +17,8 @@ namespace CameraRaw.Tests
 		{
 			IGDetectData data = Host.Tree((271, make), (272, StringPoolOne.DecodeEntry(1689761909)));
 			ImGearMetadataTree root = (ImGearMetadataTree)data.Metadata.Child;
-			root.Children.Add(Child(330));
-			root.Children.Add(Child(330, (256, width), (257, height), (258, (short)12), (259, compression),
+			root.Children.Add(Host.Child(330));
+			root.Children.Add(Host.Child(330, (256, width), (257, height), (258, (short)12), (259, compression),
 				(262, photometric), (273, 16)));
 			return data;
 		}

@@ -10,14 +10,6 @@ namespace CameraRaw.Tests
 {
 	public class SonyTests
 	{
-		private static ImGearMetadataTree Child(int tag, params (int tag, object value)[] leaves)
-		{
-			ImGearMetadataTree tree = new ImGearMetadataTree(ImGearMetadataFormats.TaggedImageFileFormat, tag);
-			foreach ((int leafTag, object value) in leaves)
-				tree.Children.Add(new ImGearMetadataLeaf(ImGearMetadataFormats.TaggedImageFileFormat, leafTag, value, ImGearNativeDataTypes.Ascii, true));
-			return tree;
-		}
-
 		/// <summary>
 		/// FindCameraInfo tests the make with a culture-sensitive IndexOf, which passes over
 		/// characters of no weight at the start of the prefix; the make leaves them out so that
@@ -87,7 +79,7 @@ namespace CameraRaw.Tests
 			PutBlock(file, 16, 300, 250, 15, 14, 30);
 
 			IGDetectData tree = Host.Tree((271, ""), (272, ""));
-			((ImGearMetadataTree)tree.Metadata.Child).Children.Add(Child(330,
+			((ImGearMetadataTree)tree.Metadata.Child).Children.Add(Host.Child(330,
 				(256, 32), (257, 1), (262, (short)-32733), (277, (short)1), (258, (short)12), (273, 0),
 				(28688, new short[] { 16380, 16380, 16380, 16380 })));
 			SonyRawFormat filter = new SonyRawFormat();

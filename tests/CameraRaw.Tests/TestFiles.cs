@@ -86,13 +86,21 @@ namespace CameraRaw.Tests
 		/// </summary>
 		public static IGDetectData Tree(params (int tag, object value)[] leaves)
 		{
-			ImGearMetadataTree tree = new ImGearMetadataTree(ImGearMetadataFormats.TaggedImageFileFormat, 20);
-			foreach ((int tag, object value) in leaves)
-				tree.Children.Add(new ImGearMetadataLeaf(ImGearMetadataFormats.TaggedImageFileFormat, tag, value, ImGearNativeDataTypes.Ascii, true));
 			IGDetectData data = new IGDetectData();
 			data.Metadata = new ImGearMetadataHead(ImGearMetadataFormats.TaggedImageFileFormat);
-			data.Metadata.Child = tree;
+			data.Metadata.Child = Child(20, leaves);
 			return data;
+		}
+
+		/// <summary>
+		/// A TIFF-shaped tree with the given tag holding one leaf per value.
+		/// </summary>
+		public static ImGearMetadataTree Child(int tag, params (int tag, object value)[] leaves)
+		{
+			ImGearMetadataTree tree = new ImGearMetadataTree(ImGearMetadataFormats.TaggedImageFileFormat, tag);
+			foreach ((int leafTag, object value) in leaves)
+				tree.Children.Add(new ImGearMetadataLeaf(ImGearMetadataFormats.TaggedImageFileFormat, leafTag, value, ImGearNativeDataTypes.Ascii, true));
+			return tree;
 		}
 	}
 
