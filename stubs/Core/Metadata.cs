@@ -109,13 +109,6 @@ namespace ImageGear.Core
         public ImGearMetadataNode this[int index]
         {
             get { return m_Nodes[index]; }
-            set { m_Nodes[index] = value; }
-        }
-
-        /// <summary>The first child tree with the tag, or null.</summary>
-        public ImGearMetadataTree this[ImGearTIFTagIDs tag]
-        {
-            get { return GetByTag(tag); }
         }
 
         public void Add(ImGearMetadataNode node)

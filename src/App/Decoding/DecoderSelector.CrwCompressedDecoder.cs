@@ -121,7 +121,7 @@ namespace App.Decoding
 
                         for (int i = 0; i < 64; i++)
                         {
-                            int leaf = ReadSymbol(i == 0 ? FirstTables[set] : SecondTables[set]);
+                            int leaf = DecodeSymbol(i == 0 ? FirstTables[set] : SecondTables[set], ReadBits);
 
                             if (leaf == 0 && i > 0)
                                 break;
@@ -217,29 +217,6 @@ namespace App.Decoding
 
                 bitCount -= count;
                 return (int)(bitBuffer >> bitCount & (1u << count) - 1);
-            }
-
-            /// <summary>
-            /// One symbol of a canonical Huffman table, read a bit at a time.
-            /// </summary>
-            private int ReadSymbol(byte[] table)
-            {
-                int code = 0;
-                int first = 0;
-                int index = 16;
-
-                for (int length = 0; length < 16; length++)
-                {
-                    code = code << 1 | ReadBits(1);
-
-                    if (code - first < table[length])
-                        return table[index + code - first];
-
-                    index += table[length];
-                    first = first + table[length] << 1;
-                }
-
-                return 0;
             }
         }
     }

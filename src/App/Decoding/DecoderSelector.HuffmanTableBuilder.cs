@@ -1,11 +1,34 @@
 namespace App.Decoding
 {
+    using System;
     using ImageGear.Core;
 
     using CameraMetadata = CameraRaw.CfaCatalog.CameraMetadata;
 
     internal sealed partial class DecoderSelector
     {
+        /// <summary>
+        /// One symbol of a Huffman table (16 counts of code lengths 1 to 16, then the symbols),
+        /// read a bit at a time; the codes of each length follow those of the length before.
+        /// </summary>
+        private static int DecodeSymbol(byte[] table, Func<int, int> readBits)
+        {
+            int code = 0;
+            int first = 0;
+            int index = 16;
+            for (int length = 0; length < 16; length++)
+            {
+                code = code << 1 | readBits(1);
+                if (code - first < table[length])
+                {
+                    return table[index + code - first];
+                }
+                index += table[length];
+                first = first + table[length] << 1;
+            }
+            return 0;
+        }
+
         /// <summary>
         /// Decodes Huffman-coded differences with the table passed in: 16 counts of code lengths
         /// 1 to 16, then the symbols. Each symbol is the bit length of the difference that follows.
@@ -40,8 +63,8 @@ namespace App.Decoding
                     short[] content = (short[])raster.Content;
                     for (int column = 0; column < header.SensorWidth; column++)
                     {
-                        int length = DecodeSymbol();
-                        int difference = length == 0 ? 0 : (int)ReadBits(length);
+                        int length = DecodeSymbol(table, ReadBits);
+                        int difference = length == 0 ? 0 : ReadBits(length);
                         if (length != 0 && (difference & 1 << length - 1) == 0)
                         {
                             difference -= (1 << length) - 1;
@@ -59,29 +82,7 @@ namespace App.Decoding
                 }
             }
 
-            /// <summary>
-            /// Reads a code one bit at a time; the codes of each length follow those of the
-            /// length before, counting up from the first.
-            /// </summary>
-            private int DecodeSymbol()
-            {
-                int code = 0;
-                int first = 0;
-                int index = 16;
-                for (int length = 0; length < 16; length++)
-                {
-                    code = code << 1 | (int)ReadBits(1);
-                    if (code - first < table[length])
-                    {
-                        return table[index + code - first];
-                    }
-                    index += table[length];
-                    first = first + table[length] << 1;
-                }
-                return 0;
-            }
-
-            private uint ReadBits(int count)
+            private int ReadBits(int count)
             {
                 while (bitCount < count)
                 {
@@ -89,7 +90,7 @@ namespace App.Decoding
                     bitCount += 8;
                 }
                 bitCount -= count;
-                return bitBuffer >> bitCount & (1u << count) - 1;
+                return (int)(bitBuffer >> bitCount & (1u << count) - 1);
             }
         }
     }

@@ -2,7 +2,6 @@ namespace App.Decoding
 {
     using System;
     using System.IO;
-    using CameraRaw;
     using ImageGear.Core;
 
     using CameraMetadata = CameraRaw.CfaCatalog.CameraMetadata;
@@ -38,6 +37,9 @@ namespace App.Decoding
             new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
         }
 
+        /// <summary>
+        /// The whole sensor as 16-bit samples, in the sensor's own positions.
+        /// </summary>
         private void ႤႤႰ()
         {
             new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
