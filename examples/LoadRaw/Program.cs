@@ -6,7 +6,8 @@ namespace LoadRaw
 {
 	/// <summary>
 	/// Does the host's part: starts the plug-in, then loads the file named on the command line
-	/// through the first filter that detects it and prints the page's size, depth and first samples.
+	/// through the first of the plug-in's filters that detects it and prints the page's size, depth
+	/// and first samples. A filter whose detection throws does not recognise the file.
 	/// </summary>
 	internal static class Program
 	{
@@ -17,6 +18,8 @@ namespace LoadRaw
 				Console.WriteLine("usage: LoadRaw <file>");
 				return 2;
 			}
+			ImGearFileFilters filters = ImGearFileFormats.Filters;
+			int first = filters.Count;
 			try
 			{
 				ImGearCameraRawFormats.Initialize();
@@ -28,13 +31,12 @@ namespace LoadRaw
 			}
 			using (ImageStream stream = ImageStream.FromFile(args[0]))
 			{
-				ImGearFileFilters filters = ImGearFileFormats.Filters;
-				for (int i = 0; i < filters.Count; i++)
+				for (int i = first; i < filters.Count; i++)
 				{
 					FileFilter filter = filters[i];
 					IGDetectData detectData = new IGDetectData();
 					stream.Seek(0, StreamSeekOrigin.Begin);
-					if (!filter.DetectFormat(stream, ref detectData))
+					if (!Detects(filter, stream, ref detectData))
 						continue;
 					DecodeContext options = filter.CreateLoadOptions();
 					FilterContext context = filter.ReadPageInfo(stream, 0, true, options, detectData, new ImGearLoadOptions());
@@ -48,6 +50,18 @@ namespace LoadRaw
 			}
 			Console.WriteLine("No filter recognises " + args[0]);
 			return 1;
+		}
+
+		private static bool Detects(FileFilter filter, ImageStream stream, ref IGDetectData detectData)
+		{
+			try
+			{
+				return filter.DetectFormat(stream, ref detectData);
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 		}
 
 		private static void Print(FileFilter filter, ImGearRasterPage page)
