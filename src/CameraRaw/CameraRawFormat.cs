@@ -156,7 +156,7 @@ namespace CameraRaw
       {
         ReadFujiRows ((DibBuffer)page.DIB, stream, state);
       }
-      else if (state.TiffHeader.BitsPerSample [0] == 16)
+      else if (state.TiffHeader.BitsPerSample [0] == 16 && state.TiffHeader.Compression == ImGearTIFFCompression.NoCompression && state.TiffHeader.StripOffsets != null)
       {
         ReadStripRows ((DibBuffer)page.DIB, stream, state);
       }
@@ -441,6 +441,12 @@ namespace CameraRaw
           {
             values = new ImGearRationalInt [1];
             values [0] = (ImGearRationalInt)level.Data;
+          }
+          else if (level.Data is short || level.Data is int)
+          {
+            values = new ImGearRationalInt [1];
+            values [0].Numerator = Convert.ToInt32 (level.Data);
+            values [0].Denominator = 1;
           }
           else if (level.Data is short [])
           {

@@ -156,37 +156,75 @@ namespace ImageGear.Formats
             return page;
         }
 
-        /// <summary>Decodes uncompressed, interleaved 8-bit or 16-bit strips into the page.</summary>
+        /// <summary>
+        /// Decodes interleaved strips or tiles into the page: uncompressed 8-bit or 16-bit
+        /// samples, or lossless JPEG (7), one JPEG a strip or tile whose samples in raster order
+        /// fill the strip's or tile's samples in raster order.
+        /// </summary>
         public override void DecodePage(ImGearRasterPage page, ImageStream stream, FilterContext context)
         {
             TiffPageInfo info = (TiffPageInfo)context;
             int bits = info.BitsPerSample[0];
-            if (info.Compression != ImGearTIFFCompression.NoCompression)
+            bool uncompressed = info.Compression == ImGearTIFFCompression.NoCompression;
+            if (!uncompressed && (int)info.Compression != 7)
                 throw new ImGearException(ImGearErrorCodes.NotSupportedDecoding, "TIFF compression " + (int)info.Compression);
-            if (bits != 8 && bits != 16)
+            if (uncompressed && bits != 8 && bits != 16)
                 throw new ImGearException(ImGearErrorCodes.NotSupportedDecoding, "TIFF with " + bits + " bits per sample");
             if (info.SamplesPerPixel > 1 && info.PlanarConfiguration != 1)
                 throw new ImGearException(ImGearErrorCodes.NotSupportedDecoding, "planar TIFF");
-            if (info.StripOffsets == null)
-                throw new ImGearException(ImGearErrorCodes.NotSupportedDecoding, "TIFF without strips");
+            bool tiled = info.TileOffsets != null;
+            int[] offsets = tiled ? info.TileOffsets : info.StripOffsets;
+            if (offsets == null)
+                throw new ImGearException(ImGearErrorCodes.NotSupportedDecoding, "TIFF without strips or tiles");
 
             stream.SetByteOrder(info.ByteOrder);
-            int rowLength = info.Width * info.SamplesPerPixel;
-            int rowBytes = rowLength * bits / 8;
-            for (int row = 0; row < info.Height; row++)
+            int blockWidth = tiled ? info.TileWidth : info.Width;
+            int blockHeight = tiled ? info.TileLength : info.RowsPerStrip;
+            int across = (info.Width + blockWidth - 1) / blockWidth;
+            int rowLength = blockWidth * info.SamplesPerPixel;
+            for (int n = 0; n < offsets.Length; n++)
             {
-                long stripOffset = (uint)info.StripOffsets[row / info.RowsPerStrip];
-                stream.Seek(info.BaseOffset + stripOffset + (long)(row % info.RowsPerStrip) * rowBytes, StreamSeekOrigin.Begin);
-                ImGearArrayRef raster = page.DIB.GetRaster(row);
-                if (bits == 16)
+                int left = n % across * blockWidth;
+                int top = n / across * blockHeight;
+                int rows = Math.Min(blockHeight, info.Height - top);
+                if (rows <= 0)
+                    break;
+                stream.Seek(info.BaseOffset + (uint)offsets[n], StreamSeekOrigin.Begin);
+                Array samples = uncompressed ? ReadSamples(stream, bits, rows * rowLength) : ReadLosslessJpeg(stream);
+                int length = Math.Min(blockWidth, info.Width - left) * info.SamplesPerPixel;
+                for (int row = 0; row < rows; row++)
                 {
-                    stream.ReadInt16Array((short[])raster.Content, raster.Offset, rowLength);
-                }
-                else if (stream.Read((byte[])raster.Content, raster.Offset, rowLength) < rowLength)
-                {
-                    throw new EndOfStreamException();
+                    ImGearArrayRef raster = page.DIB.GetRaster(top + row);
+                    Array.Copy(samples, row * rowLength, raster.Content, raster.Offset + left * info.SamplesPerPixel, length);
                 }
             }
+        }
+
+        private static Array ReadSamples(ImageStream stream, int bits, int count)
+        {
+            if (bits == 16)
+            {
+                short[] values = new short[count];
+                stream.ReadInt16Array(values, 0, count);
+                return values;
+            }
+            byte[] bytes = stream.ReadBytes(count);
+            if (bytes.Length < count)
+                throw new EndOfStreamException();
+            return bytes;
+        }
+
+        /// <summary>The samples of the JPEG at the stream position, in raster order.</summary>
+        private static Array ReadLosslessJpeg(ImageStream stream)
+        {
+            long start = stream.GetPosition();
+            JpegFormat jpeg = new JpegFormat();
+            FilterContext header = jpeg.CreateReader(stream, 0, false, null);
+            ImGearRasterPage frame = jpeg.CreateSensorPage(header);
+            frame.DIB.AllocateImage();
+            stream.Seek(start, StreamSeekOrigin.Begin);
+            jpeg.DecodePage(frame, stream, header);
+            return frame.DIB.GetRaster(0).Content;
         }
 
         #endregion
@@ -248,12 +286,15 @@ namespace ImageGear.Formats
             public int[] BitsPerSample;
             public int SamplesPerPixel;
             public int[] StripOffsets;
+            internal int[] TileOffsets;
             public ImGearTIFFCompression Compression;
             public ImGearOrientationModes Orientation;
             public ImGearResolution Resolution;
 
             internal int RowsPerStrip;
             internal int PlanarConfiguration;
+            internal int TileWidth;
+            internal int TileLength;
             internal long BaseOffset;
             internal ByteOrder ByteOrder;
 
@@ -278,6 +319,9 @@ namespace ImageGear.Formats
                 if (RowsPerStrip <= 0 || RowsPerStrip > Height)
                     RowsPerStrip = Height;
                 PlanarConfiguration = ReadInt(284, 1);
+                TileWidth = ReadInt(322, 0);
+                TileLength = ReadInt(323, 0);
+                TileOffsets = ReadInts(324);
 
                 Resolution = new ImGearResolution();
                 Resolution.Units = (ImGearResolutionUnits)ReadInt(296, 2);

@@ -23,8 +23,7 @@ namespace CameraRaw.Tests
 			return new TiffWriter().Write(ifd0);
 		}
 
-		/// <summary>A 4x2 raw SubIFD, uncompressed, one strip of the given little-endian 16-bit samples.</summary>
-		private static TiffWriter.Ifd Raw16(short samplesPerPixel, params short[] samples)
+		private static byte[] Bytes16(params short[] samples)
 		{
 			byte[] data = new byte[samples.Length * 2];
 			for (int i = 0; i < samples.Length; i++)
@@ -32,6 +31,13 @@ namespace CameraRaw.Tests
 				data[2 * i] = (byte)samples[i];
 				data[2 * i + 1] = (byte)(samples[i] >> 8);
 			}
+			return data;
+		}
+
+		/// <summary>A 4x2 raw SubIFD, uncompressed, one strip of the given little-endian 16-bit samples.</summary>
+		private static TiffWriter.Ifd Raw16(short samplesPerPixel, params short[] samples)
+		{
+			byte[] data = Bytes16(samples);
 			short[] bits = samplesPerPixel == 1 ? null : new short[] { 16, 16 };
 			return new TiffWriter.Ifd()
 				.Add(254, 0).Add(256, (short)4).Add(257, (short)2).Add(258, bits != null ? (object)bits : (short)16)
@@ -51,6 +57,39 @@ namespace CameraRaw.Tests
 			Assert.Equal(new[] { 16 }, page.DIB.ChannelDepths);
 			Assert.Equal(new[] { 1, 2, 300, 4095 }, Host.Row(page, 0));
 			Assert.Equal(new[] { 0x1234, 7, 0x7FFF, 0 }, Host.Row(page, 1));
+		}
+
+		[Fact]
+		public void SingleIntegerBlackLevelIsTakenAsOneValue()
+		{
+			// BlackLevel (50714) as one SHORT, its usual form, read with the raw samples left as they are
+			ImGearRasterPage page = Host.Load(new CameraRawFormat(), Dng(Raw16(1, 1, 2, 3, 4, 5, 6, 7, 8).Add(50714, (short)64)));
+
+			Assert.Equal(new[] { 1, 2, 3, 4 }, Host.Row(page, 0));
+			Assert.Equal(new[] { 5, 6, 7, 8 }, Host.Row(page, 1));
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void UncompressedTilesAndLosslessJpegStripsDecodeThroughTheTiffFilter(bool jpeg)
+		{
+			// 4x2 16-bit samples 1..8: two uncompressed 2x2 tiles, or one strip holding a lossless
+			// JPEG half as wide with two components, whose samples in raster order are the strip's
+			TiffWriter.Ifd raw = new TiffWriter.Ifd()
+				.Add(256, (short)4).Add(257, (short)2).Add(258, (short)16).Add(262, Cfa).Add(277, (short)1);
+			if (jpeg)
+				raw.Add(259, (short)7).Add(278, (short)2).Add(273, new TiffWriter.Blob(
+					CanonRawTests.Lossless(2, 2, 16, new[] { (1, 1), (1, 1) }, (c, x, y) => 4 * y + 2 * x + c + 1)));
+			else
+				raw.Add(259, (short)1).Add(322, (short)2).Add(323, (short)2)
+					.Add(324, new[] { new TiffWriter.Blob(Bytes16(1, 2, 5, 6)), new TiffWriter.Blob(Bytes16(3, 4, 7, 8)) });
+
+			ImGearRasterPage page = Host.Load(new CameraRawFormat(), Dng(raw));
+
+			Assert.Equal(new[] { 16 }, page.DIB.ChannelDepths);
+			Assert.Equal(new[] { 1, 2, 3, 4 }, Host.Row(page, 0));
+			Assert.Equal(new[] { 5, 6, 7, 8 }, Host.Row(page, 1));
 		}
 
 		[Fact]

@@ -23,13 +23,18 @@ namespace CameraRaw.Tests
 			return data;
 		}
 
-		private static ImGearRasterPage Load(IGDetectData tree, byte[] pixels, ByteOrder order = ByteOrder.LittleEndian)
+		/// <summary>
+		/// The file's header says its byte order; the stream is left in the other order, as a
+		/// filter detecting before this one may leave it.
+		/// </summary>
+		private static ImGearRasterPage Load(IGDetectData tree, byte[] pixels, bool littleEndian = true)
 		{
 			byte[] file = new byte[16 + pixels.Length];
+			file[0] = file[1] = (byte)(littleEndian ? 'I' : 'M');
 			pixels.CopyTo(file, 16);
 			using (ImageStream stream = ImageStream.FromBytes(file))
 			{
-				stream.SetByteOrder(order);
+				stream.SetByteOrder(littleEndian ? ByteOrder.BigEndian : ByteOrder.LittleEndian);
 				return Host.Load(new KodakDcsFormat(), stream, tree);
 			}
 		}
@@ -62,13 +67,12 @@ namespace CameraRaw.Tests
 		public void UncompressedDataDecodesToTheValuesWritten(bool littleEndian)
 		{
 			byte[] pixels = littleEndian
-				// 16-bit words in the stream's order
+				// 16-bit words in the file's order
 				? new byte[] { 0x23, 0x01, 0x56, 0x04, 0x89, 0x07, 0xBC, 0x0A, 0xEF, 0x0D, 0x12, 0x00, 0x45, 0x03, 0xFF, 0x0F }
 				// 12-bit samples packed two in three bytes, most significant first
 				: new byte[] { 0x12, 0x34, 0x56, 0x78, 0x9A, 0xBC, 0xDE, 0xF0, 0x12, 0x34, 0x5F, 0xFF };
 
-			ImGearRasterPage page = Load(P850Tree(LazyStringTable.GetString(1689761892), 4, 2, 1, -32733), pixels,
-				littleEndian ? ByteOrder.LittleEndian : ByteOrder.BigEndian);
+			ImGearRasterPage page = Load(P850Tree(LazyStringTable.GetString(1689761892), 4, 2, 1, -32733), pixels, littleEndian);
 
 			Assert.Equal(new[] { 0x123, 0x456, 0x789, 0xABC }, Host.Row(page, 0));
 			Assert.Equal(new[] { 0xDEF, 0x012, 0x345, 0xFFF }, Host.Row(page, 1));

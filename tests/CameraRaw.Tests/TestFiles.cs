@@ -107,8 +107,8 @@ namespace CameraRaw.Tests
 	/// <summary>
 	/// Writes a small TIFF: IFD0 then its entries' data, sub-directories and blobs, in either byte
 	/// order. Values: string (ASCII), short/short[] (SHORT), int/int[] (LONG), byte[] (BYTE),
-	/// (int, int)[] (RATIONAL), Ifd or Ifd[] (LONG offsets of sub-directories), Blob (LONG offset
-	/// of raw bytes placed after the directories).
+	/// (int, int)[] (RATIONAL), Ifd or Ifd[] (LONG offsets of sub-directories), Blob or Blob[] of
+	/// two or more (LONG offsets of raw bytes placed after the directories).
 	/// </summary>
 	internal class TiffWriter
 	{
@@ -193,6 +193,11 @@ namespace CameraRaw.Tests
 				{
 					long here = output.Position;
 					output.Position = dataAt;
+					if (entry.Value is Blob[] blobs)
+					{
+						for (int i = 0; i < blobs.Length; i++)
+							pendingBlobs.Add((dataAt + 4 * i, blobs[i]));
+					}
 					output.Write(bytes);
 					if ((output.Position & 1) != 0)
 						output.WriteByte(0);
@@ -267,6 +272,8 @@ namespace CameraRaw.Tests
 					return (4, subs.Length, new byte[4 * subs.Length]);
 				case Blob:
 					return (4, 1, new byte[4]);
+				case Blob[] blobs:
+					return (4, blobs.Length, new byte[4 * blobs.Length]);
 			}
 			throw new ArgumentException("unsupported TIFF value " + value);
 		}

@@ -1,3 +1,4 @@
+using System;
 using CameraRaw;
 using ImageGear.Core;
 using Xunit;
@@ -41,6 +42,19 @@ namespace CameraRaw.Tests
 			Assert.Equal(new[] { 12 }, page.DIB.ChannelDepths);
 			Assert.Equal(new[] { 1, 2, 4095, 2048 }, Host.Row(page, 0));
 			Assert.Equal(new[] { 0x123, 0x456, 0xABC, 0xDEF }, Host.Row(page, 1));
+		}
+
+		[Fact]
+		public void FileCutAfterTheFirstRowKeepsThatRowAndLeavesTheRestZero()
+		{
+			// the packed pixels are the file's last bytes: drop the second row's six
+			byte[] file = ThreeFr(3);
+			Array.Resize(ref file, file.Length - 6);
+
+			ImGearRasterPage page = Host.Load(new TiffRawFormat(), file);
+
+			Assert.Equal(new[] { 1, 2, 4095, 2048 }, Host.Row(page, 0));
+			Assert.Equal(new[] { 0, 0, 0, 0 }, Host.Row(page, 1));
 		}
 
 		[Fact]

@@ -257,8 +257,12 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 
 			public RawPageInfo (ImageStream stream)
 			{
+				// The byte order is the file's own ("II" or "MM" at offset 0), whatever other
+				// readers left in the stream.
 				Stream = stream;
-				m_ByteOrder = stream.GetByteOrder () == ByteOrder.LittleEndian ? 1 : 0;
+				Stream.Seek (0L, StreamSeekOrigin.Begin);
+				m_ByteOrder = Stream.ReadByte () == (byte)'M' ? 0 : 1;
+				Stream.SetByteOrder (IsLittleEndian ? ByteOrder.LittleEndian : ByteOrder.BigEndian);
 				// The identity curve: a file without a tone curve decodes to its own values.
 				Curve = new short[4096];
 				for (int i = 0; i < Curve.Length; i++)
@@ -443,7 +447,6 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
 				stream.Seek (0L, StreamSeekOrigin.Begin);
 				m_TIFHeader = m_TIFFormat.ReadPageInfo (stream, 0, false, ((IFormatDetector)m_TIFFormat).CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
-				readable = m_TIFHeader != null;
 			}
 
 			public override ImGearCompressions GetCompression()
