@@ -93,7 +93,7 @@ namespace CameraRaw
                                        12, CfaLayout.RGGB_2x2,
                                        3753,  5634,
                                        3804,  5792,
-                                       51,   14,
+                                       51,  158,
                                        0,   0, 15600, 0.65),
                 new CameraInfo(LazyStringTable.GetString(1689761799),
                                        StringPoolTwo.DecodeEntryAlt(1689761831),

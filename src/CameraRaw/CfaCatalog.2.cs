@@ -152,8 +152,8 @@ namespace CameraRaw
                 return result;
             }
 
-            short[] dimensions = (short[])((ImGearMetadataLeaf)dimensionNode).Data;
-            int[] values = (int[])((ImGearMetadataLeaf)valueNode).Data;
+            short[] dimensions = (short[])((ImGearMetadataLeaf)dimensionNode)?.Data;
+            int[] values = (int[])((ImGearMetadataLeaf)valueNode)?.Data;
             if (dimensions == null || values == null || dimensions.Length < 2 || dimensions[0] < 0 || dimensions[1] < 0 || values.Length < dimensions[0] * dimensions[1])
             {
                 ImGearException.ThrowError((ImGearErrorCodes)3);

@@ -40,6 +40,10 @@ namespace CameraRaw
 				{
 					parent = ((ImGearMetadataTree)(node));
 				}
+				else
+				{
+					parent = null;
+				}
 			}
 			if ((parent != null))
 			{

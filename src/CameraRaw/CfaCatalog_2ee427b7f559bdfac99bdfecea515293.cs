@@ -113,7 +113,7 @@ namespace CameraRaw
                 {
                     // Cropped output starts at the image origin, so the offsets are zero and the
                     // extent equals the image size.
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4222, 0, LevelType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4222, 0, IntegerType, true));
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4223, 0, IntegerType, true));
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4224, ImageWidth, IntegerType, true));
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4225, ImageHeight, IntegerType, true));

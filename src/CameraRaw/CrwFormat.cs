@@ -507,11 +507,12 @@ namespace CameraRaw
             header.SetBlackLevelRect();
             header.ExpandColorCoefficients(tree);
 
-            if (readMetadata)
-            {
-                header.BuildMetadataTree(tree);
-                header.AddExifSubTree();
-            }
+            // The orientation is read while the EXIF tree is built, so the tree is built for
+            // every page and kept only when metadata is asked for.
+            header.BuildMetadataTree(tree);
+            header.AddExifSubTree();
+            if (!readMetadata)
+                header.SetMetadata(null);
 
             options = (ProcessingOptions)context;
 
@@ -1852,7 +1853,7 @@ namespace CameraRaw
                     {
                         var rule = ExposureEntryTable.List[i];
 
-                        if (rule.CiffExposure < value) continue;
+                        if (rule.CiffExposure <= value) continue;
 
                         rule = i > 0 ? ExposureEntryTable.List[i - 1] : ExposureEntryTable.List[0];
 
@@ -1860,6 +1861,9 @@ namespace CameraRaw
 
                         return;
                     }
+
+                    var last = ExposureEntryTable.List[ExposureEntryTable.List.Length - 1];
+                    Exposure = new ImGearRationalInt(last.Exposure.Numerator, last.Exposure.Denominator);
                 }
 
                 public void Dispose()

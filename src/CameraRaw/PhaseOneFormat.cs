@@ -85,7 +85,7 @@ namespace CameraRaw
                 // In the TIFF route the maker header comes from the tree. ApplyMetadata then adds
                 // the TIFF tag values on top.
                 ReadCameraInfo(Tree, out Metadata, false);
-                Metadata.ApplyMetadata(Tree);
+                Metadata?.ApplyMetadata(Tree);
             }
 
             if (Metadata == null)

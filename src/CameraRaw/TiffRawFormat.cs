@@ -140,9 +140,8 @@ namespace CameraRaw
             if ( leaf != null )
                 subPhotometric = MetadataValueReader.ToInt32( leaf.Data );
             leaf = FindLeaf( subImage, 258 /* TIFFTAG_BITSPERSAMPLE */ );
-            // The bits-per-sample value must be an array here, the reverse of samples-per-pixel
-            // below, which must be a single value.
-            if ( leaf != null && !( leaf.Data is Array ) )
+            // The bits-per-sample value, like samples-per-pixel below, must be a single value.
+            if ( leaf != null && leaf.Data is Array )
                 return CameraPropertyFactory.CreateUnknown();
             leaf = FindLeaf( subImage, 277 /* TIFFTAG_SAMPLESPERPIXEL */ );
             if ( leaf != null )

@@ -52,6 +52,34 @@ namespace CameraRaw.Tests
 		}
 
 		/// <summary>
+		/// Tag 34307, read where the decimal separator is a comma: after its first line, three rows
+		/// of four numbers with a point, each row divided by its sum, the columns swapped in pairs
+		/// and times 10000, fill the Catchlight colour matrix.
+		/// </summary>
+		[Fact]
+		public void ColorMatrixTextIsReadWithAPointInAnyCulture()
+		{
+			string text = StringTables.LazyStringTableAlt.GetString(1689761888) + "\r0.5\t0.25\t0.125\t0.125\r1\t1\t1\t1\r2\t0\t2\t0\r";
+			IGDetectData tree = Host.Tree((256, 5200), (257, 4), (258, (short)16), (262, (short)1), (259, (short)1),
+				(34303, new byte[] { 0 }), (34307, text));
+			MosFileFormat filter = new MosFileFormat();
+			System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+			try
+			{
+				using (ImageStream stream = ImageStream.FromBytes(new byte[16]))
+					filter.ReadPageInfo(stream, 0, false, filter.CreateLoadOptions(), tree, new ImGearLoadOptions());
+			}
+			finally
+			{
+				System.Globalization.CultureInfo.CurrentCulture = culture;
+			}
+
+			Assert.Equal(new short[] { 2500, 5000, 1250, 1250, 2500, 2500, 2500, 2500, 0, 5000, 0, 5000 },
+				CameraRaw.CfaCatalog.CameraDataTable.GetColorMatrix(CameraRaw.CfaCatalog.CameraModel.LEAF_CATCHLIGHT).Value);
+		}
+
+		/// <summary>
 		/// Leaf 2048 x 2048 with one sample (Catchlight): the whole sensor is read from the strip
 		/// at offset 4 into its own positions; the image area starts at row 8, column 18.
 		/// </summary>

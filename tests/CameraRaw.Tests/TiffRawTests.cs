@@ -9,7 +9,8 @@ namespace CameraRaw.Tests
 	{
 		/// <summary>
 		/// IFD0: Make, Model "3FR", RGB, a 1x1 8-bit RGB preview (1, 2, 3) and the sub-images; the
-		/// first is a 4x2 uncompressed CFA image of 12-bit samples packed two in three bytes.
+		/// first is a 4x2 uncompressed CFA image of one 12-bit sample a pixel, packed two in three
+		/// bytes.
 		/// </summary>
 		private static byte[] ThreeFr(int subImages)
 		{
@@ -20,7 +21,7 @@ namespace CameraRaw.Tests
 			};
 			TiffWriter.Ifd[] subs = new TiffWriter.Ifd[subImages];
 			subs[0] = new TiffWriter.Ifd()
-				.Add(256, (short)4).Add(257, (short)2).Add(259, (short)1).Add(262, unchecked((short)32803))
+				.Add(256, (short)4).Add(257, (short)2).Add(258, (short)12).Add(259, (short)1).Add(262, unchecked((short)32803))
 				.Add(273, new TiffWriter.Blob(packed)).Add(277, (short)1).Add(279, packed.Length)
 				.Add(33422, new byte[] { 0, 1, 1, 2 });
 			for (int i = 1; i < subImages; i++)

@@ -59,7 +59,7 @@ namespace App.Decoding
                 while (row < decoderInfo.SensorHeight)
                 {
                     stream.Read(buffer, 0, bufferLength);
-                    ArrayHelper.Fill(buffer, bufferLength - 1, bufferLength - buffer.Length, (byte)0);
+                    ArrayHelper.Fill(buffer, bufferLength, buffer.Length - bufferLength, (byte)0);
 
                     c = ((ImGearDIB)this.reader).GetRaster(row);
                     newScan = (short[])c.Content;

@@ -293,7 +293,7 @@ namespace App.Decoding
 
             public void ConvertRows()
             {
-                stream.Seek(metadata.SensorWidth * metadata.MarginTop, StreamSeekOrigin.Begin);
+                stream.Seek(metadata.PixelDataOffset + metadata.SensorWidth * metadata.MarginTop, StreamSeekOrigin.Begin);
       	        
                 Byte[] data = new Byte[metadata.SensorWidth];
       	        short[] curve = new short[256];

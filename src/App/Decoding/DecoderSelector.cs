@@ -266,7 +266,7 @@ namespace App.Decoding
 					{
 						pixels[index + 1] = (short)((pixels[index + 1] << 2) + bias);
 						pixels[index + 2] = (short)((pixels[index + 2] << 2) + bias);
-						rgb[0] = pixels[index] + (200 * pixels[index + 1] + 22929 * pixels[index + 2] >> 14);
+						rgb[0] = pixels[index] + (50 * pixels[index + 1] + 22929 * pixels[index + 2] >> 14);
 						rgb[1] = pixels[index] + (-5640 * pixels[index + 1] - 11751 * pixels[index + 2] >> 14);
 						rgb[2] = pixels[index] + (29040 * pixels[index + 1] - 101 * pixels[index + 2] >> 14);
 					}

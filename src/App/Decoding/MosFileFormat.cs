@@ -573,7 +573,7 @@ namespace App.Decoding
 
                         for (i = 0; i < Math.Min(4, fields.Length); i++)
                         {
-                            neutrals[i] = Convert.ToDouble(fields[i]);
+                            neutrals[i] = Convert.ToDouble(fields[i], System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         if (neutrals[1] != 0.0 && neutrals[3] != 0.0)
@@ -735,7 +735,7 @@ namespace App.Decoding
                             {
                                 int pos = rawstr.IndexOfAny(new char[]{'\r','\t'});
 
-                                matrix[row, col ^ 1] = System.Double.Parse(rawstr.Substring(0, pos));
+                                matrix[row, col ^ 1] = System.Double.Parse(rawstr.Substring(0, pos), System.Globalization.CultureInfo.InvariantCulture);
 
                                 sum += matrix[row, col ^ 1];
 

@@ -55,7 +55,7 @@ namespace App.Decoding
 			int width = 0;
 			int byteCount = 0;
 			int photometric = 0;
-			int[] bitsPerSample = null;
+			int[] bitsPerSample = new int[0];
 			int samplesPerPixel = 0;
 			CameraPropertyFactory factory = new CameraPropertyFactory(CreateModelTable());
 			ImGearMetadataLeaf leaf;
