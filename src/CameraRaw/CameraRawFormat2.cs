@@ -86,7 +86,7 @@ namespace CameraRaw
       // match the geometry chosen.
       CameraRecord record = CameraRecordTable.FindByModelId(metadata.CameraProperty.ModelID);
       metadata.Make = record.MakerName;
-      metadata.UniqCameraModel = record.UnigModelName;
+      metadata.UniqCameraModel = record.UniqModelName;
       // Sensor dumps hold one colour filter sample per pixel; colour is rebuilt later from the
       // filter pattern.
       metadata.SamplePerPixel = 1;
@@ -221,8 +221,8 @@ namespace CameraRaw
       public CameraModel ModelID;
       public string MakerName;
       public string ModelName;
-      public string UnigModelName;
-      public bool JPEGCmpression;
+      public string UniqModelName;
+      public bool JpegCompression;
 
       public CameraRecord(long fileSize, CameraModel modelId, string makerName, string modelName, string uniqModelName, bool jpegCompression)
       {
@@ -230,8 +230,8 @@ namespace CameraRaw
         ModelID = modelId;
         MakerName = makerName;
         ModelName = modelName;
-        UnigModelName = uniqModelName;
-        JPEGCmpression = jpegCompression;
+        UniqModelName = uniqModelName;
+        JpegCompression = jpegCompression;
       }
     }
 

@@ -179,7 +179,7 @@ namespace CameraRaw
                 // CameraID of 0 means that no record was found.
                 CameraDataRecord data = CameraDataTable.GetColorMatrix(CameraProperty.ModelID);
                 if ((int)data.CameraID == 0)
-                    data = CameraDataTable.ႤႠႠ(CameraProperty.ModelID);
+                    data = CameraDataTable.GetFallbackMatrix(CameraProperty.ModelID);
 
                 // The count leaf and its rational array are added together, so a reader never
                 // finds one without the other.

@@ -390,16 +390,16 @@ namespace CameraRaw
 
                         // This writes into the model record's own array, so the stored value
                         // carries over to later calls that use the same record.
-                        model.WniteBalance[color] = 1.0 / sum;
+                        model.WhiteBalance[color] = 1.0 / sum;
                     }
 
                     // The output length follows the record's array, not the colour count, so
                     // entries beyond the counted colours are inverted from whatever the record
                     // already holds.
-                    balance = new Double[model.WniteBalance.Length];
+                    balance = new Double[model.WhiteBalance.Length];
                     for (Int32 index = 0; index < balance.Length; index++)
                     {
-                        balance[index] = 1.0 / model.WniteBalance[index];
+                        balance[index] = 1.0 / model.WhiteBalance[index];
                     }
                 }
 
