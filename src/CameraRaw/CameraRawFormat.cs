@@ -402,8 +402,8 @@ namespace CameraRaw
       public int [] Active_area = null;
       public int BayerGreenSplit = 0;
       public ImGearRectangle BlackLevelRect = new ImGearRectangle (0, 0, 0, 0);
-      public ColorCalibration conv = null;
-      public ExposureAdjustment adj = null;
+      public ColorCalibration Calibration = null;
+      public ExposureAdjustment Adjustment = null;
       public short [] LinTable = null;
 
       // Methods
@@ -730,13 +730,13 @@ namespace CameraRaw
         if (rawTree == null)
         {
           rawTree = tree;
-          conv = null;
-          adj = null;
+          Calibration = null;
+          Adjustment = null;
         }
         else
         {
-          conv = ReadColorCalibration (tree);
-          adj = new ExposureAdjustment (tree);
+          Calibration = ReadColorCalibration (tree);
+          Adjustment = new ExposureAdjustment (tree);
         }
         if (rawTree != null)
         {

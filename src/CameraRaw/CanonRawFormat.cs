@@ -37,7 +37,7 @@ namespace CameraRaw
 
         private static CameraInfo[] InitCameraInfo()
         {
-            CameraInfo[] m_CameraInfo = new CameraInfo[]
+            CameraInfo[] cameras = new CameraInfo[]
             {
                 new CameraInfo(StringPoolOne.DecodeEntry(1689761800), 
                                        StringTables.StringPoolOne.DecodeEntry(1689761828),
@@ -375,7 +375,7 @@ namespace CameraRaw
                                        0,   0,    0, -0.6  ),
             };
 
-            return m_CameraInfo;
+            return cameras;
         }
 
         // search data block in metadata

@@ -225,7 +225,7 @@ namespace CameraRaw
 
         /// <summary>
         /// Sums samples by their position within a repeating tile and averages each position over
-        /// the region. The sums array needs width * height slots, indexed as row * height + column.
+        /// the region. The sums array needs rows * columns slots, indexed as row * columns + column.
         /// </summary>
         private class PixelAverager
         {
@@ -233,39 +233,39 @@ namespace CameraRaw
             private int[] counts;
             private DibBuffer dib;
             private ImGearRectangle region;
-            private int width;
-            private int height;
+            private int rows;
+            private int columns;
 
             public PixelAverager(ImGearRasterPage page, ImGearRectangle rectangle, int blockWidth, int blockHeight)
             {
                 dib = (DibBuffer)page.DIB;
                 region = rectangle;
-                width = blockWidth;
-                height = blockHeight;
+                rows = blockWidth;
+                columns = blockHeight;
                 sums = new int[blockWidth * blockHeight];
                 counts = new int[blockWidth * blockHeight];
             }
 
-            private int HalfWidth() => height >> 1;
+            private int ColumnShift() => columns >> 1;
 
-            private int HalfHeight() => width >> 1;
+            private int RowShift() => rows >> 1;
 
             private void AccumulateSample(int x, int y, short value)
             {
                 // The shift pair clears the low bits, leaving the position inside the tile. The
                 // checks below fold any leftover value back into range.
-                int row = y - (y >> HalfHeight() << HalfHeight());
-                int column = x - (x >> HalfWidth() << HalfWidth());
+                int row = y - (y >> RowShift() << RowShift());
+                int column = x - (x >> ColumnShift() << ColumnShift());
                 if (column < 0)
-                    column = height - 1;
+                    column = columns - 1;
                 if (row < 0)
-                    row = width - 1;
-                if (column >= height)
-                    column %= height;
-                if (row >= width)
-                    row %= width;
+                    row = rows - 1;
+                if (column >= columns)
+                    column %= columns;
+                if (row >= rows)
+                    row %= rows;
 
-                int index = row * height + column;
+                int index = row * columns + column;
                 sums[index] += value;
                 counts[index]++;
             }

@@ -1663,8 +1663,8 @@ namespace CameraRaw
 
             public void ExpandColorCoefficients(ImGearMetadataTree root)
             {
-                ImGearMetadataLeaf kitty;
-                ImGearMetadataTree tree, tree_kitty;
+                ImGearMetadataLeaf focal;
+                ImGearMetadataTree tree, tree_focal;
 
                 tree = FindSubTree(root, (int)CiffImageProps);
 
@@ -1673,41 +1673,41 @@ namespace CameraRaw
 
                 if (tree == null) return;
 
-                kitty = CfaCatalog.FindLeaf(tree, TagFocalLength);
+                focal = CfaCatalog.FindLeaf(tree, TagFocalLength);
 
-                if ((kitty == null) || !(kitty.Data is Array)) return;
+                if ((focal == null) || !(focal.Data is Array)) return;
 
-                short[] t_vals = MetadataValueReader.ToShortArray(kitty.Data);
+                short[] t_vals = MetadataValueReader.ToShortArray(focal.Data);
 
                 if ((t_vals == null) || (t_vals.Length < 4)) return;
 
-                tree_kitty = new ImGearMetadataTree(MetadataFormatCiffFocalLength, (int)MetadataFormatCiffFocalLength);
+                tree_focal = new ImGearMetadataTree(MetadataFormatCiffFocalLength, (int)MetadataFormatCiffFocalLength);
 
-                tree_kitty.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
+                tree_focal.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
                                                                0,
                                                                t_vals[0],
                                                                NativeTypeUShort,
                                                                true));
-                tree_kitty.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
+                tree_focal.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
                                                                1,
                                                                t_vals[1],
                                                                NativeTypeUShort,
                                                                true));
-                tree_kitty.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
+                tree_focal.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
                                                                2,
                                                                t_vals[2],
                                                                NativeTypeUShort,
                                                                true));
-                tree_kitty.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
+                tree_focal.Children.Add(new ImGearMetadataLeaf(MetadataFormatCiffFocalLength,
                                                                3,
                                                                t_vals[3],
                                                                NativeTypeUShort,
                                                                true));
 
-                int index = tree.Children.IndexOf(kitty);
+                int index = tree.Children.IndexOf(focal);
 
-                tree.Children.Remove(kitty);
-                tree.Children.Insert(index, tree_kitty);
+                tree.Children.Remove(focal);
+                tree.Children.Insert(index, tree_focal);
             }
 
             public void AddExifSubTree()

@@ -191,7 +191,7 @@ namespace CameraRaw
             }
 
             metadata = new PhaseOneMetadata();
-            String Model = metadata.ReadStringFromBytes(Data, detectOnly);
+            String Model = metadata.ParseModelName(Data, detectOnly);
             CfaCatalog.CameraInfo Info = Factory.FindByModel(Model);
             metadata.CameraProperty = Info;
             if (metadata.WhiteLevel != 0)
@@ -334,7 +334,7 @@ namespace CameraRaw
             ////////////////
             // Read header
             ////////////////
-            public String ReadStringFromBytes(byte[] data, bool detectOnly)
+            public String ParseModelName(byte[] data, bool detectOnly)
             {
                 using (ImageStream IIStream = ImageStream.FromBytes(data))
                 {
@@ -360,7 +360,7 @@ namespace CameraRaw
                 stream.ReadInt16();
                 if (stream.ReadInt32() >> 8 != 0x526177) return string.Empty;
 
-                String Make = String.Empty;
+                String Model = String.Empty;
 
                 // Go to IIQ specific header
                 stream.Seek(stream.ReadInt32(), StreamSeekOrigin.Begin);
@@ -494,10 +494,10 @@ namespace CameraRaw
                         case 769:   CheckRange(stream, Value, 0);
                                     stream.Seek(Value, StreamSeekOrigin.Begin);
                                     byte[] Text = stream.ReadBytes((int)(stream.GetLength() - Value));
-                                    Make = Encoding.UTF8.GetString(Text, 0, Text.Length);
-                                    Int32 End = Make.IndexOf(StringTables.StringPoolOne.DecodeEntry(1689761827));
+                                    Model = Encoding.UTF8.GetString(Text, 0, Text.Length);
+                                    Int32 End = Model.IndexOf(StringTables.StringPoolOne.DecodeEntry(1689761827));
                                     if (End != -1)
-                                        Make = Make.Substring(0, End);
+                                        Model = Model.Substring(0, End);
                                     break;
                     }
 
@@ -531,27 +531,27 @@ namespace CameraRaw
                 }
 
                 // Guess the model from the sensor height
-                if (string.IsNullOrEmpty(Make))
+                if (string.IsNullOrEmpty(Model))
                 {
                     // When the header has no model string, a few known sensor heights select a
                     // model name. Any other height leaves the name empty.
                     switch (SensorHeight)
                     {
-                        case 2060:  Make = StringPoolOne.DecodeEntry(1689761837);
+                        case 2060:  Model = StringPoolOne.DecodeEntry(1689761837);
                                     break;
 
-                        case 2682:  Make = LazyStringTableAlt.GetString(1689761824);
+                        case 2682:  Model = LazyStringTableAlt.GetString(1689761824);
                                     break;
 
-                        case 4128:  Make = StringPoolTwo.DecodeEntryAlt(1689761827);
+                        case 4128:  Model = StringPoolTwo.DecodeEntryAlt(1689761827);
                                     break;
 
-                        case 5488:  Make = StringTables.LazyStringTable.GetString(1689761825);
+                        case 5488:  Model = StringTables.LazyStringTable.GetString(1689761825);
                                     break;
                     }
                 }
 
-                return Make;
+                return Model;
             }
 
             private static void CheckRange(ImageStream stream, Int64 offset, Int64 length)
