@@ -18,7 +18,7 @@ namespace CameraRaw
             if (camera.ApplyLowLevelProcessing)
             {
                 ImGearColorSpace colorSpace = page.DIB.ColorSpace;
-                if (colorSpace.Color == (ImGearColorSpaceIDs)1)
+                if (colorSpace.Color == ImGearColorSpaceIDs.Rgb)
                 {
                     ImGearRasterProcessing.ChangeChannelDepths(page, new int[] { 16, 16, 16 }, true);
                     int whiteLevel = ReadWhiteLevel(page.Metadata);
@@ -92,7 +92,7 @@ namespace CameraRaw
 
                     if (camera.IsFujiCamera())
                     {
-                        ImGearProcessing.Rotate(page, camera.GetNoiseLevel(), (ImGearRotationModes)0, null);
+                        ImGearProcessing.Rotate(page, camera.GetNoiseLevel(), ImGearRotationModes.Expand, null);
                         int left = (camera.SensorWidth - camera.ImageWidth) / 2;
                         int top = (camera.SensorHeight - camera.ImageHeight) / 2;
                         ImGearProcessing.Crop(page, left, top, camera.ImageWidth, camera.ImageHeight);
@@ -113,7 +113,7 @@ namespace CameraRaw
                 {
                     ImGearDoublePoint whitePoint = ReadWhitePoint(page.Metadata, profile);
                     double[,] cameraToRgb = ImGearCameraRawProcessing.CalculateCameraToRGBMatrix(profile.XYZToCam1, profile.Illuminant1, profile.XYZToCam2, profile.Illuminant2, whitePoint);
-                    ImGearRasterProcessing.ConvertColorSpace(page, new ImGearColorSpace((ImGearColorSpaceIDs)1), cameraToRgb);
+                    ImGearRasterProcessing.ConvertColorSpace(page, new ImGearColorSpace(ImGearColorSpaceIDs.Rgb), cameraToRgb);
                 }
             }
 
@@ -135,17 +135,17 @@ namespace CameraRaw
         private BlackLevelData ReadBlackLevelPattern(ImGearMetadataHead metadata)
         {
             BlackLevelData result = new BlackLevelData();
-            if ((int)metadata.Child.Format != 1300)
+            if (metadata.Child.Format != RawMetadataFormat)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
-            ImGearMetadataNode dimensionNode = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4201, (ImGearDCRAWTagIDs)4213 });
-            ImGearMetadataNode valueNode = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4201, (ImGearDCRAWTagIDs)4214 });
+            ImGearMetadataNode dimensionNode = metadata.ႥႤ(new Enum[] { BlackLevelGroupTag, BlackLevelRepeatDimTag });
+            ImGearMetadataNode valueNode = metadata.ႥႤ(new Enum[] { BlackLevelGroupTag, BlackLevelTag });
             if (dimensionNode == null || valueNode == null)
             {
-                dimensionNode = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4213 });
-                valueNode = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4214 });
+                dimensionNode = metadata.ႥႤ(new Enum[] { ColorDataTag, BlackLevelRepeatDimTag });
+                valueNode = metadata.ႥႤ(new Enum[] { ColorDataTag, BlackLevelTag });
             }
             if (dimensionNode == null && valueNode == null)
             {
@@ -156,7 +156,7 @@ namespace CameraRaw
             int[] values = (int[])((ImGearMetadataLeaf)valueNode)?.Data;
             if (dimensions == null || values == null || dimensions.Length < 2 || dimensions[0] < 0 || dimensions[1] < 0 || values.Length < dimensions[0] * dimensions[1])
             {
-                ImGearException.ThrowError((ImGearErrorCodes)3);
+                ImGearException.ThrowError(ImGearErrorCodes.InvalidFormattedData);
             }
             result.Pattern = new int[dimensions[0], dimensions[1]];
             for (int row = 0; row < dimensions[0]; ++row)
@@ -171,72 +171,69 @@ namespace CameraRaw
 
         private int ReadWhiteLevel(ImGearMetadataHead metadata)
         {
-            if ((int)metadata.Child.Format != 1300)
+            if (metadata.Child.Format != RawMetadataFormat)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
-            ImGearMetadataNode node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4216 });
+            ImGearMetadataNode node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.WhiteLevel });
             if (node == null)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
-            object value = ((ImGearMetadataLeaf)node).Data;
-            int whiteLevel = (int)value;
-
-            return whiteLevel;
+            return (int)((ImGearMetadataLeaf)node).Data;
         }
 
         private ImGearRectangle ReadActiveArea(ImGearMetadataHead metadata)
         {
             ImGearRectangle area = new ImGearRectangle();
-            if ((int)metadata.Child.Format != 1300)
+            if (metadata.Child.Format != RawMetadataFormat)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
-            ImGearMetadataNode node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4222 });
+            ImGearMetadataNode node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.ActiveAreaLeft });
             area.Left = (int)((ImGearMetadataLeaf)node).Data;
-            node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4223 });
+            node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.ActiveAreaTop });
             area.Top = (int)((ImGearMetadataLeaf)node).Data;
-            node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4202 });
+            node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.ImageWidth });
             area.Right = (int)((ImGearMetadataLeaf)node).Data + area.Left;
-            node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4203 });
+            node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.ImageHeight });
             area.Bottom = (int)((ImGearMetadataLeaf)node).Data + area.Top;
             return area;
         }
 
         private ImGearCFAColor[,] ReadCfaPattern(ImGearMetadataHead metadata)
         {
-            if ((int)metadata.Child.Format != 1300)
+            if (metadata.Child.Format != RawMetadataFormat)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
-            ImGearMetadataNode node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4211 });
+            ImGearMetadataNode node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.CFARepeatPatternDim });
             if (node == null)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
             short[] dimensions = ((ImGearMetadataLeaf)node).Data as short[];
             if (dimensions == null || dimensions.Length < 2 || dimensions[0] < 0 || dimensions[1] < 0)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)3);
+                ImGearException.ThrowError(ImGearErrorCodes.InvalidFormattedData);
             }
             int rows = dimensions[0];
             int columns = dimensions[1];
             ImGearCFAColor[,] colors = new ImGearCFAColor[rows, columns];
 
-            node = metadata.ႥႤ(new Enum[] { (ImGearDCRAWTagIDs)4200, (ImGearDCRAWTagIDs)4212 });
+            node = metadata.ႥႤ(new Enum[] { ColorDataTag, ImGearDCRAWTagIDs.CFAPattern });
             if (node == null)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
             byte[] pattern = ((ImGearMetadataLeaf)node).Data as byte[];
             if (pattern == null || pattern.Length < rows * columns)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)3);
+                ImGearException.ThrowError(ImGearErrorCodes.InvalidFormattedData);
             }
             for (int row = 0; row < rows; row++)
             {
@@ -250,18 +247,18 @@ namespace CameraRaw
 
         private ImGearDoublePoint ReadWhitePoint(ImGearMetadataHead metadata, ColorProfile profile)
         {
-            if ((int)metadata.Child.Format != 1300)
+            if (metadata.Child.Format != RawMetadataFormat)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
-            ImGearMetadataTree rawTree = ((ImGearMetadataTree)metadata.Child).Children.LookUp((ImGearDCRAWTagIDs)4200) as ImGearMetadataTree;
+            ImGearMetadataTree rawTree = ((ImGearMetadataTree)metadata.Child).Children.LookUp(ColorDataTag) as ImGearMetadataTree;
             if (rawTree == null)
             {
-                ImGearException.ThrowError((ImGearErrorCodes)38);
+                ImGearException.ThrowError(ColorManagementError);
             }
 
-            ImGearMetadataLeaf neutralNode = rawTree.Children.GetLeafByTag((ImGearDCRAWTagIDs)4227);
+            ImGearMetadataLeaf neutralNode = rawTree.Children.GetLeafByTag(ImGearDCRAWTagIDs.AsShotWhiteXY);
             if (neutralNode == null)
             {
                 return ImGearCameraRawProcessing.CalculateWhitePoint(profile.XYZToCam1, profile.Illuminant1, profile.XYZToCam2, profile.Illuminant2, profile.NeutralColor);

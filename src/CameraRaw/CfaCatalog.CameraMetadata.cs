@@ -8,23 +8,23 @@ namespace CameraRaw
 
     internal partial class CfaCatalog : FileFilter
     {
-        private const ImGearMetadataFormats RawMetadataFormat = (ImGearMetadataFormats) 1300;
+        private const ImGearMetadataFormats RawMetadataFormat = ImGearMetadataFormats.CameraRaw;
         private const ImGearErrorCodes ColorManagementError = (ImGearErrorCodes) 38;
-        private const ImGearDCRAWTagIDs ColorDataTag = (ImGearDCRAWTagIDs) 4200;
-        private const ImGearDCRAWTagIDs BlackLevelGroupTag = (ImGearDCRAWTagIDs) 4201;
-        private const ImGearDCRAWTagIDs BlackLevelRepeatDimTag = (ImGearDCRAWTagIDs) 4213;
-        private const ImGearDCRAWTagIDs BlackLevelTag = (ImGearDCRAWTagIDs) 4214;
-        private const ImGearDCRAWTagIDs AsShotNeutralTag = (ImGearDCRAWTagIDs) 4215;
-        private const ImGearDCRAWTagIDs Illuminant1Tag = (ImGearDCRAWTagIDs) 4217;
-        private const ImGearDCRAWTagIDs Illuminant2Tag = (ImGearDCRAWTagIDs) 4218;
-        private const ImGearDCRAWTagIDs ColorMatrix1Tag = (ImGearDCRAWTagIDs) 4219;
-        private const ImGearDCRAWTagIDs ColorMatrix2Tag = (ImGearDCRAWTagIDs) 4220;
-        private const ImGearDCRAWTagIDs ExposureBiasTag = (ImGearDCRAWTagIDs) 4221;
-        private const ImGearDCRAWTagIDs ColorMatrixCountTag = (ImGearDCRAWTagIDs) 4226;
-        private const ImGearIlluminant StandardLightA = (ImGearIlluminant) 17;
-        private const ImGearIlluminant DaylightD65 = (ImGearIlluminant) 21;
-        private const ImGearNativeDataTypes ShortArrayDataType = (ImGearNativeDataTypes) 4;
-        private const ImGearNativeDataTypes IntArrayDataType = (ImGearNativeDataTypes) 6;
+        private const ImGearDCRAWTagIDs ColorDataTag = ImGearDCRAWTagIDs.ColorData;
+        private const ImGearDCRAWTagIDs BlackLevelGroupTag = ImGearDCRAWTagIDs.BlackLevelGroup;
+        private const ImGearDCRAWTagIDs BlackLevelRepeatDimTag = ImGearDCRAWTagIDs.BlackLevelRepeatDim;
+        private const ImGearDCRAWTagIDs BlackLevelTag = ImGearDCRAWTagIDs.BlackLevel;
+        private const ImGearDCRAWTagIDs AsShotNeutralTag = ImGearDCRAWTagIDs.AsShotNeutral;
+        private const ImGearDCRAWTagIDs Illuminant1Tag = ImGearDCRAWTagIDs.CalibrationIlluminant1;
+        private const ImGearDCRAWTagIDs Illuminant2Tag = ImGearDCRAWTagIDs.CalibrationIlluminant2;
+        private const ImGearDCRAWTagIDs ColorMatrix1Tag = ImGearDCRAWTagIDs.ColorMatrix1;
+        private const ImGearDCRAWTagIDs ColorMatrix2Tag = ImGearDCRAWTagIDs.ColorMatrix2;
+        private const ImGearDCRAWTagIDs ExposureBiasTag = ImGearDCRAWTagIDs.BaselineExposure;
+        private const ImGearDCRAWTagIDs ColorMatrixCountTag = ImGearDCRAWTagIDs.CFAPlaneColorCount;
+        private const ImGearIlluminant StandardLightA = ImGearIlluminant.StandardLightA;
+        private const ImGearIlluminant DaylightD65 = ImGearIlluminant.D65;
+        private const ImGearNativeDataTypes ShortArrayDataType = ImGearNativeDataTypes.UShort;
+        private const ImGearNativeDataTypes IntArrayDataType = ImGearNativeDataTypes.UInt;
 
         /// <summary>
         /// Reads the colour calibration from the raw metadata tree. The matrices are rows of three
@@ -41,7 +41,7 @@ namespace CameraRaw
 
             // The colour data group must exist under the head's child. Without it, no default
             // profile is built and the call fails.
-            var colorData = (head.Child as ImGearMetadataTree).Children.LookUp((Enum) ColorDataTag) as ImGearMetadataTree;
+            var colorData = (head.Child as ImGearMetadataTree).Children.LookUp(ColorDataTag) as ImGearMetadataTree;
             if (colorData == null)
             {
                 ImGearException.ThrowError(ColorManagementError);
@@ -51,7 +51,7 @@ namespace CameraRaw
             int channels = 3;
             // Without a count tag, three channels are assumed. A count of zero passes the check
             // and produces empty matrices.
-            var leaf = colorData.Children.GetLeafByTag((Enum) ColorMatrixCountTag);
+            var leaf = colorData.Children.GetLeafByTag(ColorMatrixCountTag);
             if (leaf != null)
             {
                 channels = (int) leaf.Data;
@@ -61,7 +61,7 @@ namespace CameraRaw
                 }
             }
 
-            leaf = colorData.Children.GetLeafByTag((Enum) ColorMatrix1Tag);
+            leaf = colorData.Children.GetLeafByTag(ColorMatrix1Tag);
             if (leaf != null)
             {
                 var values = leaf.Data as ImGearRationalInt[];
@@ -85,7 +85,7 @@ namespace CameraRaw
                 }
             }
 
-            leaf = colorData.Children.GetLeafByTag((Enum) Illuminant1Tag);
+            leaf = colorData.Children.GetLeafByTag(Illuminant1Tag);
             if (leaf != null)
             {
                 // The tag holds an unsigned short. It is cast to the illuminant enum without
@@ -98,7 +98,7 @@ namespace CameraRaw
                 profile.Illuminant1 = StandardLightA;
             }
 
-            leaf = colorData.Children.GetLeafByTag((Enum) ColorMatrix2Tag);
+            leaf = colorData.Children.GetLeafByTag(ColorMatrix2Tag);
             if (leaf != null)
             {
                 var values = leaf.Data as ImGearRationalInt[];
@@ -119,7 +119,7 @@ namespace CameraRaw
                 }
             }
 
-            leaf = colorData.Children.GetLeafByTag((Enum) Illuminant2Tag);
+            leaf = colorData.Children.GetLeafByTag(Illuminant2Tag);
             if (leaf != null)
             {
                 ushort illuminant = (ushort) leaf.Data;
@@ -130,7 +130,7 @@ namespace CameraRaw
                 profile.Illuminant2 = DaylightD65;
             }
 
-            leaf = colorData.Children.GetLeafByTag((Enum) AsShotNeutralTag);
+            leaf = colorData.Children.GetLeafByTag(AsShotNeutralTag);
             if (leaf != null)
             {
                 var values = leaf.Data as ImGearRationalInt[];
@@ -192,9 +192,9 @@ namespace CameraRaw
 
         void RegisterParameters()
         {
-            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.LazyStringTable.GetString(1689761829), (Object) (true)));
-            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.StringPoolTwo.DecodeEntryAlt(1689761828), (Object) (true)));
-            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.LazyStringTableAlt.GetString(1689761829), (Object) (true)));
+            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.LazyStringTable.GetString(1689761829), true));
+            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.StringPoolTwo.DecodeEntryAlt(1689761828), true));
+            m_Parameters.ႨႷ(new ImGearControlParameter(StringTables.LazyStringTableAlt.GetString(1689761829), true));
         }
 
         void ResetState()
