@@ -10,18 +10,18 @@ namespace CameraRaw
     {
         internal abstract partial class CameraMetadata : FilterContext
         {
-            private const ImGearMetadataFormats RawMetadataFormat = (ImGearMetadataFormats)1300;
+            private const ImGearMetadataFormats RawMetadataFormat = ImGearMetadataFormats.CameraRaw;
 
-            private const ImGearNativeDataTypes PatternType = (ImGearNativeDataTypes)2;
-            private const ImGearNativeDataTypes ColorCountType = (ImGearNativeDataTypes)3;
-            private const ImGearNativeDataTypes IntegerType = (ImGearNativeDataTypes)4;
-            private const ImGearNativeDataTypes LevelType = (ImGearNativeDataTypes)6;
-            private const ImGearNativeDataTypes TextType = (ImGearNativeDataTypes)8;
-            private const ImGearNativeDataTypes RationalType = (ImGearNativeDataTypes)9;
-            private const ImGearNativeDataTypes WhiteBalanceType = (ImGearNativeDataTypes)10;
+            private const ImGearNativeDataTypes PatternType = ImGearNativeDataTypes.Byte;
+            private const ImGearNativeDataTypes ColorCountType = ImGearNativeDataTypes.Short;
+            private const ImGearNativeDataTypes IntegerType = ImGearNativeDataTypes.UShort;
+            private const ImGearNativeDataTypes LevelType = ImGearNativeDataTypes.UInt;
+            private const ImGearNativeDataTypes TextType = ImGearNativeDataTypes.Ascii;
+            private const ImGearNativeDataTypes RationalType = ImGearNativeDataTypes.SRational;
+            private const ImGearNativeDataTypes WhiteBalanceType = ImGearNativeDataTypes.Rational;
 
-            private const ImGearPhotoInterpretations CfaPhotometric = unchecked((ImGearPhotoInterpretations)(-32733));
-            private const ImGearPhotoInterpretations MonochromePhotometric = (ImGearPhotoInterpretations)1;
+            private const ImGearPhotoInterpretations CfaPhotometric = ImGearPhotoInterpretations.CFA;
+            private const ImGearPhotoInterpretations MonochromePhotometric = ImGearPhotoInterpretations.BlackIsZero;
 
             /// <summary>
             /// Converts white-balance values into rationals over 1000000, with the scaling chosen
@@ -34,7 +34,7 @@ namespace CameraRaw
 
                 // For a known model the values are taken as already in millionths, so they are
                 // only truncated to int. For example, 512000 becomes 512000/1000000.
-                if ((int)model.ModelID != 0)
+                if (model.ModelID != CameraModel.UNKNOWN)
                 {
                     for (int i = 0; i < values.Length; i++)
                     {
@@ -178,12 +178,12 @@ namespace CameraRaw
                 // If the first table has no record for the model, the second table is tried. A
                 // CameraID of 0 means that no record was found.
                 CameraDataRecord data = CameraDataTable.GetColorMatrix(CameraProperty.ModelID);
-                if ((int)data.CameraID == 0)
+                if (data.CameraID == CameraModel.UNKNOWN)
                     data = CameraDataTable.GetFallbackMatrix(CameraProperty.ModelID);
 
                 // The count leaf and its rational array are added together, so a reader never
                 // finds one without the other.
-                if ((int)data.CameraID != 0)
+                if (data.CameraID != CameraModel.UNKNOWN)
                 {
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4217, (ushort)17, IntegerType, true));
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4219, ConvertShortRationals(data.Value), RationalType, true));
@@ -192,7 +192,7 @@ namespace CameraRaw
                 // This table is looked up on its own, with no fallback; its pair of leaves is
                 // added only when a record exists.
                 data = CameraDataTable.GetProfileMatrix(CameraProperty.ModelID);
-                if ((int)data.CameraID != 0)
+                if (data.CameraID != CameraModel.UNKNOWN)
                 {
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4218, (ushort)21, IntegerType, true));
                     tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4220, ConvertShortRationals(data.Value), RationalType, true));
@@ -284,7 +284,7 @@ namespace CameraRaw
                 {
                     // Each raster row is read as 16-bit signed samples, starting at the raster's
                     // Offset.
-                    ImGearArrayRef raster = ((ImGearDIB)dib).GetRaster(y);
+                    ImGearArrayRef raster = dib.GetRaster(y);
                     short[] samples = (short[])raster.Content;
                     for (int x = region.Left; x < region.Right; x++)
                         AccumulateSample(x, y, samples[raster.Offset + x]);
