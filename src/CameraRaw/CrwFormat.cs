@@ -10,22 +10,22 @@ namespace CameraRaw
     {
         // Library enumeration values.
         private const ImGearFormats FormatCrw = (ImGearFormats)52;
-        private const ImGearErrorCodes ErrorBadFileFormat = (ImGearErrorCodes)10;
-        private const ImGearCompressions CompressionJpeg = (ImGearCompressions)7;
+        private const ImGearErrorCodes ErrorBadFileFormat = ImGearErrorCodes.InvalidFormat;
+        private const ImGearCompressions CompressionJpeg = ImGearCompressions.JPEG;
         private const ImGearCompressions CompressionCrw = (ImGearCompressions)21;
 
-        private const ImGearNativeDataTypes NativeTypeNone = (ImGearNativeDataTypes)0;
-        private const ImGearNativeDataTypes NativeTypeByte = (ImGearNativeDataTypes)2;
-        private const ImGearNativeDataTypes NativeTypeShort = (ImGearNativeDataTypes)3;
-        private const ImGearNativeDataTypes NativeTypeUShort = (ImGearNativeDataTypes)4;
-        private const ImGearNativeDataTypes NativeTypeUInt = (ImGearNativeDataTypes)6;
-        private const ImGearNativeDataTypes NativeTypeAscii = (ImGearNativeDataTypes)8;
-        private const ImGearNativeDataTypes NativeTypeSRational = (ImGearNativeDataTypes)9;
-        private const ImGearNativeDataTypes NativeTypeRational = (ImGearNativeDataTypes)10;
+        private const ImGearNativeDataTypes NativeTypeNone = ImGearNativeDataTypes.None;
+        private const ImGearNativeDataTypes NativeTypeByte = ImGearNativeDataTypes.Byte;
+        private const ImGearNativeDataTypes NativeTypeShort = ImGearNativeDataTypes.Short;
+        private const ImGearNativeDataTypes NativeTypeUShort = ImGearNativeDataTypes.UShort;
+        private const ImGearNativeDataTypes NativeTypeUInt = ImGearNativeDataTypes.UInt;
+        private const ImGearNativeDataTypes NativeTypeAscii = ImGearNativeDataTypes.Ascii;
+        private const ImGearNativeDataTypes NativeTypeSRational = ImGearNativeDataTypes.SRational;
+        private const ImGearNativeDataTypes NativeTypeRational = ImGearNativeDataTypes.Rational;
 
-        private const ImGearMetadataFormats MetadataFormatTiff = (ImGearMetadataFormats)20;
-        private const ImGearMetadataFormats MetadataFormatExif = (ImGearMetadataFormats)1100;
-        private const ImGearMetadataFormats MetadataFormatCrw = (ImGearMetadataFormats)1300;
+        private const ImGearMetadataFormats MetadataFormatTiff = ImGearMetadataFormats.TaggedImageFileFormat;
+        private const ImGearMetadataFormats MetadataFormatExif = ImGearMetadataFormats.EXIF;
+        private const ImGearMetadataFormats MetadataFormatCrw = ImGearMetadataFormats.CameraRaw;
         private const ImGearMetadataFormats MetadataFormatCiff = (ImGearMetadataFormats)1301;
         private const ImGearMetadataFormats MetadataFormatCiffCameraSettings = (ImGearMetadataFormats)1302;
         private const ImGearMetadataFormats MetadataFormatCiffFocalLength = (ImGearMetadataFormats)1303;
@@ -34,35 +34,35 @@ namespace CameraRaw
         private const ImGearMetadataFormats MetadataFormatCiffImageInfo = (ImGearMetadataFormats)1306;
         private const ImGearMetadataFormats MetadataFormatDcraw = (ImGearMetadataFormats)4200;
 
-        private const ImGearCIFFTagIDs CiffImageProps = (ImGearCIFFTagIDs)0x300A;
-        private const ImGearCIFFTagIDs CiffCameraObject = (ImGearCIFFTagIDs)0x2807;
-        private const ImGearCIFFTagIDs CiffExifInformation = (ImGearCIFFTagIDs)0x300B;
-        private const ImGearCIFFTagIDs CiffColorSpace = (ImGearCIFFTagIDs)0x10B4;
+        private const ImGearCIFFTagIDs CiffImageProps = ImGearCIFFTagIDs.ImageProps;
+        private const ImGearCIFFTagIDs CiffCameraObject = ImGearCIFFTagIDs.CameraObject;
+        private const ImGearCIFFTagIDs CiffExifInformation = ImGearCIFFTagIDs.ExifInformation;
+        private const ImGearCIFFTagIDs CiffColorSpace = ImGearCIFFTagIDs.ColorSpace;
 
-        private const ImGearDCRAWTagIDs DcrawImageWidth = (ImGearDCRAWTagIDs)4202;
-        private const ImGearDCRAWTagIDs DcrawImageHeight = (ImGearDCRAWTagIDs)4203;
-        private const ImGearDCRAWTagIDs DcrawMake = (ImGearDCRAWTagIDs)4208;
-        private const ImGearDCRAWTagIDs DcrawModel = (ImGearDCRAWTagIDs)4209;
-        private const ImGearDCRAWTagIDs DcrawDateTime = (ImGearDCRAWTagIDs)4210;
+        private const ImGearDCRAWTagIDs DcrawImageWidth = ImGearDCRAWTagIDs.ImageWidth;
+        private const ImGearDCRAWTagIDs DcrawImageHeight = ImGearDCRAWTagIDs.ImageHeight;
+        private const ImGearDCRAWTagIDs DcrawMake = ImGearDCRAWTagIDs.Make;
+        private const ImGearDCRAWTagIDs DcrawModel = ImGearDCRAWTagIDs.Model;
+        private const ImGearDCRAWTagIDs DcrawDateTime = ImGearDCRAWTagIDs.DateTime;
 
-        private const ImGearCIFFImageInfoTagIDs ImageInfoRotation = (ImGearCIFFImageInfoTagIDs)3;
+        private const ImGearCIFFImageInfoTagIDs ImageInfoRotation = ImGearCIFFImageInfoTagIDs.Rotation;
 
-        private const ImGearCIFFCanonCameraSettingsTagIDs CameraSettingsFlashMode = (ImGearCIFFCanonCameraSettingsTagIDs)4;
-        private const ImGearCIFFCanonCameraSettingsTagIDs CameraSettingsMeteringMode = (ImGearCIFFCanonCameraSettingsTagIDs)17;
-        private const ImGearCIFFCanonCameraSettingsTagIDs CameraSettingsExposureMode = (ImGearCIFFCanonCameraSettingsTagIDs)20;
+        private const ImGearCIFFCanonCameraSettingsTagIDs CameraSettingsFlashMode = ImGearCIFFCanonCameraSettingsTagIDs.FlashMode;
+        private const ImGearCIFFCanonCameraSettingsTagIDs CameraSettingsMeteringMode = ImGearCIFFCanonCameraSettingsTagIDs.MeteringMode;
+        private const ImGearCIFFCanonCameraSettingsTagIDs CameraSettingsExposureMode = ImGearCIFFCanonCameraSettingsTagIDs.ExposureMode;
 
-        private const ImGearCIFFShotInfoTagIDs ShotInfoTargetAperture = (ImGearCIFFShotInfoTagIDs)4;
-        private const ImGearCIFFShotInfoTagIDs ShotInfoTargetExposureTime = (ImGearCIFFShotInfoTagIDs)5;
-        private const ImGearCIFFShotInfoTagIDs ShotInfoExposureCompensation = (ImGearCIFFShotInfoTagIDs)6;
-        private const ImGearCIFFShotInfoTagIDs ShotInfoWhiteBalance = (ImGearCIFFShotInfoTagIDs)7;
-        private const ImGearCIFFShotInfoTagIDs ShotInfoFNumber = (ImGearCIFFShotInfoTagIDs)21;
+        private const ImGearCIFFShotInfoTagIDs ShotInfoTargetAperture = ImGearCIFFShotInfoTagIDs.TargetAperture;
+        private const ImGearCIFFShotInfoTagIDs ShotInfoTargetExposureTime = ImGearCIFFShotInfoTagIDs.TargetExposureTime;
+        private const ImGearCIFFShotInfoTagIDs ShotInfoExposureCompensation = ImGearCIFFShotInfoTagIDs.ExposureCompensation;
+        private const ImGearCIFFShotInfoTagIDs ShotInfoWhiteBalance = ImGearCIFFShotInfoTagIDs.WhiteBalance;
+        private const ImGearCIFFShotInfoTagIDs ShotInfoFNumber = ImGearCIFFShotInfoTagIDs.FNumber;
 
-        private const ImGearCIFFFocalLengthTagIDs FocalLengthValue = (ImGearCIFFFocalLengthTagIDs)1;
+        private const ImGearCIFFFocalLengthTagIDs FocalLengthValue = ImGearCIFFFocalLengthTagIDs.FocalLength;
 
-        private const ImGearOrientationModes OrientationTopLeft = (ImGearOrientationModes)1;
-        private const ImGearOrientationModes OrientationBottomRight = (ImGearOrientationModes)3;
-        private const ImGearOrientationModes OrientationRightTop = (ImGearOrientationModes)6;
-        private const ImGearOrientationModes OrientationLeftBottom = (ImGearOrientationModes)8;
+        private const ImGearOrientationModes OrientationTopLeft = ImGearOrientationModes.TOP_LEFT;
+        private const ImGearOrientationModes OrientationBottomRight = ImGearOrientationModes.BOTTOM_RIGHT;
+        private const ImGearOrientationModes OrientationRightTop = ImGearOrientationModes.RIGHT_TOP;
+        private const ImGearOrientationModes OrientationLeftBottom = ImGearOrientationModes.LEFT_BOTTOM;
 
         // CIFF record tags.
         private const int TagColorData = 0x0032;
@@ -677,7 +677,7 @@ namespace CameraRaw
 
             if (header.m_JPGOffset <= 0) return null;
 
-            return header.m_JPGFormat.CreateSensorPage((FilterContext)header.m_JPGHeader);
+            return header.m_JPGFormat.CreateSensorPage(header.m_JPGHeader);
         }
 
         public override void WritePage(ImGearRasterPage page, ImageStream stream, IFormatReader reader)
@@ -708,7 +708,7 @@ namespace CameraRaw
 
                 m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
                 stream.Seek(m_JPGOffset, StreamSeekOrigin.Begin);
-                m_JPGHeader = (CameraMetadataTypes.JpegContext)m_JPGFormat.CreateReader(stream, 0, false, ((IFormatDetector)m_JPGFormat).CreateLoadOptions());
+                m_JPGHeader = (CameraMetadataTypes.JpegContext)m_JPGFormat.CreateReader(stream, 0, false, m_JPGFormat.CreateLoadOptions());
             }
 
             public override ImGearCompressions GetCompression()
