@@ -58,8 +58,7 @@ namespace CameraRaw
     public override FilterContext CreateReader (ImageStream stream, int pageIndex, bool loadMetadata, DecodeContext options)
     {
       ImGearException.ThrowError (ImGearErrorCodes.WrongParameter, StringTables.LazyStringTable.GetString (1689761792));
-      RawDecodeState state = new RawDecodeState (stream);
-      return state;
+      return new RawDecodeState (stream);
     }
 
     public override bool CanDecode (ImageStream stream)
@@ -90,7 +89,7 @@ namespace CameraRaw
       }
 
       MetadataValueReader.ႰႭႳ tiffOptions = new MetadataValueReader.ႰႭႳ ();
-      state.TiffHeader = (MetadataValueReader.TiffPageInfo)((FileFilter)state.TiffFormat).ReadPageInfo (stream, pageIndex, loadMetadata, tiffOptions, detectData, loadOptions);
+      state.TiffHeader = (MetadataValueReader.TiffPageInfo)state.TiffFormat.ReadPageInfo (stream, pageIndex, loadMetadata, tiffOptions, detectData, loadOptions);
       state.ApplyMetadata (tree, options);
 
       RawLoadOptions rawOptions = (RawLoadOptions)options;
@@ -104,15 +103,14 @@ namespace CameraRaw
 
     private static ImGearMetadataTree FindRawImageTree (ImGearMetadataTree tree)
     {
-      ImGearMetadataTree result = null;
       foreach (ImGearMetadataNode node in tree.Children)
       {
-        if (node.Tag == 330 && node is ImGearMetadataTree)
+        if (node.Tag == SubIfdsTag && node is ImGearMetadataTree)
         {
-          return result = (ImGearMetadataTree)node;
+          return (ImGearMetadataTree)node;
         }
       }
-      return result;
+      return null;
     }
 
     public override ImGearRasterPage CreateSensorPage (FilterContext context)
@@ -142,7 +140,7 @@ namespace CameraRaw
       else
       {
         // let TIFF format handle that file if it can
-        page = ((FileFilter)state.TiffFormat).CreateSensorPage (state.TiffHeader);
+        page = state.TiffFormat.CreateSensorPage (state.TiffHeader);
       }
       page.Metadata.Child = state.GetMetadata();
       page.DIB.ImageResolution = state.TiffHeader.Resolution;
@@ -162,7 +160,7 @@ namespace CameraRaw
       }
       else
       {
-        ((FileFilter)state.TiffFormat).DecodePage (page, stream, state.TiffHeader);
+        state.TiffFormat.DecodePage (page, stream, state.TiffHeader);
       }
     }
 
@@ -180,7 +178,7 @@ namespace CameraRaw
     public static ImGearMetadataTree FindRawMetadata (ImageStream stream, ref IGDetectData detectData)
     {
       MetadataValueReader tiffFormat = (MetadataValueReader) ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
-      if (!((IFormatDetector)tiffFormat).DetectFormat (stream, ref detectData))
+      if (!tiffFormat.DetectFormat (stream, ref detectData))
         return null;
       ImGearMetadataTree tree = tiffFormat.ReadMetadataTree(stream, 0L);
       if (tree == null)
@@ -268,7 +266,7 @@ namespace CameraRaw
       int stride = dib.GetRasterLength();
       int dataSize = state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel * 2;
       byte [] array = new byte [dataSize];
-      stream.Seek((long)state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
+      stream.Seek(state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
       ImGearArrayRef raster = dib.GetRaster (0);
       short [] target = (short [])raster.Content;
 
@@ -302,7 +300,7 @@ namespace CameraRaw
 
       int dataSize = state.TiffHeader.Width * state.TiffHeader.SamplesPerPixel * 2;
       byte [] array = new byte [dataSize];
-      stream.Seek((long)state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
+      stream.Seek(state.TiffHeader.StripOffsets [0], StreamSeekOrigin.Begin);
 
       for (int row = 0; row < state.TiffHeader.Height; ++row)
       {
@@ -337,8 +335,8 @@ namespace CameraRaw
       public RawPageSource (ImageStream stream)
       {
         stream.Seek(0L, StreamSeekOrigin.Begin);
-        this.m_TIFFormat = (FileFilter) ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
-        this.m_TIFHeader = this.m_TIFFormat.ReadPageInfo (stream, 0, true, ((IFormatDetector)this.m_TIFFormat).CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
+        this.m_TIFFormat = ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
+        this.m_TIFHeader = this.m_TIFFormat.ReadPageInfo (stream, 0, true, this.m_TIFFormat.CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
       }
 
       public override ImGearCompressions GetCompression ()
@@ -740,10 +738,10 @@ namespace CameraRaw
         }
         if (rawTree != null)
         {
-          ((FilterContext)TiffHeader).SetMetadata (new ImGearMetadataTree (ImGearMetadataFormats.TaggedImageFileFormat, 20));
+          TiffHeader.SetMetadata (new ImGearMetadataTree (ImGearMetadataFormats.TaggedImageFileFormat, 20));
           foreach (ImGearMetadataNode node in rawTree.Children)
           {
-            ((FilterContext)TiffHeader).GetMetadata().Children.Add (node.Clone () as ImGearMetadataNode);
+            TiffHeader.GetMetadata().Children.Add (node.Clone ());
           }
           TiffHeader.ႷႥ (new MetadataValueReader.ႰႭႳ (), Stream);
           m_TifTree = rawTree;
@@ -831,7 +829,7 @@ namespace CameraRaw
 
       public override ImGearCompressions GetCompression ()
       {
-        return ((FilterContext)TiffHeader).GetCompression ();
+        return TiffHeader.GetCompression ();
       }
       public void SetMetadata (ImGearMetadataTree tree)
       {

@@ -74,7 +74,7 @@ namespace CameraRaw
       // Metadata already attached to the detect data is rejected with an error rather than
       // overwritten.
       if (detectData.Metadata != null)
-        ImGearException.ThrowError((ImGearErrorCodes)10, LazyStringTable.GetString(1689761832));
+        ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, LazyStringTable.GetString(1689761832));
 
       RawCameraMetadata metadata = new RawCameraMetadata();
       // Identification runs again here, not just at detection, so the size lookup and probe are
@@ -126,7 +126,7 @@ namespace CameraRaw
       {
         // Probes a byte at offset 3284 within each of the first 100 rows of 3340 bytes; any value
         // above 15 is taken as S2 IS data. Example: row 2 reads byte 2 * 3340 + 3284 = 9964.
-        stream.Seek((long)(row * 3340 + 3284), StreamSeekOrigin.Begin);
+        stream.Seek(row * 3340 + 3284, StreamSeekOrigin.Begin);
         if (stream.ReadByte() > 15)
           return true;
       }
@@ -182,8 +182,7 @@ namespace CameraRaw
 
     public override DecodeContext CreateLoadOptions()
     {
-      ProcessingOptions options = (ProcessingOptions)base.CreateLoadOptions();
-      return options;
+      return base.CreateLoadOptions();
     }
 
     /// <summary>
@@ -199,7 +198,7 @@ namespace CameraRaw
     /// </summary>
     public override void DecodePage(ImGearRasterPage page, ImageStream stream, FilterContext context)
     {
-      stream.Seek((long)(context as RawCameraMetadata).PixelDataOffset, StreamSeekOrigin.Begin);
+      stream.Seek((context as RawCameraMetadata).PixelDataOffset, StreamSeekOrigin.Begin);
       base.DecodePage(page, stream, context);
     }
 
@@ -363,7 +362,7 @@ namespace CameraRaw
       /// </summary>
       public void BuildMetadata()
       {
-        m_Metadata = new ImGearMetadataTree((ImGearMetadataFormats)1300, 1300);
+        m_Metadata = new ImGearMetadataTree(ImGearMetadataFormats.CameraRaw, 1300);
         m_Metadata.Children.Add(BuildMetadataTree(false));
         ImGearMetadataTree block = BuildBlackLevelMetadata(ref BlackLevel);
         if (block != null)
@@ -375,7 +374,7 @@ namespace CameraRaw
       /// </summary>
       public override ImGearCompressions GetCompression()
       {
-          return (ImGearCompressions)1;
+          return ImGearCompressions.NONE;
       }
     }
   }

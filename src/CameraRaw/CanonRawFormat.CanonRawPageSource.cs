@@ -17,9 +17,9 @@ namespace CameraRaw
 
 			public CanonRawPageSource(ImageStream iStream)
 			{
-				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
+				m_TIFFormat = ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
 				iStream.Seek(0, StreamSeekOrigin.Begin);
-				m_TIFHeader = m_TIFFormat.ReadPageInfo(iStream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				m_TIFHeader = m_TIFFormat.ReadPageInfo(iStream, 0, true, m_TIFFormat.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 				m_CameraModelID = new CanonRawFormat().FromMetadata(m_TIFHeader.GetMetadata()).ModelID;
 				JPEGLoader(iStream);
 			}
@@ -44,7 +44,7 @@ namespace CameraRaw
 					return;
 
 				m_JPGoffset = MetadataValueReader.ToInt32(MetaLeaf.Data);
-				m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.JPG); // JPEG
+				m_JPGFormat = ImGearFileFormats.Filters.Get(ImGearFormats.JPG); // JPEG
 				iStream.Seek(m_JPGoffset, StreamSeekOrigin.Begin);		
 				m_JPGHeader = m_JPGFormat.CreateReader(iStream, 0, false, m_JPGFormat.CreateLoadOptions());
 			}

@@ -468,7 +468,7 @@ namespace CameraRaw
 
             while (metaDir.GetNextOffset() > 0)
             {
-                iStream.Seek((long)metaDir.GetNextOffset(), StreamSeekOrigin.Begin);
+                iStream.Seek(metaDir.GetNextOffset(), StreamSeekOrigin.Begin);
                 metaDir.ReadEntries(iStream);
 
                 ImGearMetadataTree childDir = metaDir.BuildTree(iStream);
@@ -565,9 +565,7 @@ namespace CameraRaw
         // Create a reader for the page.
         public override IFormatReader CreateTileReader(ImageStream iStream, int iPage, bool bLoadPageMetadata, DecodeContext rgidCodec)
         {
-            CanonRawPageSource page = new CanonRawPageSource(iStream);
-
-            return page;
+            return new CanonRawPageSource(iStream);
         }
 
         // Get the image specified by the sub page.

@@ -62,15 +62,15 @@ namespace CameraRaw
 			// mid-read resumes where it was. The restore happens only when detection succeeds.
 			long position = stream.GetPosition();
 			MetadataValueReader filter = ((MetadataValueReader)(ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat)));
-			if (((IFormatDetector)(filter)).DetectFormat(stream, ref detectData))
+			if (filter.DetectFormat(stream, ref detectData))
 			{
 				stream.Seek(offset, StreamSeekOrigin.Begin);
-				FilterContext state = filter.OpenDocument(stream, true, ((IFormatDetector)(filter)).CreateLoadOptions());
+				FilterContext state = filter.OpenDocument(stream, true, filter.CreateLoadOptions());
 				if ((state != null))
 				{
 					detectData.DocumentMetadata = new ImGearMetadataHead(ImGearMetadataFormats.TaggedImageFileFormat);
 					// Cloned so the document metadata does not share nodes with the reader state.
-					detectData.DocumentMetadata.Child = ((ImGearMetadataNode)(state.GetMetadata())).Clone();
+					detectData.DocumentMetadata.Child = state.GetMetadata().Clone();
 				}
 				stream.Seek(position, StreamSeekOrigin.Begin);
 			}
@@ -84,7 +84,7 @@ namespace CameraRaw
 		{
 			ImGearMetadataTree tree = null;
 			MetadataValueReader filter = ((MetadataValueReader)(ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat)));
-			if (((IFormatDetector)(filter)).DetectFormat(stream, ref detectData))
+			if (filter.DetectFormat(stream, ref detectData))
 			{
 				tree = filter.ReadMetadataTree(stream, 0);
 				if ((tree != null))
@@ -92,7 +92,7 @@ namespace CameraRaw
 					if ((tree.Children.Count > 0))
 					{
 						ImGearMetadataHead head = new ImGearMetadataHead(ImGearMetadataFormats.TaggedImageFileFormat);
-						head.Child = ((ImGearMetadataNode)(tree));
+						head.Child = tree;
 						detectData.Metadata = head;
 						LoadMetadata(stream, detectData, 0);
 						return tree;
@@ -200,7 +200,7 @@ namespace CameraRaw
 			page.DIB.ImageResolution = resolution;
 			if ((page.Metadata != null))
 			{
-				page.Metadata.Child = ((ImGearMetadataNode)(context.GetMetadata()));
+				page.Metadata.Child = context.GetMetadata();
 			}
 			return page;
 		}

@@ -706,7 +706,7 @@ namespace CameraRaw
                 m_JPGOffset = ReadDirectorySize(stream);
                 if (m_JPGOffset <= 0) return;
 
-                m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
+                m_JPGFormat = ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
                 stream.Seek(m_JPGOffset, StreamSeekOrigin.Begin);
                 m_JPGHeader = (CameraMetadataTypes.JpegContext)m_JPGFormat.CreateReader(stream, 0, false, m_JPGFormat.CreateLoadOptions());
             }

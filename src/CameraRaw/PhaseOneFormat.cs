@@ -131,10 +131,10 @@ namespace CameraRaw
                 return IsPhaseOneStream(stream);
 
             MetadataValueReader Tiff = (MetadataValueReader)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TaggedImageFileFormat);
-            if (!((IFormatDetector)Tiff).DetectFormat(stream, ref detectData))
+            if (!Tiff.DetectFormat(stream, ref detectData))
                 return false;
 
-            MetadataValueReader.TiffPageInfo Page = (MetadataValueReader.TiffPageInfo)Tiff.ReadPageInfo(stream, 0, true, ((IFormatDetector)Tiff).CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
+            MetadataValueReader.TiffPageInfo Page = (MetadataValueReader.TiffPageInfo)Tiff.ReadPageInfo(stream, 0, true, Tiff.CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
             if (Page.GetMetadata() == null || Page.GetMetadata().Children.Count <= 0)
                 return false;
 
@@ -297,8 +297,8 @@ namespace CameraRaw
                 // The TIFF header is always parsed from the start of the stream, whatever the
                 // stream's current position.
                 stream.Seek(0L, StreamSeekOrigin.Begin);
-                m_TIFFormat = (FileFilter)ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TaggedImageFileFormat);
-                m_TIFHeader = m_TIFFormat.ReadPageInfo(stream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
+                m_TIFFormat = ImageGear.Formats.ImGearFileFormats.Filters.Get(ImageGear.Formats.ImGearFormats.TaggedImageFileFormat);
+                m_TIFHeader = m_TIFFormat.ReadPageInfo(stream, 0, true, m_TIFFormat.CreateLoadOptions(), new ImageGear.Formats.IGDetectData(), new ImageGear.Formats.ImGearLoadOptions());
             }
 
             public override ImageGear.Formats.ImGearCompressions GetCompression()

@@ -231,12 +231,12 @@ namespace CameraRaw
                 // The generic TIFF loader reads from the start of the stream, so it is rewound
                 // first whatever earlier reads left behind.
                 stream.Seek( 0L, StreamSeekOrigin.Begin );
-                m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(
+                m_TIFFormat = ImGearFileFormats.Filters.Get(
                             ImGearFormats.TaggedImageFileFormat );
                 // Pixel decoding and thumbnails are passed to this nested TIFF document, not to
                 // the 3FR header.
                 TifHeader = m_TIFFormat.ReadPageInfo( stream, 0,
-                    true, ( (IFormatDetector)m_TIFFormat ).CreateLoadOptions(),
+                    true, m_TIFFormat.CreateLoadOptions(),
                     new IGDetectData(), new ImGearLoadOptions() );
             }
 
@@ -307,18 +307,18 @@ namespace CameraRaw
                 // The format ID and tag are both 1300, used for this camera's combined metadata
                 // tree.
                 m_Metadata = new ImGearMetadataTree(
-                   (ImGearMetadataFormats)1300, 1300 );
+                   ImGearMetadataFormats.CameraRaw, 1300 );
 
                 m_Metadata.Children.Add(
-                    (ImGearMetadataNode)BuildMetadataTree( false ) );
+                    BuildMetadataTree( false ) );
 
                 // The TIFF tree is added after the camera properties, and black level goes last
                 // only if one was built.
-                m_Metadata.Children.Add( (ImGearMetadataNode) tree );
+                m_Metadata.Children.Add( tree );
                 ImGearMetadataTree blackLevel = BuildBlackLevelMetadata( ref BlackLevel );
                 if ( blackLevel != null )
                     m_Metadata.Children.Add(
-                        (ImGearMetadataNode)blackLevel );
+                        blackLevel );
             }
 
             public override ImGearCompressions GetCompression()
