@@ -290,7 +290,7 @@ namespace CameraRaw
 					MarginLeft = 0;
 					MarginTop = 0;
 					
-					SamplePerPixel = ((int)Data.SOF.Components.Length);
+					SamplePerPixel = Data.SOF.Components.Length;
 					BitsPerSample = ((byte)Data.SOF.Precision);
 					SRawHSampling = Data.SOF.Components[0].GetHorzSampling();
 					SRawVSampling = Data.SOF.Components[0].GetVertSampling();

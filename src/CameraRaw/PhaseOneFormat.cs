@@ -139,7 +139,7 @@ namespace CameraRaw
                 return false;
 
             ImageGear.Core.ImGearMetadataHead Head = new ImageGear.Core.ImGearMetadataHead(ImageGear.Formats.ImGearMetadataFormats.TaggedImageFileFormat);
-            // The parsed TIFF tree is stored in detectData for later use by CreateMetadata, which
+            // The parsed TIFF tree is stored in detectData for later use by ReadPageInfo, which
             // then avoids parsing it again.
             Head.Child = Page.GetMetadata().Clone();
             detectData.Metadata = Head;
@@ -182,7 +182,7 @@ namespace CameraRaw
         {
             CfaCatalog.CameraPropertyFactory Factory = new CfaCatalog.CameraPropertyFactory(m_Cameras);
             // If the maker header cannot be found, this returns the unknown camera with null
-            // metadata. CreateMetadata then throws on the TIFF route.
+            // metadata. ReadPageInfo then throws on the TIFF route.
             byte[] Data = FindHeaderData(tree);
             if (Data == null)
             {

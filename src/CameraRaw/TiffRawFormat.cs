@@ -291,8 +291,8 @@ namespace CameraRaw
                     SamplePerPixel = MetadataValueReader.ToInt32(
                         leaf.Data );
 
-                // Tag 273 may list one offset per strip; GetIntValue gives a single number for the
-                // pixel data offset.
+                // Tag 273 may list one offset per strip; MetadataValueReader.ToInt32 gives a single
+                // number for the pixel data offset.
                 leaf = CfaCatalog.FindLeaf( subImage, 273 );
                 if ( leaf != null )
                     PixelDataOffset = MetadataValueReader.ToInt32(
