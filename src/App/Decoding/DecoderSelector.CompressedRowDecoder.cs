@@ -61,7 +61,7 @@ namespace App.Decoding
                     stream.Read(buffer, 0, bufferLength);
                     ArrayHelper.Fill(buffer, bufferLength, buffer.Length - bufferLength, (byte)0);
 
-                    c = ((ImGearDIB)this.reader).GetRaster(row);
+                    c = this.reader.GetRaster(row);
                     newScan = (short[])c.Content;
 
                     rowWriter(newScan, c.Offset);
@@ -206,7 +206,7 @@ namespace App.Decoding
                         if (sum >> 12 != 0)
                             ImGearException.ThrowError(ImGearErrorCodes.InvalidFormattedData);
 
-                        ImGearArrayRef c = ((ImGearDIB)dib).GetRaster(row);
+                        ImGearArrayRef c = dib.GetRaster(row);
                         ((short[])c.Content)[c.Offset + col] = (short)sum;
                     }
                 }

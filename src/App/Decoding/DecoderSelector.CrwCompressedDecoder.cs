@@ -169,7 +169,7 @@ namespace App.Decoding
 
                     for (int r = 0; r < rows; r++)
                     {
-                        ImGearArrayRef raster = ((ImGearDIB)destination).GetRaster(row + r);
+                        ImGearArrayRef raster = destination.GetRaster(row + r);
                         Array.Copy(band, r * width, (short[])raster.Content, raster.Offset, width);
                     }
                 }

@@ -59,7 +59,7 @@ namespace App.Decoding
                 source.Seek((long)header.PixelDataOffset, StreamSeekOrigin.Begin);
                 for (int row = 0; row < header.SensorHeight; row++)
                 {
-                    ImGearArrayRef raster = ((ImGearDIB)dib).GetRaster(row);
+                    ImGearArrayRef raster = dib.GetRaster(row);
                     short[] content = (short[])raster.Content;
                     for (int column = 0; column < header.SensorWidth; column++)
                     {

@@ -31,7 +31,7 @@ namespace App.Decoding {
 					source.Seek(0L, StreamSeekOrigin.Begin);
 					for (int line = 0; line < header.SensorHeight; line++)
 					{
-						ImGearArrayRef raster = ((ImGearDIB)dib).GetRaster(line);
+						ImGearArrayRef raster = dib.GetRaster(line);
 						short[] content = (short[])raster.Content;
 						source.ReadInt16Array(content, raster.Offset, header.SensorWidth);
 						for (int column = 0; column + 1 < header.SensorWidth; column += 2)
@@ -59,7 +59,7 @@ namespace App.Decoding {
 					short[] pixels = new short[header.SensorWidth];
 					for (int line = 0; line < header.SensorHeight; line++)
 					{
-						ImGearArrayRef raster = ((ImGearDIB)dib).GetRaster(line);
+						ImGearArrayRef raster = dib.GetRaster(line);
 						short[] content = (short[])raster.Content;
 						source.Seek((long)header.StripOffsets[line], StreamSeekOrigin.Begin);
 						ReadBits(-1);
@@ -167,9 +167,9 @@ namespace App.Decoding {
 				#region Processing
 				public void DecodeImage()
 				{
-					FileFilter filter = (FileFilter)ImGearFileFormats.Filters.Get(JpegFilterFormat);
+					FileFilter filter = ImGearFileFormats.Filters.Get(JpegFilterFormat);
 					source.Seek((long)header.PixelDataOffset, StreamSeekOrigin.Begin);
-					CameraMetadataTypes.JpegContext context = (CameraMetadataTypes.JpegContext)filter.CreateReader(source, 0, false, ((IFormatDetector)filter).CreateLoadOptions());
+					CameraMetadataTypes.JpegContext context = (CameraMetadataTypes.JpegContext)filter.CreateReader(source, 0, false, filter.CreateLoadOptions());
 					int maxLength;
 					ushort[] table = this.BuildHuffmanTable(context, out maxLength);
 
@@ -181,7 +181,7 @@ namespace App.Decoding {
 
 					while (line < header.ImageHeight)
 					{
-						ImGearArrayRef raster = ((ImGearDIB)this.dib).GetRaster(line + header.MarginTop);
+						ImGearArrayRef raster = this.dib.GetRaster(line + header.MarginTop);
 						short[] content = (short[])raster.Content;
 
 						predictors[0] = predictors[1] = 32768;
@@ -304,7 +304,7 @@ namespace App.Decoding {
 					width=header.SensorWidth;
 					target=new DibBuffer(width,height, new ImGearColorSpace((ImGearColorSpaceIDs)2), new int[]{16}, true);
 					}
-					else target=new DibBuffer(width,height, ((ImGearDIB)dib).ColorSpace, ((ImGearDIB)dib).ChannelDepths, true);
+					else target=new DibBuffer(width,height, dib.ColorSpace, dib.ChannelDepths, true);
 
 					int strip = 0;
 					short[] row = new short[header.SensorWidth];

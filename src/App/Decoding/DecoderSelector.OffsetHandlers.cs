@@ -211,7 +211,7 @@ namespace App.Decoding
                     {
                         i = m_SetRow(h);
 
-                        ImGearArrayRef p = ((ImGearDIB)destination).GetRaster(i);
+                        ImGearArrayRef p = destination.GetRaster(i);
 
                         if (m_SetIntermediateOffset != null)
                             m_SetIntermediateOffset(i);
@@ -280,7 +280,7 @@ namespace App.Decoding
             /// </summary>
             private void WriteChannelValue(ImGearArrayRef c, short wg, int dest)
             {
-                if (((ImGearDIB)destination).ChannelDepths[0] < 9)
+                if (destination.ChannelDepths[0] < 9)
                 {
                     ((Byte[])c.Content)[c.Offset + dest] = (byte)wg;
                 }
@@ -304,7 +304,7 @@ namespace App.Decoding
                 {
                     for (int i = 0; i < metadata.SensorHeight; i++)
                     {
-                        ImGearArrayRef c = ((ImGearDIB)destination).GetRaster(i);
+                        ImGearArrayRef c = destination.GetRaster(i);
                         
                         stream.Read(data, 0, data.Length);
       	                

@@ -46,7 +46,7 @@ namespace App.Decoding
                     outBuff[outPuffPtr + 7] = (ushort)((inbuff[inPtr + 8] << 2) + (inbuff[inPtr + 9] >> 6));
                 }
 
-                var raster = ((ImGearDIB)GetDib()).GetRaster(row);
+                var raster = GetDib().GetRaster(row);
                 var content = (short[])raster.Content;
                 for (int col = 0; col < ifd.SensorWidth && col < outBuff.Length; col++)
                 {
@@ -91,7 +91,7 @@ namespace App.Decoding
                     break;
                 }
 
-                var raster = ((ImGearDIB)GetDib()).GetRaster(row);
+                var raster = GetDib().GetRaster(row);
                 var content = (short[])raster.Content;
                 for (var col = 0; col < ifd.SensorWidth; col++)
                 {
@@ -137,7 +137,7 @@ namespace App.Decoding
                     break;
                 }
 
-                var raster = ((ImGearDIB)GetDib()).GetRaster(row);
+                var raster = GetDib().GetRaster(row);
                 var content = (short[])raster.Content;
                 for (int col = 0; col < ifd.SensorWidth; col++)
                 {
@@ -190,7 +190,7 @@ namespace App.Decoding
                     bitBuff[outPtr + 7] = (ushort)((inbuff[inPtr + 9] << 8) + inbuff[inPtr + 8]);
                 }
 
-                var raster = ((ImGearDIB)GetDib()).GetRaster(rowNumber);
+                var raster = GetDib().GetRaster(rowNumber);
                 var content = (short[])raster.Content;
                 for (var col = 0; col < ifd.SensorWidth && col < bitBuff.Length; col++)
                 {

@@ -37,7 +37,7 @@ namespace App.Decoding
                 if (this.metadata.CameraProperty.ModelID == CameraModel.FUJI_FINEPIX_S200EXR) 
                     this.stream.SetByteOrder(ByteOrder.LittleEndian);
 
-                this.stream.ReadInt16Array(((short[])((ImGearDIB)this.destination).GetRaster(0).Content), 0,
+                this.stream.ReadInt16Array(((short[])this.destination.GetRaster(0).Content), 0,
                     this.metadata.SensorWidth * this.metadata.SensorHeight);
             }
         }
@@ -65,7 +65,7 @@ namespace App.Decoding
                 {
                     for (int i = 0; i < metadata.ImageHeight; i++)
                     {
-                        ImGearArrayRef c = ((ImGearDIB)source).GetRaster(i);
+                        ImGearArrayRef c = source.GetRaster(i);
                         Int16[] sc = (Int16[])c.Content;
 
                         stream.ReadInt16Array(sc, c.Offset, metadata.ImageWidth);
@@ -106,7 +106,7 @@ namespace App.Decoding
                 long position;
                 long bitBuffer = 0;
                 int diff;
-                short[] output = ((ImGearDIB)source).GetRaster(0).Content as short[];
+                short[] output = source.GetRaster(0).Content as short[];
                 int outIndex = 0;
                 ushort[] rawValues = new ushort[6];
 

@@ -16,7 +16,7 @@ namespace App.Decoding
         /// <summary>
         /// Multi-sample Leaf backs: rows written per channel from the strips.
         /// </summary>
-        private void ႤႤႭ()
+        private void WriteChannelRows()
         {
             new RasterPageWriter(this.GetStream(), this.GetRasterPage(), this.GetSensorSettings()).WriteRows();
         }
@@ -24,23 +24,15 @@ namespace App.Decoding
         /// <summary>
         /// Packed 12-bit rows.
         /// </summary>
-        private void ႤႤႥ()
+        private void DecodeTwelveBitPacked()
         {
             new OffsetHandlers(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ReadRasterRows();
         }
 
         /// <summary>
-        /// The whole sensor as 16-bit samples.
-        /// </summary>
-        private void ႤႤႷ()
-        {
-            new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
-        }
-
-        /// <summary>
         /// The whole sensor as 16-bit samples, in the sensor's own positions.
         /// </summary>
-        private void ႤႤႰ()
+        private void LoadRawPixels()
         {
             new RawImageLoader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).LoadRawPixels();
         }
@@ -48,7 +40,7 @@ namespace App.Decoding
         /// <summary>
         /// The image area inside the sensor margins as 16-bit samples.
         /// </summary>
-        private void ႤႤႳ()
+        private void ReadCroppedRows()
         {
             new CroppedRowReader(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ReadCroppedRows();
         }
@@ -56,7 +48,7 @@ namespace App.Decoding
         /// <summary>
         /// One byte a sample.
         /// </summary>
-        private void ႤႤႨ()
+        private void DecodeByteRows()
         {
             new ChannelDepthConverter(this.GetStream(), this.GetDib(), this.GetSensorSettings()).ConvertRows();
         }
@@ -64,7 +56,7 @@ namespace App.Decoding
         /// <summary>
         /// Blocks of variable-length differences through the camera curve.
         /// </summary>
-        private void ႤႤႼ()
+        private void DecodeCurvedRows()
         {
             new CurvedDataDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeCurvedRows();
         }
@@ -72,7 +64,7 @@ namespace App.Decoding
         /// <summary>
         /// YCbCr row pairs in blocks of variable-length differences, to RGB through the camera curve.
         /// </summary>
-        private void ႤႳႠ()
+        private void DecodeYCbCrRows()
         {
             new CurvedYCbCrDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeYCbCrRows();
         }
@@ -80,7 +72,7 @@ namespace App.Decoding
         /// <summary>
         /// Rows of compressed 16-pixel blocks, or packed 12-bit rows.
         /// </summary>
-        private void ႤႤႠ()
+        private void DecodeCompressedRows()
         {
             new CompressedRowDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeAllRows(this.GetRasterPage());
         }
@@ -88,7 +80,7 @@ namespace App.Decoding
         /// <summary>
         /// Huffman-coded differences, column by column from the last (Sony ARW version 1).
         /// </summary>
-        private void ႤႤႤ()
+        private void DecodeHuffmanColumns()
         {
             this.GetStream().Seek(this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
             new CompressedDecoderSetup(this.GetStream(), this.GetSensorSettings()).DecodeColumns(this.GetDib());
@@ -98,7 +90,7 @@ namespace App.Decoding
         /// SensorHeight rows of SensorWidth unpacked samples: 16-bit samples as words in the
         /// stream's byte order, narrower ones packed most significant bit first.
         /// </summary>
-        private void ႤႠႼ()
+        private void DecodeUnpackedRows()
         {
             CameraMetadata metadata = this.GetSensorSettings();
             ImageStream stream = this.GetStream();
@@ -108,7 +100,7 @@ namespace App.Decoding
             {
                 for (int row = 0; row < metadata.SensorHeight; row++)
                 {
-                    ImGearArrayRef raster = ((ImGearDIB)this.GetDib()).GetRaster(row);
+                    ImGearArrayRef raster = this.GetDib().GetRaster(row);
                     short[] target = (short[])raster.Content;
                     if (bits == 16)
                     {
@@ -137,33 +129,33 @@ namespace App.Decoding
         /// <summary>
         /// Canon CIFF compressed data, with the table set of tag 0x1835.
         /// </summary>
-        private void ႤႳႳ()
+        private void DecodeCrwBlocks()
         {
             new CrwCompressedDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeBlocks();
         }
 
         // The routines below serve only cameras that no filter of this plug-in recognises.
-        private void ႤႠႣ()
+        private void DecodeE500Rows()
         {
             throw new NotSupportedException();
         }
 
-        private void ႤႠႥ()
+        private void DecodeL10Rows()
         {
             throw new NotSupportedException();
         }
 
-        private void ႤႤႣ()
+        private void DecodePanasonicRows()
         {
             throw new NotSupportedException();
         }
 
-        private void ႤႠႨ()
+        private void DecodeE3Rows()
         {
             throw new NotSupportedException();
         }
 
-        private void ႤႳႤ()
+        private void DecodeFujiRows()
         {
             throw new NotSupportedException();
         }

@@ -27,14 +27,14 @@ namespace App.Decoding
             switch (model)
             {
                 case CameraModel.IMACON:
-                    Decode = new DecodeRoutine(ႤႤႰ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     break;
                 case CameraModel.PANASONIC_DMC_FZ30:
                 case CameraModel.PANASONIC_DMC_FZ50:
                 case CameraModel.PANASONIC_DMC_L1:
                 case CameraModel.PANASONIC_DMC_LX1:
                 case CameraModel.PANASONIC_DMC_LX2:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     break;
                 case CameraModel.OLYMPUS_E300:
                 case CameraModel.OLYMPUS_E330:
@@ -44,10 +44,10 @@ namespace App.Decoding
                     // assumes the settings are a RawImage.
                     if ((GetSensorSettings() as RawImage).ႠႳ())
                     {
-                        Decode = new DecodeRoutine(ႤႠႼ);
+                        Decode = new DecodeRoutine(DecodeUnpackedRows);
                         return;
                     }
-                    Decode = new DecodeRoutine(ႤႠႣ);
+                    Decode = new DecodeRoutine(DecodeE500Rows);
                     break;
                 case CameraModel.CANON_EOS_10D:
                 case CameraModel.CANON_EOS_D30:
@@ -66,7 +66,7 @@ namespace App.Decoding
                 case CameraModel.CANON_POWERSHOT_S60:
                 case CameraModel.CANON_POWERSHOT_S70:
                 case CameraModel.CANON_EOS_300D_DIGITAL:
-                    Decode = new DecodeRoutine(ႤႳႳ);
+                    Decode = new DecodeRoutine(DecodeCrwBlocks);
                     break;
                 case CameraModel.CANON_EOS_1DMarkIII:
                     // The same sRAW test appears for the later Canon group. sRAW files always take
@@ -83,7 +83,7 @@ namespace App.Decoding
                 case CameraModel.MINOLTA_DIMAGE_A2:
                 case CameraModel.MINOLTA_DIMAGE_5D:
                 case CameraModel.MINOLTA_DIMAGE_7D_or_ALPHA:
-                    Decode = new DecodeRoutine(ႤႤႥ);
+                    Decode = new DecodeRoutine(DecodeTwelveBitPacked);
                     return;
                 case CameraModel.PENTAX_ISTDS:
                 case CameraModel.PENTAX_ISTDS2:
@@ -92,19 +92,19 @@ namespace App.Decoding
                 case CameraModel.PENTAX_K110D:
                 case CameraModel.SAMSUNG_GX1S:
                 case CameraModel.PENTAX_ISTDL:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     break;
                 // DMC_L10 is kept apart from the older Panasonic group at FZ30 to LX2, which uses
                 // a different routine. Moving it into that group would change its output.
                 case CameraModel.PANASONIC_DMC_L10:
-                    Decode = new DecodeRoutine(ႤႠႥ);
+                    Decode = new DecodeRoutine(DecodeL10Rows);
                     return;
                 case CameraModel.SONY_DSLR_A550:
                 case CameraModel.SONY_DSLR_A900:
                 case CameraModel.SONY_NEX_3:
                 case CameraModel.SONY_NEX_5:
                 case CameraModel.SONY_DSLR_A700:
-                    Decode = new DecodeRoutine(ႤႤႠ);
+                    Decode = new DecodeRoutine(DecodeCompressedRows);
                     break;
                 case CameraModel.PANASONIC_DMC_FX150:
                 case CameraModel.PANASONIC_DMC_FZ28:
@@ -114,7 +114,7 @@ namespace App.Decoding
                 case CameraModel.PANASONIC_DMC_GH1:
                 case CameraModel.PANASONIC_DMC_G2:
                 case CameraModel.PANASONIC_DMC_LX3:
-                    Decode = new DecodeRoutine(ႤႤႣ);
+                    Decode = new DecodeRoutine(DecodePanasonicRows);
                     return;
                 case CameraModel.CANON_POWERSHOT_A470:
                 case CameraModel.CANON_POWERSHOT_A530:
@@ -140,27 +140,27 @@ namespace App.Decoding
                     // ones never seen before, goes to CopyRasterRows rather than failing.
                     if (mosInfo.Compression == 0 || mosInfo.Compression == 1)
                     {
-                        Decode = new DecodeRoutine(ႤႠႼ);
+                        Decode = new DecodeRoutine(DecodeUnpackedRows);
                         return;
                     }
                     Decode = new DecodeRoutine(CopyRasterRows);
                     return;
                 case CameraModel.FUJI_FINEPIX_HS10HS11:
-                    Decode = new DecodeRoutine(ႤႤႥ);
+                    Decode = new DecodeRoutine(DecodeTwelveBitPacked);
                     return;
                 case CameraModel.HASSELBLAD_CFV:
                 case CameraModel.HASSELBLAD_H3D:
                 case CameraModel.HASSELBLAD_H4D:
-                    // A null PixelData selects DecodeStageOne. A non-null PixelData selects the
+                    // A null PixelData selects DecodeHuffmanPairs. A non-null PixelData selects the
                     // same routine used for IMACON and several others. The "as" cast assumes
                     // Hasselblad settings, because any other type would throw
                     // NullReferenceException on this line.
                     if ((this.GetSensorSettings() as HasselbladFormat.RawImageInfo).PixelData == null)
                     {
-                        Decode = new DecodeRoutine(DecodeStageOne);
+                        Decode = new DecodeRoutine(DecodeHuffmanPairs);
                         return;
                     }
-                    Decode = new DecodeRoutine(ႤႤႰ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     break;
                 case CameraModel.CASIO_QV_4000:
                     // This call on the reader, with big-endian byte order, runs before the routine
@@ -168,7 +168,7 @@ namespace App.Decoding
                     // stays after SelectDecoder returns. A later change that moves or drops it
                     // alters what the chosen routine reads.
                     reader.SetByteOrder(ByteOrder.BigEndian);
-                    Decode = new DecodeRoutine(ႤႤႰ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     return;
                 case CameraModel.SONY_DSC_F828:
                 case CameraModel.SONY_DSC_V3:
@@ -178,12 +178,12 @@ namespace App.Decoding
                 case CameraModel.OLYMPUS_E10:
                 case CameraModel.OLYMPUS_E20:
                 case CameraModel.OLYMPUS_E400:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     return;
                 case CameraModel.AVT_F_080C:
                 case CameraModel.AVT_F_145C:
                 case CameraModel.AVT_F_510C:
-                    Decode = new DecodeRoutine(ႤႤႨ);
+                    Decode = new DecodeRoutine(DecodeByteRows);
                     break;
                 case CameraModel.PHASEONE_H10:
                 case CameraModel.PHASEONE_H20:
@@ -195,25 +195,25 @@ namespace App.Decoding
                 case CameraModel.PHASEONE_P40PLUS:
                 case CameraModel.PHASEONE_P45PLUS:
                 case CameraModel.PHASEONE_P65PLUS:
-                    // Format values of 3 and above, such as 3 or 4, use DecodeStageThree. Anything
-                    // below 3, including 0 or a negative value, uses DecodeStageTwo. The direct
+                    // Format values of 3 and above, such as 3 or 4, use DecodeCompressedStrips. Anything
+                    // below 3, including 0 or a negative value, uses DecodeKeyedRows. The direct
                     // cast throws InvalidCastException if the settings are not PhaseOneMetadata.
                     if (((PhaseOneFormat.PhaseOneMetadata)GetSensorSettings()).Format >= 3)
                     {
-                        Decode = new DecodeRoutine(DecodeStageThree);
+                        Decode = new DecodeRoutine(DecodeCompressedStrips);
                         return;
                     }
-                    Decode = new DecodeRoutine(DecodeStageTwo);
+                    Decode = new DecodeRoutine(DecodeKeyedRows);
                     return;
                 case CameraModel.SONY_DSC_R1:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     return;
                 case CameraModel.LEAF_VALEO6:
                 case CameraModel.LEAF_VALEO11:
                 case CameraModel.LEAF_VALEO22:
                 case CameraModel.LEAF_VALEO17:
                 case CameraModel.LEAF_CMOST:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     break;
                 case CameraModel.CANON_EOS_1DMarkIV:
                 case CameraModel.CANON_EOS_1DsMarkII:
@@ -246,7 +246,7 @@ namespace App.Decoding
                 case CameraModel.MINOLTA_DIMAGE_5:
                 case CameraModel.MINOLTA_DIMAGE_7:
                 case CameraModel.MINOLTA_DIMAGE_7Hi:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     return;
                 case CameraModel.CANON_EOS_1D:
                 case CameraModel.CANON_EOS_1DS:
@@ -286,7 +286,7 @@ namespace App.Decoding
                     // Swapping the two tests would change the result for flagged files.
                     if ((GetSensorSettings() as SampledImage).ႼႠ())
                     {
-                        Decode = new DecodeRoutine(ႤႤႳ);
+                        Decode = new DecodeRoutine(ReadCroppedRows);
                         return;
                     }
                     // The comparison is inclusive, so exactly 12 bits goes to the first routine.
@@ -295,10 +295,10 @@ namespace App.Decoding
                     // agree.
                     if ((this.GetSensorSettings() as SampledImage).BitsPerSample <= 12)
                     {
-                        Decode = new DecodeRoutine(ႤႤႥ);
+                        Decode = new DecodeRoutine(DecodeTwelveBitPacked);
                         return;
                     }
-                    Decode = new DecodeRoutine(ႤႤႰ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     break;
                 case CameraModel.CANON_POWERSHOT_600:
                     Decode = new DecodeRoutine(DecodeTenBitPacked);
@@ -321,20 +321,20 @@ namespace App.Decoding
                     {
                         if (rawPage.IsLittleEndian)
                         {
-                            Decode = new DecodeRoutine(ႤႤႳ);
+                            Decode = new DecodeRoutine(ReadCroppedRows);
                             return;
                         }
-                        Decode = new DecodeRoutine(ႤႤႥ);
+                        Decode = new DecodeRoutine(DecodeTwelveBitPacked);
                         return;
                     }
                     // The Photometric value is compared with a single fixed code. Any other value,
                     // compressed, uses the last routine.
                     if (rawPage.Photometric == 32803)
                     {
-                        Decode = new DecodeRoutine(ႤႤႼ);
+                        Decode = new DecodeRoutine(DecodeCurvedRows);
                         return;
                     }
-                    Decode = new DecodeRoutine(ႤႳႠ);
+                    Decode = new DecodeRoutine(DecodeYCbCrRows);
                     break;
                 case CameraModel.CANON_EOS_5D:
                 case CameraModel.CANON_EOS_30D:
@@ -350,13 +350,13 @@ namespace App.Decoding
                     Decode = new DecodeRoutine(CopyRasterRows);
                     return;
                 case CameraModel.FUJI_FINEPIX_S200EXR:
-                    Decode = new DecodeRoutine(ႤႤႷ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     return;
                 case CameraModel.LEAF_DCB2:
                 case CameraModel.LEAF_3024x1944:
                 case CameraModel.LEAF_VOLARE:
                 case CameraModel.LEAF_CANTARE:
-                    Decode = new DecodeRoutine(ႤႤႭ);
+                    Decode = new DecodeRoutine(WriteChannelRows);
                     break;
                 case CameraModel.CANON_POWERSHOT_A5:
                 case CameraModel.CANON_POWERSHOT_PRO70:
@@ -397,7 +397,7 @@ namespace App.Decoding
                     Decode = new DecodeRoutine(DecodeHuffmanTables);
                     return;
                 case CameraModel.LEAF_CATCHLIGHT:
-                    Decode = new DecodeRoutine(ႤႤႰ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     return;
                 case CameraModel.OLYMPUS_C5050Z:
                 case CameraModel.OLYMPUS_C740UZ:
@@ -420,7 +420,7 @@ namespace App.Decoding
                 case CameraModel.CASIO_EX_Z55:
                 case CameraModel.CASIO_QV_R41:
                 case CameraModel.CASIO_QV_R51:
-                    Decode = new DecodeRoutine(ႤႤႥ);
+                    Decode = new DecodeRoutine(DecodeTwelveBitPacked);
                     return;
                 case CameraModel.OLYMPUS_E420:
                 case CameraModel.OLYMPUS_E450:
@@ -430,18 +430,18 @@ namespace App.Decoding
                 case CameraModel.OLYMPUS_E3:
                 case CameraModel.OLYMPUS_E410:
                 case CameraModel.OLYMPUS_E510:
-                    Decode = new DecodeRoutine(ႤႠႨ);
+                    Decode = new DecodeRoutine(DecodeE3Rows);
                     return;
                 case CameraModel.PANASONIC_DMC_FZ18:
                 case CameraModel.PANASONIC_DMC_FZ8:
-                    Decode = new DecodeRoutine(ႤႠႣ);
+                    Decode = new DecodeRoutine(DecodeE500Rows);
                     return;
                 case CameraModel.PENTAX_ISTD:
                     Decode = new DecodeRoutine(WriteRasterRows);
                     break;
                 case CameraModel.AVT_F_510C_unpacked:
                 case CameraModel.AVT_F_810C:
-                    Decode = new DecodeRoutine(ႤႤႰ);
+                    Decode = new DecodeRoutine(LoadRawPixels);
                     return;
                 case CameraModel.SONY_DSLR_A100:
                 case CameraModel.SONY_DSLR_A200:
@@ -449,13 +449,13 @@ namespace App.Decoding
                 case CameraModel.SONY_DSLR_A300:
                 case CameraModel.SONY_DSLR_A330:
                 case CameraModel.SONY_DSLR_A350:
-                    Decode = new DecodeRoutine(ႤႤႤ);
+                    Decode = new DecodeRoutine(DecodeHuffmanColumns);
                     return;
                 case CameraModel.LEICA_DIGILUX2:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     return;
                 case CameraModel.OLYMPUS_E500:
-                    Decode = new DecodeRoutine(ႤႠႣ);
+                    Decode = new DecodeRoutine(DecodeE500Rows);
                     return;
                 case CameraModel.FUJI_FINEPIX_F700:
                 case CameraModel.FUJI_FINEPIX_F710:
@@ -476,13 +476,13 @@ namespace App.Decoding
                 case CameraModel.FUJI_FINEPIX_S9500:
                 case CameraModel.FUJI_FINEPIX_S9600:
                 case CameraModel.FUJI_FINEPIX_S100FS:
-                    Decode = new DecodeRoutine(ႤႳႤ);
+                    Decode = new DecodeRoutine(DecodeFujiRows);
                     return;
                 // These two Fuji models use a different routine from the large Fuji list above.
                 // Merging them into that list would change how their data is unpacked.
                 case CameraModel.FUJI_FINEPIX_S5100:
                 case CameraModel.FUJI_FINEPIX_S5500:
-                    Decode = new DecodeRoutine(ႤႠႼ);
+                    Decode = new DecodeRoutine(DecodeUnpackedRows);
                     return;
             }
         }

@@ -56,7 +56,7 @@ namespace App.Decoding
                                 rgb[0] = rgb[1] + cr;
                                 for (int j = 0; j < 2; j++)
                                 {
-                                    ImGearArrayRef raster = ((ImGearDIB)destination).GetRaster(row + j);
+                                    ImGearArrayRef raster = destination.GetRaster(row + j);
                                     short[] target = (short[])raster.Content;
                                     for (int k = 0; k < 2; k++)
                                     {

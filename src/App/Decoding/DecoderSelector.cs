@@ -90,22 +90,21 @@ namespace App.Decoding
 		public void ApplyCurveCorrection()
 		{
 			ImGearRasterPage sourcePage = this.LoadRasterPage();
-			short[] selectedCurve;
+			short[] curve;
 			if (this.GetSensorSettings().BitsPerSample > 12)
 			{
-				selectedCurve = null;
+				curve = null;
 			}
 			else
 			{
-				selectedCurve = ((CanonRawFormat.CanonRawPage)this.GetSensorSettings()).Curve;
+				curve = ((CanonRawFormat.CanonRawPage)this.GetSensorSettings()).Curve;
 			}
-			short[] curve = selectedCurve;
 			int rowStep = this.GetSensorSettings().SensorHeight / sourcePage.DIB.Height;
 			int columnStep = this.GetSensorSettings().SensorWidth / sourcePage.DIB.Width;
 			int i = 0;
 			while (i < this.GetSensorSettings().SensorHeight / rowStep)
 			{
-				ImGearArrayRef targetRow = ((ImGearDIB)this.GetDib()).GetRaster(i * rowStep);
+				ImGearArrayRef targetRow = this.GetDib().GetRaster(i * rowStep);
 				short[] target = (short[])targetRow.Content;
 				ImGearArrayRef sourceRow = sourcePage.DIB.GetRaster(i);
 				short[] source = (short[])sourceRow.Content;
@@ -116,8 +115,8 @@ namespace App.Decoding
 				int j = 0;
 				while (j < this.GetSensorSettings().SensorWidth / columnStep)
 				{
-					target[targetIndex++] = ((curve == null) ? source[sourceIndex++] : curve[(int)source[sourceIndex++] & 4095]);
-					target[secondTargetIndex++] = ((curve == null) ? source[secondSourceIndex++] : curve[(int)source[secondSourceIndex++] & 4095]);
+					target[targetIndex++] = ((curve == null) ? source[sourceIndex++] : curve[source[sourceIndex++] & 4095]);
+					target[secondTargetIndex++] = ((curve == null) ? source[secondSourceIndex++] : curve[source[secondSourceIndex++] & 4095]);
 					j++;
 				}
 				i++;
@@ -132,7 +131,7 @@ namespace App.Decoding
 			CanonRawFormat.SliceDescriptor slices = ((CanonRawFormat.CanonRawPage)this.GetSensorSettings()).SliceDesc;
 			if (slices == null)
 			{
-				ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.StringPoolOne.DecodeEntry(1689761895));
+				ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.StringPoolOne.DecodeEntry(1689761895));
 			}
 			int sourceStart = 0;
 			int column = 0;
@@ -143,13 +142,13 @@ namespace App.Decoding
 				int width = (slice < slices.FirstSlicesCount) ? slices.FirstSlicesWidth : slices.LastSliceWidth;
 				if (width <= 0 || (long)column + width > this.GetSensorSettings().SensorWidth || (long)sourceStart + (long)width * this.GetSensorSettings().SensorHeight > source.Length)
 				{
-					ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.StringPoolOne.DecodeEntry(1689761895));
+					ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.StringPoolOne.DecodeEntry(1689761895));
 				}
 				int sourceIndex = sourceStart;
 				int row = 0;
 				while (row < this.GetSensorSettings().SensorHeight)
 				{
-					ImGearArrayRef targetRow = ((ImGearDIB)this.GetDib()).GetRaster(row);
+					ImGearArrayRef targetRow = this.GetDib().GetRaster(row);
 					short[] target = (short[])targetRow.Content;
 					int targetIndex = targetRow.Offset + column;
 					Array.Copy(source, sourceIndex, target, targetIndex, width);
@@ -169,7 +168,7 @@ namespace App.Decoding
 			CanonRawFormat.SliceDescriptor slices = canonPage.SliceDesc;
 			if (slices == null)
 			{
-				ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.LazyStringTable.GetString(1689761892));
+				ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.LazyStringTable.GetString(1689761892));
 			}
 			int column = 0;
 			int sliceCount = slices.FirstSlicesCount + 1;
@@ -183,13 +182,13 @@ namespace App.Decoding
 				int samplesPerBlock = canonPage.SRawHSampling * canonPage.SRawVSampling + 2;
 				if (canonPage.SRawVSampling <= 0 || samplesPerBlock <= 0)
 				{
-					ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.LazyStringTable.GetString(1689761892));
+					ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.LazyStringTable.GetString(1689761892));
 				}
 				width = width * 2 / samplesPerBlock;
-				int count = width * ((ImGearDIB)this.GetDib()).ChannelCount;
-				if (count <= 0 || (long)column + count > (long)((ImGearDIB)this.GetDib()).Width * ((ImGearDIB)this.GetDib()).ChannelCount || (long)sourceColumn + count > sourceRowSize)
+				int count = width * this.GetDib().ChannelCount;
+				if (count <= 0 || (long)column + count > (long)this.GetDib().Width * this.GetDib().ChannelCount || (long)sourceColumn + count > sourceRowSize)
 				{
-					ImGearException.ThrowError((ImGearErrorCodes)10, StringTables.LazyStringTable.GetString(1689761892));
+					ImGearException.ThrowError(ImGearErrorCodes.InvalidFormat, StringTables.LazyStringTable.GetString(1689761892));
 				}
 				int row = 0;
 				while (row < this.GetSensorSettings().SensorHeight)
@@ -199,7 +198,7 @@ namespace App.Decoding
 					{
 						ImGearArrayRef sourceRaster = sourcePage.DIB.GetRaster(sourceRow + line);
 						short[] source = (short[])sourceRaster.Content;
-						ImGearArrayRef targetRaster = ((ImGearDIB)this.GetDib()).GetRaster(row + line);
+						ImGearArrayRef targetRaster = this.GetDib().GetRaster(row + line);
 						short[] target = (short[])targetRaster.Content;
 						int targetIndex = targetRaster.Offset + column;
 						Array.Copy(source, sourceRaster.Offset + sourceColumn, target, targetIndex, count);
@@ -228,13 +227,13 @@ namespace App.Decoding
 				bias <<= 1;
 			}
 			int y = 0;
-			while (y < ((ImGearDIB)this.GetDib()).Height)
+			while (y < this.GetDib().Height)
 			{
-				ImGearArrayRef raster = ((ImGearDIB)this.GetDib()).GetRaster(y);
+				ImGearArrayRef raster = this.GetDib().GetRaster(y);
 				short[] pixels = (short[])raster.Content;
 				int index = raster.Offset;
 				int x = 0;
-				while (x < ((ImGearDIB)this.GetDib()).Width)
+				while (x < this.GetDib().Width)
 				{
 					pixels[index + 1] = (short)((short)(pixels[index + 1] << 2) >> 2);
 					pixels[index + 2] = (short)((short)(pixels[index + 2] << 2) >> 2);
@@ -243,7 +242,7 @@ namespace App.Decoding
 				}
 				index = raster.Offset + 3;
 				x = 1;
-				while (x < ((ImGearDIB)this.GetDib()).Width - 1)
+				while (x < this.GetDib().Width - 1)
 				{
 					pixels[index + 1] = (short)((pixels[index - 2] + pixels[index + 4]) / 2);
 					pixels[index + 2] = (short)((pixels[index - 1] + pixels[index + 5]) / 2);
@@ -254,7 +253,7 @@ namespace App.Decoding
 				pixels[index + 2] = pixels[index - 1];
 				index = raster.Offset;
 				x = 0;
-				while (x < ((ImGearDIB)this.GetDib()).Width)
+				while (x < this.GetDib().Width)
 				{
 					if (canonPage.UniqueID < 0x80000218u)
 					{
@@ -289,7 +288,7 @@ namespace App.Decoding
 			int i = 0;
 			while (i < this.GetSensorSettings().SensorHeight)
 			{
-				ImGearArrayRef targetRow = ((ImGearDIB)this.GetDib()).GetRaster(i);
+				ImGearArrayRef targetRow = this.GetDib().GetRaster(i);
 				short[] target = (short[])targetRow.Content;
 				ImGearArrayRef sourceRow = sourcePage.DIB.GetRaster(i);
 				short[] source = (short[])sourceRow.Content;
@@ -308,12 +307,12 @@ namespace App.Decoding
 		public void InterleaveRows()
 		{
 			ImGearRasterPage sourcePage = this.LoadRasterPage();
-			int targetStride = ((ImGearDIB)this.GetDib()).GetRaster(1).Offset;
+			int targetStride = this.GetDib().GetRaster(1).Offset;
 			int sourceStride = sourcePage.DIB.GetRaster(1).Offset;
 			int i = 0;
 			while (i < this.GetSensorSettings().SensorHeight / 2)
 			{
-				ImGearArrayRef targetRow = ((ImGearDIB)this.GetDib()).GetRaster(i * 2);
+				ImGearArrayRef targetRow = this.GetDib().GetRaster(i * 2);
 				short[] target = (short[])targetRow.Content;
 				ImGearArrayRef sourceRow = sourcePage.DIB.GetRaster(i);
 				short[] source = (short[])sourceRow.Content;
@@ -331,7 +330,7 @@ namespace App.Decoding
 			i = 0;
 			while (i < this.GetSensorSettings().SensorHeight / 2)
 			{
-				ImGearArrayRef targetRow = ((ImGearDIB)this.GetDib()).GetRaster(i * 2);
+				ImGearArrayRef targetRow = this.GetDib().GetRaster(i * 2);
 				short[] target = (short[])targetRow.Content;
 				ImGearArrayRef sourceRow = sourcePage.DIB.GetRaster(i + sourcePage.DIB.Height / 2);
 				short[] source = (short[])sourceRow.Content;
@@ -350,37 +349,37 @@ namespace App.Decoding
 
 		private ImGearRasterPage LoadRasterPage()
 		{
-			FileFilter filter = (FileFilter)ImGearFileFormats.Filters.Get((ImGearFormats)46);
-			this.GetStream().Seek((long)this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
-			FilterContext context = filter.CreateReader(this.GetStream(), 0, false, ((IFormatDetector)filter).CreateLoadOptions());
+			FileFilter filter = ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
+			this.GetStream().Seek(this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
+			FilterContext context = filter.CreateReader(this.GetStream(), 0, false, filter.CreateLoadOptions());
 			ImGearRasterPage result = filter.CreateSensorPage(context);
-			this.GetStream().Seek((long)this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
+			this.GetStream().Seek(this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
 			result.DIB.AllocateImage();
 			filter.DecodePage(result, this.GetStream(), context);
 			return result;
 		}
 
-		public void DecodeStageOne()
+		public void DecodeHuffmanPairs()
 		{
 			new FirstPassDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeImage();
 		}
 
-		public void DecodeStageTwo()
+		public void DecodeKeyedRows()
 		{
 			new RawStripDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeImage();
 		}
 
-		public void DecodeStageThree()
+		public void DecodeCompressedStrips()
 		{
 			new RawStripDecoder(this.GetStream(), this.GetDib(), this.GetSensorSettings()).DecodeStrip();
 		}
 
 		public void WriteRasterRows()
 		{
-			this.GetStream().Seek((long)this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
+			this.GetStream().Seek(this.GetSensorSettings().PixelDataOffset, StreamSeekOrigin.Begin);
 			for (int i = 0; i < this.GetSensorSettings().SensorHeight; i++)
 			{
-				ImGearArrayRef raster = ((ImGearDIB)this.GetDib()).GetRaster(i);
+				ImGearArrayRef raster = this.GetDib().GetRaster(i);
 				short[] row = (short[])raster.Content;
 				this.GetStream().ReadInt16Array(row, raster.Offset, this.GetSensorSettings().SensorWidth);
 			}

@@ -103,10 +103,10 @@ namespace App.Decoding
 				 }
 			}
 			MetadataValueReader format = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
-			if (((IFormatDetector)format).DetectFormat(stream, ref detectData))
+			if (format.DetectFormat(stream, ref detectData))
 			{
-				MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)((FileFilter)format).ReadPageInfo(stream, 0, true, ((IFormatDetector)format).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-				ImGearMetadataTree pageTree = ((FilterContext)page).GetMetadata();
+				MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)format.ReadPageInfo(stream, 0, true, format.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				ImGearMetadataTree pageTree = page.GetMetadata();
 				if (pageTree != null && pageTree.Children.Count > 0)
 				{
 					ImGearMetadataHead meta = new ImGearMetadataHead(HasselbladMetadataFormat);
@@ -153,8 +153,8 @@ namespace App.Decoding
 				MetadataValueReader format = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
 				using(ImageStream buf = ImageStream.FromBytes(leaf.Data as byte[]))
 				{
-					MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)((FileFilter)format).ReadPageInfo(buf, 0, true, ((IFormatDetector)format).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-					ImGearMetadataTree pageTree = ((FilterContext)page).GetMetadata();
+					MetadataValueReader.TiffPageInfo page = (MetadataValueReader.TiffPageInfo)format.ReadPageInfo(buf, 0, true, format.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+					ImGearMetadataTree pageTree = page.GetMetadata();
 					// An embedded block that parses to an empty tree leaves the outer tree in use.
 					if (pageTree != null && pageTree.Children.Count > 0)
 					{
@@ -237,8 +237,8 @@ namespace App.Decoding
 			public TiffPage(ImageStream stream)
 			{
 				stream.Seek(0L, StreamSeekOrigin.Begin);
-				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(TiffFormatId);
-				m_TIFHeader = m_TIFFormat.ReadPageInfo(stream, 0, true, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				m_TIFFormat = ImGearFileFormats.Filters.Get(TiffFormatId);
+				m_TIFHeader = m_TIFFormat.ReadPageInfo(stream, 0, true, m_TIFFormat.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 			}
       public override ImGearCompressions GetCompression()
 			{

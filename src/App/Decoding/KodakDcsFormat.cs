@@ -444,9 +444,9 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 
 			public TiffPageReader (ImageStream stream)
 			{
-				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
+				m_TIFFormat = ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
 				stream.Seek (0L, StreamSeekOrigin.Begin);
-				m_TIFHeader = m_TIFFormat.ReadPageInfo (stream, 0, false, ((IFormatDetector)m_TIFFormat).CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
+				m_TIFHeader = m_TIFFormat.ReadPageInfo (stream, 0, false, m_TIFFormat.CreateLoadOptions (), new IGDetectData (), new ImGearLoadOptions ());
 			}
 
 			public override ImGearCompressions GetCompression()

@@ -468,7 +468,7 @@ namespace App.Decoding
 
                 MosFileFormat classimg = new MosFileFormat();
 
-                m_MOSHeadr = (MosImageInfo) classimg.ReadPageInfo(Ⴀ, 0, true, ((IFormatDetector) classimg).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+                m_MOSHeadr = (MosImageInfo) classimg.ReadPageInfo(Ⴀ, 0, true, classimg.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 
                 Ⴀ.Seek(m_MOSHeadr.ThumbOffset, StreamSeekOrigin.Begin);
 
@@ -491,9 +491,9 @@ namespace App.Decoding
                     // seek to the start of the jpg data
                     xmpStream.Seek(m_MOSHeadr.ThumbOffset, StreamSeekOrigin.Begin);
 
-                    m_JPGFormat = (FileFilter) ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
+                    m_JPGFormat = ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
 
-                    m_JPGHeader = m_JPGFormat.CreateReader(xmpStream, 0, false, ((IFormatDetector) m_JPGFormat).CreateLoadOptions());
+                    m_JPGHeader = m_JPGFormat.CreateReader(xmpStream, 0, false, m_JPGFormat.CreateLoadOptions());
                 }
             }
         }

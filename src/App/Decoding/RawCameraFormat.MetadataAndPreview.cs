@@ -129,8 +129,8 @@ namespace App.Decoding
 			{
 				stream.Seek(0L, StreamSeekOrigin.Begin);
 				MetadataValueReader tiffFilter = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
-				MetadataValueReader.TiffPageInfo pageInfo = (MetadataValueReader.TiffPageInfo)((FileFilter)tiffFilter).ReadPageInfo(stream, 1, true, ((IFormatDetector)tiffFilter).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-				ImGearMetadataTree imGearMetadataTree = (ImGearMetadataTree)((ImGearMetadataNode)((FilterContext)pageInfo).GetMetadata()).Clone();
+				MetadataValueReader.TiffPageInfo pageInfo = (MetadataValueReader.TiffPageInfo)tiffFilter.ReadPageInfo(stream, 1, true, tiffFilter.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				ImGearMetadataTree imGearMetadataTree = (ImGearMetadataTree)((ImGearMetadataNode)pageInfo.GetMetadata()).Clone();
 				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(imGearMetadataTree, 513);
 				if (leaf != null)
 				{
@@ -139,8 +139,8 @@ namespace App.Decoding
 				// The stream must be placed at the JPEG start before the JPEG reader parses the
 				// header.
 				stream.Seek((long)this.m_JPEGStartPosition, StreamSeekOrigin.Begin);
-				this.m_JPGFormat = (FileFilter)ImGearFileFormats.Filters.Get(JpegFormatId);
-				this.m_JPGHeader = (CameraMetadataTypes.JpegContext)this.m_JPGFormat.CreateReader(stream, 0, false, ((IFormatDetector)this.m_JPGFormat).CreateLoadOptions());
+				this.m_JPGFormat = ImGearFileFormats.Filters.Get(JpegFormatId);
+				this.m_JPGHeader = (CameraMetadataTypes.JpegContext)this.m_JPGFormat.CreateReader(stream, 0, false, this.m_JPGFormat.CreateLoadOptions());
 			}
 
 			public override ImGearCompressions GetCompression()

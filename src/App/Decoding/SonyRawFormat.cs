@@ -596,8 +596,8 @@ namespace App.Decoding
 
 			public TiffBackedReader(ImageStream file)
 			{
-				m_TIFFormat = (FileFilter)ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
-				m_TIFHeader = m_TIFFormat.ReadPageInfo(file, 0, false, ((IFormatDetector)m_TIFFormat).CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+				m_TIFFormat = ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
+				m_TIFHeader = m_TIFFormat.ReadPageInfo(file, 0, false, m_TIFFormat.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 			}
 
 			public override ImGearCompressions GetCompression()
