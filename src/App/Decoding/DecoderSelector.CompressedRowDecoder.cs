@@ -9,7 +9,7 @@ namespace App.Decoding
     {
         private class CompressedRowDecoder
         {
-            private DibBuffer reader;
+            private DibBuffer destination;
 
             private ImageStream stream;
 
@@ -28,11 +28,11 @@ namespace App.Decoding
             /// </summary>
             private RowWriter rowWriter;
 
-            public CompressedRowDecoder(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            public CompressedRowDecoder(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                stream = self;
-                reader = ret;
-                decoderInfo = (SonyRawFormat.SonyRawPage)rwinfo;
+                stream = sourceStream;
+                destination = targetDib;
+                decoderInfo = (SonyRawFormat.SonyRawPage)cameraMetadata;
                 if (decoderInfo.BitsPerSample == 12)
                 {
                     bufferLength = decoderInfo.SensorWidth * 3 / 2;
@@ -61,7 +61,7 @@ namespace App.Decoding
                     stream.Read(buffer, 0, bufferLength);
                     ArrayHelper.Fill(buffer, bufferLength, buffer.Length - bufferLength, (byte)0);
 
-                    c = this.reader.GetRaster(row);
+                    c = this.destination.GetRaster(row);
                     newScan = (short[])c.Content;
 
                     rowWriter(newScan, c.Offset);
@@ -157,10 +157,10 @@ namespace App.Decoding
             private BitReader decoder;
             private CameraMetadata metadata;
 
-            public CompressedDecoderSetup(ImageStream self, CameraMetadata rwinfo)
+            public CompressedDecoderSetup(ImageStream sourceStream, CameraMetadata cameraMetadata)
             {
-                metadata = rwinfo;
-                decoder = new BitReader(self);
+                metadata = cameraMetadata;
+                decoder = new BitReader(sourceStream);
             }
 
             /// <summary>

@@ -89,11 +89,11 @@ namespace App.Decoding
             private uint bitBuffer;
             private int bitCount;
 
-            public CrwCompressedDecoder(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            public CrwCompressedDecoder(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                stream = self;
-                destination = ret;
-                metadata = (CrwFormat.CanonMetadataDecoder)rwinfo;
+                stream = sourceStream;
+                destination = targetDib;
+                metadata = (CrwFormat.CanonMetadataDecoder)cameraMetadata;
             }
 
             public void DecodeBlocks()

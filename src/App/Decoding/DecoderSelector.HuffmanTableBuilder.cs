@@ -56,7 +56,7 @@ namespace App.Decoding
                 // row; horizontal predictors per column parity for the rest of the row.
                 int[,] vertical = new int[2, 2];
                 int[] horizontal = new int[2];
-                source.Seek((long)header.PixelDataOffset, StreamSeekOrigin.Begin);
+                source.Seek(header.PixelDataOffset, StreamSeekOrigin.Begin);
                 for (int row = 0; row < header.SensorHeight; row++)
                 {
                     ImGearArrayRef raster = dib.GetRaster(row);

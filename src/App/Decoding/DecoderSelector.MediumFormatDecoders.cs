@@ -61,7 +61,7 @@ namespace App.Decoding {
 					{
 						ImGearArrayRef raster = dib.GetRaster(line);
 						short[] content = (short[])raster.Content;
-						source.Seek((long)header.StripOffsets[line], StreamSeekOrigin.Begin);
+						source.Seek(header.StripOffsets[line], StreamSeekOrigin.Begin);
 						ReadBits(-1);
 						predictors[0] = predictors[1] = 0;
 
@@ -148,7 +148,7 @@ namespace App.Decoding {
 
 			private class FirstPassDecoder
 			{
-				private const ImGearFormats JpegFilterFormat = (ImGearFormats)46;
+				private const ImGearFormats JpegFilterFormat = ImGearFormats.JPG;
 
 				private ImageStream source;
 				private DibBuffer dib;
@@ -168,7 +168,7 @@ namespace App.Decoding {
 				public void DecodeImage()
 				{
 					FileFilter filter = ImGearFileFormats.Filters.Get(JpegFilterFormat);
-					source.Seek((long)header.PixelDataOffset, StreamSeekOrigin.Begin);
+					source.Seek(header.PixelDataOffset, StreamSeekOrigin.Begin);
 					CameraMetadataTypes.JpegContext context = (CameraMetadataTypes.JpegContext)filter.CreateReader(source, 0, false, filter.CreateLoadOptions());
 					int maxLength;
 					ushort[] table = this.BuildHuffmanTable(context, out maxLength);
@@ -283,7 +283,7 @@ namespace App.Decoding {
 				{
 					this.source = source;
 					this.page = page;
-					dib = (DibBuffer)((ImGearPage)this.page).DIB;
+					dib = (DibBuffer)this.page.DIB;
                     header = (MosFileFormat.MosImageInfo)metadata;
                 }
 
@@ -296,13 +296,13 @@ namespace App.Decoding {
 					left = header.MarginLeft;
 					height = header.ImageHeight;
 					width = header.ImageWidth;
-					if ((int)header.CameraProperty.CFA.CFAID != 0)
+					if (header.CameraProperty.CFA.CFAID != CfaCatalog.CfaLayout.UNDEFINED)
 					{
 					samples=1;
 					top=left=0;
 					height=header.SensorHeight;
 					width=header.SensorWidth;
-					target=new DibBuffer(width,height, new ImGearColorSpace((ImGearColorSpaceIDs)2), new int[]{16}, true);
+					target=new DibBuffer(width,height, new ImGearColorSpace(ImGearColorSpaceIDs.GrayScale), new int[]{16}, true);
 					}
 					else target=new DibBuffer(width,height, dib.ColorSpace, dib.ChannelDepths, true);
 
@@ -313,7 +313,7 @@ namespace App.Decoding {
 						for (int line=0; line<header.SensorHeight; line++)
 						{
 							if (line % header.TileLength==0)
-							source.Seek((long)header.StripOffsets[strip++], StreamSeekOrigin.Begin);
+							source.Seek(header.StripOffsets[strip++], StreamSeekOrigin.Begin);
 							source.ReadInt16Array(row, 0, row.Length);
 							if (line >= top && line < height + top)
 							{
@@ -326,12 +326,12 @@ namespace App.Decoding {
 							}
 						}
 					}
-					((ImGearPage)page).ReplaceDIB(target);
+					page.ReplaceDIB(target);
 				}
 			}
 			private partial class OffsetHandlers
 			{
-				private int pageIndex;
+				private int rowWidth;
 				private ImageStream source;
 				private DibBuffer destination;
 				private CfaCatalog.CameraMetadata header;

@@ -35,15 +35,15 @@ namespace App.Decoding
             /// </summary>
             public delegate void PostOffsetAction();
 
-            public OffsetHandlers(ImageStream self, DibBuffer proc, CameraMetadata rwbr)
+            public OffsetHandlers(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                this.destination = proc;
-                this.source = self;
-                this.header = rwbr;
+                this.destination = targetDib;
+                this.source = sourceStream;
+                this.header = cameraMetadata;
 
-                pageIndex = (header.CameraProperty.ModelID == CameraModel.NIKON_D100
+                rowWidth = (header.CameraProperty.ModelID == CameraModel.NIKON_D100
                               || header.CameraProperty.ModelID == CameraModel.NIKON_D3) 
-                              ? rwbr.SensorWidth : rwbr.ImageWidth;
+                              ? cameraMetadata.SensorWidth : cameraMetadata.ImageWidth;
                 m_ProcUncBuffer = 
                     new UncBufferHandler(SkipRow);
 
@@ -183,16 +183,16 @@ namespace App.Decoding
 
             private int ComputePackedRowBytes
             {
-                get { return pageIndex * 3/2 + ((pageIndex * 3) % 2); }
+                get { return rowWidth * 3/2 + ((rowWidth * 3) % 2); }
             }
 
             public int ComputeBufferSize()
             { 
                 int bufferOrgSize = ComputePackedRowBytes;
-                SampledImage fr = header as SampledImage;
+                SampledImage sampledImage = header as SampledImage;
                 
-                if (fr != null && fr.Compression == CompressionMode.NIKONCOMPRESSION)
-                    bufferOrgSize += pageIndex / 10;
+                if (sampledImage != null && sampledImage.Compression == CompressionMode.NIKONCOMPRESSION)
+                    bufferOrgSize += rowWidth / 10;
 
 
                 return bufferOrgSize;
@@ -223,14 +223,14 @@ namespace App.Decoding
                              header.CameraProperty.ModelID != CameraModel.FUJI_FINEPIX_HS10HS11 &&
                              header.CameraProperty.ModelID != CameraModel.OLYMPUS_C740UZ)
                         {
-                            BitUnpacker.UnpackTwelveBit(buf, 0, (Int16[])p.Content, p.Offset, pageIndex);
+                            BitUnpacker.UnpackTwelveBit(buf, 0, (Int16[])p.Content, p.Offset, rowWidth);
                         }
                         else
                         {
                             int j = 0;
                             int load = 12, reset = 0, size = 32;
                             ulong curr, diff = 0;
-                            for (int k=0; k<pageIndex; k++)
+                            for (int k=0; k<rowWidth; k++)
                             {
                                 reset -= load;
                                 while (reset < 0)
@@ -267,12 +267,12 @@ namespace App.Decoding
             /// <summary>
             /// Refresh parameters with given arguments.
             /// </summary>
-            /// <param name="self">Stream holding the raw data.</param>
-            /// <param name="ret">Image buffer that receives the loaded data.</param>
-            /// <param name="rwinfo">RawInfo: Parmns about sensorsize, camera model and so on.</param>
-            public ChannelDepthConverter(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            /// <param name="sourceStream">Stream holding the raw data.</param>
+            /// <param name="targetDib">Image buffer that receives the loaded data.</param>
+            /// <param name="cameraMetadata">RawInfo: Parmns about sensorsize, camera model and so on.</param>
+            public ChannelDepthConverter(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                stream = self; destination = ret; metadata = rwinfo;
+                stream = sourceStream; destination = targetDib; metadata = cameraMetadata;
             }
 
             /// <summary>

@@ -34,16 +34,16 @@ namespace App.Decoding
                     break;
                 }
 
-                for (int inPtr = 0, outPuffPtr = 0; outPuffPtr < ifd.SensorWidth && outPuffPtr + 8 <= outBuff.Length && inPtr + 10 <= inbuff.Length; outPuffPtr += 8, inPtr += 10)
+                for (int inPtr = 0, outBuffPtr = 0; outBuffPtr < ifd.SensorWidth && outBuffPtr + 8 <= outBuff.Length && inPtr + 10 <= inbuff.Length; outBuffPtr += 8, inPtr += 10)
                 {
-                    outBuff[outPuffPtr] = (ushort)((inbuff[inPtr] << 2) + (inbuff[inPtr + 1] >> 6));
-                    outBuff[outPuffPtr + 1] = (ushort)((inbuff[inPtr + 2] << 2) + ((inbuff[inPtr + 1] >> 4) & 0x3));
-                    outBuff[outPuffPtr + 2] = (ushort)((inbuff[inPtr + 3] << 2) + ((inbuff[inPtr + 1] >> 2) & 0x3));
-                    outBuff[outPuffPtr + 3] = (ushort)((inbuff[inPtr + 4] << 2) + (inbuff[inPtr + 1] & 0x3));
-                    outBuff[outPuffPtr + 4] = (ushort)((inbuff[inPtr + 5] << 2) + (inbuff[inPtr + 9] & 0x3));
-                    outBuff[outPuffPtr + 5] = (ushort)((inbuff[inPtr + 6] << 2) + ((inbuff[inPtr + 9] >> 2) & 0x3));
-                    outBuff[outPuffPtr + 6] = (ushort)((inbuff[inPtr + 7] << 2) + ((inbuff[inPtr + 9] >> 4) & 0x3));
-                    outBuff[outPuffPtr + 7] = (ushort)((inbuff[inPtr + 8] << 2) + (inbuff[inPtr + 9] >> 6));
+                    outBuff[outBuffPtr] = (ushort)((inbuff[inPtr] << 2) + (inbuff[inPtr + 1] >> 6));
+                    outBuff[outBuffPtr + 1] = (ushort)((inbuff[inPtr + 2] << 2) + ((inbuff[inPtr + 1] >> 4) & 0x3));
+                    outBuff[outBuffPtr + 2] = (ushort)((inbuff[inPtr + 3] << 2) + ((inbuff[inPtr + 1] >> 2) & 0x3));
+                    outBuff[outBuffPtr + 3] = (ushort)((inbuff[inPtr + 4] << 2) + (inbuff[inPtr + 1] & 0x3));
+                    outBuff[outBuffPtr + 4] = (ushort)((inbuff[inPtr + 5] << 2) + (inbuff[inPtr + 9] & 0x3));
+                    outBuff[outBuffPtr + 5] = (ushort)((inbuff[inPtr + 6] << 2) + ((inbuff[inPtr + 9] >> 2) & 0x3));
+                    outBuff[outBuffPtr + 6] = (ushort)((inbuff[inPtr + 7] << 2) + ((inbuff[inPtr + 9] >> 4) & 0x3));
+                    outBuff[outBuffPtr + 7] = (ushort)((inbuff[inPtr + 8] << 2) + (inbuff[inPtr + 9] >> 6));
                 }
 
                 var raster = GetDib().GetRaster(row);
@@ -103,8 +103,7 @@ namespace App.Decoding
                     }
 
                     bitCounter -= bitsPerSample;
-                    var bitWindowC = (short)((bitWindow >> bitCounter) & maxValue);
-                    content[raster.Offset + col] = bitWindowC;
+                    content[raster.Offset + col] = (short)((bitWindow >> bitCounter) & maxValue);
                 }
             }
         }
@@ -162,7 +161,6 @@ namespace App.Decoding
 
             var bitBuff = new ushort[1552];
 
-            _ = ifd.CameraProperty.ModelID;
             GetStream().Seek(26, StreamSeekOrigin.Begin);
 
             int rowNumber = 0;

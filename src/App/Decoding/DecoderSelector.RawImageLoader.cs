@@ -18,14 +18,14 @@ namespace App.Decoding
             /// <summary>
             /// Refresh parameters with given args.
             /// </summary>
-            /// <param name="self">Stream holding the raw data</param>
-            /// <param name="ret">DestReader: output for loaded image</param>
-            /// <param name="rwinfo">RawInfo: camera relating infos</param>
-            public RawImageLoader(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            /// <param name="sourceStream">Stream holding the raw data</param>
+            /// <param name="targetDib">DestReader: output for loaded image</param>
+            /// <param name="cameraMetadata">RawInfo: camera relating infos</param>
+            public RawImageLoader(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                this.stream = self;
-                this.destination = ret;
-                this.metadata = rwinfo;
+                this.stream = sourceStream;
+                this.destination = targetDib;
+                this.metadata = cameraMetadata;
             }
 
             /// <summary>
@@ -45,14 +45,14 @@ namespace App.Decoding
         private class CroppedRowReader
         {
             private ImageStream stream;
-            private DibBuffer source;
+            private DibBuffer destination;
             private CameraMetadata metadata;
 
-            public CroppedRowReader(ImageStream self, DibBuffer rawreader, CameraMetadata rwinfo)
+            public CroppedRowReader(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                stream = self;
-                source = rawreader;
-                metadata = rwinfo;
+                stream = sourceStream;
+                destination = targetDib;
+                metadata = cameraMetadata;
             }
 
             public void ReadCroppedRows()
@@ -65,7 +65,7 @@ namespace App.Decoding
                 {
                     for (int i = 0; i < metadata.ImageHeight; i++)
                     {
-                        ImGearArrayRef c = source.GetRaster(i);
+                        ImGearArrayRef c = destination.GetRaster(i);
                         Int16[] sc = (Int16[])c.Content;
 
                         stream.ReadInt16Array(sc, c.Offset, metadata.ImageWidth);
@@ -84,14 +84,14 @@ namespace App.Decoding
         private class CurvedDataDecoder
         {
             private ImageStream stream;
-            private DibBuffer source;
+            private DibBuffer destination;
             private KodakDcsFormat.RawPageInfo rawInfo;
 
-            public CurvedDataDecoder(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            public CurvedDataDecoder(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                source = ret;
-                stream = self;
-                rawInfo = rwinfo as KodakDcsFormat.RawPageInfo;
+                destination = targetDib;
+                stream = sourceStream;
+                rawInfo = cameraMetadata as KodakDcsFormat.RawPageInfo;
             }
 
             public void DecodeCurvedRows()
@@ -106,7 +106,7 @@ namespace App.Decoding
                 long position;
                 long bitBuffer = 0;
                 int diff;
-                short[] output = source.GetRaster(0).Content as short[];
+                short[] output = destination.GetRaster(0).Content as short[];
                 int outIndex = 0;
                 ushort[] rawValues = new ushort[6];
 

@@ -20,11 +20,11 @@ namespace App.Decoding
             private byte[] blockLengths = new byte[384];
             private int[] values = new int[384];
 
-            public CurvedYCbCrDecoder(ImageStream self, DibBuffer ret, CameraMetadata rwinfo)
+            public CurvedYCbCrDecoder(ImageStream sourceStream, DibBuffer targetDib, CameraMetadata cameraMetadata)
             {
-                stream = self;
-                destination = ret;
-                rawInfo = rwinfo as KodakDcsFormat.RawPageInfo;
+                stream = sourceStream;
+                destination = targetDib;
+                rawInfo = cameraMetadata as KodakDcsFormat.RawPageInfo;
             }
 
             public void DecodeYCbCrRows()
