@@ -21,8 +21,8 @@ namespace App.Decoding
         /// <summary>
         /// Model ids used for 2048 pixel images with one or more samples per pixel.
         /// </summary>
-        private const int SingleSampleModelId = 221;
-        private const int MultiSampleModelId = 217;
+        private const CfaCatalog.CameraModel SingleSampleModelId = CfaCatalog.CameraModel.LEAF_CATCHLIGHT;
+        private const CfaCatalog.CameraModel MultiSampleModelId = CfaCatalog.CameraModel.LEAF_DCB2;
 
         public MosFileFormat()
         {
@@ -248,7 +248,7 @@ namespace App.Decoding
 
                 if ((width | height) == 2048)
                 {
-                    model = (CfaCatalog.CameraModel) (samplesPerPixel == 1 ? SingleSampleModelId : MultiSampleModelId);
+                    model = samplesPerPixel == 1 ? SingleSampleModelId : MultiSampleModelId;
                 }
                 else if (width + height == 5204)
                 {
@@ -275,18 +275,18 @@ namespace App.Decoding
         /// <summary>
         /// Reads the header of the raw image.
         /// </summary>
-        public override FilterContext ReadPageInfo(ImageStream Ⴀ, int Ⴄ, bool Ⴓ, DecodeContext Ⴍ, IGDetectData Ⴗ, ImGearLoadOptions Ⴐ)
+        public override FilterContext ReadPageInfo(ImageStream p_Stream, int p_Level, bool p_ReadMetadata, DecodeContext p_Context, IGDetectData p_DetectData, ImGearLoadOptions p_LoadOptions)
         {
             ImGearMetadataTree metadata = null;
 
             // Use exif tree directly from DetectData if it has one
-            if (Ⴗ != null && Ⴗ.Metadata != null)
-                metadata = (ImGearMetadataTree) Ⴗ.Metadata.Child;
+            if (p_DetectData != null && p_DetectData.Metadata != null)
+                metadata = (ImGearMetadataTree) p_DetectData.Metadata.Child;
 
             if (metadata == null)
             {
                 MetadataValueReader tiffFilter = (MetadataValueReader) ImGearFileFormats.Filters.Get(ImGearFormats.TaggedImageFileFormat);
-                metadata = tiffFilter.ReadMetadataTree(Ⴀ, 0L);
+                metadata = tiffFilter.ReadMetadataTree(p_Stream, 0L);
 
                 if (metadata == null)
                     ImGearException.ThrowError(ImGearErrorCodes.FORMAT_NOT_DETECTED, "");
@@ -294,15 +294,15 @@ namespace App.Decoding
 
             MosImageInfo Header = new MosImageInfo();
 
-            Header.CameraProperty = GetCameraDescription(metadata, Ⴀ);
+            Header.CameraProperty = GetCameraDescription(metadata, p_Stream);
             Header.ReadMetadataTags(metadata);
 
-            ImGearMetadataLeaf jpgdtg = FindLeaf(metadata, 34310);
-            if (jpgdtg != null)
+            ImGearMetadataLeaf packetLeaf = FindLeaf(metadata, 34310);
+            if (packetLeaf != null)
             {
-                byte[] content = ToByteArray(jpgdtg.Data);
+                byte[] content = ToByteArray(packetLeaf.Data);
                 ImageStream stream = ImageStream.FromBytes(content);
-                stream.SetByteOrder(Ⴀ.GetByteOrder());
+                stream.SetByteOrder(p_Stream.GetByteOrder());
                 Header.ParseTags(stream, 0);
             }
 
@@ -320,12 +320,12 @@ namespace App.Decoding
                 Header.ImageWidth = nSwap;                        
             }
 
-            if (Ⴓ)
+            if (p_ReadMetadata)
             {
                 Header.BuildMetadata((ImGearMetadataTree) metadata.Clone());
             }
 
-            CfaCatalog.ProcessingOptions options = (CfaCatalog.ProcessingOptions) Ⴍ;
+            CfaCatalog.ProcessingOptions options = (CfaCatalog.ProcessingOptions) p_Context;
             Header.ApplyLowLevelProcessing = options.ApplyLowLevelProcessing;
             Header.ApplyColorSpaceConversion = options.ApplyColorSpaceConversion;
             Header.ApplyToneCorrection = options.ApplyToneCorrection;
@@ -375,7 +375,7 @@ namespace App.Decoding
         {
             MosThumbnail thumbnail = new MosThumbnail(p_Stream);
 
-            if (thumbnail.m_MOSHeadr.ThumbOffset == 0)
+            if (thumbnail.m_MOSHeader.ThumbOffset == 0)
                 return null;
 
             return thumbnail;
@@ -388,13 +388,13 @@ namespace App.Decoding
         /// <returns>the preview in an ImGearRasterPage</returns>
         public override ImGearRasterPage ReadThumbnail(IFormatReader p_PreviewInfo)
         {
-            MosThumbnail jfif;
+            MosThumbnail previewReader;
 
-            jfif = (MosThumbnail) p_PreviewInfo;
+            previewReader = (MosThumbnail) p_PreviewInfo;
 
-            if (jfif != null)
+            if (previewReader != null)
             {
-                return jfif.m_JPGFormat.CreateSensorPage(jfif.m_JPGHeader);
+                return previewReader.m_JPGFormat.CreateSensorPage(previewReader.m_JPGHeader);
             }
 
             return null;
@@ -403,29 +403,29 @@ namespace App.Decoding
         /// <summary>
         /// Decodes the embedded JPEG preview into the given page.
         /// </summary>
-        /// <param name="p_Level">The page that receives the preview</param>
+        /// <param name="p_Page">The page that receives the preview</param>
         /// <param name="p_Stream">The stream containing the file contents</param>
         /// <param name="p_PreviewInfo">Contains the jpeg header and the jpeg codec
         /// that can be used to load the preview</param>
-        public override void WritePage(ImGearRasterPage p_Level, ImageStream p_Stream, IFormatReader p_PreviewInfo)
+        public override void WritePage(ImGearRasterPage p_Page, ImageStream p_Stream, IFormatReader p_PreviewInfo)
         {
-            MosThumbnail crawimageinfo = (MosThumbnail) p_PreviewInfo;
+            MosThumbnail previewReader = (MosThumbnail) p_PreviewInfo;
 
-            if (crawimageinfo.m_MOSHeadr.ThumbOffset != 0)
+            if (previewReader.m_MOSHeader.ThumbOffset != 0)
             {
-                ImGearMetadataTree md = crawimageinfo.m_MOSHeadr.GetMetadata().Children.GetByTag(ImGearTIFTagIDs.EXTENSIONS);
+                ImGearMetadataTree md = previewReader.m_MOSHeader.GetMetadata().Children.GetByTag(ImGearTIFTagIDs.EXTENSIONS);
                 ImGearMetadataLeaf imgear_md = FindLeaf(md, 34310);
 
                 if (imgear_md != null)
                 {
                     byte[] temp_array = ToByteArray(imgear_md.Data);
 
-                    ImageStream xmpStream = ImageStream.FromBytes(temp_array);
+                    ImageStream previewStream = ImageStream.FromBytes(temp_array);
 
-                    xmpStream.SetByteOrder(p_Stream.GetByteOrder());
-                    xmpStream.Seek(crawimageinfo.m_MOSHeadr.ThumbOffset, StreamSeekOrigin.Begin);
+                    previewStream.SetByteOrder(p_Stream.GetByteOrder());
+                    previewStream.Seek(previewReader.m_MOSHeader.ThumbOffset, StreamSeekOrigin.Begin);
 
-                    crawimageinfo.m_JPGFormat.DecodePage(p_Level, xmpStream, crawimageinfo.m_JPGHeader);
+                    previewReader.m_JPGFormat.DecodePage(p_Page, previewStream, previewReader.m_JPGHeader);
                 }
             }
         }
@@ -436,9 +436,9 @@ namespace App.Decoding
         internal class MosThumbnail : IFormatReader
         {
             /// <summary>
-            /// The MOS headr data detected from the file.
+            /// The MOS header data detected from the file.
             /// </summary>
-            public MosImageInfo m_MOSHeadr;
+            public MosImageInfo m_MOSHeader;
 
             /// <summary>
             /// The JPG data (Header information to be attached to the JPEG codec).
@@ -462,38 +462,38 @@ namespace App.Decoding
             /// <summary>
             /// Reads the header of the file and prepares the JPEG codec for the preview.
             /// </summary>
-            public MosThumbnail(ImageStream Ⴀ)
+            public MosThumbnail(ImageStream p_Stream)
             {
-                Ⴀ.Seek(0L, StreamSeekOrigin.Begin);
+                p_Stream.Seek(0L, StreamSeekOrigin.Begin);
 
-                MosFileFormat classimg = new MosFileFormat();
+                MosFileFormat mosFormat = new MosFileFormat();
 
-                m_MOSHeadr = (MosImageInfo) classimg.ReadPageInfo(Ⴀ, 0, true, classimg.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
+                m_MOSHeader = (MosImageInfo) mosFormat.ReadPageInfo(p_Stream, 0, true, mosFormat.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
 
-                Ⴀ.Seek(m_MOSHeadr.ThumbOffset, StreamSeekOrigin.Begin);
+                p_Stream.Seek(m_MOSHeader.ThumbOffset, StreamSeekOrigin.Begin);
 
-                if (m_MOSHeadr.ThumbOffset == 0)
+                if (m_MOSHeader.ThumbOffset == 0)
                 {
                     return;
                 }
 
-                ImGearMetadataTree md = m_MOSHeadr.GetMetadata().Children.GetByTag(ImGearTIFTagIDs.EXTENSIONS);
+                ImGearMetadataTree md = m_MOSHeader.GetMetadata().Children.GetByTag(ImGearTIFTagIDs.EXTENSIONS);
                 ImGearMetadataLeaf imgear_md = CfaCatalog.FindLeaf(md, 34310);
 
                 if (imgear_md != null)
                 {
                     byte[] temp_array = ToByteArray(imgear_md.Data);
 
-                    ImageStream xmpStream = ImageStream.FromBytes(temp_array);
+                    ImageStream previewStream = ImageStream.FromBytes(temp_array);
 
-                    xmpStream.SetByteOrder(Ⴀ.GetByteOrder());
+                    previewStream.SetByteOrder(p_Stream.GetByteOrder());
 
                     // seek to the start of the jpg data
-                    xmpStream.Seek(m_MOSHeadr.ThumbOffset, StreamSeekOrigin.Begin);
+                    previewStream.Seek(m_MOSHeader.ThumbOffset, StreamSeekOrigin.Begin);
 
                     m_JPGFormat = ImGearFileFormats.Filters.Get(ImGearFormats.JPG);
 
-                    m_JPGHeader = m_JPGFormat.CreateReader(xmpStream, 0, false, m_JPGFormat.CreateLoadOptions());
+                    m_JPGHeader = m_JPGFormat.CreateReader(previewStream, 0, false, m_JPGFormat.CreateLoadOptions());
                 }
             }
         }
@@ -538,9 +538,9 @@ namespace App.Decoding
             /// Reads the data packets of the raw data, including the white balance,
             /// the preview offset and the rotation.
             /// </summary>
-            /// <param name="Ⴀ">The stream holding the packets</param>
-            /// <param name="NextStripOffset">The offset of the first packet</param>
-            public void ParseTags(ImageStream Ⴀ, int NextStripOffset)
+            /// <param name="p_Stream">The stream holding the packets</param>
+            /// <param name="p_Offset">The offset of the first packet</param>
+            public void ParseTags(ImageStream p_Stream, int p_Offset)
             {
                 byte[] name;
                 int size;
@@ -551,25 +551,25 @@ namespace App.Decoding
                 int patternRotation = 0;
                 int i;
 
-                Ⴀ.Seek(NextStripOffset, StreamSeekOrigin.Begin);
+                p_Stream.Seek(p_Offset, StreamSeekOrigin.Begin);
 
-                while (Ⴀ.CanReadTo(Ⴀ.GetPosition() + 8L + 40L + 4L))
+                while (p_Stream.CanReadTo(p_Stream.GetPosition() + 8L + 40L + 4L))
                 {
-                    int tag = Ⴀ.ReadInt32();
-                    Ⴀ.ReadInt32();
+                    int tag = p_Stream.ReadInt32();
+                    p_Stream.ReadInt32();
                     if (tag != PacketTag)
                         break;
 
-                    name = Ⴀ.ReadBytes(40);
-                    size = Ⴀ.ReadInt32();
+                    name = p_Stream.ReadBytes(40);
+                    size = p_Stream.ReadInt32();
                     if (size < 0)
                         break;
-                    dataOffset = (int) Ⴀ.GetPosition();
+                    dataOffset = (int) p_Stream.GetPosition();
 
                     // White balance
                     if (LazyStringTableAlt.GetString(1689761899).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTableAlt.GetString(1689761894).Length, name, 0)) == 0)
                     {
-                        fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
+                        fields = AsciiText.BytesToString(p_Stream.ReadBytes(size)).Split('\n');
 
                         for (i = 0; i < Math.Min(4, fields.Length); i++)
                         {
@@ -588,18 +588,18 @@ namespace App.Decoding
                     // Position of the embedded JPEG preview
                     if (StringTables.StringPoolOne.DecodeEntry(1689761890).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTable.GetString(1689761900).Length, name, 0)) == 0)
                     {
-                        ThumbOffset = (int) Ⴀ.GetPosition();
+                        ThumbOffset = (int) p_Stream.GetPosition();
                     }
 
                     if (StringTables.StringPoolOne.DecodeEntry(1689761901).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTable.GetString(1689761903).Length, name, 0)) == 0)
                     {
-                        fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\0');
+                        fields = AsciiText.BytesToString(p_Stream.ReadBytes(size)).Split('\0');
                         planes = Convert.ToInt32(fields[0]);
                     }
 
                     if (LazyStringTable.GetString(1689761899).IndexOf(AsciiText.BytesToString(StringPoolTwo.DecodeEntryAlt(1689761892).Length, name, 0)) == 0)
                     {
-                        fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
+                        fields = AsciiText.BytesToString(p_Stream.ReadBytes(size)).Split('\n');
 
                         if (fields.Length > 3)
                         {
@@ -614,19 +614,19 @@ namespace App.Decoding
                     // Rotation of the raw data
                     if (LazyStringTableAlt.GetString(1689761908).IndexOf(AsciiText.BytesToString(StringTables.LazyStringTableAlt.GetString(1689761889).Length, name, 0)) == 0)
                     {
-                        fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
+                        fields = AsciiText.BytesToString(p_Stream.ReadBytes(size)).Split('\n');
                         Offset_Rotation = Convert.ToInt32(fields[0]);
                     }
 
                     if (StringTables.LazyStringTable.GetString(1689761902).IndexOf(AsciiText.BytesToString(LazyStringTableAlt.GetString(1689761911).Length, name, 0)) == 0)
                     {
-                        fields = AsciiText.BytesToString(Ⴀ.ReadBytes(size)).Split('\n');
+                        fields = AsciiText.BytesToString(p_Stream.ReadBytes(size)).Split('\n');
                         Offset_Rotation = Convert.ToInt32(fields[0]) - Offset_Rotation;
                     }
 
                     // Packets may contain nested packets
-                    ParseTags(Ⴀ, dataOffset);
-                    Ⴀ.Seek(size + dataOffset, StreamSeekOrigin.Begin);
+                    ParseTags(p_Stream, dataOffset);
+                    p_Stream.Seek(size + dataOffset, StreamSeekOrigin.Begin);
                 }
 
                 if (planes == 1)
@@ -678,45 +678,45 @@ namespace App.Decoding
             /// <summary>
             /// Parses/sets the metadata stored in this header
             /// </summary>
-            /// <param name="p_StreamClassifiedMT">The metadata contained in the file</param>
-            public void ReadMetadataTags(ImGearMetadataTree p_StreamClassifiedMT)
+            /// <param name="p_TiffMetadata">The metadata contained in the file</param>
+            public void ReadMetadataTags(ImGearMetadataTree p_TiffMetadata)
             {
                 ImGearMetadataLeaf imgear_md;
 
-                CfaCatalog.ReadTiffTags(this, p_StreamClassifiedMT);
+                CfaCatalog.ReadTiffTags(this, p_TiffMetadata);
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 256);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 256);
                 if (imgear_md != null)
                 {
                     SensorWidth = ImageWidth = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 257);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 257);
                 if (imgear_md != null)
                 {
                     SensorHeight = ImageHeight = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 323);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 323);
                 if (imgear_md != null)
                 {
                     TileLength = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 324);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 324);
                 if (imgear_md != null)
                 {
                     PixelDataOffset = MetadataValueReader.ToInt32(imgear_md.Data);
                     StripOffsets = MetadataValueReader.ToInt32Array(imgear_md.Data);
                 }
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 259);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 259);
                 if (imgear_md != null)
                 {
                     Compression = MetadataValueReader.ToInt32(imgear_md.Data);
                 }
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 34307);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 34307);
                 if (imgear_md != null)
                 {
                     string rawstr = imgear_md.Data as string;
@@ -767,7 +767,7 @@ namespace App.Decoding
                     }
                 }
 
-                imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 34306);
+                imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 34306);
                 if (imgear_md != null && imgear_md.Data is Array)
                 {
                     short[] levels = MetadataValueReader.ToShortArray(imgear_md.Data);
@@ -802,7 +802,7 @@ namespace App.Decoding
 
                 if (CameraProperty.CFA.CFAID == CfaCatalog.CfaLayout.UNDEFINED)
                 {
-                    imgear_md = CfaCatalog.FindLeaf(p_StreamClassifiedMT, 277);
+                    imgear_md = CfaCatalog.FindLeaf(p_TiffMetadata, 277);
                     if (imgear_md != null)
                     {
                         SamplePerPixel = MetadataValueReader.ToInt32(imgear_md.Data);
@@ -823,17 +823,17 @@ namespace App.Decoding
             /// <summary>
             /// Builds the metadata tree of the image from the given file metadata.
             /// </summary>
-            public void BuildMetadata(ImGearMetadataTree p_Level)
+            public void BuildMetadata(ImGearMetadataTree p_Metadata)
             {
                 m_Metadata = new ImGearMetadataTree(ImGearMetadataFormats.CameraRaw, 1300);
                 // Add a header file
                 m_Metadata.Children.Add(BuildMetadataTree(false));
 
-                m_Metadata.Children.Add(p_Level);
-                ImGearMetadataTree gil = BuildBlackLevelMetadata(ref BlackLevel);
-                if (gil != null)
+                m_Metadata.Children.Add(p_Metadata);
+                ImGearMetadataTree blackLevelGroup = BuildBlackLevelMetadata(ref BlackLevel);
+                if (blackLevelGroup != null)
                 {
-                    m_Metadata.Children.Add(gil);
+                    m_Metadata.Children.Add(blackLevelGroup);
                 }
             }
 
