@@ -16,14 +16,14 @@ namespace App.Decoding
 	internal sealed class HasselbladFormat : CfaCatalog
 	{
 		private const ImGearFormats HasselbladFormatId = (ImGearFormats)70;
-		private const ImGearFormats TiffFormatId = (ImGearFormats)20;
-		private const ImGearMetadataFormats HasselbladMetadataFormat = (ImGearMetadataFormats)20;
-		private const ImGearMetadataFormats CameraMetadataFormat = (ImGearMetadataFormats)1300;
-		private const ImGearErrorCodes ReadErrorCode = (ImGearErrorCodes)10;
-		private const ImGearCompressions RawDataCompression = (ImGearCompressions)7;
-		private const ImGearOrientationModes TopLeftOrientation = (ImGearOrientationModes)1;
-		private const ImGearTIFTagIDs SubIfdsTag = (ImGearTIFTagIDs)330;
-		private const ImGearTIFTagIDs OrientationTag = (ImGearTIFTagIDs)274;
+		private const ImGearFormats TiffFormatId = ImGearFormats.TaggedImageFileFormat;
+		private const ImGearMetadataFormats TiffMetadataFormat = ImGearMetadataFormats.TaggedImageFileFormat;
+		private const ImGearMetadataFormats CameraMetadataFormat = ImGearMetadataFormats.CameraRaw;
+		private const ImGearErrorCodes ReadErrorCode = ImGearErrorCodes.InvalidFormat;
+		private const ImGearCompressions RawDataCompression = ImGearCompressions.JPEG;
+		private const ImGearOrientationModes TopLeftOrientation = ImGearOrientationModes.TOP_LEFT;
+		private const ImGearTIFTagIDs SubIfdsTag = ImGearTIFTagIDs.SubIFDs;
+		private const ImGearTIFTagIDs OrientationTag = ImGearTIFTagIDs.Orientation;
 
 		/// <summary>
 		/// Entries are matched by model name after the vendor prefix is removed in ReadCameraInfo;
@@ -97,7 +97,7 @@ namespace App.Decoding
 			// the TIFF again.
 			if (detectData.Metadata != null)
 			{
-				 if (detectData.Metadata.Format == HasselbladMetadataFormat)
+				 if (detectData.Metadata.Format == TiffMetadataFormat)
 				 {
 					 return IsSupported((ImGearMetadataTree)detectData.Metadata.Child);
 				 }
@@ -109,10 +109,10 @@ namespace App.Decoding
 				ImGearMetadataTree pageTree = page.GetMetadata();
 				if (pageTree != null && pageTree.Children.Count > 0)
 				{
-					ImGearMetadataHead meta = new ImGearMetadataHead(HasselbladMetadataFormat);
-					meta.Child = (ImGearMetadataNode)pageTree.Clone();
+					ImGearMetadataHead meta = new ImGearMetadataHead(TiffMetadataFormat);
+					meta.Child = pageTree.Clone();
 					detectData.Metadata = meta;
-					// The parsed tree is stored in detectData so ReadImage can skip a second TIFF
+					// The parsed tree is stored in detectData so ReadPageInfo can skip a second TIFF
 					// parse.
 					CfaCatalog.LoadMetadata(stream, detectData, 0L);
 					return IsSupported(pageTree);
@@ -162,10 +162,10 @@ namespace App.Decoding
 					}
 				}
 			}
-			ImGearMetadataTree imGearMetadataTree = CfaCatalog.FindImageTree(tree);
-			if (imGearMetadataTree != null)
+			ImGearMetadataTree makerNoteTree = CfaCatalog.FindImageTree(tree);
+			if (makerNoteTree != null)
 			{
-				leaf = CfaCatalog.FindLeaf(imGearMetadataTree, 21);
+				leaf = CfaCatalog.FindLeaf(makerNoteTree, 21);
 				if (leaf != null && leaf.Data is string)
 				{
 					model = (string)leaf.Data;
@@ -187,14 +187,14 @@ namespace App.Decoding
 		}
 		public override ImGearRasterPage CreateSensorPage(FilterContext context)
 		{
-			ImGearRasterPage rp = base.CreateSensorPage(context);
-			rp.Orientation = new ImGearOrientation((context as RawImageInfo).Orientation);
-			return rp;
+			ImGearRasterPage sensorPage = base.CreateSensorPage(context);
+			sensorPage.Orientation = new ImGearOrientation((context as RawImageInfo).Orientation);
+			return sensorPage;
 		}
 		public override void DecodePage(ImGearRasterPage page, ImageStream stream, FilterContext context)
 		{
-			RawImageInfo m_HssHeader = context as RawImageInfo;
-			if (m_HssHeader.PixelData == null)
+			RawImageInfo imageInfo = context as RawImageInfo;
+			if (imageInfo.PixelData == null)
 			{
 				base.DecodePage(page, stream, context);
 			}
@@ -202,7 +202,7 @@ namespace App.Decoding
 			{
 				// The in-memory buffer is decoded in place of the file stream; the stream value is
 				// copied onto it first so the base decoder sees the same setting on both.
-				using (ImageStream buf = ImageStream.FromBytes(m_HssHeader.PixelData))
+				using (ImageStream buf = ImageStream.FromBytes(imageInfo.PixelData))
 				{
 					buf.SetByteOrder(stream.GetByteOrder());
 					base.DecodePage(page, buf, context);
@@ -215,14 +215,14 @@ namespace App.Decoding
 		}
 		public override ImGearRasterPage ReadThumbnail(IFormatReader reader)
 		{
-			TiffPage m_HssFooter = (TiffPage)reader;
-			return m_HssFooter.m_TIFFormat.CreateSensorPage(m_HssFooter.m_TIFHeader);
+			TiffPage tiffPage = (TiffPage)reader;
+			return tiffPage.m_TIFFormat.CreateSensorPage(tiffPage.m_TIFHeader);
 		}
 
 		public override void WritePage(ImGearRasterPage page, ImageStream stream, IFormatReader reader)
 		{
-			TiffPage m_HssFooter = (TiffPage)reader;
-			m_HssFooter.m_TIFFormat.DecodePage(page, stream, m_HssFooter.m_TIFHeader);
+			TiffPage tiffPage = (TiffPage)reader;
+			tiffPage.m_TIFFormat.DecodePage(page, stream, tiffPage.m_TIFHeader);
 		}
 
 		internal class TiffPage : IFormatReader
@@ -290,7 +290,7 @@ namespace App.Decoding
 				{
 					PixelDataOffset = MetadataValueReader.ToInt32(leaf.Data);
 				}
-				leaf = tree.Children.GetLeafByTag(OrientationTag) as ImGearMetadataLeaf;
+				leaf = tree.Children.GetLeafByTag(OrientationTag);
 				if (leaf != null)
 				{
 					Orientation = (ImGearOrientationModes)MetadataValueReader.ToInt32(leaf.Data);
