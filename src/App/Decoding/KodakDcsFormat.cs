@@ -158,10 +158,10 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 				metadata = (ImGearMetadataTree)detectData.Metadata.Child;
 			if (metadata == null)
 			{
-				tiffFilter = (MetadataValueReader)ImGearFileFormats.Filters.Get ((ImGearFormats)20);
+				tiffFilter = (MetadataValueReader)ImGearFileFormats.Filters.Get (ImGearFormats.TaggedImageFileFormat);
 				metadata = tiffFilter.ReadMetadataTree (stream, 0L);
 				if (metadata == null)
-					ImGearException.ThrowError ((ImGearErrorCodes)10, StringTables.StringPoolTwo.DecodeEntryAlt(1689761821));
+					ImGearException.ThrowError (ImGearErrorCodes.InvalidFormat, StringTables.StringPoolTwo.DecodeEntryAlt(1689761821));
 			}
 
 			pageInfo = new RawPageInfo (stream);
@@ -182,8 +182,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 			FilterContext context
 		)
 		{
-			ImGearRasterPage page = base.CreateSensorPage (context);
-			return page;
+			return base.CreateSensorPage (context);
 		}
 
 		private bool IsSupportedCamera (
@@ -200,7 +199,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 		{
 			ImGearMetadataTree metadata;
 
-			if (detectData.Metadata != null && detectData.Metadata.Format == (ImGearMetadataFormats)20)
+			if (detectData.Metadata != null && detectData.Metadata.Format == ImGearMetadataFormats.TaggedImageFileFormat)
 				return IsSupportedCamera ((ImGearMetadataTree)detectData.Metadata.Child);
 
             metadata = CfaCatalog.ReadMetadata (stream, ref detectData);
@@ -293,7 +292,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 				{
 					kodakIfdOffset = (int)leaf.Data;
 					kodakTable = new MetadataValueReader.TiffEntryTable ();
-					Stream.Seek ((long)kodakIfdOffset, StreamSeekOrigin.Begin);
+					Stream.Seek (kodakIfdOffset, StreamSeekOrigin.Begin);
 					kodakTable.ReadEntries (Stream);
 					kodakIfd = kodakTable.BuildTree (Stream);
 					curveLeaf = CfaCatalog.FindLeaf (kodakIfd, 2317);
@@ -362,7 +361,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 				}
 
 				modelRecord = CfaCatalog.CameraModelInfo.Lookup (CameraProperty.ModelID);
-				if ((int)modelRecord.ModelID != 0)
+				if (modelRecord.ModelID != CfaCatalog.CameraModel.UNKNOWN)
 					WhiteBalance = CfaCatalog.CameraMetadata.ComputeWhiteBalance (CameraProperty);
 
 				if (CameraProperty.ModelID != CfaCatalog.CameraModel.KODAK_DCS760C)
@@ -408,7 +407,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 			{
 				ImGearMetadataTree blackLevelNode;
 
-				m_Metadata = new ImGearMetadataTree ((ImGearMetadataFormats)1300, 1300);
+				m_Metadata = new ImGearMetadataTree (ImGearMetadataFormats.CameraRaw, 1300);
 				m_Metadata.Children.Add (BuildMetadataTree (false));
 				m_Metadata.Children.Add (metadata);
 				blackLevelNode = BuildBlackLevelMetadata (ref BlackLevel);
@@ -426,7 +425,7 @@ internal sealed partial class KodakDcsFormat : CfaCatalog
 						if (IsLittleEndian)
 							compression = (ImGearCompressions)2;
 						else
-							compression = (ImGearCompressions)1;
+							compression = ImGearCompressions.NONE;
 					}
 					else
 					{
