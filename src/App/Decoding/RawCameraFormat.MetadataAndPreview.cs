@@ -130,15 +130,15 @@ namespace App.Decoding
 				stream.Seek(0L, StreamSeekOrigin.Begin);
 				MetadataValueReader tiffFilter = (MetadataValueReader)ImGearFileFormats.Filters.Get(TiffFormatId);
 				MetadataValueReader.TiffPageInfo pageInfo = (MetadataValueReader.TiffPageInfo)tiffFilter.ReadPageInfo(stream, 1, true, tiffFilter.CreateLoadOptions(), new IGDetectData(), new ImGearLoadOptions());
-				ImGearMetadataTree imGearMetadataTree = (ImGearMetadataTree)((ImGearMetadataNode)pageInfo.GetMetadata()).Clone();
-				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(imGearMetadataTree, 513);
+				ImGearMetadataTree previewTree = (ImGearMetadataTree)pageInfo.GetMetadata().Clone();
+				ImGearMetadataLeaf leaf = CfaCatalog.FindLeaf(previewTree, 513);
 				if (leaf != null)
 				{
 					this.m_JPEGStartPosition = MetadataValueReader.ToInt32(leaf.Data);
 				}
 				// The stream must be placed at the JPEG start before the JPEG reader parses the
 				// header.
-				stream.Seek((long)this.m_JPEGStartPosition, StreamSeekOrigin.Begin);
+				stream.Seek(this.m_JPEGStartPosition, StreamSeekOrigin.Begin);
 				this.m_JPGFormat = ImGearFileFormats.Filters.Get(JpegFormatId);
 				this.m_JPGHeader = (CameraMetadataTypes.JpegContext)this.m_JPGFormat.CreateReader(stream, 0, false, this.m_JPGFormat.CreateLoadOptions());
 			}

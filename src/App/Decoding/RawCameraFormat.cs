@@ -13,21 +13,21 @@ namespace App.Decoding
 		/// </summary>
 		private const ImGearFormats PentaxFormatId = (ImGearFormats)56;
 
-		private const ImGearFormats TiffFormatId = (ImGearFormats)20;
+		private const ImGearFormats TiffFormatId = ImGearFormats.TaggedImageFileFormat;
 
-		private const ImGearFormats JpegFormatId = (ImGearFormats)46;
+		private const ImGearFormats JpegFormatId = ImGearFormats.JPG;
 
-		private const ImGearMetadataFormats TiffMetadataFormat = (ImGearMetadataFormats)20;
+		private const ImGearMetadataFormats TiffMetadataFormat = ImGearMetadataFormats.TaggedImageFileFormat;
 
-		private const ImGearMetadataFormats RawMetadataFormat = (ImGearMetadataFormats)1300;
+		private const ImGearMetadataFormats RawMetadataFormat = ImGearMetadataFormats.CameraRaw;
 
-		private const ImGearCompressions DefaultCompression = (ImGearCompressions)1;
+		private const ImGearCompressions DefaultCompression = ImGearCompressions.NONE;
 
 		private const ImGearCompressions K10DCompression = (ImGearCompressions)2;
 
-		private const ImGearCompressions EmbeddedCompression = (ImGearCompressions)7;
+		private const ImGearCompressions EmbeddedCompression = ImGearCompressions.JPEG;
 
-		private const ImGearErrorCodes FormatErrorCode = (ImGearErrorCodes)10;
+		private const ImGearErrorCodes FormatErrorCode = ImGearErrorCodes.InvalidFormat;
 
 		public RawCameraFormat()
 		{
@@ -67,7 +67,7 @@ namespace App.Decoding
 
 		/// <summary>
 		/// Returns the matching camera entry, or the unknown entry when the make, the model or the
-		/// raw layout does not fit. CanLoad relies on this, so any rejection here also stops
+		/// raw layout does not fit. DetectFormat relies on this, so any rejection here also stops
 		/// detection.
 		/// </summary>
 		private CfaCatalog.CameraInfo IdentifyCamera(ImGearMetadataTree tree)
@@ -194,7 +194,7 @@ namespace App.Decoding
 		{
 			// When detection has already parsed TIFF metadata, its child tree is checked directly,
 			// so the stream is not read a second time.
-			if (detectData.Metadata != null && ((ImGearMetadataNode)detectData.Metadata).Format == TiffMetadataFormat)
+			if (detectData.Metadata != null && detectData.Metadata.Format == TiffMetadataFormat)
 			{
 				return this.IsSupportedCamera((ImGearMetadataTree)detectData.Metadata.Child);
 			}
@@ -222,14 +222,13 @@ namespace App.Decoding
 		{
 			EmbeddedJpeg embeddedJpeg = (EmbeddedJpeg)reader;
 			// The position is taken from the JPEG offset tag read in the EmbeddedJpeg constructor.
-			stream.Seek((long)embeddedJpeg.m_JPEGStartPosition, StreamSeekOrigin.Begin);
+			stream.Seek(embeddedJpeg.m_JPEGStartPosition, StreamSeekOrigin.Begin);
 			JpegDecoder.Decode((DibBuffer)page.DIB, stream, embeddedJpeg.m_JPGHeader.JPEGHeader);
 		}
 
 		public override DecodeContext CreateLoadOptions()
 		{
-			CfaCatalog.ProcessingOptions options = (CfaCatalog.ProcessingOptions)base.CreateLoadOptions();
-			return options;
+			return base.CreateLoadOptions();
 		}
 
 		public override int GetPageCount(ImageStream stream, DecodeContext options)
