@@ -244,7 +244,7 @@ namespace App.Decoding
 			info.BitsPerSample = depth;
 
 			// Copy orientation value
-			((ImGearPage)page).Orientation = new ImGearOrientation(info.Orientation);
+			page.Orientation = new ImGearOrientation(info.Orientation);
 
 			return page;
 		}
@@ -270,8 +270,7 @@ namespace App.Decoding
 
 		public override IFormatReader CreateTileReader(ImageStream file, int pageIndex, bool headerOnly, DecodeContext options)
 		{
-			TiffBackedReader reader = new TiffBackedReader(file);
-			return reader;
+			return new TiffBackedReader(file);
 		}
 
 		public override ImGearRasterPage ReadThumbnail(IFormatReader reader)
@@ -289,8 +288,7 @@ namespace App.Decoding
 		// Proxy methods
 		public override DecodeContext CreateLoadOptions()
 		{
-			ProcessingOptions options = (ProcessingOptions)base.CreateLoadOptions();
-			return options;
+			return base.CreateLoadOptions();
 		}
 
 		public override int GetPageCount(ImageStream file, DecodeContext options)
@@ -316,7 +314,7 @@ namespace App.Decoding
 		{
 			// Values of the GF(2) linear recurrence
 			private uint[] _buffer;
-			private int us;
+			private int _position;
 			private int _seed;
 
 			public SonyDecryptor(int seed)
@@ -345,30 +343,30 @@ namespace App.Decoding
 				int index = 0;
 				if (start)
 				{
-					for (us = 0; us < 4; us++)
+					for (_position = 0; _position < 4; _position++)
 					{
 						_seed = unchecked(_seed * 48828125 + 1);
-						_buffer[us] = (uint)_seed;
+						_buffer[_position] = (uint)_seed;
 					}
 					_buffer[3] = (_buffer[3] << 1) | ((_buffer[0] ^ _buffer[2]) >> 31);
-					for (us = 4; us < 127; us++)
+					for (_position = 4; _position < 127; _position++)
 					{
-						_buffer[us] = (_buffer[us - 4] ^ _buffer[us - 2]) << 1 | (_buffer[us - 3] ^ _buffer[us - 1]) >> 31;
+						_buffer[_position] = (_buffer[_position - 4] ^ _buffer[_position - 2]) << 1 | (_buffer[_position - 3] ^ _buffer[_position - 1]) >> 31;
 					}
-					for (us = 0; us < 127; us++)
+					for (_position = 0; _position < 127; _position++)
 					{
-						_buffer[us] = ReverseByteOrder(_buffer[us]);
+						_buffer[_position] = ReverseByteOrder(_buffer[_position]);
 					}
 				}
 
 				while (size-- > 0 && index + 4 <= data.Length)
 				{
-					_buffer[us & 0x7F] = _buffer[(us + 1) & 0x7F] ^ _buffer[(us + 65) & 0x7F];
-					data[index++] ^= (byte)(_buffer[us & 0x7F] & 0xFF);
-					data[index++] ^= (byte)(_buffer[us & 0x7F] >> 8);
-					data[index++] ^= (byte)(_buffer[us & 0x7F] >> 16);
-					data[index++] ^= (byte)(_buffer[us & 0x7F] >> 24);
-					us++;
+					_buffer[_position & 0x7F] = _buffer[(_position + 1) & 0x7F] ^ _buffer[(_position + 65) & 0x7F];
+					data[index++] ^= (byte)(_buffer[_position & 0x7F] & 0xFF);
+					data[index++] ^= (byte)(_buffer[_position & 0x7F] >> 8);
+					data[index++] ^= (byte)(_buffer[_position & 0x7F] >> 16);
+					data[index++] ^= (byte)(_buffer[_position & 0x7F] >> 24);
+					_position++;
 				}
 			}
 		}
@@ -414,13 +412,13 @@ namespace App.Decoding
 					length = Math.Min(length, segmentdata.Length);
 					Decryptor.ApplyKeystream(ref segmentdata, length / 4, true);
 
-					ImageStream reflile = ImageStream.FromBuffer(segmentdata, 0, length, StreamAccess.Read);
-					reflile.SetByteOrder(file.GetByteOrder());
+					ImageStream segmentStream = ImageStream.FromBuffer(segmentdata, 0, length, StreamAccess.Read);
+					segmentStream.SetByteOrder(file.GetByteOrder());
 
 					// Decrypted segment is marked with negative position
 					MetadataValueReader.TiffEntryTable segmentTable = new MetadataValueReader.TiffEntryTable(-seekpos, ImGearMetadataFormats.TaggedImageFileFormat);
-					segmentTable.ReadEntries(reflile);
-					ImGearMetadataTree metasegment = segmentTable.BuildTree(reflile);
+					segmentTable.ReadEntries(segmentStream);
+					ImGearMetadataTree metasegment = segmentTable.BuildTree(segmentStream);
 
 					if ((value = CfaCatalog.FindLeaf(metasegment, 29443)) != null)
 					{
@@ -527,7 +525,7 @@ namespace App.Decoding
 				if (CameraProperty.ModelID != CameraModel.SONY_DSC_F828 && CameraProperty.ModelID != CameraModel.SONY_DSC_V3)
 				{
 					// Get raw image sub IFD or the offset of the raw data
-					ImGearMetadataNode node = ifd.Children.LookUp(330);
+					ImGearMetadataNode node = ifd.Children.LookUp(ImGearTIFTagIDs.SubIFDs);
 					if (node is ImGearMetadataTree)
 						ReadRawSubIfd((ImGearMetadataTree)node);
 					else if (node is ImGearMetadataLeaf)
