@@ -97,13 +97,12 @@ namespace StringTables {
             case 82: encoded = ""; break;
             }
 
-            string source = encoded;
             int length;
-            char[] decoded = new char[length = source.Length];
+            char[] decoded = new char[length = encoded.Length];
             char[] keyChars = LazyStringTableAlt.key;
             int keyLength = keyChars.Length;
             for (int i = 0; i < length; i++)
-                decoded[i] = (char) (source[i] ^ keyChars[(i + id) % keyLength]);
+                decoded[i] = (char) (encoded[i] ^ keyChars[(i + id) % keyLength]);
             cached = new string(decoded);
             cache[index] = cached;
             return cached;
@@ -115,10 +114,8 @@ namespace StringTables {
             int count = (tokenBytes = System.Reflection.Assembly.GetExecutingAssembly().GetName().GetPublicKeyToken()).Length;
             chars = new char[count];
             for (int i = 0; i < count; i++) {
-                char[] target = chars;
-                int position = i;
                 int value = tokenBytes[i] & 0xff;
-                target[position] = (char) (value ^ value << 4);
+                chars[i] = (char) (value ^ value << 4);
             }
 
             key = chars;
