@@ -50,7 +50,7 @@ namespace App.Decoding
                 this.table = table;
             }
 
-            public void Build()
+            public void DecodeRows()
             {
                 // Vertical predictors per row parity and column for the first two columns of a
                 // row; horizontal predictors per column parity for the rest of the row.

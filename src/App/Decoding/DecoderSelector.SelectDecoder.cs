@@ -394,7 +394,7 @@ namespace App.Decoding
                     // for unknown models.
                     return;
                 case CameraModel.PENTAX_K10D:
-                    Decode = new DecodeRoutine(DecodeHuffmanTables);
+                    Decode = new DecodeRoutine(DecodeHuffmanRows);
                     return;
                 case CameraModel.LEAF_CATCHLIGHT:
                     Decode = new DecodeRoutine(LoadRawPixels);

@@ -44,7 +44,7 @@ namespace App.Decoding
 			return this.reader;
 		}
 
-		public void DecodeHuffmanTables()
+		public void DecodeHuffmanRows()
 		{
 			byte[] table = new byte[]
 			{
@@ -79,7 +79,7 @@ namespace App.Decoding
 				12
 			};
 			HuffmanTableBuilder builder = new HuffmanTableBuilder(this.GetStream(), this.GetDib(), this.GetSensorSettings(), table);
-			builder.Build();
+			builder.DecodeRows();
 		}
 
 		public void DecodeRasterPage()
