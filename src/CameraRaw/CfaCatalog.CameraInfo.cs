@@ -105,53 +105,53 @@ namespace CameraRaw
                 if (CameraProperty.ModelID == CameraModel.KODAK_DCS760M)
                     photometric = MonochromePhotometric;
 
-                ImGearMetadataTree tree = new ImGearMetadataTree(RawMetadataFormat, 4200);
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4202, ImageWidth, IntegerType, true));
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4203, ImageHeight, IntegerType, true));
+                ImGearMetadataTree tree = new ImGearMetadataTree(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ColorData);
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ImageWidth, ImageWidth, IntegerType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ImageHeight, ImageHeight, IntegerType, true));
 
                 if (cropped)
                 {
                     // Cropped output starts at the image origin, so the offsets are zero and the
                     // extent equals the image size.
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4222, 0, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4223, 0, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4224, ImageWidth, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4225, ImageHeight, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaLeft, 0, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaTop, 0, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaWidth, ImageWidth, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaHeight, ImageHeight, IntegerType, true));
                 }
                 else
                 {
                     // Uncropped output keeps the sensor margins, so a reader can place the image
                     // inside the SensorWidth by SensorHeight area.
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4222, MarginLeft, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4223, MarginTop, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4224, SensorWidth, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4225, SensorHeight, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaLeft, MarginLeft, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaTop, MarginTop, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaWidth, SensorWidth, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ActiveAreaHeight, SensorHeight, IntegerType, true));
                 }
 
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4204, BitsPerSample, IntegerType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.BitsPerSample, BitsPerSample, IntegerType, true));
                 // The interpretation is stored as a short. The mosaic value -32733 fits that range
                 // unchanged.
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4205, (short)(int)photometric, IntegerType, true));
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4206, SamplePerPixel, IntegerType, true));
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4208, Make, TextType, true));
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4209, CameraProperty.Model, TextType, true));
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4207, UniqCameraModel, TextType, true));
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4210, DateTime, TextType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.PhotometricInterpretation, (short)(int)photometric, IntegerType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.SamplesPerPixel, SamplePerPixel, IntegerType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.Make, Make, TextType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.Model, CameraProperty.Model, TextType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.UniqueCameraModel, UniqCameraModel, TextType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.DateTime, DateTime, TextType, true));
 
                 // Pattern size, layout and colour count are written only when a real layout is
                 // known. The UNDEFINED entry has no dimensions or data to write.
                 if (CameraProperty.CFA.CFAID != CfaLayout.UNDEFINED)
                 {
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4211, CameraProperty.CFA.CFAPatternDim, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4212, CameraProperty.CFA.CFAPattern, PatternType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4226, CountCfaColors(CameraProperty), ColorCountType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.CFARepeatPatternDim, CameraProperty.CFA.CFAPatternDim, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.CFAPattern, CameraProperty.CFA.CFAPattern, PatternType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.CFAPlaneColorCount, CountCfaColors(CameraProperty), ColorCountType, true));
                 }
 
                 // Measured white balance takes priority. The fixed white point below is written
                 // only for this metadata type, and under a different key.
                 if (WhiteBalance != null)
                 {
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4215, ConvertWhiteBalance(WhiteBalance), WhiteBalanceType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.AsShotNeutral, ConvertWhiteBalance(WhiteBalance), WhiteBalanceType, true));
                 }
                 else if (this is CameraRawFormat2.RawCameraMetadata)
                 {
@@ -160,7 +160,7 @@ namespace CameraRaw
                     whitePoint[0].Denominator = 1000000;
                     whitePoint[1].Numerator = 347453;
                     whitePoint[1].Denominator = 1000000;
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4227, whitePoint, WhiteBalanceType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.AsShotWhiteXY, whitePoint, WhiteBalanceType, true));
                 }
 
                 // A zero white level is replaced by a value derived from BitsPerSample. This
@@ -169,11 +169,11 @@ namespace CameraRaw
                 if (WhiteLevel == 0)
                     WhiteLevel = (int)Ⴃ.ႷႷ(BitsPerSample);
 
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4216, WhiteLevel, LevelType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.WhiteLevel, WhiteLevel, LevelType, true));
                 // Baseline exposure keeps two decimals and truncates the rest, so 0.257 is stored
                 // as 25/100 and -0.257 as -25/100.
                 ImGearRationalInt exposure = new ImGearRationalInt((int)(CameraProperty.BaselineExposure * 100), 100);
-                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4221, exposure, RationalType, true));
+                tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.BaselineExposure, exposure, RationalType, true));
 
                 // If the first table has no record for the model, the second table is tried. A
                 // CameraID of 0 means that no record was found.
@@ -185,8 +185,8 @@ namespace CameraRaw
                 // finds one without the other.
                 if (data.CameraID != CameraModel.UNKNOWN)
                 {
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4217, (ushort)17, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4219, ConvertShortRationals(data.Value), RationalType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.CalibrationIlluminant1, (ushort)ImGearIlluminant.StandardLightA, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ColorMatrix1, ConvertShortRationals(data.Value), RationalType, true));
                 }
 
                 // This table is looked up on its own, with no fallback; its pair of leaves is
@@ -194,8 +194,8 @@ namespace CameraRaw
                 data = CameraDataTable.GetProfileMatrix(CameraProperty.ModelID);
                 if (data.CameraID != CameraModel.UNKNOWN)
                 {
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4218, (ushort)21, IntegerType, true));
-                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, 4220, ConvertShortRationals(data.Value), RationalType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.CalibrationIlluminant2, (ushort)ImGearIlluminant.D65, IntegerType, true));
+                    tree.Children.Add(new ImGearMetadataLeaf(RawMetadataFormat, (int)ImGearDCRAWTagIDs.ColorMatrix2, ConvertShortRationals(data.Value), RationalType, true));
                 }
 
                 return tree;
